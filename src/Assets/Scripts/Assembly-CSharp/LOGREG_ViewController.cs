@@ -1,0 +1,6 @@
+using SL;
+using UnityEngine;
+
+public class LOGREG_ViewController : LR_PRICE_ViewController
+{
+}

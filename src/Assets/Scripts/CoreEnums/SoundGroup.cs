@@ -1,0 +1,4 @@
+public enum SoundGroup
+{
+    UI, MUSIC, ENVIRONMENT
+}

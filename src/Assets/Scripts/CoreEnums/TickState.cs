@@ -1,0 +1,6 @@
+public enum TickState
+{
+    StartTick,
+    Tick,
+    EndTick,
+}

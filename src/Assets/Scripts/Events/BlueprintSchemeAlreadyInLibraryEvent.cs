@@ -1,0 +1,11 @@
+public class BlueprintSchemeAlreadyInLibraryEvent : Event
+{
+	public BlueprintSchemeAlreadyInLibraryEvent()
+	{
+		this.FadeTimer = 5;
+		this.Fade = true;
+		this.Stackable = true;
+		this.SpriteKey = "UI/BLUEPRINT_MODE";
+		this.TextKey = "BLUEPRINT_SCHEME_ALREADY_IN_LIBRARY";
+	}
+}

@@ -1,0 +1,5 @@
+using UnityEngine;
+
+public class NN_UPSALE_ViewController : LOGREG_ViewController
+{
+}

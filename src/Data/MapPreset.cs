@@ -1,0 +1,6 @@
+using Newtonsoft.Json;
+
+public class MapPreset : BaseKeyData
+{
+    public string MapKey = string.Empty;
+}

@@ -1,0 +1,7 @@
+using Newtonsoft.Json;
+
+public class PreMadeBlueprint : BaseKeyData
+{
+    public string Key;
+    public bool AddToLibrary = true;
+}

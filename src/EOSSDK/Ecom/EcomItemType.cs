@@ -1,0 +1,9 @@
+namespace Epic.OnlineServices.Ecom
+{
+	public enum EcomItemType
+	{
+		Durable,
+		Consumable,
+		Other
+	}
+}

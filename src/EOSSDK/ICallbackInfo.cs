@@ -1,0 +1,9 @@
+namespace Epic.OnlineServices
+{
+	internal interface ICallbackInfo
+	{
+		object ClientData { get; }
+
+		Result? GetResultCode();
+	}
+}

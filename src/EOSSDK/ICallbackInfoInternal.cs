@@ -1,0 +1,9 @@
+using System;
+
+namespace Epic.OnlineServices
+{
+	internal interface ICallbackInfoInternal
+	{
+		IntPtr ClientDataAddress { get; }
+	}
+}

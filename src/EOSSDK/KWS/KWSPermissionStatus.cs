@@ -1,0 +1,9 @@
+namespace Epic.OnlineServices.KWS
+{
+	public enum KWSPermissionStatus
+	{
+		Granted,
+		Rejected,
+		Pending
+	}
+}

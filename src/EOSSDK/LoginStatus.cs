@@ -1,0 +1,9 @@
+namespace Epic.OnlineServices
+{
+	public enum LoginStatus
+	{
+		NotLoggedIn,
+		UsingLocalProfile,
+		LoggedIn
+	}
+}

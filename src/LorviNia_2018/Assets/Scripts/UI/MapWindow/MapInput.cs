@@ -1,0 +1,10 @@
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Logic.ObjectSorter;
+
+
+public class MapInput : ObjectInput
+{
+    public Pair<int, int> tile = new Pair<int, int>();
+    public virtual bool TileAccepted() { return false; }
+}
