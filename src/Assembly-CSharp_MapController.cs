@@ -1,17 +1,11 @@
-using I2.Loc;
 using NumSharp;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Technie.PhysicsCreator;
 using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using UTKLive2D;
-using UTKLive2D.Effects;
-using UTKLive2D.Preview;
-using WPM;
 
 
 public partial class MapController : ActiveComponent

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using SimpleJSON;
 using Newtonsoft.Json;
-using Assets.Code;
 
 public partial class Controller : ActiveComponent
 {

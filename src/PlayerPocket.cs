@@ -129,7 +129,7 @@ public class PlayerPocket : MultiTypePocket
         return ItemsDict[itemType][quality];
     }
 
-    public int CountAtLeastQuality(string itemType, int quality)
+    public int CountAtLeastQuality(string itemType, int quality = 0)
     {
         if (!ItemsDict.ContainsKey(itemType))
         {

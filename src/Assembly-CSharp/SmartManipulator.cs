@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
-using GlobalSettings;
 using Localization;
 using Newtonsoft.Json;
 

@@ -728,7 +728,7 @@ public class ZeppelinWindow : ActiveComponent
             InZeppelinDockView item = UnityUtils.CloneUIElement(DockPrototype.gameObject).GetComponent<InZeppelinDockView>();
             Docks.Add(item);
             item.Init();
-            item.SetData(dock.Coord.GetBuildingClamp() as Dock, CurZeppelin, i);
+            item.SetData(Logic.GetBuildingClamp(dock.Coord) as Dock, CurZeppelin, i);
             i++;
         }
         float extraWidth = 4 * (DockPrototype.GetComponent<RectTransform>().GetWorldRect().width + DocksContentGroup.spacing);

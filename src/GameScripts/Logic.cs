@@ -5,8 +5,6 @@ using System.Runtime.InteropServices;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using MeadowGames.MeadowGrid;
-using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using UnityEngine.Networking;
 using UnityEngine.EventSystems;

@@ -6,12 +6,8 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using System.IO;
 using Newtonsoft.Json;
-using Shapes2D;
-using TwitchChatConnect;
-using GlobalSettings;
 using TMPro;
 using System.Linq.Expressions;
-using FullInspector;
 
 [Newtonsoft.Json.JsonConverter(typeof(GlobalSettings.JsonManualConverter))]
 public class SideShop : Shop

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json;
 using UnityEngine;
-using GlobalSettings;
 [JsonConverter(typeof(GlobalSettings.JsonManualConverter))]
 public class Splitter : Transporter
 {

@@ -1,4 +1,3 @@
-using Assets.Scripts;
 using Localization;
 using System;
 using System.Collections.Generic;

@@ -1,10 +1,8 @@
-using InitScripts;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Windows.Forms;
 using UnityEngine;
 using UnityEngine.Tilemaps;
 
@@ -284,8 +282,8 @@ public class Researcher : BaseKeyData
             if (Logic.Random(0.0f, 1.0f) < (0.2f + 0.05f * maxCategoryAdditionalTier))
             {
                 var allPerksWeight = 0.0f;
-                foreach (var perk in ActiveComponent.StaticData.ResearchersPerks)
-                    allPerksWeight += perk.Weight;
+                foreach (var p in ActiveComponent.StaticData.ResearchersPerks)
+                    allPerksWeight += p.Weight;
                 var rndPerk = Logic.Random(0.0f, allPerksWeight);
                 var offset = 0.0f;
                 var index = 0;

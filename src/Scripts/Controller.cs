@@ -4,20 +4,15 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using TwitchChatConnect;
-using TwitchLib.Unity;
 using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using UnityEngine.Windows;
 using System.IO;
-using UnityEngine.Rendering;
-using System.Net.NetworkInformation;
 
 public partial class Controller : ActiveComponent
 {
-    IEnumerator Loading()
+    IEnumerator PossibleDataUpdate(bool forced = false)
     {
         if (Model.CurrentData.DoneObjectives == null)
         {
@@ -77,12 +72,12 @@ public partial class Controller : ActiveComponent
 
         for (int i = 0; i < Model.CurrentData.Events.Count; i++)
         {
-            if (Model.CurrentData.Events[i] is Data.AutoSaveCompletedEvent)
+            if (Model.CurrentData.Events[i] is AutoSaveCompletedEvent)
             {
                 Model.CurrentData.Events.RemoveAt(i);
                 i--;
             }
-            else if (Model.CurrentData.Events[i] is Data.SaveCompletedEvent)
+            else if (Model.CurrentData.Events[i] is SaveCompletedEvent)
             {
                 Model.CurrentData.Events.RemoveAt(i);
                 i--;
@@ -334,7 +329,7 @@ public partial class Controller : ActiveComponent
                             CheckSpawnBuilding("CAT_ARCHIVE", 1, true);
                             if (Model.CurrentData.BuildingsDict["CAT_ARCHIVE"].Count > prev)
                             {
-                                (Model.CurrentData.BuildingsDict["CAT_ARCHIVE"].LastItem() as Data.CatArchive).CubeCategory = str;
+                                (Model.CurrentData.BuildingsDict["CAT_ARCHIVE"].LastItem() as CatArchive).CubeCategory = str;
                                 Model.CurrentData.GeneratedCubes[str]++;
 
                                 Debug.LogError($"Cube generated: {str}");
@@ -352,10 +347,10 @@ public partial class Controller : ActiveComponent
                         for (int i = cur; i < req_arcs[str]; i++)
                         {
                             int prev = Model.CurrentData.BuildingsDict["CAT_ARCHIVE"].Count;
-                            CheckSpawnBuilding("CAT_ARCHIVE", 1, true, random_rotation: true);
+                            CheckSpawnBuilding("CAT_ARCHIVE", 1, true);
                             if (Model.CurrentData.BuildingsDict["CAT_ARCHIVE"].Count > prev)
                             {
-                                (Model.CurrentData.BuildingsDict["CAT_ARCHIVE"].LastItem() as Data.CatArchive).CubeCategory = str;
+                                (Model.CurrentData.BuildingsDict["CAT_ARCHIVE"].LastItem() as CatArchive).CubeCategory = str;
                                 Model.CurrentData.GeneratedCubes[str]++;
 
                                 Debug.LogError($"Cube generated: {str}");
@@ -404,7 +399,7 @@ public partial class Controller : ActiveComponent
                 {
                     if (tr != null)
                     {
-                        var trans = tr as Data.Transporter;
+                        var trans = tr as Transporter;
                         if (trans != null && trans.TPocket != null && !trans.TPocket.Empty)
                         {
                             var item = trans.TPocket.Item;

@@ -76,7 +76,7 @@ public class CraftProgress : ActiveComponent
         {
             return;
         }
-        Sound.Play(TDConstants.DEFAULT_SOUND, SoundGroup.UI);
+        Sound.Play(SoundList.DEFAULT_SOUND, SoundGroup.UI);
         building.SetRecieptPause(receipt, !value);
         _progress.value = 0;
         Blocker.gameObject.SetActive(receipt.Paused);
@@ -161,7 +161,7 @@ public class CraftProgress : ActiveComponent
     }
     void Swap(int next = 1)
     {
-        Sound.Play(TDConstants.DEFAULT_SOUND, SoundGroup.UI);
+        Sound.Play(SoundList.DEFAULT_SOUND, SoundGroup.UI);
         int ind = building.Receipts.FindIndex(i => i.Id == receipt.Id);
         int nextInd = ind + next;
         Receipt oldReceipt = building.Receipts[ind];

@@ -40,7 +40,7 @@ public class DataStorageWindow : ActiveComponent
         dataPrototype.gameObject.SetActive(false);
 
         Clear.onClick.AddListener(() => {
-            Sound.Play(TDConstants.DEFAULT_SOUND, SoundGroup.UI);
+            Sound.Play(SoundList.DEFAULT_SOUND, SoundGroup.UI);
             ds.RawDatas.Clear();
             ds.PrevSaveValid = false;
             Redraw();
@@ -128,7 +128,7 @@ public class DataStorageWindow : ActiveComponent
 
     protected override void OnACDisabled()
     {
-        Sound.Play(TDConstants.DEFAULT_SOUND, SoundGroup.UI);
+        Sound.Play(SoundList.DEFAULT_SOUND, SoundGroup.UI);
         Model.WindowOpened = false;
         Model.OnSimulationTick.RemoveListener(Redraw);
         gameObject.SetActive(false);

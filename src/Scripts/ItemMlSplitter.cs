@@ -79,7 +79,7 @@ class ItemMlSplitter : Splitter
             WillReceiveEmpty = false;
             return true;
         }
-        if (ActiveComponent.Model.CurTickState == TickState.Send)
+        if (ActiveComponent.Model.CurTickState == TickState.StartTick)
         {
             return false;
         }

@@ -101,7 +101,7 @@ class ItemSplitter : Splitter
             WillReceiveEmpty = false;
             return true;
         }
-        if (ActiveComponent.Model.CurTickState == TickState.Send)
+        if (ActiveComponent.Model.CurTickState == TickState.StartTick)
         {
             return false;
         }

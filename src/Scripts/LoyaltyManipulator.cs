@@ -1,6 +1,4 @@
 using System.IO;
-using Assets.Scripts;
-using Assets.Scripts.Serializing;
 using Localization;
 using Newtonsoft.Json;
 using UnityEngine;

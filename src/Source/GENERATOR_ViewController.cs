@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Logic = ActiveComponent.Logic;
-using Model = ActiveComponent.Model;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,4 +1,3 @@
-using Model = ActiveComponent.Model;
 using System.Collections.Generic;
 using UnityEngine;
 

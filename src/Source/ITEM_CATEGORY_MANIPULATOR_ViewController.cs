@@ -1,5 +1,3 @@
-using Model = ActiveComponent.Model;
-using Main = ActiveComponent.Main;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,13 +1,7 @@
-using Model = ActiveComponent.Model;
-using Logic = ActiveComponent.Logic;
 using System.Collections.Generic;
 using UnityEngine;
 
 using System;
-using Game.LogicGraph.Framework;
-using Game.ScriptableObjects.TrainList;
-using Game.Utils;
-using Game.View.LG;
 using TMPro;
 using UnityEngine.UI;
 

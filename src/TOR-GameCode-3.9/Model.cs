@@ -69,6 +69,7 @@ public class Model
     public float AutoSaveTimer;
     public int TotalInterractedTilesInTime;
     public bool DestroyingScene;
+    public string PrevSceneId = string.Empty;
     public bool ResearchStartedThisTick;
     public bool UIDragged = false;
     public bool ShowHybrid;
@@ -87,7 +88,7 @@ public class Model
     public Dictionary<string, float> CurrentTickOrgValues = new Dictionary<string, float>();
     public string SurfaceBuildingsCategory = string.Empty;
     public List<GameObject> Steps = new List<GameObject>();
-    public string CharacterVisualChosenCategory = CharacterVisualCategories.BODY.ToString();
+    public string CharacterVisualChosenCategory = "BODY";
     public int GlobalQuestDelay = -1;
     public TickState CurTickState;
 
@@ -148,7 +149,7 @@ public class Model
     public List<string> ScienceProductionLogisticsNotHiddenIds = new List<string>();
     public List<string> ShuffleRequiredAtStartIds = new List<string>();
 
-    public string BiomEditor = BiomTypes.GROUND.ToString();
+    public string BiomEditor = "GROUND";
 
     public int MaxTransporterRecursionDepth = 20;
 

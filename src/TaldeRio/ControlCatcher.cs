@@ -121,7 +121,7 @@ public class ControlCatcher : ActiveComponent
 
         if (Input.anyKeyDown)
         {
-            var evt = Event.current;
+            var evt = UnityEngine.Event.current;
             if (evt != null && evt.isKey && evt.keyCode != KeyCode.None)
             {
                 selfBtn.image.color = Logic.GetUIColorAsNormalizaedFloat("DEFAULT_CONTROL_BACKGROUND");

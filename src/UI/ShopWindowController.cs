@@ -833,7 +833,7 @@ public class ShopWindowController : ActiveComponent
 
         if (ShopNameField != null && ShopNameField.isFocused)
         {
-            Model.InputFieldSelected = (int)CanvasController.InputFieldSelecter.ShopNameField;
+            Model.InputFieldSelected = 2;
         }
 
 

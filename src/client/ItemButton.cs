@@ -262,7 +262,7 @@ public class ItemButton : ActiveComponent, IPointerEnterHandler, IPointerExitHan
                 if (source == null) { return; }
 
 
-                var play = Model.CurrentData.PlayerPocket;
+                BasePocket play = Model.CurrentData.PlayerPocket;
                 var resType = _itemType;
                 var shopMove = false;
                 var dockMove = false;

@@ -199,7 +199,7 @@ public partial class Controller : ActiveComponent
             
             Model.CurrentData.IntroDone = true;
             Player.Enable();
-            Model.OnGameScreenReady();
+            Model.OnGameScreenReady.Invoke();
             Sound.ActiveMusic("AMBIENT_1");
             Program.Amp.Event("intro_comics_done");
         }

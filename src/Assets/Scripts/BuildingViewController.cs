@@ -4,15 +4,11 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using TMPro;
-using TwitchChatConnect.Models;
-using TwitchLib.PubSub.Events;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.Tilemaps;
 using UnityEngine.UI;
-using static ConfigModel;
-using static System.Net.Mime.MediaTypeNames;
 
 public class BuildingViewController : ActiveComponent
 {

@@ -64,7 +64,7 @@ public class CameraController : ActiveComponent
             return;
         }
         
-        if (Model.InputFieldSelected != InputFieldType.DEFAULT)
+        if (Model.InputFieldSelected != 0)
         {
             return;
         }

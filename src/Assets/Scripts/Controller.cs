@@ -393,7 +393,7 @@ public partial class Controller : ActiveComponent
 
         foreach (FactoryStat factoryStat in StaticData.FactoryStats)
         {
-            Logic.AddFactoryStat(factoryStat.Id);
+            Logic.AddFactoryStat(factoryStat.Id, 0f);
         }
 
         if (!Model.IsEditor && Model.CurrentData.GameType != "TUTORIAL" && Model.CurrentData.GameType != "SCENARIO")

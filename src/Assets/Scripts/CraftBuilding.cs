@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Assets.Scripts;
 using Newtonsoft.Json;
 using NumSharp;
 using UnityEngine;

@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
-using RuntimeGizmos;
 using System.IO.Compression;
 using System.IO;
-using System.Windows.Forms;
 using System;
 using Newtonsoft.Json.Linq;
 using UnityEngine;

@@ -1,30 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Assets;
-using Assets.Scripts;
-using Assets.Scripts.Transition;
-using Assets.Scripts.UI.Main;
-using Assets.Scripts.UI.Notifications;
-using Assets.Scripts.UI.Tutorial;
-using Assets.Scripts.Universal;
-using Assets.Scripts.Universal.Crafting;
-using Assets.Scripts.Universal.CurrencyExchange;
-using Assets.Scripts.Universal.HUD;
-using Assets.Scripts.Universal.HUD.StatIndicator;
-using Assets.Scripts.Universal.Landing;
-using Assets.Scripts.Universal.Managment;
-using Assets.Scripts.Universal.Modification;
-using Assets.Scripts.Universal.MonoBehaviours;
-using Assets.Scripts.Universal.UI.Managment;
-using Assets.Scripts.Universal.UI.Parameters;
-using Assets.Scripts.Universal.UI.Popups;
-using Assets.Scripts.Universal.UI.Trade;
-using ElretecLib;
-using TwitterClientNew;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using UnityEngine.UIElements;
 using Image = UnityEngine.UI.Image;
 using LayerMask = UnityEngine.LayerMask;
 using Object = UnityEngine.Object;
@@ -133,14 +111,14 @@ public partial class Logic : ActiveComponent
             }
           }
 
-          Model.OnResearchedItemsUpdated(data.Id);
+          Model.OnResearchedItemsUpdated.Invoke(data.Id);
           if(!data.Categories.Contains("UPGRADE"))
             Model.CurrentData.UnlockedWikiBuildings.Add(data.Id);
           Model.CurrentData.ResearchesCompleted++;
           Model.CurrentData.ReservedResearch = 0f;
           if(data.Id == "UNDERGROUND_AIRSHIP")
           {
-            Model.OnCraftQueueUpdated(false);
+            Model.OnCraftQueueUpdated.Invoke(false);
             UnlockAchievement("UNDERGROUND_ZEPPELINS_ACH", false);
           }
           if (data.Id == "SHOP_T2")
@@ -158,7 +136,7 @@ public partial class Logic : ActiveComponent
                 Model.CurrentData.ComicsesAvialable.TryAdd(research.StartResearchComics);
                 Model.CurrentData.EventWasShowenAboutComicses.TryAdd(research.StartResearchComics);
                 Model.CurrentData.Events.Add(new ShowComics(research.StartResearchComics));
-                Model.OnEventsUpdated();
+                Model.OnEventsUpdated.Invoke();
               }
             }
           }
@@ -215,7 +193,7 @@ public partial class Logic : ActiveComponent
           }
           RecheckBlueprintLayers();
         }
-        Model.PointToReseaechAdded();
+        Model.PointToReseaechAdded.Invoke();
         return;
       }
     }
@@ -235,7 +213,7 @@ public partial class Logic : ActiveComponent
           if (Model.CurrentProgressionPoint != null)
             Model.CurrentProgressionPoint.AddValue(Model.CurrentProgressionPoint.ValuePerResearchCompleted);
           UpdateResearchQueueAfterFullResesarch(researchId);
-          Model.OnResearchedItemsUpdated(upgrade.Id);
+          Model.OnResearchedItemsUpdated.Invoke(upgrade.Id);
           Model.CurrentData.UnlockedUpgrades.Add(upgrade.Id);
           upgrade.CurResearchProgress = upgrade.ResearchCost;
           if (!string.IsNullOrEmpty(upgrade.ExtraManualRecipe))
@@ -311,7 +289,7 @@ public partial class Logic : ActiveComponent
             Controller.ResearchView.ReInit(false);
           RecheckBlueprintLayers();
         }
-        Model.PointToReseaechAdded();
+        Model.PointToReseaechAdded.Invoke();
         return;
       }
     }

@@ -4,7 +4,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using static Logs;
 
 public partial class Logic : ActiveComponent
 {
@@ -158,7 +157,7 @@ public partial class Logic : ActiveComponent
             for (int k = 1; k <= maxId; k++)
             {
                 List<TerritoryBuyTemplate> localDrops = new List<TerritoryBuyTemplate>();
-                foreach (Component prefab in StaticData.Territories)
+                foreach (TerritoryBuyTemplate prefab in StaticData.Territories)
                 {
                     if (((TerritoryBuyTemplate)prefab).Hidden)
                         continue;

@@ -1,4 +1,3 @@
-using I2.Loc;
 using Newtonsoft.Json;
 using NumSharp;
 using System;
@@ -10,13 +9,11 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using TwitchChatConnect.Models;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Events;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
-using UnityEngine.Serialization;
 
 
 public partial class Logic : ActiveComponent

@@ -1,14 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DefaultNamespace;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using Assets.Scripts.Building;
 using Application = UnityEngine.Application;
-using BgGuest.CC_Interface.Constructor;
 
 
 public partial class MapController : ActiveComponent

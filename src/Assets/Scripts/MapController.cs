@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using Vectrosity;
 using UnityEngine.UI;
 using TMPro;
 using System.Linq;
@@ -18,7 +17,7 @@ public partial class MapController : ActiveComponent
         TickWithoutDelay = true;
         Model.SaveStarted = Time.realtimeSinceStartup;
 
-        Model.OnDayNightChanged(Logic.IsNight());
+        Model.OnDayNightChanged.Invoke(Logic.IsNight());
 
         lifeCheckPoints.Clear();
         ticksSinceLastTreeInterraction = 0;
@@ -211,7 +210,7 @@ public partial class MapController : ActiveComponent
                 {
                     Logic.UnlockAchievement("TURING_TREES_GENERATED", false);
                 }
-                Build(c, 0, Logic.GetCraftableObject("TURING_TREE"));
+                Build(c, 0, Logic.GetCraftableObject("TURING_TREE"), false);
                 curTuringTrees++;
                 lifeCheckPoints.TryAdd(c);
                 foreach (Vector3Int dp in nearbyTree)

@@ -119,7 +119,7 @@ public class ServiceBuilding : CraftBuilding
 
         writer.WritePropertyName("tiles");
         writer.WriteStartArray();
-        using (List<Vector3Int>.Enumerator enumerator = building.tiles.GetEnumerator())
+        using (List<Vector3Int>.Enumerator enumerator = new List<Vector3Int>(building.tiles).GetEnumerator())
         {
             while (enumerator.MoveNext())
             {
@@ -130,7 +130,7 @@ public class ServiceBuilding : CraftBuilding
         writer.WriteEndArray();
         writer.WritePropertyName("outputs");
         writer.WriteStartArray();
-        using (List<Vector3Int>.Enumerator enumerator2 = building.outputs.GetEnumerator())
+        using (List<Vector3Int>.Enumerator enumerator2 = new List<Vector3Int>(building.outputs).GetEnumerator())
         {
             while (enumerator2.MoveNext())
             {
@@ -141,7 +141,7 @@ public class ServiceBuilding : CraftBuilding
         writer.WriteEndArray();
         writer.WritePropertyName("inputs");
         writer.WriteStartArray();
-        using (List<Vector3Int>.Enumerator enumerator3 = building.inputs.GetEnumerator())
+        using (List<Vector3Int>.Enumerator enumerator3 = new List<Vector3Int>(building.inputs).GetEnumerator())
         {
             while (enumerator3.MoveNext())
             {

@@ -8,8 +8,6 @@ using UnityEngine.UI;
 using static Logic;
 using static GlobalSettings;
 using static ActiveComponent;
-using static ModelComponent;
-using static ControllerExtension;
 using System.IO;
 using Newtonsoft.Json;
 
@@ -250,11 +248,11 @@ public class CatData : ItemData
             catTypeId++;
         }
 
-        BaseCat = Logic.Clone<CatType>(StaticData.CatTypes.Find(i => i.Id == names[catTypeId]));
+        BaseCat = Logic.Clone<CatType>(ActiveComponent.StaticData.CatTypes.Find(i => i.Id == names[catTypeId]));
 
         BaseCat.InitCatFeatures();
         PossibleFeatures = new List<string>();
-        foreach (var feat in StaticData.Features)
+        foreach (var feat in ActiveComponent.StaticData.Features)
         {
             var s = feat.Id + ",";
             if (BaseCat.head.Contains(s))

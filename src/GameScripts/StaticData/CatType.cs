@@ -124,7 +124,7 @@ public class CatType : BaseKeyData
 
         var str = letters[Logic.Random(0, letters.Count)];
 
-        HeadFeature = Logic.Clone<Feature>(StaticData.Features.Find(i => i.Id == str));
+        HeadFeature = Logic.Clone<Feature>(ActiveComponent.StaticData.Features.Find(i => i.Id == str));
 
         letters = new List<string>();
         foreach (var letter in Mains)
@@ -134,7 +134,7 @@ public class CatType : BaseKeyData
         }
 
         str = letters[Logic.Random(0, letters.Count)];
-        MainFeature = Logic.Clone<Feature>(StaticData.Features.Find(i => i.Id == str));
+        MainFeature = Logic.Clone<Feature>(ActiveComponent.StaticData.Features.Find(i => i.Id == str));
 
         letters = new List<string>();
         foreach (var letter in Extras)
@@ -144,7 +144,7 @@ public class CatType : BaseKeyData
         }
 
         str = letters[Logic.Random(0, letters.Count)];
-        ExtraFeature = Logic.Clone<Feature>(StaticData.Features.Find(i => i.Id == str));
+        ExtraFeature = Logic.Clone<Feature>(ActiveComponent.StaticData.Features.Find(i => i.Id == str));
 
 
         PrevSaveValid = false;

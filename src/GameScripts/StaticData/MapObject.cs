@@ -6,10 +6,8 @@ using UnityEngine;
 using static Logic;
 using static GlobalSettings;
 using static ActiveComponent;
-using static ControllerExtension;
 using Newtonsoft.Json;
 using NumSharp;
-using System.Drawing.Imaging;
 
 public class MapObject : BaseKeyData
 {

@@ -45,7 +45,7 @@ public class GameRatingView : ActiveComponent
         {
             Sound.Play("DEFAULT_SOUND", SoundGroup.UI);
             Model.GlobalData.GameRated = true;
-            Model.GameRated();
+            Model.GameRated.Invoke();
 
             ClientDataController.SaveGlobalData();
             Disable();
@@ -97,7 +97,7 @@ public class GameRatingView : ActiveComponent
             }
             Program.Amp.Event("steamReviewCanceled", data);
 
-            Model.GameRated();
+            Model.GameRated.Invoke();
             ClientDataController.SaveGlobalData();
             Sound.Play("DEFAULT_SOUND", SoundGroup.UI);
             Disable();
@@ -106,7 +106,7 @@ public class GameRatingView : ActiveComponent
         CancelDiscord.onClick.AddListener(() =>
         {
             Model.GlobalData.GameRated = true;
-            Model.GameRated();
+            Model.GameRated.Invoke();
             ClientDataController.SaveGlobalData();
             Sound.Play("CANCEL_SOUND", SoundGroup.UI);
             Disable();
@@ -148,7 +148,7 @@ public class GameRatingView : ActiveComponent
         Program.Amp.Event("gameRating", data);
 
         Model.GlobalData.GameRated = true;
-        Model.GameRated();
+        Model.GameRated.Invoke();
         ClientDataController.SaveGlobalData();
 
         CatImg.gameObject.SetActive(false);
@@ -170,7 +170,7 @@ public class GameRatingView : ActiveComponent
     {
         Controller.Tooltip.Disable();
         Model.WindowOpened = true;
-        Model.OnWindowOpened("RATING_WINDOW");
+        Model.OnWindowOpened.Invoke("RATING_WINDOW");
 
         gameObject.SetActive(true);
     }

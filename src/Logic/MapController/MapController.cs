@@ -5,7 +5,6 @@ using System.Linq;
 using UnityEngine;
 using Newtonsoft.Json;
 using UnityEngine.SceneManagement;
-using static Enums;
 
 public partial class MapController : ActiveComponent
 {

@@ -286,7 +286,7 @@ public class ReceiptsWindowController : ActiveComponent
 										//Lets spawn extra button for extra unique recipe
 										foreach (string extra in Model.CurrentData.UnlockedExtraManualRecepies)
 										{
-											var unikalReciept = ActiveController.StaticData.CraftReceipts.Find(r => r.Id == extra);
+											var unikalReciept = ActiveComponent.StaticData.CraftReceipts.Find(r => r.Id == extra);
 											if (!String.IsNullOrEmpty(unikalReciept.ParentId) && String.Equals(unikalReciept.ParentId, buildingToDraw.Id))
 											{
 												while (lastRecieptsCounter >= Buttons.Count) AddOneMoreButton();
@@ -306,7 +306,7 @@ public class ReceiptsWindowController : ActiveComponent
 		for (int i = lastRecieptsCounter; i < Buttons.Count; i++) Buttons[i].gameObject.SetActive(false);
 		
 		
-		var secondariesOrder = ActiveController.StaticData.Settings.BuildingsSortSubcategories.Split(';');
+		var secondariesOrder = ActiveComponent.StaticData.Settings.BuildingsSortSubcategories.Split(';');
 		foreach (string secondaryCat in secondariesOrder)
 		{
 			if (secondaryCat != "CRAFT")
@@ -319,7 +319,7 @@ public class ReceiptsWindowController : ActiveComponent
 			}
 			else
 			{
-				var craftSortingOrder = ActiveController.StaticData.Settings.SortingOutputCraftCategories.Split(';');
+				var craftSortingOrder = ActiveComponent.StaticData.Settings.SortingOutputCraftCategories.Split(';');
 				foreach (string craftCat in craftSortingOrder)
 				{
 					foreach (ReceiptButton button in spawnedButtons)

@@ -13,24 +13,28 @@ using UnityEngine.UI;
 public partial class Logic : ActiveComponent {
     static Dictionary<int, UIColor> cachedColors;
     static Dictionary<int, Color>   cachedColorsAsNormalizedFlaots;
-    static Dictionary<string, bool> isItemCached;
-    static Dictionary<string, bool> isBiomCached;
-    static Dictionary<string, bool> isCollectBiomCached;
+    static Dictionary<string, bool> isItemCached = new Dictionary<string, bool>();
+    static Dictionary<string, bool> isBiomCached = new Dictionary<string, bool>();
+    static Dictionary<string, bool> isCollectBiomCached = new Dictionary<string, bool>();
     public static GameObject        PrePopulateRoot;
-    static Dictionary<string, Sprite[]>         cachedSpriteLists;
+    static Dictionary<string, Sprite[]>         cachedSpriteLists = new Dictionary<string, Sprite[]>();
     static Dictionary<string, List<Color[,]>>   cachedTexture2DAsColorsLists;
     static Color[,]                             colorMatrix;
     static Texture2D                            chcracterTexture2D;
     static Dictionary<string, Sprite> cachedSprites;
     static Dictionary<string, Texture2D> cachedTextures;
-    public static Dictionary<string, GameObject> loadedPrefabs;
+    public static Dictionary<string, GameObject> loadedPrefabs = new Dictionary<string, GameObject>();
     static List<GameObject> CloudPrefabs;
-    static Dictionary<string, CollectBiom> CollectBioms;
+    static Dictionary<string, CollectBiom> CollectBioms = new Dictionary<string, CollectBiom>();
     static List<string[,]> map;
-    public static int RuinSize;
+    public static int RuinSize = 10;
 
     public static T Clone<T>(object obj) {
         return Logic.DeserializeObject<T>(Logic.SerializeObject(obj));
+    }
+
+    public static T Clone<T>(T from) {
+        return Logic.DeserializeObject<T>(Logic.SerializeObject(from));
     }
 
     public static string SerializeObject(object obj) {
@@ -143,7 +147,7 @@ public partial class Logic : ActiveComponent {
 
         Dictionary<BuildingData, int> preload = new Dictionary<BuildingData, int>();
         foreach (var item in Model.GlobalData.LastSaveBuildings) {
-            if (item.Key != GameModel.STOCK) {
+            if (item.Key != "STOCK") {
                 var data = GetCraftableObject(item.Key);
                 if (data != null)
                     preload.Add(data, item.Value);
@@ -172,7 +176,7 @@ public partial class Logic : ActiveComponent {
         for (int i = 0; i < Model.GlobalData.LastItems; i++) {
             if (Model.CurrentData != null)
                 break;
-            var itemGO = GetOrCreateItemObject(GameModel.ITEM, true);
+            var itemGO = GetOrCreateItemObject("ITEM", true);
             itemGO.gameObject.transform.SetParent(PrePopulateRoot.transform);
             ReturnItemToPool(itemGO, false);
             if (i % 15 == 0)
@@ -193,7 +197,7 @@ public partial class Logic : ActiveComponent {
         Model.JsonSavingBuffer.TryAdd(b);
     }
 
-    public static Sprite[] GetBuildingsSpriteWithRotation(string buildingType, int rotation, bool blueprint) {
+    public static Sprite[] GetBuildingsSpriteWithRotation(string buildingType, int rotation, bool blueprint = false) {
         if (blueprint) {
             var bpSpr = GetBuildingSprite("BLUEPRINT_" + buildingType + "_" + rotation, false);
             if (bpSpr != null)
@@ -319,12 +323,12 @@ public partial class Logic : ActiveComponent {
         if (color != null)
             return findId;
 
-        if (b.Data.Cluster || b.Data.Type == GameModel.RESEARCH || b.Data.Type == GameModel.SHOP) {
+        if (b.Data.Cluster || b.Data.Type == "RESEARCH" || b.Data.Type == "SHOP") {
             id = "HYBRID_ML";
         } else if (b.IsServiceBuilding) {
             id = "HYBRID_SERVICE";
-        } else if (b.Data.Type == GameModel.CRAFT || b.Data.Type == GameModel.COLLECT || 
-            b.Data.Type == GameModel.GENERATOR || b.IsCraftingBuilding()) {
+        } else if (b.Data.Type == "CRAFT" || b.Data.Type == "COLLECT" || 
+            b.Data.Type == "GENERATOR" || b.IsCraftingBuilding()) {
             id = "HYBRID_PROD";
         } else if (b.IsTransporter || b.IsManipulator) {
             id = "HYBRID_LOG";
@@ -353,7 +357,7 @@ public partial class Logic : ActiveComponent {
             for (int y = 0; y < h; y++) {
                 c = Color.black;
                 if (res == null || res[0][x, y].Length == 0 || 
-                    res[0][x, y].Contains(GameModel.TRADE) || res[0][x, y].Contains("CAT_ARCHIVE"))
+                    res[0][x, y].Contains("TRADE") || res[0][x, y].Contains("CAT_ARCHIVE"))
                     c = Logic.GetUIColorAsNormalizaedFloat(map[0][x, y] + "_PIXEL_COLOR");
                 else
                     c = GetUIColorAsNormalizaedFloat(res[0][x, y] + "_PIXEL_COLOR");
@@ -415,7 +419,7 @@ public partial class Logic : ActiveComponent {
             List<string> processed = new List<string>();
             for (int x = 0; x < w; x++) {
                 for (int y = 0; y < h; y++) {
-                    if (res[0][x, y].Contains(GameModel.TRADE) ||
+                    if (res[0][x, y].Contains("TRADE") ||
                         res[0][x, y].Contains("CAT_ARCHIVE")) {
 
                         string key = x.ToString() + "_" + y.ToString();
@@ -671,7 +675,7 @@ public partial class Logic : ActiveComponent {
 
         bool sold = false;
         if (data.ItemSold != string.Empty) {
-            sold = Model.CurrentData.FactoryStats.ContainsKey(data.ItemSold + "_" + GameModel.INCOME);
+            sold = Model.CurrentData.FactoryStats.ContainsKey(data.ItemSold + "_" + "INCOME");
         } else {
             sold = true;
         }
@@ -715,23 +719,23 @@ public partial class Logic : ActiveComponent {
             return false;
 
         if (!Model.CurrentData.DoneObjectives.Contains(data.Id) && IsObjectiveDone(data)) {
-            if (data.Id == ObjectiveData.BUILD_CLOTH) {
+            if (data.Id == "BUILD_CLOTH") {
                 Model.CurrentData.TutorialDone = true;
 
                 if (Model.CurrentData.FastFeaturesStart) {
-                    Model.CurrentData.CraftedBuildings.Add(GameModel.TUNNEL, 6);
-                    Model.CurrentData.UnlockedWikiBuildings.TryAdd(GameModel.TUNNEL);
-                    Model.CurrentData.CraftedBuildings.Add(GameModel.DOCK, 6);
-                    Model.CurrentData.UnlockedWikiBuildings.TryAdd(GameModel.DOCK);
-                    Model.CurrentData.CraftedBuildings.Add(GameModel.SINGLE_ITEM_AIRSHIP, 3);
-                    Model.CurrentData.UnlockedWikiBuildings.TryAdd(GameModel.SINGLE_ITEM_AIRSHIP);
-                    Model.CurrentData.CraftedBuildings.Add(GameModel.RESEARCH_LAB, 2);
-                    Model.CurrentData.UnlockedWikiBuildings.TryAdd(GameModel.RESEARCH_LAB);
+                    Model.CurrentData.CraftedBuildings.Add("TUNNEL", 6);
+                    Model.CurrentData.UnlockedWikiBuildings.TryAdd("TUNNEL");
+                    Model.CurrentData.CraftedBuildings.Add("DOCK", 6);
+                    Model.CurrentData.UnlockedWikiBuildings.TryAdd("DOCK");
+                    Model.CurrentData.CraftedBuildings.Add("SINGLE_ITEM_AIRSHIP", 3);
+                    Model.CurrentData.UnlockedWikiBuildings.TryAdd("SINGLE_ITEM_AIRSHIP");
+                    Model.CurrentData.CraftedBuildings.Add("RESEARCH_LAB", 2);
+                    Model.CurrentData.UnlockedWikiBuildings.TryAdd("RESEARCH_LAB");
 
                     Controller.ToolsView.RebuildButtons();
                 }
 
-                AddQuest(new ProduceItemQuest(GameModel.YARN_BALL, 10), true);
+                AddQuest(new ProduceItemQuest("YARN_BALL", 10), true);
 
                 Model.QuestsUpdated = true;
             }
@@ -744,7 +748,7 @@ public partial class Logic : ActiveComponent {
                 }
             }
             Controller.QuestsView.gameObject.SetActive(Model.CurrentData.TutorialDone);
-            Model.OnObjectiveDone(data);
+            Model.OnObjectiveDone.Invoke(data);
             return true;
         }
         return false;

@@ -115,7 +115,7 @@ public partial class MapController : ActiveComponent
 
         if (!string.IsNullOrEmpty(data.FirstBuild))
         {
-            Model.OnMessage(data.FirstBuild);
+            Model.OnMessage.Invoke(data.FirstBuild);
         }
 
         CalculateLocations(coordinate, angle, data, false, null);
@@ -391,7 +391,7 @@ public partial class MapController : ActiveComponent
                     }
 
                     currentBuilding.AddItem(item, item.Coord);
-                    Model.CurrentData.PlayerPocket.OnPocketUpdated();
+                    Model.CurrentData.PlayerPocket.OnPocketUpdated.Invoke();
                 }
                 else
                 {
@@ -402,7 +402,7 @@ public partial class MapController : ActiveComponent
                     }
 
                     Model.CurrentData.PlayerPocket.Add(item, true);
-                    Model.CurrentData.PlayerPocket.OnPocketUpdated();
+                    Model.CurrentData.PlayerPocket.OnPocketUpdated.Invoke();
                 }
             }
         }
@@ -410,7 +410,7 @@ public partial class MapController : ActiveComponent
         if (builtManuallyByPlayer)
         {
             Model.CurrentData.BuiltLog.TryAdd(data.Id);
-            Model.OnBuilt(data);
+            Model.OnBuilt.Invoke(data);
         }
 
         RefreshNeigh(currentBuilding);
@@ -446,7 +446,7 @@ public partial class MapController : ActiveComponent
         {
             foreach (Vector3Int tile in currentBuilding.tiles)
             {
-                UpdateNextTransporterBuildingsAroundOrTerraformSensitiveAroundPoint(tile);
+                UpdateNextTransporterBuildingsAroundOrTerraformSensitiveAroundPoint(tile, 3);
             }
 
             foreach (Vector3Int point in (currentBuilding as Stock).Points)

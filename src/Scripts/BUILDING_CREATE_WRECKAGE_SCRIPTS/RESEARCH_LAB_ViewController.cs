@@ -1,6 +1,5 @@
 using UnityEngine;
 using Newtonsoft.Json.Linq;
-using SimpleSpriteAnimator;
 using TMPro;
 
 public class RESEARCH_LAB_ViewController : CraftBuildingViewController

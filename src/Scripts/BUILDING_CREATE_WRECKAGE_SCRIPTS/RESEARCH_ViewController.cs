@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using Newtonsoft.Json.Linq;
-using SimpleSpriteAnimator;
 using TMPro;
 using System;
 

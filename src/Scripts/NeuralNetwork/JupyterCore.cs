@@ -1,7 +1,6 @@
 using Localization;
 using Newtonsoft.Json;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.Tilemaps;

@@ -6,12 +6,9 @@ using System.Linq.Expressions;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using GraphAndChart.TimeSeries;
 using UnityEngine.EventSystems;
 using static DormitoryPrototypeView;
-using Logger;
 using System.Threading;
-using BroadcastServer;
 using TMPro;
 
 public partial class ResearchViewController : ActiveComponent

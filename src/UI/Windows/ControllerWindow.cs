@@ -269,7 +269,7 @@ public partial class Controller : ActiveComponent
                     CloseWindows();
                     if (!Model.CurrentData.LabWasOpened)
                     {
-                        Model.OnMessage("OPEN_LAB");
+                        Model.OnMessage.Invoke("OPEN_LAB");
                         Model.CurrentData.LabWasOpened = true;
                     }
 
@@ -293,7 +293,7 @@ public partial class Controller : ActiveComponent
                 {
                     CloseWindows();
                     Model.CurrentOpenedBuilding = building;
-                    Model.OnMessage("OPEN_DATA_STORAGE");
+                    Model.OnMessage.Invoke("OPEN_DATA_STORAGE");
                     DataStorageWindow.Enable();
                 }
             }

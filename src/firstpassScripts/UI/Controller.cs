@@ -638,7 +638,7 @@ public partial class Controller : ActiveComponent
         {
             return;
         }
-        if (ActiveComponent.Model.CurrentData.Territories[zepplin.Coordinate.x, zepplin.Coordinate.y] != Territory.Player)
+        if (ActiveComponent.Model.CurrentData.Territories[zepplin.Coordinate.x, zepplin.Coordinate.y] != 0)
         {
             return;
         }

@@ -5,9 +5,7 @@ using System.Text;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
-using Unity.Extensions;
 using TMPro;
-using GD.MinMaxSlider;
 
 public class WikiViewController : ActiveComponent {
     Dictionary<string, GameObject> buildingTabs = new Dictionary<string, GameObject>();
@@ -219,7 +217,7 @@ public class WikiViewController : ActiveComponent {
 
         var sortSubcategories = ActiveComponent.StaticData.Settings.BuildingsSortSubcategories.Split(';');
         foreach (var category in sortSubcategories) {
-            if (category != Constants.CRAFT) {
+            if (category != "CRAFT") {
                 foreach (var item in buildingTabs) {
                     if (item.Value.activeSelf) {
                         var bd = Logic.GetCraftableObject(item.Key);
@@ -680,11 +678,11 @@ public class WikiViewController : ActiveComponent {
                 }
             }
         } else {
-            if (b.Type == Constants.CROSSROUTER) {
+            if (b.Type == "CROSSROUTER") {
                 inGame.text += Localization.TextResources.GetString("THROUGHPUT_CROSS_ROUTER");
-            } else if (b.Type == Constants.TRANSPORTER || b.Type.Contains(Constants.SPLITTER) || b.Type == Constants.TUNNEL) {
+            } else if (b.Type == "TRANSPORTER" || b.Type.Contains("SPLITTER") || b.Type == "TUNNEL") {
                 inGame.text += Localization.TextResources.GetString("THROUGHPUT_PER_TICK_1");
-            } else if (b.Type.Contains(Constants.MANIPULATOR)) {
+            } else if (b.Type.Contains("MANIPULATOR")) {
 
                 int manipulatorCraftTime = b.WorkTime;
 
@@ -701,7 +699,7 @@ public class WikiViewController : ActiveComponent {
 
         }
         InGameTextNoReceiptes.text = inGame.text;
-        inGame.gameObject.SetActive(b.Type == Constants.CRAFT || b.Type == Constants.COLLECT || b.Type == Constants.FISHING_PIER);
+        inGame.gameObject.SetActive(b.Type == "CRAFT" || b.Type == "COLLECT" || b.Type == "FISHING_PIER");
 
         if (curBlueprintHelp != null) DestroyImmediate(curBlueprintHelp);
 
@@ -1149,15 +1147,15 @@ public class WikiViewController : ActiveComponent {
             var proto = buildingInItemPage.transform.Find("Receipts").Find("ReceiptPrototype");
 
             var buildingImg = buildingInItemPage.transform.Find("Building").Find("BuildingIcon").GetComponent<Image>();
-            buildingImg.sprite = Logic.GetBuildingIcon(Constants.TRADE_PORT);
-            buildingImg.transform.GetComponent<TooltipHelper>().Key = Constants.TRADE_PORT + "_NAME";
+            buildingImg.sprite = Logic.GetBuildingIcon("TRADE_PORT");
+            buildingImg.transform.GetComponent<TooltipHelper>().Key = "TRADE_PORT" + "_NAME";
 
-            var isResearched = ActiveComponent.Model.CurrentData.UnlockedWikiBuildings.Contains(Constants.TRADE_PORT);
+            var isResearched = ActiveComponent.Model.CurrentData.UnlockedWikiBuildings.Contains("TRADE_PORT");
 
             buildingInItemPage.transform.Find("Building").Find("LockImg").gameObject.SetActive(!isResearched);
-            buildingImg.transform.GetComponent<WikiHelper>().Key = Constants.TRADE_PORT;
+            buildingImg.transform.GetComponent<WikiHelper>().Key = "TRADE_PORT";
             if (isResearched == false) {
-                buildingInItemPage.transform.Find("Building").Find("LockImg").transform.GetComponent<TooltipHelper>().Key = Constants.BUY_TERRITORY_WITH_PORT;
+                buildingInItemPage.transform.Find("Building").Find("LockImg").transform.GetComponent<TooltipHelper>().Key = "BUY_TERRITORY_WITH_PORT";
             }
             buildingImg.transform.GetComponent<Button>().enabled = isResearched;
 
@@ -1259,7 +1257,7 @@ public class WikiViewController : ActiveComponent {
                         Destroy(newItemIcon.gameObject.transform.Find("UpCatImg").gameObject);
                     } else {
                         if (ActiveComponent.StaticData.Items.FindIndex((it) => it.Id == id2) < 0) {
-                            if (id2 == Constants.POINT) {
+                            if (id2 == "POINT") {
                                 var newItemIcon = UnityUtils.CloneUIElement(prototype.gameObject).GetComponent<Image>();
                                 newItemIcon.transform.Find("Icon").gameObject.GetComponent<Image>().sprite = Logic.GetItemSprite(id2);
                                 newItemIcon.gameObject.GetComponent<TooltipHelper>().Key = id2 + "_NAME";

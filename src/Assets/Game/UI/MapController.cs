@@ -3,13 +3,10 @@
 using System;
 using System.Collections.Generic;
 using NumSharp;
-using ReorderableList;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using UnityEngine.UI.Extensions;
-using Logwrite2;
 using Random = UnityEngine.Random;
 
 public partial class MapController : ActiveComponent

@@ -1,17 +1,10 @@
 using System;
 using System.Collections.Generic;
-using DG.Tweening;
-using MapTilesEnumeration;
-using TileStates;
 using TMPro;
-using UITools;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using BuildingModels;
 using Random = UnityEngine.Random;
-using Achievements;
-using Cart;
 
 public class SPLITTER_ViewController : TRANSPORTER_ViewController
 {

@@ -1,8 +1,6 @@
 using System;
 using UnityEngine;
 using UnityEngine.UI;
-using UIPrimitives;
-using Cats;
 using UnityEngine.Events;
 using TMPro;
 using UnityEngine.EventSystems;

@@ -126,7 +126,7 @@ internal class CatOrigin : Building
 
 	public override void StartTick()
 	{
-		if (this.ActiveComponent.Model.IsEditor)
+		if (ActiveComponent.Model.IsEditor)
 		{
 			return;
 		}
@@ -145,21 +145,21 @@ internal class CatOrigin : Building
 		if (this.IsReadyForCraft())
 		{
 			this.Time++;
-			if (!this.ActiveComponent.Model.CurrentData.TutorialDone || this.Time >= this.Data.WorkTime)
+			if (!ActiveComponent.Model.CurrentData.TutorialDone || this.Time >= this.Data.WorkTime)
 			{
 				this.Time = 0;
-				float num = (float)this.ActiveComponent.StaticData.Settings.LegendaryCatsChance;
-				if (this.ActiveComponent.Model.CurrentData.HolidaysTime > 0)
+				float num = (float)ActiveComponent.StaticData.Settings.LegendaryCatsChance;
+				if (ActiveComponent.Model.CurrentData.HolidaysTime > 0)
 				{
 					num *= 2f;
 				}
-				float num2 = (float)this.ActiveComponent.Model.GlobalRandom.NextDouble();
-				if (this.ActiveComponent.Model.GenerateTwitchLegendary > 0)
+				float num2 = (float)ActiveComponent.Model.GlobalRandom.NextDouble();
+				if (ActiveComponent.Model.GenerateTwitchLegendary > 0)
 				{
 					num = 2f;
-					this.ActiveComponent.Model.GenerateTwitchLegendary--;
+					ActiveComponent.Model.GenerateTwitchLegendary--;
 				}
-				if (!this.ActiveComponent.Model.IsTutorial && !this.ActiveComponent.Model.IsEditor & this.ActiveComponent.Model.CurrentData.TutorialDone && num2 < num)
+				if (!ActiveComponent.Model.IsTutorial && !ActiveComponent.Model.IsEditor & ActiveComponent.Model.CurrentData.TutorialDone && num2 < num)
 				{
 					this.CurrentItemInCraft = Logic.GetRandomLegendaryCat(false);
 					Logic.AddFactoryStat("LEGENDARY_CATS", 1f);
@@ -174,17 +174,17 @@ internal class CatOrigin : Building
 					if (!this.CurrentItemInCraft.Legendary)
 					{
 						CatData catData = this.CurrentItemInCraft;
-						if (this.ActiveComponent.Model.CurrentData.AddingExtraLoyalty[this.CurrentItemInCraft.BaseCat.BaseCatType] > 0 && Logic.Random(0f, 1f) < Logic.GetCurHype())
+						if (ActiveComponent.Model.CurrentData.AddingExtraLoyalty[this.CurrentItemInCraft.BaseCat.BaseCatType] > 0 && Logic.Random(0f, 1f) < Logic.GetCurHype())
 						{
 							if (Logic.Random(0f, 1f) < this.CurrentItemInCraft.BaseCat.AddPurchaseChance * Logic.CurrentTickHype)
 							{
 								CatData randomBaseCat = Logic.GetRandomBaseCat(false, catData.MassBuyer, catData.BaseCat.BaseCatType, "", false, false, false);
-								if (randomBaseCat != null && Logic.Random(0f, 1f) < this.ActiveComponent.Model.CurrentData.ChanceToAddTierForCat[catData.BaseCat.BaseCatType][randomBaseCat.Tier])
+								if (randomBaseCat != null && Logic.Random(0f, 1f) < ActiveComponent.Model.CurrentData.ChanceToAddTierForCat[catData.BaseCat.BaseCatType][randomBaseCat.Tier])
 								{
 									catData.MergeCat(randomBaseCat, false);
 								}
 							}
-							Dictionary<string, int> addingExtraLoyalty = this.ActiveComponent.Model.CurrentData.AddingExtraLoyalty;
+							Dictionary<string, int> addingExtraLoyalty = ActiveComponent.Model.CurrentData.AddingExtraLoyalty;
 							string baseCatType = this.CurrentItemInCraft.BaseCat.BaseCatType;
 							addingExtraLoyalty[baseCatType]--;
 						}
@@ -192,54 +192,54 @@ internal class CatOrigin : Building
 					this.SPocket.Add(this.CurrentItemInCraft, true, false, false, false);
 					this.AddItem(this.CurrentItemInCraft, Vector3Int.zero);
 					this.OnItemCrafted(this.CurrentItemInCraft.Id, 0);
-					List<float> recentHype = this.ActiveComponent.Model.CurrentData.RecentHype;
-					int num3 = this.ActiveComponent.Model.CurrentData.RecentHype.Count - 1;
+					List<float> recentHype = ActiveComponent.Model.CurrentData.RecentHype;
+					int num3 = ActiveComponent.Model.CurrentData.RecentHype.Count - 1;
 					recentHype[num3] += 0.1f;
 					if (this.CurrentItemInCraft.UpsaleDesiredItems != null && this.CurrentItemInCraft.UpsaleDesiredItems.Count > 0 && Logic.Random(0f, 1f) < Logic.GetCurHype())
 					{
-						if (!this.ActiveComponent.Model.CurrentData.ObservedCatsUpsaleRequests.ContainsKey(this.CurrentItemInCraft.BaseCat.BaseCatType))
+						if (!ActiveComponent.Model.CurrentData.ObservedCatsUpsaleRequests.ContainsKey(this.CurrentItemInCraft.BaseCat.BaseCatType))
 						{
-							this.ActiveComponent.Model.CurrentData.ObservedCatsUpsaleRequests.Add(this.CurrentItemInCraft.BaseCat.BaseCatType, new List<string>());
+							ActiveComponent.Model.CurrentData.ObservedCatsUpsaleRequests.Add(this.CurrentItemInCraft.BaseCat.BaseCatType, new List<string>());
 						}
 						string item2 = new List<string>(this.CurrentItemInCraft.UpsaleDesiredItems.Keys)[0];
-						if (!this.ActiveComponent.Model.CurrentData.ObservedCatsUpsaleRequests[this.CurrentItemInCraft.BaseCat.BaseCatType].Contains(item2))
+						if (!ActiveComponent.Model.CurrentData.ObservedCatsUpsaleRequests[this.CurrentItemInCraft.BaseCat.BaseCatType].Contains(item2))
 						{
-							this.ActiveComponent.Model.CurrentData.ObservedCatsUpsaleRequests[this.CurrentItemInCraft.BaseCat.BaseCatType].Add(item2);
+							ActiveComponent.Model.CurrentData.ObservedCatsUpsaleRequests[this.CurrentItemInCraft.BaseCat.BaseCatType].Add(item2);
 						}
 					}
 					Logic.AddFactoryStat("CATS_LOYALTY", this.CurrentItemInCraft.LoyaltyLevel);
 				}
 				return;
 			}
-			if (this.ActiveComponent.Model.CurrentData.OrganicQueue.Count > 0)
+			if (ActiveComponent.Model.CurrentData.OrganicQueue.Count > 0)
 			{
-				while (this.ActiveComponent.Model.CurrentData.OrganicQueue.Count > 0)
+				while (ActiveComponent.Model.CurrentData.OrganicQueue.Count > 0)
 				{
-					this.CurrentItemInCraft = Logic.GetCat(true, this.ActiveComponent.Model.CurrentData.OrganicQueue[0], "", false, 3, 1, false, false, true, 0);
+					this.CurrentItemInCraft = Logic.GetCat(true, ActiveComponent.Model.CurrentData.OrganicQueue[0], "", false, 3, 1, false, false, true, 0);
 					if (this.CurrentItemInCraft == null)
 					{
-						this.ActiveComponent.Model.CurrentData.OrganicQueue.RemoveAt(0);
+						ActiveComponent.Model.CurrentData.OrganicQueue.RemoveAt(0);
 					}
 					else
 					{
-						if (this.ActiveComponent.Model.CurrentData.OrganicQueue.Count > 0)
+						if (ActiveComponent.Model.CurrentData.OrganicQueue.Count > 0)
 						{
-							this.ActiveComponent.Model.CurrentData.OrganicQueue.RemoveAt(0);
+							ActiveComponent.Model.CurrentData.OrganicQueue.RemoveAt(0);
 						}
 						this.SPocket.Add(this.CurrentItemInCraft, true, false, false, false);
 						this.AddItem(this.CurrentItemInCraft, Vector3Int.zero);
 						this.OnItemCrafted(this.CurrentItemInCraft.Id, 0);
-						if (this.ActiveComponent.Model.CurrentData.AddingExtraLoyalty[this.CurrentItemInCraft.BaseCat.BaseCatType] > 0 && Logic.Random(0f, 1f) < Logic.GetCurHype())
+						if (ActiveComponent.Model.CurrentData.AddingExtraLoyalty[this.CurrentItemInCraft.BaseCat.BaseCatType] > 0 && Logic.Random(0f, 1f) < Logic.GetCurHype())
 						{
 							this.CurrentItemInCraft.LoyaltyLevel++;
-							Dictionary<string, int> addingExtraLoyalty2 = this.ActiveComponent.Model.CurrentData.AddingExtraLoyalty;
+							Dictionary<string, int> addingExtraLoyalty2 = ActiveComponent.Model.CurrentData.AddingExtraLoyalty;
 							string baseCatType2 = this.CurrentItemInCraft.BaseCat.BaseCatType;
 							addingExtraLoyalty2[baseCatType2]--;
 						}
 						Logic.AddFactoryStat("CATS_LOYALTY", this.CurrentItemInCraft.LoyaltyLevel);
 						this.CurrentItemInCraft = null;
-						List<float> recentHype2 = this.ActiveComponent.Model.CurrentData.RecentHype;
-						int num3 = this.ActiveComponent.Model.CurrentData.RecentHype.Count - 1;
+						List<float> recentHype2 = ActiveComponent.Model.CurrentData.RecentHype;
+						int num3 = ActiveComponent.Model.CurrentData.RecentHype.Count - 1;
 						recentHype2[num3] += 0.1f;
 						return;
 					}

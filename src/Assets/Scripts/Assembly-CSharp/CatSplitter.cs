@@ -122,7 +122,7 @@ internal class CatSplitter : Splitter
 			this.WillReceiveEmpty = false;
 			return true;
 		}
-		if (this.ActiveComponent.Model.CurTickState == GameModel.TickState.Calculation)
+		if (ActiveComponent.Model.CurTickState == TickState.StartTick)
 		{
 			return false;
 		}
@@ -218,7 +218,7 @@ internal class CatSplitter : Splitter
 
 	private void NextCatType(bool inverseLogic = false)
 	{
-		if (this.LockedInEditor && !this.ActiveComponent.Model.IsEditor)
+		if (this.LockedInEditor && !ActiveComponent.Model.IsEditor)
 		{
 			return;
 		}

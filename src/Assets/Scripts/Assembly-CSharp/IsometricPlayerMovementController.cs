@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using TwitchChatConnect;
 using UnityEngine;
 
 public class IsometricPlayerMovementController : ActiveComponent
@@ -512,7 +511,7 @@ public class IsometricPlayerMovementController : ActiveComponent
         }
         this.horizontalInput = 0f;
         this.verticalInput = 0f;
-        using (List<KeyCode>.Enumerator enumerator = ActiveComponent.Model.GlobalData.InputController.GetControls("MOVE_UP").GetEnumerator())
+        using (List<KeyCode>.Enumerator enumerator = new List<KeyCode>(ActiveComponent.Model.GlobalData.InputController.GetControls("MOVE_UP")).GetEnumerator())
         {
             while (enumerator.MoveNext())
             {
@@ -523,7 +522,7 @@ public class IsometricPlayerMovementController : ActiveComponent
                 }
             }
         }
-        using (List<KeyCode>.Enumerator enumerator = ActiveComponent.Model.GlobalData.InputController.GetControls("MOVE_DOWN").GetEnumerator())
+        using (List<KeyCode>.Enumerator enumerator = new List<KeyCode>(ActiveComponent.Model.GlobalData.InputController.GetControls("MOVE_DOWN")).GetEnumerator())
         {
             while (enumerator.MoveNext())
             {
@@ -534,7 +533,7 @@ public class IsometricPlayerMovementController : ActiveComponent
                 }
             }
         }
-        using (List<KeyCode>.Enumerator enumerator = ActiveComponent.Model.GlobalData.InputController.GetControls("MOVE_LEFT").GetEnumerator())
+        using (List<KeyCode>.Enumerator enumerator = new List<KeyCode>(ActiveComponent.Model.GlobalData.InputController.GetControls("MOVE_LEFT")).GetEnumerator())
         {
             while (enumerator.MoveNext())
             {
@@ -545,7 +544,7 @@ public class IsometricPlayerMovementController : ActiveComponent
                 }
             }
         }
-        using (List<KeyCode>.Enumerator enumerator = ActiveComponent.Model.GlobalData.InputController.GetControls("MOVE_RIGHT").GetEnumerator())
+        using (List<KeyCode>.Enumerator enumerator = new List<KeyCode>(ActiveComponent.Model.GlobalData.InputController.GetControls("MOVE_RIGHT")).GetEnumerator())
         {
             while (enumerator.MoveNext())
             {

@@ -1,5 +1,3 @@
-using SL;
-using SL.Tiles;
 using UnityEngine;
 using UnityEngine.UI;
 

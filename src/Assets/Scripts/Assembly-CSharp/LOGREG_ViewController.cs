@@ -1,4 +1,3 @@
-using SL;
 using UnityEngine;
 
 public class LOGREG_ViewController : LR_PRICE_ViewController

@@ -405,7 +405,7 @@ public class MenuViewController : ActiveComponent
 		LoadGameBtn.image.sprite = (LoadGameBtn.interactable ? Logic.GetSprite("UI/ButtonGreen") : Logic.GetSprite("UI/ButtonGrey"));
 		foreach (string gainedAchievement in Model.GlobalData.GainedAchievements)
 		{
-			Logic.UnlockAchievement(gainedAchievement, fromSave: true);
+			Logic.UnlockAchievement(gainedAchievement, force: true);
 		}
 		StartCoroutine(Logic.StartPopulateObjectsPool());
 		GameObject.Find("VersionSignatureText").GetComponent<TMP_Text>().text = $"{Program.GetVersionString()} {Program.GetSignature()}";

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using GlobalSettings;
+using static GlobalSettings;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;

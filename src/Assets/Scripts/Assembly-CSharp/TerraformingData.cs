@@ -1,5 +1,5 @@
 using System.IO;
-using GlobalSettings;
+using static GlobalSettings;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;

@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using GlobalSettings;
+using static GlobalSettings;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;

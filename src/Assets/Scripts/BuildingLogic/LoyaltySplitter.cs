@@ -117,7 +117,7 @@ public class LoyaltySplitter : Splitter
             WillReceiveEmpty = false;
             return true;
         }
-        if (ActiveComponent.Model.CurTickState == GlobalEnums.TickFlags.CalculatingNextStates)
+        if (ActiveComponent.Model.CurTickState == TickState.StartTick)
         {
             return false;
         }

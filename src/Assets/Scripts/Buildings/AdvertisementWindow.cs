@@ -260,7 +260,7 @@ public class AdvertisementWindow : ActiveComponent
         int count = 0;
         if (currentOrigin.IsCatTargetAdv)
         {
-            var keys = new List<string>(this.Model.CurrentData.ObservedCatsAndRequestsByTier.Keys);
+            var keys = new List<string>(Model.CurrentData.ObservedCatsAndRequestsByTier.Keys);
             count = keys.Count;
             foreach (var item in keys)
             {
@@ -280,7 +280,7 @@ public class AdvertisementWindow : ActiveComponent
         else
         {
             var items = new List<string>();
-            foreach (var item in this.Model.CurrentData.UnlockedItems)
+            foreach (var item in Model.CurrentData.UnlockedItems)
             {
                 if (!items.Contains(item) && Logic.IsItem(item))
                 {

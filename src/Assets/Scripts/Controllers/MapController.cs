@@ -1,4 +1,3 @@
-using I2.Loc;
 using Soldadex.Operator;
 using NumSharp;
 using System;
@@ -7,13 +6,11 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using TMPro;
-using TwitchChatConnect.ChatConnect;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.Scripting;
 using UnityEngine.UI;
-using static Soldadex.Operator.OperatorSystem;
 using static UnityEngine.UI.GridLayoutGroup;
 using Debug = UnityEngine.Debug;
 
@@ -486,7 +483,7 @@ public partial class MapController : ActiveComponent
             {
                 var cost = Mathf.RoundToInt(Model.CurrentData.TerriotoryValues[curTid] * kv.Value / 100f);
                 cost = Mathf.RoundToInt(cost * 0.8f + cost * (float)random.NextDouble() * 0.4f);
-                if (Model.CurrentData.PlayerPocket.Count(kv.Key) < cost)
+                if (Model.CurrentData.PlayerPocket.CountAtLeastQuality(kv.Key) < cost)
                 {
                     enoughMaterials = false;
                     break;

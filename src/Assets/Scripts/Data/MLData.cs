@@ -1,9 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
-using GlobalSettings;
+using static GlobalSettings;
 using Localization;
 using Newtonsoft.Json;
-using NeuralNetwork;
 using NumSharp;
 using System.Linq;
 using UnityEngine;
@@ -195,7 +194,7 @@ public class MLModel : Building
     int ndim = array.ndim;
     int[] shape = new int[ndim];
     for(int i = 0; i < ndim; i++)
-        shape[i] = array.shape[i];
+        shape[i] = (int)array.shape[i];
     NumSharp.NDArray flatarray = array.flat;
     double[] newarr = new double[flatarray.size];
     for (int i = 0; i < flatarray.size; i++)

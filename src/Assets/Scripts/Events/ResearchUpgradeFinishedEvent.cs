@@ -1,4 +1,3 @@
-using LevelResources;
 
 public class ResearchUpgradeFinishedEvent : Event
 {

@@ -4,14 +4,11 @@ using NumSharp;
 using System.Linq;
 using System;
 using Newtonsoft.Json;
-using NeuralNetwork.NumSharp.Activation;
 using NeuralNetwork.NumSharp;
 using NeuralNetwork.NumSharp.Layers;
 using NeuralNetwork.NumSharp.Metrics;
 using NeuralNetwork.NumSharp.Cost;
 using NeuralNetwork.NumSharp.Optimizers;
-using NeuralNetwork.NumSharp.Utilities;
-using NeuralNetwork.NumSharp.RegularizationContainer;
 using System.IO;
 
 [JsonConverter(typeof(GlobalSettings.JsonManualConverter))]

@@ -6,12 +6,10 @@ using NumSharp;
 using Newtonsoft.Json;
 using TMPro;
 using UnityEngine.UI;
-using UnityEngine.Windows;
 using File = System.IO.File;
 using Directory = System.IO.Directory;
 using Localization;
 using Color = UnityEngine.Color;
-using Assets.Scripts.Utils;
 
 /// <summary>
 /// Set of useful functions used in the game
@@ -94,7 +92,7 @@ public partial class Logic : ActiveComponent {
         sold_count /= 5;
         sold_count = System.Math.Max(10, sold_count);
 
-        SellQuest quest = new SellQuest(id, sold_count);
+        SellQuest quest = new SellQuest(id, sold_count, 1f);
         AddQuest(quest);
 
         Model.QuestsUpdated = true;

@@ -115,7 +115,7 @@ public class IsometricCharacterRenderer : ActiveComponent
                 else
                 {
                     animatedSprite.Value.gameObject.SetActive(true);
-                    animatedSprite.Value.SetSprites(Animations[key][animatedSprite.Key][directionId]);
+                    animatedSprite.Value.SetSprites(Animations[key][animatedSprite.Key][directionId], -1, -1);
                     animatedSprite.Value.SetFirstFrame();
                     animatedSprite.Value.transform.localScale = 0.37f * Vector3.one;
                 }
@@ -137,7 +137,7 @@ public class IsometricCharacterRenderer : ActiveComponent
         {
             animatedSprite.Value.enabled = true;
             animatedSprite.Value.Img.enabled = true;
-            animatedSprite.Value.SetFullCycleTime();
+            animatedSprite.Value.SetFullCycleTime(animatedSprite.Value.frames.Length / animatedSprite.Value.fps);
         }
 
         if (Model.IsEditor)

@@ -9,8 +9,6 @@ using UnityEngine.UI;
 using TMPro;
 using UnityEngine.SceneManagement;
 using Random = UnityEngine.Random;
-using Data;
-using System.Security.Permissions;
 using Unity.Utils;
 
 public partial class Controller : ActiveComponent

@@ -121,7 +121,7 @@ public class CatDockWindow : ActiveComponent
             
             if (DockNameField.isFocused)
             {
-                Model.InputFieldSelected = InputFieldType.TEXT;
+                Model.InputFieldSelected = 2;
                 return;
             }
         }

@@ -1,12 +1,9 @@
-using Assets.Scripts.Networking;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.UI;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System;
-using UnityEngine.Rendering;
 using Random = System.Random;
 using Exception = System.Exception;
 using Console = System.Console;
@@ -14,15 +11,11 @@ using System.Runtime.CompilerServices;
 using NumSharp;
 using Vector2 = UnityEngine.Vector2;
 using static UnityEngine.Mathf;
-using static ItemDatabase;
 using UnityEngine.SceneManagement;
 using UnityEngine.Networking;
 using Newtonsoft.Json;
-using Assets.Scripts.Shared;
 using UnityEngine.Tilemaps;
 using System.Linq;
-using System.Security.Permissions;
-using System.Security.Policy;
 
 public partial class Logic : ActiveComponent
 {

@@ -1,7 +1,6 @@
 using UnityEngine;
 using System.Net;
 using System.IO;
-using TordaviaKit.Database;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -10,7 +9,6 @@ using UnityEngine.Networking;
 using System.Collections;
 using Ping = System.Net.NetworkInformation.Ping;
 using IPStatus = System.Net.NetworkInformation.IPStatus;
-using System.Net.NetworkInformation;
 using TMPro;
 using UnityEngine.UI;
 using System.Collections.Generic;

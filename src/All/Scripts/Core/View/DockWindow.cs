@@ -144,7 +144,7 @@ public class DockWindow : ActiveComponent
 
             if (DockNameField.isFocused)
             {
-                Model.InputFieldSelected = InputFieldState.Dock;
+                Model.InputFieldSelected = 2;
             }
 
             if (CurDock.InPocket.PocketUpdated || CurDock.OutDockPocket.PocketUpdated)

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using GTStar;
 using NumSharp;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
@@ -10,7 +9,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Threading;
 using UnityEngine.Networking;
-using UnityEngine.Rendering;
 using UnityEngine.Tilemaps;
 
 public partial class MapController : ActiveComponent

@@ -239,7 +239,7 @@ public class CrossRouter : Transporter
             return true;
         }
 
-        if (ActiveComponent.Model.CurTickState == TickState.None)
+        if (ActiveComponent.Model.CurTickState == TickState.StartTick)
             return false;
         ItemToPoint[pocketId] = Pockets[pocketId].Item;
         if (ItemToPoint[pocketId] != null)

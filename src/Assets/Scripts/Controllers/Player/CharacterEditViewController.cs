@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Replays;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

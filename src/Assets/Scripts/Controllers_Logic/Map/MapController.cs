@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using I2.Loc;
-using Lofelt.NiceVibrations;
-using LogicAPI.Networking.Packets;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -600,7 +597,7 @@ public partial class MapController : ActiveComponent
                 }
 
                 Build(c, 0, ActiveComponent.StaticData.Terraformings.Find(b =>
-                    b.Id == biom.TerrainAfterDestraction));
+                    b.Id == biom.TerrainAfterDestraction), false);
 
                 Model.OnCraftedBuildingsUpdated.Invoke();
 

@@ -30,7 +30,7 @@ public class BlueprintSchemeView : ActiveComponent
 				if(!scheme.BothLayers && b.Data.Depth != 1 || b.Coordinate.z == depth)
 				{	
 					b.ShowDepth = depth;
-					var view = Logic.CreateBuildingSceneView(b.Data, true, depth).BuildingViews[depth];
+					var view = Logic.CreateBuildingSceneView(b.Data, true, depth)[depth];
 
 					view.Scheme = scheme;
 					view.AssociateWithBuilding(b);

@@ -1,7 +1,5 @@
-using Assets.Scripts.UI.EventsUI;
 using System;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
 using System.Linq;
 using TMPro;
 using UnityEngine;
@@ -527,7 +525,7 @@ public partial class ResearchViewController : ActiveComponent
                     if (!Model.CurrentData.CraftedBuildings.ContainsKey(Model.SelectedResearch.Id))
                         Model.CurrentData.CraftedBuildings.Add(Model.SelectedResearch.Id, 10);
                     Model.CurrentData.CraftedBuildings[Model.SelectedResearch.Id] += 10;
-                    Model.OnCraftedBuildingsUpdated();
+                    Model.OnCraftedBuildingsUpdated.Invoke();
 
                     if (!Model.SelectedResearch.Categories.Contains("UPGRADE"))
                         Model.CurrentData.UnlockedWikiBuildings.Add(Model.SelectedResearch.Id);

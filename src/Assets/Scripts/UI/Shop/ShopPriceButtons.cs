@@ -183,7 +183,7 @@ public class GridPriceButton : ActiveComponent, IPointerClickHandler
 	            }
             
 	            var p = (NumSharp.NDArray)arr;
-	            avarage = (float)NumSharp.np.sum(ref p).ToArray<int>()[0] / (float)arr.Length;
+	            avarage = (float)NumSharp.np.sum(p).ToArray<int>()[0] / (float)arr.Length;
             }
             
             // paint if under average

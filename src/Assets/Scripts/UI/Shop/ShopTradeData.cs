@@ -149,10 +149,10 @@ public class RequestedItemStat : ActiveComponent
 		itemName.text = Localization.TextResources.GetString(item + "_NAME");
 		itemImg.sprite = Logic.GetItemSprite(item, 0);
 		
-		quantity.text = quantityReqArr.Length == 0 ? "0" : NumSharp.np.sum(ref arr).ToArray<int>()[0].ToString();
+		quantity.text = quantityReqArr.Length == 0 ? "0" : NumSharp.np.sum(arr).ToArray<int>()[0].ToString();
 
 		arr = (NumSharp.NDArray)quantitySoldArr;
-		percent.text = quantitySoldArr.Length == 0 ? "0" : NumSharp.np.sum(ref arr).ToArray<int>()[0].ToString();
+		percent.text = quantitySoldArr.Length == 0 ? "0" : NumSharp.np.sum(arr).ToArray<int>()[0].ToString();
 		
 		if (pricesArr.Length == 0)
 		{
@@ -164,10 +164,10 @@ public class RequestedItemStat : ActiveComponent
 		}
 
 		arr = (NumSharp.NDArray)pricesArr;
-		price.text = NumSharp.np.min(ref arr).ToArray<int>()[0] + "-" + NumSharp.np.max((NumSharp.NDArray)pricesArr, null, false).ToArray<int>()[0];
+		price.text = NumSharp.np.min(arr).ToArray<int>()[0] + "-" + NumSharp.np.max((NumSharp.NDArray)pricesArr).ToArray<int>()[0];
 
 		arr = (NumSharp.NDArray)pricesArr;
-		float avg = (float)NumSharp.np.sum(ref arr).ToArray<int>()[0] / (float)pricesArr.Length;
+		float avg = (float)NumSharp.np.sum(arr).ToArray<int>()[0] / (float)pricesArr.Length;
 		average.text = (Mathf.Round(avg * 100) / 100).ToString();
 		
 		List<int> prices_sorted = new List<int>();

@@ -328,7 +328,7 @@ public class TradingViewController : ActiveComponent
             {
                 TradePortViews[index].SetData(item.Key);
 
-                var building = TradePortViews[index].CurPort; ;
+                Building building = TradePortViews[index].CurPort; ;
 
                 if (building == null)
                 {
@@ -360,7 +360,7 @@ public class TradingViewController : ActiveComponent
                     if (bufId == item.Value.Id)
                     {
 
-                        var building = TradePortViews[index1].CurPort;
+                        Building building = TradePortViews[index1].CurPort;
                         if (building == null)
                         {
                             building = TradePortViews[index1].CurSpot;

@@ -225,13 +225,13 @@ public class TRADE_PORT_ViewController : BuildingViewController
             if (port.InPocket.PocketUpdated)
             {
                 port.InPocket.PocketUpdated = false;
-                port.InPocket.OnPocketUpdated();
+                port.InPocket.OnPocketUpdated.Invoke();
             }
 
             if (port.OutTradePocket.PocketUpdated)
             {
                 port.OutTradePocket.PocketUpdated = false;
-                port.OutTradePocket.OnPocketUpdated();
+                port.OutTradePocket.OnPocketUpdated.Invoke();
             }
         }
     }

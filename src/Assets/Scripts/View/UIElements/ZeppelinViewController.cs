@@ -256,7 +256,7 @@ public class ZeppelinViewController : BuildingViewController
         }
         highScale = 1f;
 
-        if (ActiveComponent.Model.CurrentData.ShowZeppelinsState == (int)VisualState.OnlyHighLayer)
+        if (ActiveComponent.Model.CurrentData.ShowZeppelinsState == 1)
         {
             Color c = Warning.color;
             c.a = 0.5f;
@@ -421,13 +421,13 @@ public class ZeppelinViewController : BuildingViewController
 
         Color ntHighCol = High.color;
         ntHighCol.a = 1;
-        if (ActiveComponent.Model.CurrentData.ShowZeppelinsState == (int)VisualState.OnlyHighLayer)
+        if (ActiveComponent.Model.CurrentData.ShowZeppelinsState == 1)
         {
             Main.enabled = false;
             High.enabled = true;
             ntHighCol.a = 0.75f;
         }
-        else if (ActiveComponent.Model.CurrentData.ShowZeppelinsState == (int)VisualState.TransparentColor && !nearbyBrush)
+        else if (ActiveComponent.Model.CurrentData.ShowZeppelinsState == 0 && !nearbyBrush)
         {
             Color c = Main.color;
             c.a = 1;

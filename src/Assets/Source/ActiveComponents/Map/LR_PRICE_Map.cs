@@ -3,7 +3,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
-using Globals;
 using TMPro;
 using NumSharp;
 using Newtonsoft.Json;

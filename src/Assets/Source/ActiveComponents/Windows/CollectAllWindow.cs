@@ -63,7 +63,7 @@ public class CollectAllWindow : ActiveComponent
 
     private void CollectAll()
     {
-        ActiveComponent.Logic.SetBuildBrush(string.Empty);
+        Logic.SetBuildBrush(string.Empty);
         ActiveComponent.Sound.Play("DEFAULT_SOUND", SoundGroup.UI);
         var tunnel = ActiveComponent.Model.CurrentData.Researches.Find(i => i.Id == "TUNNEL");
         bool secondFloorResearched = tunnel.CurResearchProgress >= tunnel.ResearchCost;
@@ -80,7 +80,7 @@ public class CollectAllWindow : ActiveComponent
         }
         foreach (var keyValuePair in ActiveComponent.Model.CurrentData.BuildingsDict)
         {
-            var res = ActiveComponent.Logic.GetCraftableObject(keyValuePair.Key);
+            var res = Logic.GetCraftableObject(keyValuePair.Key);
 
 
             if (res != null && !res.IsResource())

@@ -3,7 +3,6 @@ using TMPro;
 using UnityEngine.UI;
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using WebRequestAsyncOperation = UnityEngine.Networking.UnityWebRequestAsyncOperation;
 using UnityEngine.Networking;
 using UnityEngine.Events;
 using System;

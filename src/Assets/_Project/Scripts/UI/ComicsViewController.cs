@@ -40,7 +40,7 @@ public class ComicsViewController : ActiveComponent {
 			Sound.Play("WINDOW_CLOSE_SOUND", SoundGroup.UI);
 			Sound.ActiveMusic("AMBIENT_1");
 			
-			Model.OnComicsDone(isIntro);
+			Model.OnComicsDone.Invoke(isIntro);
 			if (curComics.Id == "RESEARCH") {
 				foreach (var btn in Controller.ResearchView.ResearchBtns) {
 					btn.ForceRedraw();

@@ -345,7 +345,7 @@ public class RoutesController : ActiveComponent
         for (int i = ActiveComponent.Model.CurrentData.ZeppelinRoutes.Count; i < Routes.Count; i++)
         {
             Routes[i].gameObject.SetActive(false);
-            Routes[i].SetData(null);
+            Routes[i].SetData(null, i);
         }
 
         int count = 0;

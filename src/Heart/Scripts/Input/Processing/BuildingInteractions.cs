@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using TheraBytes.BetterUi;
 using UnityEngine;
 using UnityEngine.Tilemaps;
 using UnityEngine.UI;
@@ -149,7 +148,7 @@ public partial class MapController : ActiveComponent {
                     progressTimer = 0;
 
                 if (!string.IsNullOrEmpty(building.Data.MsgDestroy))
-                    Model.OnMessage(building.Data.MsgDestroy);
+                    Model.OnMessage.Invoke(building.Data.MsgDestroy);
 
 
                 // check stock
@@ -219,7 +218,7 @@ public partial class MapController : ActiveComponent {
                         foreach (Stock item in splittedRemaining) {
                             // splitted remains
                             ForceBuild(item, false);
-                            Logic.SpawnVisualForBuilding(item, item.tiles, null, null);
+                            Logic.SpawnVisualForBuilding(item, item.tiles, null, null, item.Angle);
                             Model.CurrentData.BuildingsDict[item.Data.Id].Add(item);
 
                             if (wasSelected) {
@@ -243,10 +242,10 @@ public partial class MapController : ActiveComponent {
                         Model.CurrentData.CraftedBuildings["STOCK"] += 1;
                     }
 
-                    Model.OnCraftedBuildingsUpdated();
+                    Model.OnCraftedBuildingsUpdated.Invoke();
 
                     Model.CurrentData.DestroyedLog.TryAdd(building.Data.Id);
-                    Model.OnDestroyed(building);
+                    Model.OnDestroyed.Invoke(building);
                     _lastHighlightedViewController = null;
 
                     if (!forceDestroy) {
@@ -333,7 +332,7 @@ public partial class MapController : ActiveComponent {
         if (!Model.CurrentData.BuildingWasDestroyed && building.Data.DestructionTime > 0 && !building.IsResource && Model.CurrentData.GameType == "CAMPAIGN")
 
             if (building.Data.Type[0] != '!' && !building.IsResource && building.Data.Type != "RESOURCE_SOURCE") {
-                Model.OnMessage("FIRST_REMOVE");
+                Model.OnMessage.Invoke("FIRST_REMOVE");
                 Model.CurrentData.BuildingWasDestroyed = true;
             }
         if (building.IsCatArchive) {
@@ -397,7 +396,7 @@ public partial class MapController : ActiveComponent {
         }
 
         if (building.Blueprint)
-            Model.OnMessage("BLUEPRINT_TUTORIAL");
+            Model.OnMessage.Invoke("BLUEPRINT_TUTORIAL");
 
         DestroyHybridForBuilding(building);
 
@@ -513,7 +512,7 @@ public partial class MapController : ActiveComponent {
             if (!forceDismantle &&
                 (hasReceipt || building.IsTransporter || building.Data.Type == "RESEARCH" || building.Data.Type == "CAT_ARCHIVE" || building.IsLab)) {
                 if (destroyedManuallyByPlayer && !building.Blueprint) {
-                    Logic.AddCraftedBuilding(building.Data.Id);
+                    Logic.AddCraftedBuilding(building.Data.Id, 1);
                     onCraftedBuildingUpdatedInvoke = true;
                 }
             } else {
@@ -542,7 +541,7 @@ public partial class MapController : ActiveComponent {
 
                         if (!Model.CurrentData.TutorialDone)
                             Logic.TryDoneObjective(Model.CurrentData.CurrentObjective);
-                        Model.CurrentData.PlayerPocket.OnPocketUpdated();
+                        Model.CurrentData.PlayerPocket.OnPocketUpdated.Invoke();
                         Model.CurrentData.PlayerPocket.PocketUpdated = true;
                         if (destroyedManuallyByPlayer && view != null)
                             PlayCustomItemFX(iData, center, count, itemsGeted);
@@ -553,7 +552,7 @@ public partial class MapController : ActiveComponent {
         }
 
         Model.CurrentData.DestroyedLog.TryAdd(building.Data.Id);
-        Model.OnDestroyed(building);
+        Model.OnDestroyed.Invoke(building);
 
         if (view != null)
             view.RemoveRedrawListener();
@@ -606,7 +605,7 @@ public partial class MapController : ActiveComponent {
             }
         }
         if (eventRemCount > 0) {
-            Model.OnEventsUpdated();
+            Model.OnEventsUpdated.Invoke();
         }
 
         if (destroyedManuallyByPlayer) {

@@ -35,7 +35,7 @@ public class InputController
         }
         if (success)
         {
-            TextResources.TextsUpdated();
+            TextResources.TextsUpdated.Invoke();
         }
     }
 

@@ -4,7 +4,6 @@ using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using TMPro;
 using Localization;
-using Logic;
 
 public class Info : ActiveComponent
 {

@@ -8,7 +8,7 @@ public class MovingCloud : MonoBehaviour
 
     private void Start()
     {
-        speed *= Logic.Logic.Random(0.5f, 1.5f);
+        speed *= Logic.Random(0.5f, 1.5f);
     }
 
     private void Update()

@@ -1,4 +1,3 @@
-using Logic;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
@@ -149,7 +148,7 @@ public class InZeppelinDockView : ActiveComponent
 
 
 
-        Logic.Logic.TryToFitPathToSubRoute(curZeppelin);
+        Logic.TryToFitPathToSubRoute(curZeppelin);
 
         Controller.ZeppelinWindow.RedrawRoutes();
     }
@@ -166,7 +165,7 @@ public class InZeppelinDockView : ActiveComponent
         curZeppelin.Route.Path[curId].LoadUntilFull = value;
 
 
-        Logic.Logic.TryToFitPathToSubRoute(curZeppelin);
+        Logic.TryToFitPathToSubRoute(curZeppelin);
 
 
         Controller.ZeppelinWindow.RedrawRoutes();
@@ -254,7 +253,7 @@ public class InZeppelinDockView : ActiveComponent
 
 
 
-        SetData(Logic.Logic.GetBuildingClamp(allDocks[index]) as Dock, curZeppelin, curId);
+        SetData(Logic.GetBuildingClamp(allDocks[index]) as Dock, curZeppelin, curId);
 
         Controller.ZeppelinWindow.RedrawRoutes();
     }
@@ -286,7 +285,7 @@ public class InZeppelinDockView : ActiveComponent
         MoveRight.gameObject.SetActive(id < zeppelin.Route.Path.Count - 1);
 
 
-        NextDock.gameObject.SetActive(Logic.Logic.IsMoreThaOneDockAvialable());
+        NextDock.gameObject.SetActive(Logic.IsMoreThaOneDockAvialable());
         PrevDock.gameObject.SetActive(NextDock.gameObject.activeSelf);
 
 
@@ -340,13 +339,13 @@ public class InZeppelinDockView : ActiveComponent
 
                 if (string.IsNullOrEmpty(itemType))
                 {
-                    icon.GetComponent<Image>().sprite = Logic.Logic.GetItemSprite("Choose_item");
+                    icon.GetComponent<Image>().sprite = Logic.GetItemSprite("Choose_item");
                     helper.Key = "EMPTY_ITEM_SLOT";
                 }
                 else
                 {
-                    helper.Text = Logic.Logic.GetItemTooltipName(itemType, curDock.QualitySlotsInput[id]);
-                    icon.GetComponent<Image>().sprite = Logic.Logic.GetItemSprite(itemType, curDock.QualitySlotsInput[id]);
+                    helper.Text = Logic.GetItemTooltipName(itemType, curDock.QualitySlotsInput[id]);
+                    icon.GetComponent<Image>().sprite = Logic.GetItemSprite(itemType, curDock.QualitySlotsInput[id]);
                 }
 
 
@@ -374,13 +373,13 @@ public class InZeppelinDockView : ActiveComponent
 
                 if (string.IsNullOrEmpty(itemType))
                 {
-                    icon.GetComponent<Image>().sprite = Logic.Logic.GetItemSprite("Choose_item");
+                    icon.GetComponent<Image>().sprite = Logic.GetItemSprite("Choose_item");
                     helper.Key = "EMPTY_ITEM_SLOT";
                 }
                 else
                 {
-                    helper.Text = Logic.Logic.GetItemTooltipName(itemType, curDock.QualitySlotsOutput[out_id]);
-                    icon.GetComponent<Image>().sprite = Logic.Logic.GetItemSprite(itemType, curDock.QualitySlotsOutput[out_id]);
+                    helper.Text = Logic.GetItemTooltipName(itemType, curDock.QualitySlotsOutput[out_id]);
+                    icon.GetComponent<Image>().sprite = Logic.GetItemSprite(itemType, curDock.QualitySlotsOutput[out_id]);
                 }
 
 
@@ -406,11 +405,11 @@ public class InZeppelinDockView : ActiveComponent
             {
                 if (string.IsNullOrEmpty(curDock.ItemSlotsInput[i]))
                 {
-                    Inputs[i].transform.Find("Icon").GetComponent<Image>().sprite = Logic.Logic.GetItemSprite("Choose_item");
+                    Inputs[i].transform.Find("Icon").GetComponent<Image>().sprite = Logic.GetItemSprite("Choose_item");
                 }
                 else
                 {
-                    Inputs[i].transform.Find("Icon").GetComponent<Image>().sprite = Logic.Logic.GetItemSprite(curDock.ItemSlotsInput[i], curDock.QualitySlotsInput[i]);
+                    Inputs[i].transform.Find("Icon").GetComponent<Image>().sprite = Logic.GetItemSprite(curDock.ItemSlotsInput[i], curDock.QualitySlotsInput[i]);
                 }
             }
         }
@@ -422,11 +421,11 @@ public class InZeppelinDockView : ActiveComponent
             {
                 if (string.IsNullOrEmpty(curDock.ItemSlotsOutput[i]))
                 {
-                    Outputs[i].transform.Find("Icon").GetComponent<Image>().sprite = Logic.Logic.GetItemSprite("Choose_item");
+                    Outputs[i].transform.Find("Icon").GetComponent<Image>().sprite = Logic.GetItemSprite("Choose_item");
                 }
                 else
                 {
-                    Outputs[i].transform.Find("Icon").GetComponent<Image>().sprite = Logic.Logic.GetItemSprite(curDock.ItemSlotsOutput[i], curDock.QualitySlotsOutput[i]);
+                    Outputs[i].transform.Find("Icon").GetComponent<Image>().sprite = Logic.GetItemSprite(curDock.ItemSlotsOutput[i], curDock.QualitySlotsOutput[i]);
                 }
             }
         }

@@ -121,7 +121,7 @@ class CatAdvOrigin : CatOrigin
   {
     base.Init(data);
     BonusWorkTime = 0;
-    foreach (BuildingUpgrade upgrade in GLOBAL.ActiveComponent.Model.CurrentData.Upgrades)
+    foreach (BuildingUpgrade upgrade in ActiveComponent.Model.CurrentData.Upgrades)
     {
       if (upgrade.IsResearched() && upgrade.ParentId == Data.Id)
         BonusWorkTime += upgrade.ExtraCraftTime;
@@ -157,7 +157,7 @@ class CatAdvOrigin : CatOrigin
     
     foreach (string i in banners)
     {
-      foreach (var item in GLOBAL.ActiveComponent.StaticData.BannerParts.Find(j=>j.Id==i).ValuesCats)
+      foreach (var item in ActiveComponent.StaticData.BannerParts.Find(j=>j.Id==i).ValuesCats)
       {
         if (dictionary.ContainsKey(item.Key))
         {
@@ -277,11 +277,11 @@ class CatAdvOrigin : CatOrigin
             float rnd = Logic.Random(0f, 1f);
             if (IsCatTargetAdv && rnd < Mathf.Min(0.9f, 0.7f + Logic.CurrentTickHype) || !IsCatTargetAdv&& rnd < Mathf.Min(0.9f, 0.5f + Logic.CurrentTickHype))
             {
-              _crafted = ActiveComponent.Logic.GetCat(true,targetCatId, isAdventure:false);
+              _crafted = Logic.GetCat(true,targetCatId);
             }
             else
             {
-              _crafted = ActiveComponent.Logic.GetCat(true,"", isAdventure:false);
+              _crafted = Logic.GetCat(true,"");
       
             }
             CurrentItemInCraft = _crafted;
@@ -293,11 +293,11 @@ class CatAdvOrigin : CatOrigin
             float rnd = Logic.Random(0f, 1f);
             if (IsCatTargetAdv && rnd < Mathf.Min(0.9f, 0.7f + Logic.CurrentTickHype) || !IsCatTargetAdv&& rnd < Mathf.Min(0.9f, 0.5f + Logic.CurrentTickHype))
             {
-              _crafted = ActiveComponent.Logic.GetCat(true,"", targetItemId, isAdventure:false);
+              _crafted = Logic.GetCat(true,"", targetItemId);
             }
             else
             {
-              _crafted = ActiveComponent.Logic.GetCat(true,"", isAdventure:false);
+              _crafted = Logic.GetCat(true,"");
       
             }
             CurrentItemInCraft = _crafted;

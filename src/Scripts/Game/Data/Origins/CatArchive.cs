@@ -81,7 +81,7 @@ public class CatArchive : Building
     if (!Logic.HasMonumentOnMap())
     {
       Logic.AddEvent(new CubeNotCollected());
-      GLOBAL.ActiveComponent.Sound.Play("FAIL_SOUND", SoundGroup.UI);
+      ActiveComponent.Sound.Play("FAIL_SOUND", SoundGroup.UI);
     }
     else
     {
@@ -130,7 +130,7 @@ public class CatArchive : Building
         cubesCollected[key] = num;
         CubeRemoved = true;
         PrevSaveValid = false;
-        GLOBAL.ActiveComponent.Controller.MapController.PlayCubeCollectedFX((Vector3) Coordinate);
+        ActiveComponent.Controller.MapController.PlayCubeCollectedFX((Vector3) Coordinate);
         return;
       }
       
@@ -160,7 +160,7 @@ public class CatArchive : Building
       Logic.AddEvent(new CubeCollected(CubeCategory));
       CubeRemoved = true;
       PrevSaveValid = false;
-      GLOBAL.ActiveComponent.Controller.MapController.PlayCubeCollectedFX((Vector3) Coordinate);
+      ActiveComponent.Controller.MapController.PlayCubeCollectedFX((Vector3) Coordinate);
     }
   }
 }

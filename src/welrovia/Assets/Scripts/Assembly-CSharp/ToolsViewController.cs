@@ -511,7 +511,7 @@ public class ToolsViewController : ActiveComponent
 		{
 			return;
 		}
-		if (ActiveComponent.Model.InputFieldSelected != InputFieldIgnoreInput.None)
+		if (ActiveComponent.Model.InputFieldSelected != 0)
 		{
 			return;
 		}
@@ -667,7 +667,7 @@ public class ToolsViewController : ActiveComponent
 		}
 		for (int j = 0; j < 10; j++)
 		{
-			if (ActiveComponent.Model.InputFieldSelected == InputFieldIgnoreInput.None && !ActiveComponent.Controller.TradePortView.gameObject.activeSelf && Input.GetKeyDown(j.ToString()))
+			if (ActiveComponent.Model.InputFieldSelected == 0 && !ActiveComponent.Controller.TradePortView.gameObject.activeSelf && Input.GetKeyDown(j.ToString()))
 			{
 				bool favoriteAssigned = false;
 				if (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl))

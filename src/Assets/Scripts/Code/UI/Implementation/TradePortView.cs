@@ -1,9 +1,6 @@
 using System.Linq;
 using System.Collections.Generic;
-using I2.Loc;
-using hw.Helper;
 using System.Text;
-using SimpleJSON;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;

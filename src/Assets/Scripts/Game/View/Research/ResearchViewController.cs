@@ -1,6 +1,4 @@
 using System.Linq;
-using Database.Types;
-using Wormborn;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -123,7 +123,7 @@ public class QualitySplitter : Splitter
             return true;
         }
 
-        if (ActiveComponent.Model.CurTickState == TickState.NotStarted) return false;
+        if (ActiveComponent.Model.CurTickState == TickState.StartTick) return false;
         Item = TPocket.Item;
         if (Item != null)
         {

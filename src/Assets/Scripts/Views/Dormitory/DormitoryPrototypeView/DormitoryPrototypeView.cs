@@ -47,7 +47,7 @@ public class DormitoryPrototypeView : ResearcherView
             KatzNoRemove.gameObject.SetActive(researcher.Id == "DRKATZ");
             if (researcher.Id == "DRKATZ")
             {
-                LabIcon.sprite = Logic.Logic.GetBuildingIcon("KATZ_RESEARCH_LAB");
+                LabIcon.sprite = Logic.GetBuildingIcon("KATZ_RESEARCH_LAB");
             }
         }
         else

@@ -1,4 +1,3 @@
-using Logic;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -233,7 +232,7 @@ public class DormitoryViewController : ActiveComponent
         ActiveComponent.Model.CurrentData.DormintoryTier += 1;
         if (ActiveComponent.Model.CurrentData.DormintoryTier == 10)
         {
-            Logic.Logic.UnlockAchievement("UP_DORMITORY_10");
+            Logic.UnlockAchievement("UP_DORMITORY_10");
         }
         Redraw();
     }

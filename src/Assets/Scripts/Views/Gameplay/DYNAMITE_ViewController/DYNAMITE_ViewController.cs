@@ -1,5 +1,4 @@
 using UnityEngine;
-using Logic;
 using System.Collections.Generic;
 using System;
 
@@ -49,8 +48,8 @@ public class DYNAMITE_ViewController : BuildingViewController
                 inputMarkers.Add(m);
                 inputMarkerCoordinates.Add(p);
                 m.transform.position = p;
-                m.sprite = Logic.Logic.GetSprite("Markers/Explosion");
-                m.color = Logic.Logic.GetUIColor("INPUT_MARKER").AsNormalizedFloat();
+                m.sprite = Logic.GetSprite("Markers/Explosion");
+                m.color = Logic.GetUIColor("INPUT_MARKER").AsNormalizedFloat();
                 ++index;
             }
         }
@@ -61,10 +60,10 @@ public class DYNAMITE_ViewController : BuildingViewController
         curVisible = visible;
         if (goodMarker == Color.green)
         {
-            goodMarker = Logic.Logic.GetUIColorAsNormalizaedFloat("GOOD_MARKER_COLOR");
-            wrongMarker = Logic.Logic.GetUIColorAsNormalizaedFloat("WRONG_MARKER_COLOR");
-            badMarker = Logic.Logic.GetUIColorAsNormalizaedFloat("BAD_MARKER_COLOR");
-            goodOutMarker = Logic.Logic.GetUIColorAsNormalizaedFloat("OUTPUT_MARKER");
+            goodMarker = Logic.GetUIColorAsNormalizaedFloat("GOOD_MARKER_COLOR");
+            wrongMarker = Logic.GetUIColorAsNormalizaedFloat("WRONG_MARKER_COLOR");
+            badMarker = Logic.GetUIColorAsNormalizaedFloat("BAD_MARKER_COLOR");
+            goodOutMarker = Logic.GetUIColorAsNormalizaedFloat("OUTPUT_MARKER");
         }
         if (LockIndicator != null)
         {
@@ -126,15 +125,15 @@ public class DYNAMITE_ViewController : BuildingViewController
             position.z = 0;
             position.y += 0.5f;
 
-            var fx = Instantiate(Logic.Logic.GetPrefab("FX/DestroyFX"), position, Quaternion.identity).GetComponent<AnimatedSprite>();
+            var fx = Instantiate(Logic.GetPrefab("FX/DestroyFX"), position, Quaternion.identity).GetComponent<AnimatedSprite>();
             fx.DestroyOnEnd = false;
-            var sprites = Logic.Logic.GetSprites("FX/" + this.Building.Data.Id + "_EXPLOSION");
+            var sprites = Logic.GetSprites("FX/" + this.Building.Data.Id + "_EXPLOSION");
             fx.SetSprites(sprites, 11, 11);
             fx.SetFullCycleTime(0.5f);
             explosions.Add(fx);
 
             List<Vector3Int> coords = (this.Building as Dynamite).GetDestroyTiles();
-            sprites = Logic.Logic.GetSprites("FX/" + this.Building.Data.Id + "_EXPLOSION");
+            sprites = Logic.GetSprites("FX/" + this.Building.Data.Id + "_EXPLOSION");
             foreach (Vector3Int c in coords)
             {
                 bool isInput = false;
@@ -150,7 +149,7 @@ public class DYNAMITE_ViewController : BuildingViewController
                 {
                     position = c;
                     position.z = 0;
-                    fx = Instantiate(Logic.Logic.GetPrefab("FX/DestroyFX"), position, Quaternion.identity).GetComponent<AnimatedSprite>();
+                    fx = Instantiate(Logic.GetPrefab("FX/DestroyFX"), position, Quaternion.identity).GetComponent<AnimatedSprite>();
                     fx.SetSprites(sprites, 5, 5);
                     fx.DestroyOnEnd = false;
                     explosions.Add(fx);
@@ -163,8 +162,8 @@ public class DYNAMITE_ViewController : BuildingViewController
 
             Vector3 position = this.Building.Coordinate;
             position.z = 0;
-            var fx = Instantiate(Logic.Logic.GetPrefab("FX/DestroyFX"), position, Quaternion.identity).GetComponent<AnimatedSprite>();
-            var sprites = Logic.Logic.GetSprites("FX/" + this.Building.Data.Id + "_EXPLOSION");
+            var fx = Instantiate(Logic.GetPrefab("FX/DestroyFX"), position, Quaternion.identity).GetComponent<AnimatedSprite>();
+            var sprites = Logic.GetSprites("FX/" + this.Building.Data.Id + "_EXPLOSION");
             fx.SetSprites(sprites, 5, 5);
             fx.DestroyOnEnd = false;
             explosions.Add(fx);

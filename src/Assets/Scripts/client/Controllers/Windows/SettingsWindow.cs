@@ -50,7 +50,7 @@ public class SettingsWindow : WindowController
 
 	private void MuteOnUnfocusChanged(bool value)
 	{
-		Sound.Play(Sounds.DEFAULT_SOUND.ToString(), SoundGroup.UI);
+		Sound.Play(SoundList.DEFAULT_SOUND.ToString(), SoundGroup.UI);
 
 		ActiveComponent.Model.GlobalData.MuteOnUnFocus = value;
 	}
@@ -136,7 +136,7 @@ public class SettingsWindow : WindowController
 
 		ResetBtn.onClick.AddListener(() =>
 		{
-			Sound.Play(Sounds.DEFAULT_SOUND.ToString(), SoundGroup.UI);
+			Sound.Play(SoundList.DEFAULT_SOUND.ToString(), SoundGroup.UI);
 
 			ActiveComponent.Model.GlobalData.InputController.Keys.Clear();
 			ActiveComponent.Model.GlobalData.InputController.Init();
@@ -147,7 +147,7 @@ public class SettingsWindow : WindowController
 
 		ResetBtnAzerty.onClick.AddListener(() =>
 		{
-			Sound.Play(Sounds.DEFAULT_SOUND.ToString(), SoundGroup.UI);
+			Sound.Play(SoundList.DEFAULT_SOUND.ToString(), SoundGroup.UI);
 
 			ActiveComponent.Model.GlobalData.InputController.Keys.Clear();
 			ActiveComponent.Model.GlobalData.InputController.Init();
@@ -173,7 +173,7 @@ public class SettingsWindow : WindowController
 			button.onClick.AddListener(() =>
 			{
 				Model.GlobalData.CursorType = button.name;
-				Sound.Play(Sounds.DEFAULT_SOUND.ToString(), SoundGroup.UI);
+				Sound.Play(SoundList.DEFAULT_SOUND.ToString(), SoundGroup.UI);
 				SetCursorColor();
 				Program.CursorView.ResetCursor();
 				ClientDataController.SaveGlobalData();
@@ -220,7 +220,7 @@ public class SettingsWindow : WindowController
 
 	private void MultiThreadingChanged(bool value)
 	{
-		Sound.Play(Sounds.DEFAULT_SOUND.ToString(), SoundGroup.UI);
+		Sound.Play(SoundList.DEFAULT_SOUND.ToString(), SoundGroup.UI);
 		Model.GlobalData.MultiThreading = value;
 		ClientDataController.SaveGlobalData();
 	}
@@ -303,7 +303,7 @@ public class SettingsWindow : WindowController
 	private void OnLanguageDropdownChanged(int index)
 	{
 		string langKey = langKeys[index];
-		Sound.Play(Sounds.DROPDOWN_SOUND.ToString(), SoundGroup.UI);
+		Sound.Play(SoundList.DROPDOWN_SOUND.ToString(), SoundGroup.UI);
 
 		if (langKey != Model.GlobalData.ActiveLanguage)
 		{
@@ -329,7 +329,7 @@ public class SettingsWindow : WindowController
 	private void OnResolutionDropdownChanged(int index)
 	{
 		SetResolution(index);
-		Sound.Play(Sounds.DROPDOWN_SOUND.ToString(), SoundGroup.UI);
+		Sound.Play(SoundList.DROPDOWN_SOUND.ToString(), SoundGroup.UI);
 		ActiveComponent.Model.OnScreenResoutionChanged.Invoke();
 	}
 
@@ -418,7 +418,7 @@ public class SettingsWindow : WindowController
 	}
 	private void ThemeChanged(int value)
 	{
-		Sound.Play(Sounds.DROPDOWN_SOUND.ToString(), SoundGroup.UI);
+		Sound.Play(SoundList.DROPDOWN_SOUND.ToString(), SoundGroup.UI);
 		ActiveComponent.Model.GlobalData.ActivePromoTheme = avialableThemesKeys[value];
 		Sprite spr = Logic.GetSprite("MenuThemes/" + ActiveComponent.Model.GlobalData.ActivePromoTheme);
 		if (spr == null) spr = Logic.GetSprite("UI/Organizations/" + ActiveComponent.Model.GlobalData.ActivePromoTheme + "_OWNER");
@@ -428,7 +428,7 @@ public class SettingsWindow : WindowController
 
 	void OpenSettings()
 	{
-		Sound.Play(Sounds.WINDOW_OPEN_SOUND.ToString(), SoundGroup.UI);
+		Sound.Play(SoundList.WINDOW_OPEN_SOUND.ToString(), SoundGroup.UI);
 		Settings.gameObject.SetActive(true);
 		Controls.gameObject.SetActive(false);
 		Twitch.gameObject.SetActive(false);
@@ -443,7 +443,7 @@ public class SettingsWindow : WindowController
 
 	private void RandomizeThemeChanged(bool value)
 	{
-		Sound.Play(Sounds.DEFAULT_SOUND.ToString(), SoundGroup.UI);
+		Sound.Play(SoundList.DEFAULT_SOUND.ToString(), SoundGroup.UI);
 		Model.GlobalData.RandomizeTheme = value;
 		ClientDataController.SaveGlobalData();
 	}
@@ -483,7 +483,7 @@ public class SettingsWindow : WindowController
 
 	void OpenControls()
 	{
-		Sound.Play(Sounds.WINDOW_OPEN_SOUND.ToString(), SoundGroup.UI);
+		Sound.Play(SoundList.WINDOW_OPEN_SOUND.ToString(), SoundGroup.UI);
 		Settings.gameObject.SetActive(false);
 		Controls.gameObject.SetActive(true);
 		ResetBtnAzerty.gameObject.SetActive(Model.GlobalData.ActiveLanguage == "FR");
@@ -492,7 +492,7 @@ public class SettingsWindow : WindowController
 
 	void OpenTwitch()
 	{
-		Sound.Play(Sounds.WINDOW_OPEN_SOUND.ToString(), SoundGroup.UI);
+		Sound.Play(SoundList.WINDOW_OPEN_SOUND.ToString(), SoundGroup.UI);
 		Settings.gameObject.SetActive(false);
 		Controls.gameObject.SetActive(false);
 		Twitch.gameObject.SetActive(true);

@@ -23,7 +23,7 @@ public class TutorialView : ActiveComponent
 
 		gameObject.GetComponent<Button>().onClick.AddListener(() =>
 		{
-			Sound.Play(Sounds.DEFAULT_SOUND.ToString(), SoundGroup.UI);
+			Sound.Play(SoundList.DEFAULT_SOUND.ToString(), SoundGroup.UI);
 			FindObjectsOfType<MenuViewController>()[0].FadeIn();
 			Dictionary<string, object> eventData = new Dictionary<string, object>();
 			eventData.Add("id", tutorial);

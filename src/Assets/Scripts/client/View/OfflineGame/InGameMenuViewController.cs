@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Localization;
-using PBNSerializer;
 using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;

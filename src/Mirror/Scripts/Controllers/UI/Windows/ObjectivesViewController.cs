@@ -929,7 +929,7 @@ public class ObjectivesViewController : ActiveComponent
 			foreach (KeyCode code in Model.GlobalData.InputController.GetControls("KEYS_MAP_SIZE"))
 				if (Input.GetKeyDown(code))
 					sizeControlHotkeyAction = true;
-		if (Model.InputFieldSelected == (int)InputFieldIds.None && sizeControlHotkeyAction && !Controller.Report.gameObject.activeSelf && !Controller.InGameMenu.gameObject.activeSelf)
+		if (Model.InputFieldSelected == 0 && sizeControlHotkeyAction && !Controller.Report.gameObject.activeSelf && !Controller.InGameMenu.gameObject.activeSelf)
 		{
 			Sound.Play("WINDOW_OPEN_SOUND", SoundGroup.UI);
 			ChangeMapSize();
@@ -1059,7 +1059,7 @@ public class ObjectivesViewController : ActiveComponent
 						item.transform.Find("Icon").GetComponent<Image>().sprite = Logic.GetItemSprite(res.Key);
 						TMP_Text cou = item.transform.Find("Cou").GetComponent<TMP_Text>();
 						cou.text = "x" + visualCount;
-						cou.color = visualCount <= Model.CurrentData.PlayerPocket.Count(res.Key) ? Color.white : Logic.GetUIColorAsNormalizaedFloat("NO_HIRE_BUY_RESOURCES");
+						cou.color = visualCount <= Model.CurrentData.PlayerPocket.CountAtLeastQuality(res.Key) ? Color.white : Logic.GetUIColorAsNormalizaedFloat("NO_HIRE_BUY_RESOURCES");
 
 						id1++;
 					}

@@ -1,5 +1,3 @@
-using SL;
-using SL.Items;
 using UnityEngine;
 using UnityEngine.UI;
 

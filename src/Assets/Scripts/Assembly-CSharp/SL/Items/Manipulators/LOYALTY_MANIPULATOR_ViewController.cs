@@ -1,5 +1,3 @@
-using SL;
-using SL.Items;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using SL;
-using SL.Tiles;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -125,7 +123,7 @@ public class ITEM_SPLITTER_ViewController : SPLITTER_ViewController
 		{
 			return;
 		}
-		BuildingData currentData = ActiveComponent.Model.CurrentData;
+		Data currentData = ActiveComponent.Model.CurrentData;
 		if (currentData == null)
 		{
 			return;
@@ -140,12 +138,12 @@ public class ITEM_SPLITTER_ViewController : SPLITTER_ViewController
 			if (itemSplitter != null)
 			{
 				sprite.sprite = Logic.GetBuildingSpriteWithRotation(itemSplitter.Data.Id, itemSplitter.Angle);
-				SetScale(flip: false);
+				SetScale(force: false);
 			}
 			else if (ActiveComponent.Controller.MapController != null && ActiveComponent.Controller.MapController.CurrentData != null)
 			{
 				sprite.sprite = Logic.GetBuildingSpriteWithRotation(ActiveComponent.Controller.MapController.CurrentData.Id, ActiveComponent.Controller.MapController.AngleState);
-				SetScale(flip: false);
+				SetScale(force: false);
 			}
 			if (itemSplitter != null)
 			{

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using SL;
-using SL.Tiles;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -121,12 +119,12 @@ public class LOYALTY_SPLITTER_ViewController : SPLITTER_ViewController
 			if (lSplitter != null)
 			{
 				sprite.sprite = Logic.GetBuildingSpriteWithRotation(lSplitter.Data.Id, lSplitter.Angle);
-				SetScale(flip: false);
+				SetScale(force: false);
 			}
 			else if (ActiveComponent.Controller.MapController != null && ActiveComponent.Controller.MapController.CurrentData != null)
 			{
 				sprite.sprite = Logic.GetBuildingSpriteWithRotation(ActiveComponent.Controller.MapController.CurrentData.Id, ActiveComponent.Controller.MapController.AngleState);
-				SetScale(flip: false);
+				SetScale(force: false);
 			}
 			if (lSplitter != null)
 			{

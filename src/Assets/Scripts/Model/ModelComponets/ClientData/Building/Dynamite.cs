@@ -232,7 +232,7 @@ public class Dynamite : Building
 			List<Vector3Int> list = new List<Vector3Int>();
 			if (inputs != null)
 			{
-				List<Vector3Int> list2 = inputs;
+				Vector3Int[] list2 = inputs;
 				foreach (Vector3Int wpos in list2)
 				{
 					if (wpos != ActiveComponent.Model.CurrentData.PlayerCell && Logic.IsOnMap(wpos) && ActiveComponent.Model.CurrentData.Territories[wpos.x, wpos.y] == 0)

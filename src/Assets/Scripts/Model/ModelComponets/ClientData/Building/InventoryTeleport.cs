@@ -69,7 +69,7 @@ public class InventoryTeleport : Building
 	}
 	public override void AddItem(ItemData item, Vector3Int to)
 	{
-		ActiveComponent.Model.CurrentData.PlayerPocket.Add(item, randomWeight: true, goodsSend: false, updateModel: false, logging: false);
+		ActiveComponent.Model.CurrentData.PlayerPocket.Add(item, true, false, false, false);
 	}
 
 	public override void StartTick()

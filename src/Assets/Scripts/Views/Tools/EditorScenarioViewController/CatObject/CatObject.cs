@@ -1,5 +1,4 @@
 using UnityEngine;
-using Logic;
 using UnityEngine.UI;
 using System;
 using TMPro;
@@ -23,7 +22,7 @@ public class CatObject : ActiveComponent {
     public void SetData(string catKey)
     {
         curKey = catKey;
-        Icon.sprite = Logic.Logic.GetItemSprite(catKey + "_DEFAULT");
+        Icon.sprite = Logic.GetItemSprite(catKey + "_DEFAULT");
         Title.text = Localization.TextResources.GetString(catKey + "_NAME");
 
         CatActivate.isOn = ActiveComponent.Model.CurrentData.AllowedCatsInScenario.Contains(catKey);

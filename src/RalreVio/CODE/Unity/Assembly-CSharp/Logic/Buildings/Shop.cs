@@ -1,17 +1,14 @@
-using Unity.Components.Attributes;
 using Unity.Components.Events;
 using UnityEngine;
 using System.Collections.Generic;
 using UnityEngine.UI;
 using System;
 using System.IO;
-using Logic;
 using Localization;
 using NumSharp;
 using System.Linq;
 using Newtonsoft.Json;
 using System.Collections.Concurrent;
-using GlobalSettings;
 
 [JsonConverter(typeof(GlobalSettings.JsonManualConverter))]
 public class Shop : Building

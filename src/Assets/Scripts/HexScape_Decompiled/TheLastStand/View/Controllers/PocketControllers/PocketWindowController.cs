@@ -1,18 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TheLastStand.Definition;
-using TheLastStand.Definition.Sound;
-using TheLastStand.Framework;
-using TheLastStand.Framework.Extensions;
-using TheLastStand.Manager;
-using TheLastStand.Model;
-using TheLastStand.View.Sound;
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace TheLastStand.View.Controllers.PocketControllers
-{
 	public class PocketWindowController : ActiveComponent
 	{
 		[SceneBind("Panel/Items/Viewport/Content", true)]
@@ -427,4 +418,3 @@ namespace TheLastStand.View.Controllers.PocketControllers
 			}
 		}
 	}
-}

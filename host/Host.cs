@@ -1,0 +1,208 @@
+// Does Unity's part for the game's scripts: creates the start class, builds the roots each scene expects,
+// runs the frame loop and plays a script of player commands (see README.md).
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Soldadex.Operator;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+namespace Host
+{
+    public sealed class GameHost
+    {
+        readonly TextWriter output;
+        int frames;
+
+        public GameHost(TextWriter output)
+        {
+            this.output = output;
+        }
+
+        /// <summary>Starts the game as the player does: the start object, then the main menu scene. The scene's
+        /// roots are found by name, so the stand-in builds them blank, as the scene file would hold them.</summary>
+        public void Start()
+        {
+            Headless.Reset();
+            SceneManager.sceneLoaded -= OnSceneLoaded;
+            SceneManager.sceneLoaded += OnSceneLoaded;
+            new GameObject("Program").AddComponent<Program>();
+            Frames(3);
+        }
+
+        static void OnSceneLoaded(UnityEngine.SceneManagement.Scene scene, LoadSceneMode mode)
+        {
+            if (scene.name == "MAIN_MENU")
+            {
+                GameObject.Find("MainMenu").AddComponent<MenuViewController>();
+                GameObject.Find("MainMenu/WindowsContainer/MapGeneration").AddComponent<MapGenerationWindow>();
+                GameObject.Find("Cursor").AddComponent<CursorSizeViewController>();
+                GameObject tools = GameObject.Find("OperatorTools");
+                tools.tag = "OperatorTools";
+                tools.AddComponent<DestroyIfDuplicateObject>();
+                tools.AddComponent<OperatorTools>();
+            }
+        }
+
+        public void Frames(int count)
+        {
+            for (int i = 0; i < count && !Headless.QuitRequested; i++)
+            {
+                Headless.Frame();
+                frames++;
+            }
+        }
+
+        static GameObject Find(string path)
+        {
+            GameObject go = GameObject.Find(path);
+            if (go == null) throw new InvalidOperationException("no object at " + path);
+            return go;
+        }
+
+        public void Click(string path)
+        {
+            GameObject go = Find(path);
+            var data = new PointerEventData(EventSystem.current) { position = Input.mousePosition };
+            Headless.PointerOver = go;
+            Button button = go.GetComponent<Button>();
+            Toggle toggle = go.GetComponent<Toggle>();
+            if (button != null)
+            {
+                if (!go.activeInHierarchy || !button.IsInteractable()) throw new InvalidOperationException(path + " can't be clicked: " + (go.activeInHierarchy ? "not interactable" : "not active"));
+                button.onClick.Invoke();
+            }
+            else if (toggle != null)
+            {
+                if (!go.activeInHierarchy || !toggle.IsInteractable()) throw new InvalidOperationException(path + " can't be clicked");
+                toggle.isOn = !toggle.isOn;
+            }
+            foreach (IPointerClickHandler handler in go.GetComponents<IPointerClickHandler>())
+            {
+                if (handler is Selectable) continue;
+                if (!go.activeInHierarchy) throw new InvalidOperationException(path + " is not active");
+                handler.OnPointerClick(data);
+            }
+            Frames(1);
+        }
+
+        public void Hover(string path)
+        {
+            GameObject go = Find(path);
+            var data = new PointerEventData(EventSystem.current) { position = Input.mousePosition };
+            if (Headless.PointerOver != null && Headless.PointerOver)
+            {
+                foreach (IPointerExitHandler handler in Headless.PointerOver.GetComponents<IPointerExitHandler>()) handler.OnPointerExit(data);
+            }
+            Headless.PointerOver = go;
+            foreach (IPointerEnterHandler handler in go.GetComponents<IPointerEnterHandler>()) handler.OnPointerEnter(data);
+            Frames(1);
+        }
+
+        public void Key(string name, string mode)
+        {
+            KeyCode key = (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
+            if (mode != "up") Headless.SetKey(key, true);
+            if (mode == "down") { Frames(1); return; }
+            if (mode == "up") { Headless.SetKey(key, false); Frames(1); return; }
+            Frames(1);
+            Headless.SetKey(key, false);
+            Frames(1);
+        }
+
+        public void Type(string path, string text)
+        {
+            TMP_InputField field = Find(path).GetComponent<TMP_InputField>();
+            field.text = text;
+            Frames(1);
+        }
+
+        public void Select(string path, string value)
+        {
+            GameObject go = Find(path);
+            TMP_Dropdown dropdown = go.GetComponent<TMP_Dropdown>();
+            Slider slider = go.GetComponent<Slider>();
+            if (dropdown != null) dropdown.value = int.Parse(value);
+            else if (slider != null) slider.value = float.Parse(value, CultureInfo.InvariantCulture);
+            else throw new InvalidOperationException(path + " is neither a dropdown nor a slider");
+            Frames(1);
+        }
+
+        public void Print(string path)
+        {
+            GameObject go = Find(path);
+            foreach (TMP_Text text in go.GetComponentsInChildren<TMP_Text>())
+            {
+                if (!string.IsNullOrEmpty(text.text)) output.WriteLine(PathOf(text.transform) + ": " + text.text);
+            }
+        }
+
+        static string PathOf(Transform t)
+        {
+            var names = new List<string>();
+            for (; t != null; t = t.parent) names.Add(t.name);
+            names.Reverse();
+            return string.Join("/", names);
+        }
+
+        public bool Run(IEnumerable<string> script)
+        {
+            foreach (string raw in script)
+            {
+                string line = raw.Trim();
+                if (line.Length == 0 || line.StartsWith("#")) continue;
+                if (Headless.QuitRequested) break;
+                string[] parts = line.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
+                string arg = parts.Length > 1 ? parts[1] : "";
+                string rest = parts.Length > 2 ? parts[2] : "";
+                try
+                {
+                    switch (parts[0])
+                    {
+                        case "frames": Frames(int.Parse(arg)); break;
+                        case "seconds": Frames((int)Math.Ceiling(float.Parse(arg, CultureInfo.InvariantCulture) / Math.Max(Time.deltaTime, 1e-3f))); break;
+                        case "click": Click(arg); break;
+                        case "hover": Hover(arg); break;
+                        case "key": Key(arg, rest); break;
+                        case "mouse": Headless.SetMousePosition(new Vector2(float.Parse(arg, CultureInfo.InvariantCulture), float.Parse(rest, CultureInfo.InvariantCulture))); Frames(1); break;
+                        case "press": Headless.SetMouseButton(int.Parse(arg), true); Frames(1); break;
+                        case "release": Headless.SetMouseButton(int.Parse(arg), false); Frames(1); break;
+                        case "type": Type(arg, rest); break;
+                        case "select": Select(arg, rest); break;
+                        case "print": Print(arg); break;
+                        case "echo": output.WriteLine(line.Substring(5)); break;
+                        default: throw new InvalidOperationException("unknown command");
+                    }
+                }
+                catch (Exception e)
+                {
+                    output.WriteLine("error: " + line + ": " + e.Message);
+                    return false;
+                }
+            }
+            if (Headless.QuitRequested)
+            {
+                Headless.Quit();
+                output.WriteLine("quit after " + frames + " frames");
+            }
+            return true;
+        }
+
+        public static int Main(string[] args)
+        {
+            if (args.Length != 1)
+            {
+                Console.Error.WriteLine("usage: dotnet run --project host -- SCRIPT");
+                return 2;
+            }
+            var host = new GameHost(Console.Out);
+            host.Start();
+            return host.Run(File.ReadAllLines(args[0])) ? 0 : 1;
+        }
+    }
+}

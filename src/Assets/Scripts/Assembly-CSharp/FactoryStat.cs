@@ -1,0 +1,4 @@
+public class FactoryStat : BaseKeyData
+{
+    public bool NoCategory;
+}

@@ -1,0 +1,4 @@
+public class AnimationDirection
+{
+    public string LayerOrder = string.Empty;
+}

@@ -1,0 +1,6 @@
+namespace UnityEngine.Tilemaps
+{
+    public enum VirtualTileType
+    {
+    }
+}

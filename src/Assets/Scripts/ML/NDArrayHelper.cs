@@ -1,0 +1,9 @@
+using NumSharp;
+
+public class NDArrayHelper {
+    public double[] data;
+
+    public NDArrayHelper(NDArray array) {
+        data = array.ToArray<double>();
+    }
+}

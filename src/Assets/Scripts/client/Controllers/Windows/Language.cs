@@ -1,0 +1,4 @@
+public class Language : BaseKeyData
+{
+	public string Text = string.Empty;
+}

@@ -1,0 +1,5 @@
+public class Achievement : BaseKeyData
+{
+    public bool Hidden;
+    public bool HiddenAchievement;
+}

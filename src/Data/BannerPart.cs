@@ -1,0 +1,6 @@
+using System.Collections.Generic;
+
+public class BannerPart : BaseKeyData
+{
+    public Dictionary<string, float> ValuesCats = new Dictionary<string, float>();
+}

@@ -1,0 +1,4 @@
+public class BaseKeyData
+{
+    public string Id;
+}

@@ -1,0 +1,4 @@
+public class KeyCodeText : BaseKeyData
+{
+    public string Text = string.Empty;
+}

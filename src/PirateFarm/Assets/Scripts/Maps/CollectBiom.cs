@@ -1,0 +1,6 @@
+using System.Collections.Generic;
+
+public class CollectBiom : BaseKeyData
+{
+    public Dictionary<string, float> Weights = new Dictionary<string, float>();
+}
