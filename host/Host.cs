@@ -40,12 +40,36 @@ namespace Host
             if (scene.name == "MAIN_MENU")
             {
                 GameObject.Find("MainMenu").AddComponent<MenuViewController>();
+                // The menu binds its windows by their base type; the scene holds each window's own class.
+                GameObject.Find("MainMenu/WindowsContainer/LoadGameWindow").AddComponent<LoadWindowController>();
+                GameObject.Find("MainMenu/WindowsContainer/CommunityWindow").AddComponent<CommunityWindow>();
+                GameObject.Find("MainMenu/WindowsContainer/SettingsWindow").AddComponent<SettingsWindow>();
+                GameObject.Find("MainMenu/WindowsContainer/AchievementsWindow").AddComponent<AchievementWindow>();
+                GameObject.Find("MainMenu/WindowsContainer/ScenariosAndEditor").AddComponent<ScenariosAndEditor>();
                 GameObject.Find("MainMenu/WindowsContainer/MapGeneration").AddComponent<MapGenerationWindow>();
+                GameObject.Find("MainMenu/WindowsContainer/TutorialsWindow").AddComponent<TutorialWindow>();
+                GameObject.Find("MainMenu/CreditsWindow").AddComponent<CreditsWindow>();
+                BuildKeySlots("MainMenu/WindowsContainer/SettingsWindow/Controls/ControlsPanel");
                 GameObject.Find("Cursor").AddComponent<CursorSizeViewController>();
                 GameObject tools = GameObject.Find("OperatorTools");
                 tools.tag = "OperatorTools";
                 tools.AddComponent<DestroyIfDuplicateObject>();
                 tools.AddComponent<OperatorTools>();
+            }
+        }
+
+        /// <summary>The controls panel holds a key slot for each key of each group, as the scene file lays them out.</summary>
+        static void BuildKeySlots(string panel)
+        {
+            foreach (KeyValuePair<string, KeyCode[]> group in ActiveComponent.Model.GlobalData.InputController.Keys)
+            {
+                for (int i = 0; i < group.Value.Length; i++)
+                {
+                    GameObject.Find(panel + "/" + group.Key + "/" + i + "/Text").AddComponent<TextMeshProUGUI>();
+                    ControlCatcher slot = GameObject.Find(panel + "/" + group.Key + "/" + i).AddComponent<ControlCatcher>();
+                    slot.KeyGroup = group.Key;
+                    slot.GroupId = i;
+                }
             }
         }
 
@@ -70,8 +94,8 @@ namespace Host
             GameObject go = Find(path);
             var data = new PointerEventData(EventSystem.current) { position = Input.mousePosition };
             Headless.PointerOver = go;
-            Button button = go.GetComponent<Button>();
-            Toggle toggle = go.GetComponent<Toggle>();
+            go.TryGetComponent(out Button button);
+            go.TryGetComponent(out Toggle toggle);
             if (button != null)
             {
                 if (!go.activeInHierarchy || !button.IsInteractable()) throw new InvalidOperationException(path + " can't be clicked: " + (go.activeInHierarchy ? "not interactable" : "not active"));
@@ -117,7 +141,7 @@ namespace Host
 
         public void Type(string path, string text)
         {
-            TMP_InputField field = Find(path).GetComponent<TMP_InputField>();
+            if (!Find(path).TryGetComponent(out TMP_InputField field)) throw new InvalidOperationException(path + " is not an input field");
             field.text = text;
             Frames(1);
         }
@@ -125,20 +149,25 @@ namespace Host
         public void Select(string path, string value)
         {
             GameObject go = Find(path);
-            TMP_Dropdown dropdown = go.GetComponent<TMP_Dropdown>();
-            Slider slider = go.GetComponent<Slider>();
-            if (dropdown != null) dropdown.value = int.Parse(value);
-            else if (slider != null) slider.value = float.Parse(value, CultureInfo.InvariantCulture);
+            if (go.TryGetComponent(out TMP_Dropdown dropdown)) dropdown.value = int.Parse(value);
+            else if (go.TryGetComponent(out Slider slider)) slider.value = float.Parse(value, CultureInfo.InvariantCulture);
             else throw new InvalidOperationException(path + " is neither a dropdown nor a slider");
             Frames(1);
         }
 
         public void Print(string path)
         {
-            GameObject go = Find(path);
-            foreach (TMP_Text text in go.GetComponentsInChildren<TMP_Text>())
+            foreach (Transform t in Find(path).GetComponentsInChildren<Transform>())
             {
-                if (!string.IsNullOrEmpty(text.text)) output.WriteLine(PathOf(text.transform) + ": " + text.text);
+                GameObject go = t.gameObject;
+                string value = null;
+                if (go.TryGetComponent(out Image image) && image.sprite != null) value = "(" + image.sprite.name + ")";
+                if (go.TryGetComponent(out TMP_Text text) && !string.IsNullOrEmpty(text.text)) value = text.text;
+                if (go.TryGetComponent(out Toggle toggle)) value = toggle.isOn ? "on" : "off";
+                if (go.TryGetComponent(out Slider slider)) value = slider.value.ToString(CultureInfo.InvariantCulture);
+                if (go.TryGetComponent(out TMP_Dropdown dropdown)) value = dropdown.value + " of " + string.Join("|", dropdown.options.Select(o => o.text));
+                if (go.TryGetComponent(out TMP_InputField field)) value = "[" + field.text + "]";
+                if (value != null) output.WriteLine(PathOf(t) + ": " + value);
             }
         }
 
@@ -157,9 +186,9 @@ namespace Host
                 string line = raw.Trim();
                 if (line.Length == 0 || line.StartsWith("#")) continue;
                 if (Headless.QuitRequested) break;
-                string[] parts = line.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
-                string arg = parts.Length > 1 ? parts[1] : "";
-                string rest = parts.Length > 2 ? parts[2] : "";
+                List<string> parts = Words(line);
+                string arg = parts.Count > 1 ? parts[1] : "";
+                string rest = parts.Count > 2 ? string.Join(" ", parts.Skip(2)) : "";
                 try
                 {
                     switch (parts[0])
@@ -184,6 +213,8 @@ namespace Host
                     output.WriteLine("error: " + line + ": " + e.Message);
                     return false;
                 }
+                foreach (string url in Headless.OpenedUrls) output.WriteLine("opened " + url);
+                Headless.OpenedUrls.Clear();
             }
             if (Headless.QuitRequested)
             {
@@ -191,6 +222,31 @@ namespace Host
                 output.WriteLine("quit after " + frames + " frames");
             }
             return true;
+        }
+
+        /// <summary>Splits a command line into words; a word in double quotes may hold spaces.</summary>
+        static List<string> Words(string line)
+        {
+            var words = new List<string>();
+            for (int i = 0; i < line.Length; i++)
+            {
+                if (line[i] == ' ') continue;
+                int end;
+                if (line[i] == '"')
+                {
+                    end = line.IndexOf('"', i + 1);
+                    if (end < 0) end = line.Length;
+                    words.Add(line.Substring(i + 1, end - i - 1));
+                }
+                else
+                {
+                    end = line.IndexOf(' ', i);
+                    if (end < 0) end = line.Length;
+                    words.Add(line.Substring(i, end - i));
+                }
+                i = end;
+            }
+            return words;
         }
 
         public static int Main(string[] args)

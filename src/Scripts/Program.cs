@@ -61,6 +61,9 @@ public class Program : MonoBehaviour
         GlobalData globalData = ClientDataController.LoadGlobalData();
         globalData.InputController.Init();
         globalData.InputController.TryToUpdate();
+        if (globalData.Resolution == null)
+            globalData.Resolution = new Pair<int, int>(Screen.currentResolution.width, Screen.currentResolution.height);
+        Screen.SetResolution(globalData.Resolution.First, globalData.Resolution.Second, globalData.FullScreen);
         ActiveComponent.Model.AzertyCheck = globalData.FirstLaunch;
         ActiveComponent.Model.GlobalData = globalData;
 

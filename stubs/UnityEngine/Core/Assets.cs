@@ -33,7 +33,32 @@ namespace UnityEngine
             return Path.Combine(Directory.GetCurrentDirectory(), "src", "Assets", "Resources");
         }
 
-        internal static void ClearCache() { cache.Clear(); }
+        internal static void ClearCache()
+        {
+            cache.Clear();
+            listedArt = null;
+        }
+
+        static Dictionary<string, HashSet<string>> listedArt;
+
+        /// <summary>Art.json (a folder name to the assets it holds): a folder named there holds only those assets,
+        /// as the game's own art would; in any other folder every asset is there as a blank placeholder.</summary>
+        static bool ListedArtAllows(string path)
+        {
+            if (listedArt == null)
+            {
+                listedArt = new Dictionary<string, HashSet<string>>();
+                string manifest = TextFile("Art");
+                if (manifest != null)
+                {
+                    var parsed = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, List<string>>>(File.ReadAllText(manifest));
+                    foreach (var folder in parsed) listedArt[folder.Key] = new HashSet<string>(folder.Value);
+                }
+            }
+            int slash = path.LastIndexOf('/');
+            if (slash < 0 || !listedArt.TryGetValue(path.Substring(0, slash), out HashSet<string> names)) return true;
+            return names.Contains(path.Substring(slash + 1));
+        }
 
         static string TextFile(string path)
         {
@@ -65,7 +90,7 @@ namespace UnityEngine
             if (cache.TryGetValue(key, out Object cached) && cached) return cached;
             Object asset;
             string file = TextFile(path);
-            if (file == null && type != typeof(TextAsset) && !PlaceholderExists(path)) return null;
+            if (file == null && type != typeof(TextAsset) && (!PlaceholderExists(path) || !ListedArtAllows(path))) return null;
             if (type == typeof(TextAsset) || (type == typeof(Object) && file != null))
             {
                 if (file == null) return null;

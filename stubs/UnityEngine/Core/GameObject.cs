@@ -92,7 +92,8 @@ namespace UnityEngine
 
         static readonly Dictionary<Type, Type> concreteStandIns = new Dictionary<Type, Type>
         {
-            { typeof(TMPro.TMP_Text), typeof(TMPro.TextMeshProUGUI) }
+            { typeof(TMPro.TMP_Text), typeof(TMPro.TextMeshProUGUI) },
+            { typeof(UI.Graphic), typeof(UI.Image) }
         };
 
         static bool CanStandIn(ref Type type)

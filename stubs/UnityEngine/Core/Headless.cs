@@ -19,7 +19,7 @@ namespace UnityEngine
 
         sealed class Messages
         {
-            public MethodInfo Awake, OnEnable, Start, Update, FixedUpdate, LateUpdate, OnDisable, OnDestroy, OnApplicationQuit;
+            public MethodInfo Awake, OnEnable, Start, Update, FixedUpdate, LateUpdate, OnGUI, OnDisable, OnDestroy, OnApplicationQuit;
         }
 
         static readonly Dictionary<Type, Messages> messages = new Dictionary<Type, Messages>();
@@ -48,6 +48,7 @@ namespace UnityEngine
                 Update = Find(type, "Update"),
                 FixedUpdate = Find(type, "FixedUpdate"),
                 LateUpdate = Find(type, "LateUpdate"),
+                OnGUI = Find(type, "OnGUI"),
                 OnDisable = Find(type, "OnDisable"),
                 OnDestroy = Find(type, "OnDestroy"),
                 OnApplicationQuit = Find(type, "OnApplicationQuit")
@@ -275,6 +276,7 @@ namespace UnityEngine
             RunInvokes();
             RunRoutines(false);
             ForEach(m => m.LateUpdate, true);
+            ForEach(m => m.OnGUI, true);
             RunRoutines(true);
             foreach (var pending in pendingDestroy.ToArray())
             {
@@ -307,6 +309,7 @@ namespace UnityEngine
             Time.ResetClock();
             Input.ResetState();
             Resources.ClearCache();
+            Application.ForgetDataFolder();
             SceneManagement.SceneManager.ResetScenes();
         }
 

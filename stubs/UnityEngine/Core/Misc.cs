@@ -40,6 +40,8 @@ namespace UnityEngine
             }
         }
 
+        internal static void ForgetDataFolder() { dataFolder = null; }
+
         public static void Quit() { Headless.QuitRequested = true; }
 
         public static void OpenURL(string url) { Headless.OpenedUrls.Add(url); }

@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine (headless): uGUI graphics (Graphic, Image).
 namespace UnityEngine.UI
 {
-    public class Graphic : MonoBehaviour
+    public abstract class Graphic : MonoBehaviour
     {
         public Color color { get; set; } = Color.white;
 
