@@ -56,6 +56,21 @@ namespace Host
                 tools.AddComponent<DestroyIfDuplicateObject>();
                 tools.AddComponent<OperatorTools>();
             }
+            else if (scene.name == "GAME")
+            {
+                GameObject.Find("FadeImage").AddComponent<Fade>();
+                // The comics view shows six slide images and a big slide; the text slides sit on the view itself.
+                for (int i = 0; i < 6; i++) Built("UI/Comics/Slides", i.ToString()).AddComponent<Image>();
+                Built("UI/Comics", "BigSlide").AddComponent<Image>();
+            }
+        }
+
+        /// <summary>A scene object whose children are all known: looking up any other child finds nothing.</summary>
+        static GameObject Built(string parentPath, string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(GameObject.Find(parentPath).transform, false);
+            return go;
         }
 
         /// <summary>The controls panel holds a key slot for each key of each group, as the scene file lays them out.</summary>

@@ -52,6 +52,83 @@ public class Program : MonoBehaviour
         return Application.persistentDataPath + "/Tutorials/";
     }
 
+    // Sorts every building id into the lists the simulation tick walks, by the class its data makes.
+    static void FillBuildingIds(Model model, StaticData data)
+    {
+        List<BuildingData> all = new List<BuildingData>();
+        all.AddRange(data.Buildings);
+        all.AddRange(data.ServiceBuildings);
+        all.AddRange(data.ResourcesSources);
+        foreach (BuildingData d in all)
+            if (!string.IsNullOrEmpty(d.PlaceOnTop))
+                foreach (string under in d.PlaceOnTop.Split(';'))
+                    if (under.Length > 0)
+                        model.SmthCanBePlacedOver.TryAdd(under);
+        foreach (BuildingData d in all)
+        {
+            Building b = Logic.GetBuildingFromBuildingData(d, 0, true, false);
+            string id = d.Id;
+            model.DropStartTickIds.TryAdd(id);
+            model.RecievedOnThisTickClearIds.TryAdd(id);
+            model.ViewsTicksIds.TryAdd(id);
+            model.ViewsEndTicksIds.TryAdd(id);
+            if (b.IsNeighsImportant())
+                model.NeighImportantsIds.TryAdd(id);
+            if (b is Transporter)
+            {
+                model.TransportersBaseClassesIds.TryAdd(id);
+                continue;
+            }
+            model.StartTickIds.TryAdd(id);
+            model.NotTransportersEndTicksIds.TryAdd(id);
+            model.NotTransportersEndTicksNonMultithrIds.TryAdd(id);
+            if (b.IsManipulator)
+                model.ManipulatorIds.TryAdd(id);
+            else
+                model.StartTickNonMultiThrIds.TryAdd(id);
+            if (data.Buildings.Contains(d))
+                model.AchievementCheckIds.TryAdd(id);
+            if (b.IsShop())
+                model.ShopsIds.TryAdd(id);
+            if (b.IsSideShop)
+                model.SideShopIds.TryAdd(id);
+            if (b.IsCraftingBuilding())
+                model.CraftingBuildingIds.TryAdd(id);
+            if (b is ResearchLab)
+                model.ReseachLabsIds.TryAdd(id);
+            if (b is Monument)
+                model.MonumentsIds.TryAdd(id);
+            if (b.IsDock)
+                model.DockIds.TryAdd(id);
+            if (b.IsTradePort)
+                model.TradePortIds.TryAdd(id);
+            if (b.IsAdvCatGate)
+                model.CatGatesIds.TryAdd(id);
+            if (b.IsCatArchive)
+                model.CatArchives.TryAdd(id);
+            if (b.IsDataStorage)
+                model.DataStoragesIds.TryAdd(id);
+            if (b.IsResource)
+            {
+                model.ResourcesIds.TryAdd(id);
+                if (d is ResourceData r && r.MaxTier > 0)
+                    model.ChangingResourcesIds.TryAdd(id);
+            }
+            if (b.IsML())
+            {
+                model.MLIds.TryAdd(id);
+                if (b.IsUpsaleMl)
+                    model.UpsaleMlIds.TryAdd(id);
+                else
+                    model.PriceMLIds.TryAdd(id);
+            }
+            if (d.Cluster)
+                model.ClusterIds.TryAdd(id);
+        }
+        foreach (ZeppelinData z in data.Zeppelins)
+            model.ZeppelinIds.TryAdd(z.Id);
+    }
+
     void Awake()
     {
         ActiveComponent.Program = this;
@@ -68,6 +145,7 @@ public class Program : MonoBehaviour
         ActiveComponent.Model.GlobalData = globalData;
 
         StaticData.Load();
+        FillBuildingIds(ActiveComponent.Model, ActiveComponent.StaticData);
         Logic.InitStaticState();
         Localization.TextResources.UpdateTexts();
         ActiveComponent.Sound = new Sound();

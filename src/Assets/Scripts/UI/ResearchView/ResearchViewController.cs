@@ -262,8 +262,8 @@ public partial class ResearchViewController : ActiveComponent
     [SceneBind("Stats/ProblemsReportContainer/Viewport/Content/ProblemsReportPrototype")]
     protected RectTransform problemsReportPrototype;
 
-    private Dictionary<string, List<RectTransform>> StatsGroupsByType = new Dictionary<string, List<RectTransform>>();
-    private Dictionary<string, Dictionary<GameObject, Transform>> StatsGroupsGridsByType = new Dictionary<string, Dictionary<GameObject, Transform>>();
+    private Dictionary<string, List<RectTransform>> StatsGroupsByType;
+    private Dictionary<string, Dictionary<GameObject, Transform>> StatsGroupsGridsByType;
     [SceneBind("Stats/PercGrid")]
     protected RectTransform PercGrid;
     [SceneBind("Stats/AbsGraph")]
