@@ -62,6 +62,8 @@ namespace Host
                 // The comics view shows six slide images and a big slide; the text slides sit on the view itself.
                 for (int i = 0; i < 6; i++) Built("UI/Comics/Slides", i.ToString()).AddComponent<Image>();
                 Built("UI/Comics", "BigSlide").AddComponent<Image>();
+                // Confirmations that the scene holds hidden until the code shows them.
+                GameObject.Find("UI/Research/Hostel/DismissRemoveContainer").SetActive(false);
             }
         }
 

@@ -14,7 +14,9 @@ namespace Localization
         public static string GetString(string key)
         {
             string text;
-            if (key != null && texts.TryGetValue(key, out text))
+            if (key == null)
+                return string.Empty;
+            if (texts.TryGetValue(key, out text))
                 return text;
             return key;
         }

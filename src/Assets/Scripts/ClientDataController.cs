@@ -258,29 +258,24 @@ public static class ClientDataController
         return new Pair<Data, string>(Read<Data>(RuinsPath + name), name);
     }
 
-    static string TempPath
-    {
-        get { return Folder(ActiveComponent.Program.GetTempPath()); }
-    }
-
     public static bool DoesTempFileExist(string name)
     {
-        return File.Exists(TempPath + name);
+        return File.Exists(ActiveComponent.Program.GetTempPath() + name);
     }
 
     public static byte[] LoadTempFile(string name)
     {
-        return File.ReadAllBytes(TempPath + name);
+        return File.ReadAllBytes(ActiveComponent.Program.GetTempPath() + name);
     }
 
     public static void SaveTextureAsTempFile(Texture2D texture, string name)
     {
-        File.WriteAllBytes(TempPath + name, texture.GetRawTextureData());
+        File.WriteAllBytes(Folder(ActiveComponent.Program.GetTempPath()) + name, texture.GetRawTextureData());
     }
 
     public static void ClearMinimapChunks()
     {
-        foreach (string file in Directory.GetFiles(TempPath))
+        foreach (string file in Directory.GetFiles(Folder(ActiveComponent.Program.GetTempPath())))
             File.Delete(file);
     }
 

@@ -181,6 +181,7 @@ namespace UnityEngine
                     co.Stop();
                     break;
                 }
+                if (co.Done) break;
                 if (!moved)
                 {
                     co.Stack.Pop();
@@ -234,12 +235,39 @@ namespace UnityEngine
             routines.RemoveAll(c => c.Done);
         }
 
+        static readonly Dictionary<MethodInfo, Action<MonoBehaviour>> callers = new Dictionary<MethodInfo, Action<MonoBehaviour>>();
+
+        // The per-frame messages are called through a compiled delegate rather than reflection.
+        static Action<MonoBehaviour> CallerOf(MethodInfo method)
+        {
+            if (callers.TryGetValue(method, out Action<MonoBehaviour> call)) return call;
+            var target = System.Linq.Expressions.Expression.Parameter(typeof(MonoBehaviour));
+            var body = System.Linq.Expressions.Expression.Call(System.Linq.Expressions.Expression.Convert(target, method.DeclaringType), method);
+            call = System.Linq.Expressions.Expression.Lambda<Action<MonoBehaviour>>(body, target).Compile();
+            callers[method] = call;
+            return call;
+        }
+
         static void ForEach(Func<Messages, MethodInfo> pick, bool startedOnly)
         {
             foreach (MonoBehaviour mb in behaviours.ToArray())
             {
                 if (mb.destroyed || !mb.enabled || !mb.awoken || (startedOnly && !mb.started) || !mb.gameObject.activeInHierarchy) continue;
-                Send(mb, pick(MessagesOf(mb.GetType())));
+                MethodInfo method = pick(MessagesOf(mb.GetType()));
+                if (method == null) continue;
+                if (method.ReturnType != typeof(void))
+                {
+                    Send(mb, method);
+                    continue;
+                }
+                try
+                {
+                    CallerOf(method)(mb);
+                }
+                catch (Exception e)
+                {
+                    Report(e);
+                }
             }
         }
 

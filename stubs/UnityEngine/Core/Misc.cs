@@ -34,8 +34,8 @@ namespace UnityEngine
                 {
                     string home = Environment.GetEnvironmentVariable("HOME") ?? Path.GetTempPath();
                     dataFolder = Path.Combine(home, ".config", "unity3d", "CatFactory");
+                    Directory.CreateDirectory(dataFolder);
                 }
-                Directory.CreateDirectory(dataFolder);
                 return dataFolder;
             }
         }
