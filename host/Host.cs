@@ -156,6 +156,14 @@ namespace Host
             Frames(1);
         }
 
+        /// <summary>Moves the mouse off the interface to a point of the screen.</summary>
+        public void Pointer(Vector2 screen)
+        {
+            Headless.PointerOver = null;
+            Headless.SetMousePosition(screen);
+            Frames(1);
+        }
+
         public void Type(string path, string text)
         {
             if (!Find(path).TryGetComponent(out TMP_InputField field)) throw new InvalidOperationException(path + " is not an input field");
@@ -215,7 +223,8 @@ namespace Host
                         case "click": Click(arg); break;
                         case "hover": Hover(arg); break;
                         case "key": Key(arg, rest); break;
-                        case "mouse": Headless.SetMousePosition(new Vector2(float.Parse(arg, CultureInfo.InvariantCulture), float.Parse(rest, CultureInfo.InvariantCulture))); Frames(1); break;
+                        case "mouse": Pointer(new Vector2(float.Parse(arg, CultureInfo.InvariantCulture), float.Parse(rest, CultureInfo.InvariantCulture))); break;
+                        case "cell": Pointer(Camera.main.WorldToScreenPoint(new Vector3(int.Parse(arg), int.Parse(rest), 0f))); break;
                         case "press": Headless.SetMouseButton(int.Parse(arg), true); Frames(1); break;
                         case "release": Headless.SetMouseButton(int.Parse(arg), false); Frames(1); break;
                         case "type": Type(arg, rest); break;

@@ -253,7 +253,7 @@ public partial class Controller : ActiveComponent
     {
 
 
-        System.Random rnd = new System.Random(mapKey.GetHashCode() + z.Id.GetHashCode());
+        System.Random rnd = new System.Random(mapKey.GetStableHashCode() + z.Id.GetStableHashCode());
 
         var possibleLocations = new List<Vector3Int>();
 
@@ -390,7 +390,7 @@ public partial class Controller : ActiveComponent
     {
 
 
-        System.Random rnd = new System.Random(mapKey.GetHashCode() + b.Id.GetHashCode());
+        System.Random rnd = new System.Random(mapKey.GetStableHashCode() + b.Id.GetStableHashCode());
         int infinite = 0;
 
 

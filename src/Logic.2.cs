@@ -59,7 +59,7 @@ public partial class Logic : ActiveComponent
 
             float[,] metalNoise = GenerateNoise(width, height, 3, "METAL");
 
-            System.Random ironGenerator = new System.Random(seed + "IRON".GetHashCode());
+            System.Random ironGenerator = new System.Random(seed + "IRON".GetStableHashCode());
 
             legalBioms.Clear();
             legalBioms.Add(LOCATION_NAMES.GROUND);
@@ -111,7 +111,7 @@ public partial class Logic : ActiveComponent
             float[,] ironQ1Noise = GenerateNoise(width, height, 3, "IRONS_U_SPAWN_Q1");
           
 
-            ironGenerator = new System.Random(seed + "IRON_Q1".GetHashCode());
+            ironGenerator = new System.Random(seed + "IRON_Q1".GetStableHashCode());
 
             legalBioms.Clear();
 
@@ -143,7 +143,7 @@ public partial class Logic : ActiveComponent
 
             ironVeinsCount = Mathf.CeilToInt(width * height / 8192f * 2) / 2;
 
-            ironGenerator = new System.Random(seed + "IRON_VEINS_Q1".GetHashCode());
+            ironGenerator = new System.Random(seed + "IRON_VEINS_Q1".GetStableHashCode());
 
             startPoints.Shuffle(ironGenerator);
 
@@ -169,7 +169,7 @@ public partial class Logic : ActiveComponent
             ResourceData copperVein = StaticData.ResourcesSources.Find(gb => gb.Id == "COPPER_VEIN");
             startPoints.Clear();
 
-            ironGenerator = new System.Random(seed + "COPPER_SPAWNS".GetHashCode());
+            ironGenerator = new System.Random(seed + "COPPER_SPAWNS".GetStableHashCode());
 
             legalBioms.Clear();
             legalBioms.Add(LOCATION_NAMES.GROUND);
@@ -215,7 +215,7 @@ public partial class Logic : ActiveComponent
             startPoints.Clear();
 
             metalNoise = GenerateNoise(width, height, 3, "COPPER_Q1");
-            ironGenerator = new System.Random(seed + "COPPER_Q1".GetHashCode());
+            ironGenerator = new System.Random(seed + "COPPER_Q1".GetStableHashCode());
 
             legalBioms.Clear();
 
@@ -425,7 +425,7 @@ public partial class Logic : ActiveComponent
 
         void GenerateCatArchives()
         {
-            System.Random generatorForArchive = new System.Random(seed + "ARCHIVES".GetHashCode());
+            System.Random generatorForArchive = new System.Random(seed + "ARCHIVES".GetStableHashCode());
 
             if (!haveNonZeroTerritory)
             {
@@ -582,7 +582,7 @@ public partial class Logic : ActiveComponent
         {
             if (territories == null) return;
 
-            System.Random extraVeinsRandom = new System.Random(seed + "EXTRA_VEINS".GetHashCode());
+            System.Random extraVeinsRandom = new System.Random(seed + "EXTRA_VEINS".GetStableHashCode());
 
             List<Vector3Int> extraVeins = new List<Vector3Int>();
             List<Vector3Int> extraSurfaceVeins = new List<Vector3Int>();
@@ -883,7 +883,7 @@ public partial class Logic : ActiveComponent
 
         void GenerateGold()
         {
-            System.Random random = new System.Random(seed + "GOLD_VEINS".GetHashCode());
+            System.Random random = new System.Random(seed + "GOLD_VEINS".GetStableHashCode());
             int groundGoldVeinsCount = Mathf.RoundToInt(goldCount * (width * height / 65536f));
             ResourceData groundGoldVein = StaticData.ResourcesSources.Find(bub => bub.Id == "GROUND_GOLD_VEIN");
 
@@ -958,7 +958,7 @@ public partial class Logic : ActiveComponent
                 remainingGroundGoldVeins = CreateWaterGoldVeinsFromStartPoints(startPoints, waterVeinsCount, waterVein, true, "");
             }
 
-            System.Random random1 = new System.Random(seed + "UW_GOLD_VEINS".GetHashCode());
+            System.Random random1 = new System.Random(seed + "UW_GOLD_VEINS".GetStableHashCode());
 
             waterVeinsCount = Mathf.RoundToInt((2f * goldCount / 3f) * (width * height / 65536f));
             waterVein = StaticData.ResourcesSources.Find(bue => bue.Id == "WATER_GOLD_VEIN_Q2");
@@ -989,7 +989,7 @@ public partial class Logic : ActiveComponent
 
         void GenerateGems()
         {
-            System.Random random = new System.Random(seed + "GEMS".GetHashCode());
+            System.Random random = new System.Random(seed + "GEMS".GetStableHashCode());
 
             int gemVeinsCount = Mathf.RoundToInt(2 * goldCount * (width * height / 65536f));
             ResourceData gemVein = StaticData.ResourcesSources.Find(bum => bum.Id == "WATER_GEM_VEIN");
@@ -1045,7 +1045,7 @@ public partial class Logic : ActiveComponent
         void GeneratePlants()
         {
             startPoints.Clear();
-            System.Random random = new System.Random(seed + "COTTONS".GetHashCode());
+            System.Random random = new System.Random(seed + "COTTONS".GetStableHashCode());
             legalBioms.Add(LOCATION_NAMES.RICH_GROUND);
 
             for (int x = 0; x < width; x++)
@@ -1096,7 +1096,7 @@ public partial class Logic : ActiveComponent
                 }
             }
 
-            random = new System.Random(seed + "GRASS".GetHashCode());
+            random = new System.Random(seed + "GRASS".GetStableHashCode());
             SpawnResource(startPoints, grassCoverage, grassExpandChance, BUILDING_TYPES.GRASS_TREE, legalBioms, random, false, false);
 
             startPoints.Clear();
@@ -1114,14 +1114,14 @@ public partial class Logic : ActiveComponent
                 }
             }
 
-            random = new System.Random(seed + "GRASS".GetHashCode());
+            random = new System.Random(seed + "GRASS".GetStableHashCode());
             SpawnResource(startPoints, grassCoverage * 0.2f, grassExpandChance, BUILDING_TYPES.GRASS_TREE, legalBioms, random, false, false);
         }
 
         void GenerateConcrete()
         {
             startPoints.Clear();
-            System.Random random = new System.Random(seed + "CONCRETE".GetHashCode());
+            System.Random random = new System.Random(seed + "CONCRETE".GetStableHashCode());
             legalBioms.Clear();
             legalBioms.Add(LOCATION_NAMES.DESERT_GROUND);
 
@@ -1142,7 +1142,7 @@ public partial class Logic : ActiveComponent
         void GenerateWitheredTrees()
         {
             startPoints.Clear();
-            System.Random random = new System.Random(seed + "DEAD_TREES".GetHashCode());
+            System.Random random = new System.Random(seed + "DEAD_TREES".GetStableHashCode());
             legalBioms.Clear();
             legalBioms.Add(LOCATION_NAMES.DESERT_GROUND);
 
@@ -1163,7 +1163,7 @@ public partial class Logic : ActiveComponent
         void GenerateCactuses()
         {
             startPoints.Clear();
-            System.Random random = new System.Random(seed + "CACTUSES".GetHashCode());
+            System.Random random = new System.Random(seed + "CACTUSES".GetStableHashCode());
             legalBioms.Clear();
             legalBioms.Add(LOCATION_NAMES.DESERT_GROUND);
 
@@ -1202,7 +1202,7 @@ public partial class Logic : ActiveComponent
                 }
             }
 
-            System.Random icebergGenerator = new System.Random(seed + "ICEBERG".GetHashCode());
+            System.Random icebergGenerator = new System.Random(seed + "ICEBERG".GetStableHashCode());
 
             legalBioms.Clear();
             legalBioms.Add(LOCATION_NAMES.ARCTIC_OCEAN);
@@ -1288,7 +1288,7 @@ public partial class Logic : ActiveComponent
             legalBioms.Clear();
             legalBioms.Add(LOCATION_NAMES.GROUND);
 
-            System.Random forestGenerator = new System.Random(seed + "TREES".GetHashCode());
+            System.Random forestGenerator = new System.Random(seed + "TREES".GetStableHashCode());
 
             SpawnResource(startPoints, forestCoverage, forestExpandChance, BUILDING_TYPES.TREE, legalBioms, forestGenerator, false, true);
             startPoints.Clear();

@@ -145,7 +145,7 @@ public class LoadWindowController : WindowController
     private void TryOpenMiniMap(GameObject go, string key = "") {
         Minimap.transform.parent.gameObject.SetActive(true);
         Minimap.transform.parent.gameObject.transform.position = new Vector3(Minimap.gameObject.transform.position.x, go.transform.position.y, 0);
-        Minimap.sprite = Logic.LoadMiniMapSprite(key.GetHashCode().ToString() + ".png", false, false);
+        Minimap.sprite = Logic.LoadMiniMapSprite(key.GetStableHashCode().ToString() + ".png", false, false);
         if (Minimap.sprite == null) {
             Minimap.transform.parent.gameObject.SetActive(false);
         }

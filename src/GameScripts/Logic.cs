@@ -180,7 +180,7 @@ public partial class Logic : ActiveComponent
     /// </summary>
     public static float[,] GenerateNoise(int width, int height, int layersNumber = 3, string extraSeedKey = "HEIGHT", float scale = 1, float gaussianAdd = 0.5f)
     {
-        System.Random rnd = new System.Random(lastSeed + extraSeedKey.GetHashCode());
+        System.Random rnd = new System.Random(lastSeed + extraSeedKey.GetStableHashCode());
         float[,] res = new float[width, height];
 
         float maxV = 0;
@@ -610,7 +610,7 @@ public partial class Logic : ActiveComponent
         int signalModesScale = 1 + Mathf.RoundToInt(StaticData.Settings.MaxSliderValue) - int.Parse(args[36]);
         int signalModesThreshold = int.Parse(args[37]);
 
-        return GenerateBioms(width, height, type.GetHashCode(), depth / StaticData.Settings.MaxSliderValue, lengthWaves, 1 - heightVariationsCnt / StaticData.Settings.MaxSliderValue,
+        return GenerateBioms(width, height, type.GetStableHashCode(), depth / StaticData.Settings.MaxSliderValue, lengthWaves, 1 - heightVariationsCnt / StaticData.Settings.MaxSliderValue,
         (float)height1, (float)waveHeigth, heightVariationsHeight, wavesGradHeight / StaticData.Settings.MaxSliderValue, false,
         selectedLayersIndexes / StaticData.Settings.MaxSliderValue, StaticData.Settings.RiverSparseTilesMax - selectedLayersHeight,
         selectedLayersRiverLength / StaticData.Settings.MaxSliderValue, selectedLayersNoiseSum / StaticData.Settings.MaxSliderValue, selectedLayersMix / StaticData.Settings.MaxSliderValue,

@@ -157,7 +157,7 @@ public static class ClientDataController
     public static void SaveWaitingMinimaps()
     {
         foreach (Pair<string, Texture2D> minimap in WaitingMinimaps)
-            File.WriteAllBytes(Folder(ActiveComponent.Program.GetTempPath() + "Minimaps/") + minimap.First.GetHashCode() + ".png", minimap.Second.EncodeToPNG());
+            File.WriteAllBytes(Folder(ActiveComponent.Program.GetTempPath() + "Minimaps/") + minimap.First.GetStableHashCode() + ".png", minimap.Second.EncodeToPNG());
         WaitingMinimaps.Clear();
     }
 

@@ -121,7 +121,7 @@ public partial class Logic : ActiveComponent
             }
         }
 
-        var random = new System.Random(generateBuyoutKey.GetHashCode());
+        var random = new System.Random(generateBuyoutKey.GetStableHashCode());
         for (int k = 0; k <= maxId; k++)
         {
             isSolid[k] *= 0.8f;
@@ -150,7 +150,7 @@ public partial class Logic : ActiveComponent
         if (!string.IsNullOrEmpty(generateBuyoutKey))
         {
             List<TerritoryBuyTemplate> defaults = new List<TerritoryBuyTemplate>();
-            System.Random r = new System.Random("TERRITORIES".GetHashCode());
+            System.Random r = new System.Random("TERRITORIES".GetStableHashCode());
 
             List<TerritoryBuyTemplate> bTerriotires = new List<TerritoryBuyTemplate>();
             bTerriotires.Add(null);

@@ -49,7 +49,7 @@ public class TerritoryBuyTemplate
 		string mapKey = string.Empty;
 		if (ActiveComponent.Model != null && ActiveComponent.Model.CurrentData != null && ActiveComponent.Model.CurrentData.MapKey != null)
 			mapKey = ActiveComponent.Model.CurrentData.MapKey;
-		System.Random rand = new System.Random(mapKey.GetHashCode() + TerritoryId);
+		System.Random rand = new System.Random(mapKey.GetStableHashCode() + TerritoryId);
 
 		List<string> names = ChooseByTraits(TerritoryNameKey, traits);
 		if (names.Count > 0)

@@ -188,7 +188,7 @@ public class TerritoryBuyoutViewController : ActiveComponent
 
 
 
-		System.Random rand = new System.Random(Model.CurrentData.MapKey.GetHashCode() + CurTerritoryBuyoutId);
+		System.Random rand = new System.Random(Model.CurrentData.MapKey.GetStableHashCode() + CurTerritoryBuyoutId);
 		TerritoryBuyTemplate t_template = Model.CurrentData.TerriotoryTemplates[CurTerritoryBuyoutId];
 
 
@@ -233,7 +233,7 @@ public class TerritoryBuyoutViewController : ActiveComponent
 			DestroyImmediate(obj.gameObject);
 		}
 		resourcesBuy.Clear();
-		rand = new System.Random(Model.CurrentData.MapKey.GetHashCode() + CurTerritoryBuyoutId);
+		rand = new System.Random(Model.CurrentData.MapKey.GetStableHashCode() + CurTerritoryBuyoutId);
 		foreach (KeyValuePair<string, int> pair in t_template.Resources)
 		{
 			int cou = Mathf.RoundToInt(Model.CurrentData.TerriotoryValues[CurTerritoryBuyoutId] * pair.Value / 100f);
@@ -747,7 +747,7 @@ public class TerritoryBuyoutViewController : ActiveComponent
 		t_template.Obtained = true;
 
 		Model.CurrentData.FullMoney -= Mathf.RoundToInt(Model.CurrentData.TerriotoryValues[CurTerritoryBuyoutId] * t_template.MoneyCoef);
-		System.Random rand = new System.Random(Model.CurrentData.MapKey.GetHashCode() + CurTerritoryBuyoutId);
+		System.Random rand = new System.Random(Model.CurrentData.MapKey.GetStableHashCode() + CurTerritoryBuyoutId);
 		foreach (var res in t_template.Resources)
 		{
 			int cou = Mathf.RoundToInt(Model.CurrentData.TerriotoryValues[CurTerritoryBuyoutId] * res.Value / 100f);

@@ -18,7 +18,7 @@ public partial class Logic : ActiveComponent
     /// </summary>
     public static Pair<int[,], List<Vector2>> GenerateTerritories(List<string[,]> map, List<string[,]> prefixConvert, float territoriesNumScaling = 1f, int startingAreaCostReduction = 4)
     {
-        System.Random rnd = new System.Random("TERRITORY".GetHashCode());
+        System.Random rnd = new System.Random("TERRITORY".GetStableHashCode());
 
         List<Vector2Int> points = new List<Vector2Int>();
         int width = map[0].GetLength(0);
@@ -163,7 +163,7 @@ public partial class Logic : ActiveComponent
         int width = Biomes[0].GetLength(0);
         int height = Biomes[0].GetLength(1);
 
-        System.Random rnd = new System.Random(seed + "SHALLOW_WATER_AROUND".GetHashCode());
+        System.Random rnd = new System.Random(seed + "SHALLOW_WATER_AROUND".GetStableHashCode());
 
         foreach (var tradePort in tradingPlaces)
         {
@@ -292,7 +292,7 @@ public partial class Logic : ActiveComponent
                 CheckPoint(new Vector3Int(i, width - portSize, 0), resources, canSpawnDefaultTier);
             }
         }
-        System.Random rand = new  System.Random("TRADE_PORTS".GetHashCode());
+        System.Random rand = new  System.Random("TRADE_PORTS".GetStableHashCode());
         possiblePortPoints.Shuffle(rand);
         List<Vector3Int> savedPoints = new List<Vector3Int>();
         int minimalDistance = 10;
@@ -387,7 +387,7 @@ public partial class Logic : ActiveComponent
         int[,] terriotries = null,
         List<int> territoriesTiers = null, int seed = -1, bool campaign = false, List<Vector2> extraPoints = null)
     {
-        System.Random rnd = new System.Random(seed + "RUIN".GetHashCode());
+        System.Random rnd = new System.Random(seed + "RUIN".GetStableHashCode());
         int width = map[0].GetLength(0);
         int height = map[1].GetLength(0);
         int ruinsCou = width / 5;

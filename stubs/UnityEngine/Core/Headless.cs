@@ -335,6 +335,7 @@ namespace UnityEngine
             LastException = null;
             OpenedUrls.Clear();
             Time.ResetClock();
+            Random.InitState(0);
             Input.ResetState();
             Resources.ClearCache();
             Application.ForgetDataFolder();

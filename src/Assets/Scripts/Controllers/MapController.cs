@@ -470,7 +470,7 @@ public partial class MapController : ActiveComponent
             }
 
 
-            var random = new System.Random(Model.CurrentData.MapKey.GetHashCode() + curTid);
+            var random = new System.Random(Model.CurrentData.MapKey.GetStableHashCode() + curTid);
 
             if (Mathf.RoundToInt(Model.CurrentData.TerriotoryValues[curTid] * t.MoneyCoef) > Model.CurrentData.FullMoney)
             {

@@ -5,11 +5,9 @@ using UnityEngine;
 
 public static class UnityTypeExtensions
 {
-    static readonly System.Random random = new System.Random();
-
     public static void Shuffle<T>(this IList<T> list)
     {
-        Shuffle(list, random);
+        Shuffle(list, new System.Random(UnityEngine.Random.Range(0, int.MaxValue)));
     }
 
     public static void Shuffle<T>(this IList<T> list, System.Random rng)
@@ -44,6 +42,18 @@ public static class UnityTypeExtensions
     public static T Clone<T>(this T obj)
     {
         return Logic.Clone<T>(obj);
+    }
+
+    // A hash that is the same in every run, so that a map key always makes the same world (string.GetHashCode changes per process).
+    public static int GetStableHashCode(this string s)
+    {
+        unchecked
+        {
+            uint hash = 2166136261;
+            foreach (char c in s)
+                hash = (hash ^ c) * 16777619;
+            return (int)hash;
+        }
     }
 
     public static bool IsEmpty(this string s)

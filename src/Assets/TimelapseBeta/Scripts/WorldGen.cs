@@ -233,7 +233,7 @@ public partial class Logic : ActiveComponent
 
         int islandSize = 16;
         int islandSize2 = islandSize * islandSize;
-        System.Random islandsRng = new System.Random(seed + "ISLANDS".GetHashCode());
+        System.Random islandsRng = new System.Random(seed + "ISLANDS".GetStableHashCode());
         int islandsCount = (width / 64) * 3;
         List<Vector3Int> islands = new List<Vector3Int>();
         int islandsCounter = 0;
@@ -364,7 +364,7 @@ public partial class Logic : ActiveComponent
 
                 bool[,] mountainsVisited = new bool[width, height];
                 bool[,] mountainsVisiting = new bool[width, height];
-                var mp = new System.Random("IMPASSABLE".GetHashCode() + seed);
+                var mp = new System.Random("IMPASSABLE".GetStableHashCode() + seed);
                 for (int x = 0; x < width; x++)
                 {
                     for (int y = 0; y < height; y++)
@@ -566,8 +566,8 @@ public partial class Logic : ActiveComponent
 
         if (generateRivers && reliefFlag | waterFlag | richFlag | newResourcesFlag)
         {
-            System.Random riversRng = new System.Random("RIVER".GetHashCode() + seed);
-            System.Random riversExtraRng = new System.Random("RIVER_EXTRA".GetHashCode() + seed);
+            System.Random riversRng = new System.Random("RIVER".GetStableHashCode() + seed);
+            System.Random riversExtraRng = new System.Random("RIVER_EXTRA".GetStableHashCode() + seed);
             List<Vector3Int> possibleEmptyGroundGoodRiverOrigin = new List<Vector3Int>();
             for (int x = basicHorizonLimitation; x < width - basicHorizonLimitation; x++)
             {
@@ -721,7 +721,7 @@ public partial class Logic : ActiveComponent
 
         if (generateLakes && reliefFlag | waterFlag | richFlag | newResourcesFlag)
         {
-            System.Random lakeRng = new System.Random("LAKES".GetHashCode() + seed);
+            System.Random lakeRng = new System.Random("LAKES".GetStableHashCode() + seed);
 
             List<Vector3Int> possibleLakePositions = new List<Vector3Int>();
             for (int x = 0; x < width; x++)
@@ -827,7 +827,7 @@ public partial class Logic : ActiveComponent
                 }
             }
         }
-        var rp = new System.Random("WOOD_OCEAN".GetHashCode() + seed);
+        var rp = new System.Random("WOOD_OCEAN".GetStableHashCode() + seed);
         for (int x = 0; x < width; x++)
         {
             for (int y = 0; y < height; y++)
@@ -1222,8 +1222,8 @@ public partial class Logic : ActiveComponent
         {
             //rivers
             bool[,] lockedByLava = new bool[width, height];
-            System.Random lavaRiversRng = new System.Random("LAVA".GetHashCode() + seed);
-            System.Random lavaRiversExtraRng = new System.Random("LAVA_EXTRA".GetHashCode() + seed);
+            System.Random lavaRiversRng = new System.Random("LAVA".GetStableHashCode() + seed);
+            System.Random lavaRiversExtraRng = new System.Random("LAVA_EXTRA".GetStableHashCode() + seed);
             List<Vector3Int> possibleEmptyGroundGoodLavaRiverOrigin = new List<Vector3Int>();
             for (int x = 0; x < width; x++)
             {
@@ -1352,7 +1352,7 @@ public partial class Logic : ActiveComponent
 
         if (generateHills)
         {
-            System.Random rnd = new System.Random("LAVA_LAKES".GetHashCode() + seed);
+            System.Random rnd = new System.Random("LAVA_LAKES".GetStableHashCode() + seed);
 
             List<Vector3Int> possibleLakePositions = new List<Vector3Int>();
             for (int x = 0; x < width; x++)

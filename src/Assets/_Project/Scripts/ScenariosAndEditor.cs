@@ -211,7 +211,7 @@ public class ScenariosAndEditor : WindowController
             var hover = btn.gameObject.GetComponent<HoverHelper>();
             string key = split[split.Length - 1];
             hover.Enter.AddListener(()=> {
-                var res = Logic.LoadMiniMapSprite(key.GetHashCode()+".png", true);
+                var res = Logic.LoadMiniMapSprite(key.GetStableHashCode()+".png", true);
                 if(res!=null)
                 {
                     Map.sprite = res;

@@ -260,7 +260,7 @@ public class MapLayer
              ActiveComponent.Model.CurrentData.Bioms[pos.z][pos.x, pos.y] ,
              "_0_" + pos.x+ "_"+ pos.y + " "+ pos.z,
             };
-            CreateCorners(ActiveComponent.Model.CurrentData.Bioms[pos.z][pos.x, pos.y], sourcePos, pos, new System.Random(string.Concat(primaryBioms).GetHashCode()));
+            CreateCorners(ActiveComponent.Model.CurrentData.Bioms[pos.z][pos.x, pos.y], sourcePos, pos, new System.Random(string.Concat(primaryBioms).GetStableHashCode()));
         }
 
         // Spawn map borders.
@@ -274,7 +274,7 @@ public class MapLayer
              ActiveComponent.Model.CurrentData.Bioms[pos.z][pos.x, pos.y] ,
              "_0_" + pos.x+ "_"+ pos.y + " "+ pos.z,
             };
-                SpawnBorders(sourcePos, pos, new System.Random(string.Concat(primaryBioms).GetHashCode()));
+                SpawnBorders(sourcePos, pos, new System.Random(string.Concat(primaryBioms).GetStableHashCode()));
             }
         }
     }
@@ -1765,7 +1765,7 @@ public class MapLayer
                         if (RightMapBorderCreated[yy] == null)
                         {
                             int bigPosY = (yy / depthOcean) * depthOcean;
-                            System.Random tileRand = new System.Random(("OUT_BORDERS").GetHashCode() + yy + bigPosY);
+                            System.Random tileRand = new System.Random(("OUT_BORDERS").GetStableHashCode() + yy + bigPosY);
 
                             if (bigPosY == 0)
                             {
@@ -1843,7 +1843,7 @@ public class MapLayer
                         if (LeftMapBorderCreated[yy] == null)
                         {
                             int bigPosY = ((yy) / depthOcean) * depthOcean;
-                            System.Random tileRand = new System.Random(("OUT_BORDERS").GetHashCode() + yy + bigPosY);
+                            System.Random tileRand = new System.Random(("OUT_BORDERS").GetStableHashCode() + yy + bigPosY);
                             if (bigPosY == 0)
                             {
                                 var ttc = GameObject.Instantiate(outOfBorderProt, Vector3.zero, Quaternion.identity, tile.transform);
@@ -1920,7 +1920,7 @@ public class MapLayer
                         if (BotMapBorderCreated[xx] == null)
                         {
                             int bigPosX = ((xx) / depthOcean) * depthOcean;
-                            System.Random tileRand = new System.Random(("OUT_BORDERS").GetHashCode() + xx + bigPosX);
+                            System.Random tileRand = new System.Random(("OUT_BORDERS").GetStableHashCode() + xx + bigPosX);
                             var borderTile = GameObject.Instantiate(outOfBorderProt, Vector3.zero, Quaternion.identity, tile.transform);
                             var borderCord = new Vector3(bigPosX + depthOcean / 2.0f - 0.5f, -depthOcean / 2.0f - 0.5f, 0);
                             borderTile.transform.position = borderCord;
@@ -1956,7 +1956,7 @@ public class MapLayer
                             var borderTile = GameObject.Instantiate(outOfBorderProt, Vector3.zero, Quaternion.identity, tile.transform);
                             var borderCord = new Vector3(bigPosX + depthOcean / 2.0f - 0.5f, ActiveComponent.Model.CurrentData.MapHeight + depthOcean / 2.0f - 0.5f, 0);
                             borderTile.transform.position = borderCord;
-                            System.Random tileRand = new System.Random(("OUT_BORDERS").GetHashCode() + xx + bigPosX);
+                            System.Random tileRand = new System.Random(("OUT_BORDERS").GetStableHashCode() + xx + bigPosX);
                             var spr = Logic.GetGroundSprite("OUT_BORDER_3", 0, depthOcean, tileRand, false);
                             borderTile.transform.Find("Fog").GetComponent<SpriteRenderer>().sprite = spr;
                             borderTile.transform.SetParent(tile.transform);

@@ -1041,7 +1041,7 @@ public class ObjectivesViewController : ActiveComponent
 					else
 						TerritoryName.text = names[curBuy.TerritoryNameId % names.Length];
 
-					System.Random diff = new System.Random(Model.CurrentData.MapKey.GetHashCode() + id);
+					System.Random diff = new System.Random(Model.CurrentData.MapKey.GetStableHashCode() + id);
 					ItemPrototype.gameObject.SetActive(false);
 					for (int i = resourcesBuy.Count; i < curBuy.Resources.Count; i++)
 					{
