@@ -59,6 +59,8 @@ namespace Host
             else if (scene.name == "GAME")
             {
                 GameObject.Find("FadeImage").AddComponent<Fade>();
+                // The view settings the Controller finds by type (hovered buildings are tinted with the highlight colour).
+                GameObject.Find("ViewSettings").AddComponent<ViewSettings>().HighlightColor = new Color(0.7f, 0.9f, 1f);
                 // The comics view shows six slide images and a big slide; the text slides sit on the view itself.
                 for (int i = 0; i < 6; i++) Built("UI/Comics/Slides", i.ToString()).AddComponent<Image>();
                 Built("UI/Comics", "BigSlide").AddComponent<Image>();
@@ -99,10 +101,25 @@ namespace Host
             }
         }
 
+        /// <summary>Finds a scene object by path; "Name[N]" picks the N-th (from 0) child of that name, for lists of clones.</summary>
         static GameObject Find(string path)
         {
-            GameObject go = GameObject.Find(path);
-            if (go == null) throw new InvalidOperationException("no object at " + path);
+            GameObject go = null;
+            foreach (string part in path.Split('/'))
+            {
+                int open = part.LastIndexOf('[');
+                if (open < 0 || !part.EndsWith("]"))
+                {
+                    go = go == null ? GameObject.Find(part) : go.transform.Find(part)?.gameObject;
+                }
+                else
+                {
+                    string name = part.Substring(0, open);
+                    int index = int.Parse(part.Substring(open + 1, part.Length - open - 2));
+                    go = go.transform.Cast<Transform>().Where(t => t.name == name).ElementAtOrDefault(index)?.gameObject;
+                }
+                if (go == null) throw new InvalidOperationException("no object at " + path);
+            }
             return go;
         }
 

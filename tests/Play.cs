@@ -5,9 +5,21 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// Plays a host script from the start of the game, with the player's files in a folder of its own.
-public static class Play
+// Plays host scripts from the start of the game, with the player's files in a folder of its own.
+public class Play
 {
+    public const string NewCampaign = "frames 5\nclick MainMenu/MenuBtnsContainer/NewCampaignBtn\nclick MainMenu/DifficultyWindow/NormalStart\nframes 400\nclick UI/Comics/Ok\nframes 60\n";
+
+    readonly StringWriter output = new StringWriter();
+    readonly GameHost host;
+
+    public Play(string home = null)
+    {
+        Environment.SetEnvironmentVariable("HOME", home ?? NewHome());
+        host = new GameHost(output);
+        host.Start();
+    }
+
     public static string NewHome()
     {
         string home = Path.Combine(Path.GetTempPath(), "catfactory-tests", Guid.NewGuid().ToString("N"));
@@ -15,14 +27,18 @@ public static class Play
         return home;
     }
 
+    // Plays more of the script in this game; returns what the host printed for it.
+    public string Do(string script)
+    {
+        int start = output.GetStringBuilder().Length;
+        bool ok = host.Run(script.Split('\n'));
+        string printed = output.ToString().Substring(start).Replace("\r", "");
+        Assert.True(ok, printed);
+        return printed;
+    }
+
     public static string Run(string script, string home = null)
     {
-        Environment.SetEnvironmentVariable("HOME", home ?? NewHome());
-        var output = new StringWriter();
-        var host = new GameHost(output);
-        host.Start();
-        bool ok = host.Run(script.Split('\n'));
-        Assert.True(ok, output.ToString());
-        return output.ToString();
+        return new Play(home).Do(script);
     }
 }

@@ -1,0 +1,91 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+public class SessionTests
+{
+    const string SaveList = "\"MainMenu/WindowsContainer/LoadGameWindow/Background/Scroll View/Viewport/Content";
+
+    static string SaveAs(string name)
+    {
+        return "key Escape\nkey Escape\nclick UI/Settings/Settings/Buttons/SaveButton\n" +
+               "type UI/Settings/Settings/SaveGameContainer/EnterName/Panel/SaveNameInput " + name + "\n" +
+               "click UI/Settings/Settings/SaveGameContainer/EnterName/Panel/SaveBtn\nframes 10\n";
+    }
+
+    const string ExitToMenu = "click UI/Settings/Settings/Buttons/ExitButton\nframes 300\n";
+
+    [Fact]
+    public void NewCampaignPlaysTheStartComicThenTicks()
+    {
+        var play = new Play();
+        string comic = play.Do("frames 5\nclick MainMenu/MenuBtnsContainer/NewCampaignBtn\nclick MainMenu/DifficultyWindow/NormalStart\nframes 400\nprint UI/Comics");
+        int tick = ActiveComponent.Model.CurrentData.Tick;
+        float day = ActiveComponent.Model.CurrentData.DayTime;
+
+        play.Do("click UI/Comics/Ok\nframes 300");
+
+        Assert.Contains("UI/Comics/BigSlide: (0)", comic);
+        Assert.Equal(0, tick);
+        Assert.True(ActiveComponent.Model.CurrentData.Tick >= 8);
+        Assert.NotEqual(day, ActiveComponent.Model.CurrentData.DayTime);
+        Assert.Equal("COLLECT_WOOD", ActiveComponent.Model.CurrentData.CurrentObjective.Id);
+        Assert.Equal(new Vector3Int(128, 128, 0), ActiveComponent.Model.CurrentData.PlayerCell);
+    }
+
+    [Fact]
+    public void FastStartConnectsThePriceModelToTheSmartShop()
+    {
+        Play.Run("frames 5\nclick MainMenu/MenuBtnsContainer/NewCampaignBtn\nclick MainMenu/DifficultyWindow/FastStart\nframes 400\nclick UI/Comics/Ok\nframes 60");
+
+        var shop = (Shop)ActiveComponent.Model.CurrentData.BuildingsDict["SHOP_T2"].Single();
+        var model = (MLModel)ActiveComponent.Model.CurrentData.BuildingsDict["LR_PRICE"].Single();
+        Assert.True(ActiveComponent.Model.CurrentData.FastFeaturesStart);
+        Assert.Equal(model.ModelId, shop.ConnectedML);
+        Assert.False(shop.NormalPricingMode);
+    }
+
+    [Fact]
+    public void ContinueLoadsTheLastSaveWithItsBuildings()
+    {
+        var play = new Play();
+        play.Do(Play.NewCampaign);
+        var shop = ActiveComponent.Controller.MapController.Build(new Vector3Int(124, 130, 0), 1, Logic.GetCraftableObject("SHOP_T2"), true);
+        ActiveComponent.Model.CurrentData.Money = 77;
+        play.Do("frames 30\n" + SaveAs("first") + ExitToMenu);
+
+        string menu = play.Do("print MainMenu/MenuBtnsContainer/ContinueBtn\nclick MainMenu/MenuBtnsContainer/ContinueBtn\nframes 400");
+
+        Assert.Contains("ContinueBtn: (ButtonGreen)", menu);
+        Building loaded = ActiveComponent.Model.CurrentData.BuildingsDict["SHOP_T2"].Single();
+        Assert.Equal(shop.Coordinate, loaded.Coordinate);
+        Assert.Same(loaded, Map.MapLayers[0].Buildings[124, 130]);
+        Assert.Equal(77, ActiveComponent.Model.CurrentData.Money);
+    }
+
+    [Fact]
+    public void SavesAreListedDeletedAndDeletedAllOnlyWithTheWord()
+    {
+        var play = new Play();
+        play.Do(Play.NewCampaign + SaveAs("first") + "frames 40\n" + SaveAs("second") + ExitToMenu);
+        string list = play.Do("click MainMenu/MenuBtnsContainer/LoadGameBtn\nprint " + SaveList + "\"");
+
+        string afterDelete = play.Do("click " + SaveList + "/SavePrototype(Clone)[0]/Remove\"\n" +
+                                     "click MainMenu/WindowsContainer/LoadGameWindow/RemoveSave/Panel/ConfirmBtn\nprint " + SaveList + "\"");
+        play.Do("click MainMenu/WindowsContainer/LoadGameWindow/DeleteAll\n" +
+                "type MainMenu/WindowsContainer/LoadGameWindow/DeleteAllWindow/Panel/Panel/ConfirmInput delete all\nframes 2");
+        bool deleteOfferedForWrongWord = GameObject.Find("MainMenu/WindowsContainer/LoadGameWindow/DeleteAllWindow/Panel/Panel/Delete").activeSelf;
+        play.Do("type MainMenu/WindowsContainer/LoadGameWindow/DeleteAllWindow/Panel/Panel/ConfirmInput delete\nframes 2\n" +
+                "click MainMenu/WindowsContainer/LoadGameWindow/DeleteAllWindow/Panel/Panel/Delete\nframes 2");
+
+        Assert.Equal(new[] { "second", "first" }, Names(list));
+        Assert.Equal(new[] { "first" }, Names(afterDelete));
+        Assert.False(deleteOfferedForWrongWord);
+        Assert.Equal(0, ClientDataController.GetGameSavesCount());
+    }
+
+    static string[] Names(string printed)
+    {
+        return printed.Split('\n').Where(l => l.Contains("/Name: ")).Select(l => l.Substring(l.IndexOf("/Name: ") + 7)).ToArray();
+    }
+}
