@@ -49,6 +49,10 @@ namespace Host
                 GameObject.Find("MainMenu/WindowsContainer/MapGeneration").AddComponent<MapGenerationWindow>();
                 GameObject.Find("MainMenu/WindowsContainer/TutorialsWindow").AddComponent<TutorialWindow>();
                 GameObject.Find("MainMenu/CreditsWindow").AddComponent<CreditsWindow>();
+                // The editor's map width runs from a ruin's size up to the largest map.
+                Slider width = GameObject.Find("MainMenu/WindowsContainer/ScenariosAndEditor/Panel/MapSizeSetting/MapWidthSlider").AddComponent<Slider>();
+                width.minValue = 10f;
+                width.maxValue = 512f;
                 BuildKeySlots("MainMenu/WindowsContainer/SettingsWindow/Controls/ControlsPanel");
                 GameObject.Find("Cursor").AddComponent<CursorSizeViewController>();
                 GameObject tools = GameObject.Find("OperatorTools");
@@ -64,6 +68,8 @@ namespace Host
                 // The comics view shows six slide images and a big slide; the text slides sit on the view itself.
                 for (int i = 0; i < 6; i++) Built("UI/Comics/Slides", i.ToString()).AddComponent<Image>();
                 Built("UI/Comics", "BigSlide").AddComponent<Image>();
+                // The tool bar spans the width of the screen, as the scene lays it out.
+                ((RectTransform)GameObject.Find("Tools/Panel").transform).sizeDelta = new Vector2(1920f, 100f);
                 // Confirmations that the scene holds hidden until the code shows them.
                 GameObject.Find("UI/Research/Hostel/DismissRemoveContainer").SetActive(false);
             }

@@ -6,9 +6,12 @@ public class SessionTests
 {
     const string SaveList = "\"MainMenu/WindowsContainer/LoadGameWindow/Background/Scroll View/Viewport/Content";
 
+    // Esc closes what is on top: the message a new campaign opens with, or the menu after a save.
+    const string CloseTop = "key Escape\n";
+
     static string SaveAs(string name)
     {
-        return "key Escape\nkey Escape\nclick UI/Settings/Settings/Buttons/SaveButton\n" +
+        return "key Escape\nclick UI/Settings/Settings/Buttons/SaveButton\n" +
                "type UI/Settings/Settings/SaveGameContainer/EnterName/Panel/SaveNameInput " + name + "\n" +
                "click UI/Settings/Settings/SaveGameContainer/EnterName/Panel/SaveBtn\nframes 10\n";
     }
@@ -52,7 +55,7 @@ public class SessionTests
         play.Do(Play.NewCampaign);
         var shop = ActiveComponent.Controller.MapController.Build(new Vector3Int(124, 130, 0), 1, Logic.GetCraftableObject("SHOP_T2"), true);
         ActiveComponent.Model.CurrentData.Money = 77;
-        play.Do("frames 30\n" + SaveAs("first") + ExitToMenu);
+        play.Do("frames 30\n" + CloseTop + SaveAs("first") + ExitToMenu);
 
         string menu = play.Do("print MainMenu/MenuBtnsContainer/ContinueBtn\nclick MainMenu/MenuBtnsContainer/ContinueBtn\nframes 400");
 
@@ -67,7 +70,7 @@ public class SessionTests
     public void SavesAreListedDeletedAndDeletedAllOnlyWithTheWord()
     {
         var play = new Play();
-        play.Do(Play.NewCampaign + SaveAs("first") + "frames 40\n" + SaveAs("second") + ExitToMenu);
+        play.Do(Play.NewCampaign + CloseTop + SaveAs("first") + "frames 40\n" + CloseTop + SaveAs("second") + ExitToMenu);
         string list = play.Do("click MainMenu/MenuBtnsContainer/LoadGameBtn\nprint " + SaveList + "\"");
 
         string afterDelete = play.Do("click " + SaveList + "/SavePrototype(Clone)[0]/Remove\"\n" +
@@ -81,6 +84,59 @@ public class SessionTests
         Assert.Equal(new[] { "second", "first" }, Names(list));
         Assert.Equal(new[] { "first" }, Names(afterDelete));
         Assert.False(deleteOfferedForWrongWord);
+        Assert.Equal(0, ClientDataController.GetGameSavesCount());
+    }
+
+    [Fact]
+    public void TutorialLoadsItsMapInTutorialModeWithoutAutosaves()
+    {
+        var play = new Play();
+        string list = play.Do("frames 5\nclick MainMenu/MenuBtnsContainer/TutorialBtn\nprint MainMenu/WindowsContainer/TutorialsWindow/Panel/Viewport/Content");
+        ActiveComponent.Model.GlobalData.AutoSaveDelay = 1;
+        play.Do("click MainMenu/WindowsContainer/TutorialsWindow/Panel/Viewport/Content/TutorialPrototype(Clone)[1]\nframes 400");
+
+        Assert.Contains("TutorialPrototype(Clone)/Title: Price models", list);
+        Assert.True(ActiveComponent.Model.IsTutorial);
+        Assert.Single(ActiveComponent.Model.CurrentData.BuildingsDict["LR_PRICE"]);
+        Assert.True(ActiveComponent.Model.CurrentData.Tick > 5);
+        Assert.Equal(0, ClientDataController.GetGameSavesCount());
+    }
+
+    [Fact]
+    public void FreePlayStartsOnTheMapOfTheChosenSizeAndRefusesSizesOutOfRange()
+    {
+        const string window = "MainMenu/WindowsContainer/MapGeneration/";
+        var play = new Play();
+        string warning = play.Do("frames 5\nclick MainMenu/MenuBtnsContainer/FreePlayBtn\ntype " + window + "Panel/WidthField 5000\nprint " + window + "Panel/Warning");
+        play.Do("type " + window + "Panel/HeightField 96\nclick " + window + "Panel/StartBtn\n" +
+                "click " + window + "MapStart/Panel/ConfirmBtn\nframes 400");
+
+        Assert.Contains("out of range", warning);
+        Assert.Equal("FREEPLAY", ActiveComponent.Model.CurrentData.GameType);
+        Assert.Equal(96, ActiveComponent.Model.CurrentData.MapWidth);
+        Assert.Equal(96, ActiveComponent.Model.CurrentData.MapHeight);
+        Assert.Equal(new Vector3Int(48, 48, 0), ActiveComponent.Model.CurrentData.PlayerCell);
+        Assert.True(ActiveComponent.Model.CurrentData.Tick > 5);
+    }
+
+    [Fact]
+    public void EditorSavesAScenarioThatPlaysWithItsCoinsAndCats()
+    {
+        const string window = "MainMenu/WindowsContainer/ScenariosAndEditor/Panel/";
+        var play = new Play();
+        play.Do("frames 5\nclick MainMenu/MenuBtnsContainer/ScenariosAndEditorBtn\nclick \"" + window + "Scroll View/Viewport/Content/NewScenario\"\n" +
+                "type " + window + "MapSizeSetting/WidthField 64\nclick " + window + "StartNewBtn\nframes 400\n" +
+                "click ScenarioSettings/Other/OtherBtn\ntype ScenarioSettings/Other/Coins/CoinsQuantity 500\n" +
+                "click ScenarioSettings/Cats/CatsBtn\nclick ScenarioSettings/Cats/CatPrototype(Clone)[0]/CatActivate\n" + SaveAs("island") + ExitToMenu);
+        string list = play.Do("click MainMenu/MenuBtnsContainer/ScenariosAndEditorBtn\nprint \"" + window + "Scroll View/Viewport/Content\"\n" +
+                              "click \"" + window + "Scroll View/Viewport/Content/SavePrototype(Clone)\"\nclick " + window + "StartScenarioBtn\nframes 400");
+
+        Assert.Equal(new[] { "island" }, Names(list));
+        Assert.Equal("SCENARIO", ActiveComponent.Model.CurrentData.GameType);
+        Assert.Equal(64, ActiveComponent.Model.CurrentData.MapWidth);
+        Assert.Equal(500, ActiveComponent.Model.CurrentData.Money);
+        Assert.Equal(new[] { ActiveComponent.StaticData.BaseCatTypes[0].Id }, ActiveComponent.Model.CurrentData.AllowedCatsInScenario);
+        Assert.True(ActiveComponent.Model.CurrentData.Tick > 5);
         Assert.Equal(0, ClientDataController.GetGameSavesCount());
     }
 

@@ -78,7 +78,9 @@ public static class ClientDataController
         string title = !string.IsNullOrEmpty(reserveName) ? reserveName : Localization.TextResources.GetString(isBackup ? "EXIT_SAVE" : "AUTOSAVE");
         string fileName = string.Join("_", ActiveComponent.Program.GetVersionString(), DateTime.Now.ToString("yyyy.MM.dd HH,mm,ss"), kind, data.GameType,
             EncodeName(data.FactoryName), sessionId, EncodeName(title));
-        string folder = Folder(isRestore ? RuinsPath : SavesPath);
+        // What the editor saves is a scenario: it is listed, played and edited from the scenarios window.
+        bool scenario = data.GameType == "EDITOR" && !isRestore;
+        string folder = Folder(isRestore ? RuinsPath : scenario ? ActiveComponent.Program.GetScenariosPath() : SavesPath);
         if (isRestore)
             fileName = reserveName;
 
@@ -106,11 +108,14 @@ public static class ClientDataController
                     previous.RemoveAt(0);
                 }
             }
-            global.LastSaveFileName = fileName;
+            if (!scenario)
+                global.LastSaveFileName = fileName;
             if (mapAndControls != null)
             {
                 Texture2D minimap = mapAndControls.GetFullMap();
-                if (minimap != null)
+                if (minimap != null && scenario)
+                    File.WriteAllBytes(Folder(folder + "Minimaps/") + fileName.GetStableHashCode() + ".png", minimap.EncodeToPNG());
+                else if (minimap != null)
                     WaitingMinimaps.Add(new Pair<string, Texture2D>(fileName, minimap));
             }
         }

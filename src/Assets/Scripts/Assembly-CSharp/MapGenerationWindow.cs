@@ -211,8 +211,9 @@ public class MapGenerationWindow : WindowController
             return;
         }
         warningText.text = string.Empty;
-        keyParts[part] = size.ToString();
-        RedrawKeyField();
+        // Maps are square: the generators, ruins and minimap take one size for both sides.
+        keyParts[1] = keyParts[2] = size.ToString();
+        RedrawFields(true);
     }
 
     private void RedrawKeyField()

@@ -8,10 +8,12 @@ namespace Unity.Components.Events
     {
         public WeakReference Method;
         public WeakReference Object;
+        // The runtime may collect a MethodInfo that nothing holds (Unity's Mono keeps it), so the handler holds it.
+        MethodInfo method;
 
         public WeakHandler(Action a)
         {
-            Method = new WeakReference(a.Method);
+            Method = new WeakReference(method = a.Method);
             Object = new WeakReference(a.Target);
         }
     }
@@ -20,10 +22,11 @@ namespace Unity.Components.Events
     {
         public WeakReference Method;
         public WeakReference Object;
+        MethodInfo method;
 
         public WeakHandler(Action<T> a)
         {
-            Method = new WeakReference(a.Method);
+            Method = new WeakReference(method = a.Method);
             Object = new WeakReference(a.Target);
         }
     }
@@ -32,10 +35,11 @@ namespace Unity.Components.Events
     {
         public WeakReference Method;
         public WeakReference Object;
+        MethodInfo method;
 
         public WeakHandler(Action<T1, T2> a)
         {
-            Method = new WeakReference(a.Method);
+            Method = new WeakReference(method = a.Method);
             Object = new WeakReference(a.Target);
         }
     }
