@@ -1,0 +1,161 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+public class ShellTests
+{
+    // The price-model tutorial: a small map that is loaded at once, with the tutorial done.
+    const string Tutorial = "frames 5\nclick MainMenu/MenuBtnsContainer/TutorialBtn\n" +
+                            "click MainMenu/WindowsContainer/TutorialsWindow/Panel/Viewport/Content/TutorialPrototype(Clone)[1]\nframes 400\n";
+
+    const string SmallFreePlay = "frames 5\nclick MainMenu/MenuBtnsContainer/FreePlayBtn\ntype MainMenu/WindowsContainer/MapGeneration/Panel/WidthField 64\n" +
+                                 "click MainMenu/WindowsContainer/MapGeneration/Panel/StartBtn\nclick MainMenu/WindowsContainer/MapGeneration/MapStart/Panel/ConfirmBtn\nframes 400\n";
+
+    const string Menu = "UI/Settings/Settings/";
+
+    static Data Data
+    {
+        get { return ActiveComponent.Model.CurrentData; }
+    }
+
+    [Fact]
+    public void SpacePausesTheSimulationAndF9HidesTheInterface()
+    {
+        var play = new Play();
+        play.Do(Tutorial + "key Space\nframes 2");
+        int pausedAt = Data.Tick;
+        play.Do("frames 60");
+        int stillAt = Data.Tick;
+        play.Do("key Space\nframes 60\nkey F9");
+
+        Assert.Equal(pausedAt, stillAt);
+        Assert.True(Data.Tick > stillAt);
+        Assert.False(ActiveComponent.Controller.ToolsView.gameObject.activeSelf);
+        play.Do("key F9");
+        Assert.True(ActiveComponent.Controller.ToolsView.gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void PauseWaitsUntilTheCampaignTutorialIsDone()
+    {
+        var play = new Play();
+        play.Do(Play.NewCampaign + "key Space\nframes 2");
+
+        Assert.False(ActiveComponent.Model.Paused);
+        Assert.Contains(Data.Events, e => e is PauseNotAvialable);
+    }
+
+    [Fact]
+    public void TheCharacterWalksRunsAndTheCameraFollows()
+    {
+        var play = new Play();
+        play.Do(Tutorial);
+        Vector3Int start = Data.PlayerCell;
+        play.Do("key D down\nframes 60\nkey D up");
+        int walked = Data.PlayerCell.x - start.x;
+        play.Do("key LeftShift down\nkey D down\nframes 60\nkey D up\nkey LeftShift up\nframes 10");
+        int ran = Data.PlayerCell.x - start.x - walked;
+
+        Assert.True(walked > 0, "walked " + walked);
+        Assert.True(ran > walked, "walked " + walked + ", ran " + ran);
+        Vector3 camera = Camera.main.transform.position;
+        Assert.True(Vector2.Distance(new Vector2(camera.x, camera.y), ActiveComponent.Controller.Player.transform.position) < 2f);
+    }
+
+    [Fact]
+    public void MapControlKeysSwitchGridAirshipsAndMapSize()
+    {
+        var play = new Play();
+        play.Do(Tutorial);
+        bool grid = Data.GridEnabled;
+        int airships = Data.ShowZeppelinsState;
+        int size = ActiveComponent.Controller.MapAndControls.SizeId;
+        int depth = Data.CurDepth;
+        play.Do("key Z\nkey X\nkey M\nkey Tab");
+
+        Assert.NotEqual(grid, Data.GridEnabled);
+        Assert.Equal((airships + 1) % 3, Data.ShowZeppelinsState);
+        Assert.NotEqual(size, ActiveComponent.Controller.MapAndControls.SizeId);
+        Assert.Equal(depth, Data.CurDepth);
+    }
+
+    [Fact]
+    public void ACharacterVisualIsBoughtWhenThereIsMoneyAndWorn()
+    {
+        const string preview = "CharacterCreation/Panel/ObjectPreview/Purchase/Buy/BuyBtn";
+        var play = new Play();
+        play.Do(Tutorial + "key P\nclick CharacterCreation/Panel/Settings/Items/SUIT_BODY");
+        bool offeredFor100 = GameObject.Find(preview).activeSelf;
+        play.Do("click CharacterCreation/Panel/Exit");
+        Data.Money = 250;
+        int money = Data.FullMoney;
+        play.Do("key P\nclick CharacterCreation/Panel/Settings/Items/SUIT_BODY\nclick " + preview + "\nclick CharacterCreation/Panel/Buttons/AcceptBtn");
+
+        Assert.False(offeredFor100);
+        Assert.Equal("SUIT_BODY", Data.CurrentCharacter["BODY"]);
+        Assert.Equal(money - 100, Data.FullMoney);
+    }
+
+    [Fact]
+    public void GameplayOptionsApplyAndSaveAndExitSavesThenQuits()
+    {
+        const string options = Menu + "GameplayOptions/Panel/Viewport/Content/Gameplay/GameplayContainer/";
+        var play = new Play();
+        play.Do(SmallFreePlay + "key Escape\nclick " + Menu + "Buttons/ViewGameplayOptions");
+        bool fall = Data.ItemsFallFromTransporters;
+        bool run = ActiveComponent.Model.GlobalData.InputController.RunToggle;
+        string done = play.Do("click " + options + "ItemsFallOfTransporters\nclick " + options + "RunToggle\n" +
+                              "click " + Menu + "GameplayOptions/Exit\nclick " + Menu + "Buttons/SaveAndExit\nframes 300");
+
+        Assert.NotEqual(fall, Data.ItemsFallFromTransporters);
+        Assert.NotEqual(run, ActiveComponent.Model.GlobalData.InputController.RunToggle);
+        Assert.Contains("quit after", done);
+        string save = ClientDataController.GetAllSavesNames().Single(n => !n.EndsWith("GLOBAL_DATA"));
+        Assert.Equal("2", System.IO.Path.GetFileName(save).Split('_')[2]);
+    }
+
+    [Fact]
+    public void TheEditorSavesARuinOnlyAtRuinSizeAndTutorialsDoNotSave()
+    {
+        const string window = "MainMenu/WindowsContainer/ScenariosAndEditor/Panel/";
+        var play = new Play();
+        play.Do(Tutorial + "key Escape");
+        bool tutorialSaves = GameObject.Find(Menu + "Buttons/SaveButton").activeSelf;
+        play.Do("click " + Menu + "Buttons/ExitButton\nframes 300\nclick MainMenu/MenuBtnsContainer/ScenariosAndEditorBtn\n" +
+                "click \"" + window + "Scroll View/Viewport/Content/NewScenario\"\ntype " + window + "MapSizeSetting/WidthField 10\n" +
+                "click " + window + "StartNewBtn\nframes 400\nkey Escape\nclick " + Menu + "Buttons/SaveAsRuin\n" +
+                "type " + Menu + "SaveGameContainer/EnterName/Panel/SaveNameInput hut\nclick " + Menu + "SaveGameContainer/EnterName/Panel/SaveBtn\nframes 10");
+
+        Assert.False(tutorialSaves);
+        Assert.False(GameObject.Find(Menu + "Buttons/SaveButton").activeSelf);
+        Assert.True(System.IO.File.Exists(Application.persistentDataPath + "/Ruins/hut"));
+    }
+
+    [Fact]
+    public void AutosavesComeEveryDelayAndKeepTheNewest()
+    {
+        var play = new Play();
+        play.Do(SmallFreePlay);
+        ActiveComponent.Model.GlobalData.AutoSaveDelay = 3;
+        ActiveComponent.Model.GlobalData.MaxAutoSaves = 2;
+        play.Do("seconds 12");
+
+        string[] autosaves = ClientDataController.GetAllSavesNames().Where(n => System.IO.Path.GetFileName(n).Split('_').Length > 2 && System.IO.Path.GetFileName(n).Split('_')[2] == "0").ToArray();
+        Assert.Equal(2, autosaves.Length);
+        Assert.Equal(autosaves.Select(System.IO.Path.GetFileName), ActiveComponent.Model.GlobalData.PrevAutoSavesNames);
+    }
+
+    [Fact]
+    public void FreePlayAsksForTheFactoryNameAfterItsTicks()
+    {
+        var play = new Play();
+        play.Do(SmallFreePlay);
+        bool askedEarly = ActiveComponent.Controller.RenameFactory.gameObject.activeSelf;
+        Data.Tick = ActiveComponent.StaticData.Settings.TicksBeforeFactoryName;
+        play.Do("seconds 2\ntype UI/RenameFactory/Panel/ShopNameField Whiskers Inc\nclick UI/RenameFactory/Panel/Accept");
+
+        Assert.False(askedEarly);
+        Assert.Equal("Whiskers Inc", Data.FactoryName);
+        Assert.False(ActiveComponent.Controller.RenameFactory.gameObject.activeSelf);
+    }
+}
