@@ -158,4 +158,37 @@ public class ShellTests
         Assert.Equal("Whiskers Inc", Data.FactoryName);
         Assert.False(ActiveComponent.Controller.RenameFactory.gameObject.activeSelf);
     }
+
+    [Fact]
+    public void TheTickLoopKeepsStatsRemindsAndBringsHolidayGrandmas()
+    {
+        var play = new Play();
+        play.Do(SmallFreePlay);
+        ActiveComponent.Controller.MapController.Build(new Vector3Int(40, 32, 0), 0, Logic.GetCraftableObject("CAT_ORIGIN"), true);
+        Data.Tick = 995;
+        ActiveComponent.Model.HydratedTimer = Time.time;
+        play.Do("seconds 5");
+
+        Assert.True(Data.Tick > 1000);
+        Assert.Equal(ActiveComponent.StaticData.Settings.FactoryStatsTicks, Data.FactoryStats["MONEY"].Count);
+        Assert.Contains(Data.Events, e => e is StayHydratedEvent);
+        Assert.Contains(Data.Events, e => e is HolidaysEvent);
+        Assert.Contains("CAT_GRANDMA", Data.OrganicQueue);
+        Assert.True(Data.HolidaysTime > 0);
+    }
+
+    [Fact]
+    public void TheStoryTabReplaysWatchedComicsAndKeepsLaterOnesLocked()
+    {
+        const string stories = "\"UI/Research/Story/Stories/Viewport/Content/ComicsPrototype(Clone)";
+        var play = new Play();
+        play.Do(Play.NewCampaign + "key Escape");
+        BuildingData monument = Logic.GetCraftableObject("MONUMENT");
+        Assert.NotNull(Enumerable.Range(3, 20).Select(d => ActiveComponent.Controller.MapController.Build(new Vector3Int(128 + d, 128 - d, 0), 0, monument, true)).First(b => b != null));
+        string list = play.Do("frames 40\nkey T\nclick UI/Research/ToStory\nprint " + stories + "[1]\"\nclick " + stories + "[0]\"\nframes 5\nprint UI/Comics");
+
+        Assert.Contains("Later in the campaign", list);
+        Assert.True(ActiveComponent.Controller.ComicsView.gameObject.activeSelf);
+        Assert.Contains("UI/Comics/BigSlide: (0)", list);
+    }
 }
