@@ -117,6 +117,7 @@ public class SessionTests
         Assert.Equal(96, ActiveComponent.Model.CurrentData.MapHeight);
         Assert.Equal(new Vector3Int(48, 48, 0), ActiveComponent.Model.CurrentData.PlayerCell);
         Assert.True(ActiveComponent.Model.CurrentData.Tick > 5);
+        Assert.Equal(0, Headless.ExceptionCount);
     }
 
     [Fact]

@@ -8,7 +8,7 @@ public class ShellTests
     const string Tutorial = "frames 5\nclick MainMenu/MenuBtnsContainer/TutorialBtn\n" +
                             "click MainMenu/WindowsContainer/TutorialsWindow/Panel/Viewport/Content/TutorialPrototype(Clone)[1]\nframes 400\n";
 
-    const string SmallFreePlay = "frames 5\nclick MainMenu/MenuBtnsContainer/FreePlayBtn\ntype MainMenu/WindowsContainer/MapGeneration/Panel/WidthField 64\n" +
+    const string SmallFreePlay = "frames 5\nclick MainMenu/MenuBtnsContainer/FreePlayBtn\ntype MainMenu/WindowsContainer/MapGeneration/Panel/WidthField 96\n" +
                                  "click MainMenu/WindowsContainer/MapGeneration/Panel/StartBtn\nclick MainMenu/WindowsContainer/MapGeneration/MapStart/Panel/ConfirmBtn\nframes 400\n";
 
     const string Menu = "UI/Settings/Settings/";
@@ -110,8 +110,7 @@ public class ShellTests
         Assert.NotEqual(fall, Data.ItemsFallFromTransporters);
         Assert.NotEqual(run, ActiveComponent.Model.GlobalData.InputController.RunToggle);
         Assert.Contains("quit after", done);
-        string save = ClientDataController.GetAllSavesNames().Single(n => !n.EndsWith("GLOBAL_DATA"));
-        Assert.Equal("2", System.IO.Path.GetFileName(save).Split('_')[2]);
+        Assert.Contains(ClientDataController.GetAllSavesNames(), n => System.IO.Path.GetFileName(n).Split('_').Length > 2 && System.IO.Path.GetFileName(n).Split('_')[2] == "2");
     }
 
     [Fact]

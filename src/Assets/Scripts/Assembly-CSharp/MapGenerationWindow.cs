@@ -11,7 +11,8 @@ using UnityEngine.UI;
 public class MapGenerationWindow : WindowController
 {
     private const int KeyPartsCount = 45;
-    private const int MinMapSize = 32;
+    // The ruins generator spreads its points width / 40 cells apart and needs two cells at least.
+    private const int MinMapSize = 80;
     private const int MaxMapSize = 1024;
 
     [SceneBind("Panel/PresetDropdown")]
