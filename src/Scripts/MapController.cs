@@ -26,7 +26,7 @@ public partial class MapController : ActiveComponent
 
     public int AngleState = 0;
 
-    public Vector3Int[] Tiles;
+    public Vector3Int[] Tiles = new Vector3Int[0];
     public Vector3Int[] Inputs;
     public Vector3Int[] Outputs;
 

@@ -1,21 +1,54 @@
-// Stands in for the game's analytics client (Amplitude): sends nothing; counts the events and keeps the last one's name.
+// Stands in for the game's analytics client (Amplitude): sends nothing; keeps each event's name and a copy of its properties
+// as they were when the event was sent (callers reuse one dictionary), in order.
 using System.Collections.Generic;
-using System.Threading;
 
 namespace Soldadex.Operator
 {
     public class AmplitudeAPI
     {
-        int eventCount;
+        readonly List<KeyValuePair<string, Dictionary<string, object>>> events = new List<KeyValuePair<string, Dictionary<string, object>>>();
 
-        public int EventCount => eventCount;
+        public int EventCount
+        {
+            get
+            {
+                lock (events)
+                {
+                    return events.Count;
+                }
+            }
+        }
 
-        public string LastEventName { get; private set; }
+        public string LastEventName
+        {
+            get
+            {
+                lock (events)
+                {
+                    return events.Count == 0 ? null : events[events.Count - 1].Key;
+                }
+            }
+        }
+
+        // The events so far (the Twitch handlers send from other threads).
+        public List<KeyValuePair<string, Dictionary<string, object>>> Events
+        {
+            get
+            {
+                lock (events)
+                {
+                    return new List<KeyValuePair<string, Dictionary<string, object>>>(events);
+                }
+            }
+        }
 
         public void Event(string name, Dictionary<string, object> properties = null, object extra = null)
         {
-            Interlocked.Increment(ref eventCount);
-            LastEventName = name;
+            var copy = properties == null ? new Dictionary<string, object>() : new Dictionary<string, object>(properties);
+            lock (events)
+            {
+                events.Add(new KeyValuePair<string, Dictionary<string, object>>(name, copy));
+            }
         }
     }
 }

@@ -116,7 +116,15 @@ namespace UnityEngine
         public Component GetComponent(Type type)
         {
             Component c = FindOwn(type);
-            if (c == null && standIn && CanStandIn(ref type)) c = AddComponent(type);
+            if (c == null && standIn && CanStandIn(ref type)) c = AddStandInComponent(type);
+            return c;
+        }
+
+        /// <summary>A component the prefab or scene object held; its sprite renderer shows a blank sprite, as one drawn there would.</summary>
+        Component AddStandInComponent(Type type)
+        {
+            Component c = AddComponent(type);
+            if (c is SpriteRenderer renderer) renderer.sprite = Sprite.Create(new Texture2D(4, 4), new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f));
             return c;
         }
 
@@ -138,7 +146,7 @@ namespace UnityEngine
             if (c == null && standIn)
             {
                 c = SearchDown(type, true);
-                if (c == null && CanStandIn(ref type)) c = AddComponent(type);
+                if (c == null && CanStandIn(ref type)) c = AddStandInComponent(type);
             }
             return c;
         }

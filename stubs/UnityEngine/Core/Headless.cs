@@ -36,6 +36,8 @@ namespace UnityEngine
         public static int ExceptionCount { get; private set; }
         public static Exception LastException { get; private set; }
         public static List<string> OpenedUrls { get; } = new List<string>();
+        /// <summary>What a web request to each URL gets back (there is no network): filled by the host or a test.</summary>
+        public static Dictionary<string, string> WebAnswers { get; } = new Dictionary<string, string>();
 
         static Messages MessagesOf(Type type)
         {
@@ -334,6 +336,7 @@ namespace UnityEngine
             ExceptionCount = 0;
             LastException = null;
             OpenedUrls.Clear();
+            WebAnswers.Clear();
             Time.ResetClock();
             Random.InitState(0);
             Input.ResetState();

@@ -105,40 +105,21 @@ namespace UnityEngine
         public static string operatingSystem { get { return Environment.OSVersion.ToString(); } }
     }
 
-    /// <summary>The legacy web request: a real HTTP request on a background task; it can be yielded.</summary>
+    /// <summary>The legacy web request. There is no network here: the answer is the text the host or a test put
+    /// in Headless.WebAnswers for that URL (done at once); any other URL fails with an error and nothing is sent.</summary>
     public sealed class WWW : CustomYieldInstruction
     {
-        static readonly System.Net.Http.HttpClient client = new System.Net.Http.HttpClient();
-        readonly System.Threading.Tasks.Task task;
-
         public string text { get; private set; } = "";
         public string error { get; private set; }
-        public bool isDone { get { return task.IsCompleted; } }
+        public bool isDone { get { return true; } }
 
         public WWW(string url, byte[] postData, System.Collections.Hashtable headers)
         {
-            var request = new System.Net.Http.HttpRequestMessage(postData == null ? System.Net.Http.HttpMethod.Get : System.Net.Http.HttpMethod.Post, url);
-            if (postData != null) request.Content = new System.Net.Http.ByteArrayContent(postData);
-            if (headers != null)
-            {
-                foreach (System.Collections.DictionaryEntry h in headers) request.Headers.TryAddWithoutValidation((string)h.Key, (string)h.Value);
-            }
-            task = System.Threading.Tasks.Task.Run(async () =>
-            {
-                try
-                {
-                    var response = await client.SendAsync(request);
-                    text = await response.Content.ReadAsStringAsync();
-                    if (!response.IsSuccessStatusCode) error = ((int)response.StatusCode) + " " + response.ReasonPhrase;
-                }
-                catch (Exception e)
-                {
-                    error = e.Message;
-                }
-            });
+            if (Headless.WebAnswers.TryGetValue(url, out string answer)) text = answer;
+            else error = "Cannot resolve destination host";
         }
 
-        public override bool keepWaiting { get { return !task.IsCompleted; } }
+        public override bool keepWaiting { get { return false; } }
     }
 
     public static class GUIUtility

@@ -65,7 +65,12 @@ namespace UnityEngine
 
         public int childCount { get { return children.Count; } }
 
-        public Transform GetChild(int index) { return children[index]; }
+        public Transform GetChild(int index)
+        {
+            // A blank stand-in holds the children its prefab or scene object had: asked by index, they are made blank.
+            while (gameObject.standIn && index >= children.Count && index < 64) GameObject.CreateStandIn("Child" + children.Count, this);
+            return children[index];
+        }
 
         public IEnumerator GetEnumerator() { return children.ToList().GetEnumerator(); }
 

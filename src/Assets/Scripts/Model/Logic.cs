@@ -182,6 +182,9 @@ public partial class Logic : ActiveComponent {
         if (Model.CurrentData != null && Model.IsScenario) {
             return;
         }
+        if (force) {
+            Program.GogManager.AddAchievementToQueue(id);
+        }
         if (Model.GlobalData.GainedAchievements.Contains(id) == false) {
             Model.GlobalData.GainedAchievements.Add(id);
             Program.GogManager.AddAchievementToQueue(id);

@@ -81,14 +81,15 @@ public static class UnityTypeExtensions
         return new Vector3Int(v.y, v.x, v.z);
     }
 
+    // A blueprint scheme keeps its tiles around its middle: from -size / 2 (+1 when size is even) to size / 2.
     public static Vector3Int MirrorX(this Vector3Int v, int size)
     {
-        return new Vector3Int(size - 1 - v.x, v.y, v.z);
+        return new Vector3Int((size % 2 == 0 ? 1 : 0) - v.x, v.y, v.z);
     }
 
     public static Vector3Int MirrorY(this Vector3Int v, int size)
     {
-        return new Vector3Int(v.x, size - 1 - v.y, v.z);
+        return new Vector3Int(v.x, (size % 2 == 0 ? 1 : 0) - v.y, v.z);
     }
 
     public static bool IsEqual(this Vector3Int a, Vector3Int b)

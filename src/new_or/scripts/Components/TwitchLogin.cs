@@ -71,11 +71,11 @@ public class TwitchLogin : ActiveComponent
 
     string _twitchAuthStateVerify;
     string _authToken;
-    TwitchPubSub pubSub;
+    static TwitchPubSub pubSub;
     public string OwnerUserId = "";
     public string OwnerUserName = string.Empty;
 
-    bool initialConnection = false;
+    static bool initialConnection = false;
 
     HttpListener httpListener;
     void OnApplicationQuit()
@@ -695,8 +695,6 @@ public class TwitchLogin : ActiveComponent
         Model.TwitchOAUTH = "oauth:" + _authToken;
         Model.TwitchOAUTHOnlyId = _authToken;
         Debug.LogError("Twitch token gained");
-
-        Connect();
 
         httpListener.Stop();
         httpListener = null;

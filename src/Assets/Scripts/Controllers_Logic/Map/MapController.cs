@@ -597,7 +597,7 @@ public partial class MapController : ActiveComponent
                 }
 
                 Build(c, 0, ActiveComponent.StaticData.Terraformings.Find(b =>
-                    b.Id == biom.TerrainAfterDestraction), false);
+                    b.Id == biom.TerrainAfterDestraction), false, true);
 
                 Model.OnCraftedBuildingsUpdated.Invoke();
 
