@@ -1,0 +1,279 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+// The machine-learning jobs, played on the price-model tutorial map: CAT_ORIGIN (8..9, 15..16) sends cats east from
+// (10, 15), SHOP_T2 stands on (15..16, 15..16), DATA_STORAGE on (22..23, 12..13), LR_PRICE on (22..23, 18..19). The
+// tests place more storages and models beside the cable at (22..23, 14..15), (22..23, 16..17), (18..19, 16..17), (18..19, 13..14).
+public class MachineLearningTests
+{
+    const string Tutorial = "frames 5\nclick MainMenu/MenuBtnsContainer/TutorialBtn\n" +
+                            "click MainMenu/WindowsContainer/TutorialsWindow/Panel/Viewport/Content/TutorialPrototype(Clone)[1]\nframes 2\n";
+
+    // A conveyor from the cat gate to the shop, and an optic cable from the shop's east side up to the storage and down to the model.
+    const string Conveyor = "click Tools/Panel/Panel/TRANSPORTER/Button\ncell 10 15\npress 0\ncell 11 15\ncell 12 15\ncell 13 15\ncell 14 15\nrelease 0\nkey Escape\n";
+    const string Cable = "click Tools/Panel/Panel/OPTIC_CABLE/Button\ncell 17 15\npress 0\ncell 18 15\ncell 19 15\ncell 20 15\ncell 21 15\ncell 21 14\ncell 21 13\nrelease 0\n" +
+                         "cell 21 16\npress 0\ncell 21 17\ncell 21 18\nrelease 0\nkey Escape\n";
+
+    static Data Data => ActiveComponent.Model.CurrentData;
+
+    static T Single<T>(string id) where T : Building => (T)Data.BuildingsDict[id].Single();
+
+    // The tutorial map with optic cable in stock, where the factory makes only what the pocket holds (yarn and fish), so
+    // that the cats want what the shop can have; the clock is sped up (Unity's capture frame rate) to keep training short.
+    static Play StartTutorial()
+    {
+        var play = new Play();
+        play.Do(Tutorial);
+        while (ActiveComponent.Model.CurrentData == null || !ActiveComponent.Model.IsTutorial || Data.AllowedItemsInScenario.Count == 0)
+            play.Do("frames 1");
+        Data.AllowedItemsInScenario.RemoveAll(i => i != "YARN_BALL" && i != "FISH");
+        play.Do("frames 400");
+        Data.CraftedBuildings["OPTIC_CABLE"] = 10;
+        ActiveComponent.Model.OnCraftedBuildingsUpdated.Invoke();
+        Time.captureDeltaTime = 0.1f;
+        play.Do("frames 1");
+        return play;
+    }
+
+    // Plays a tick or so and keeps the shop stocked with what it offers (as the factory behind it would).
+    static void Tick(Play play, Shop shop)
+    {
+        play.Do("frames 25");
+        foreach (string item in shop.ShopItems)
+            if (item.Length > 0 && shop.ShopPocket.Count(item) < 5) shop.ShopPocket.AddItems(item, 0, 10);
+    }
+
+    static MLModel Place(string id, int x, int y)
+    {
+        return (MLModel)ActiveComponent.Controller.MapController.Build(new Vector3Int(x, y, 0), 0, Logic.GetCraftableObject(id), true);
+    }
+
+    // A past deal as a shop writes it (Shop.SurveyData): the cat's kind one-hot, its features, the items it wanted, and as
+    // TARGET the money it was willing to pay; an upsale deal also carries the cat's chance to take an extra item.
+    static MLData Record(CatData cat, bool upsale = false)
+    {
+        var data = new MLData("RECEIPT");
+        foreach (BaseCatData type in ActiveComponent.StaticData.BaseCatTypes)
+            data.RawData.Add(type.Id, new Pair<string, string>("INT", type.Id == cat.BaseCat.BaseCatType ? "1" : "0"));
+        data.RawData.Add("HEAD_FEATURE", new Pair<string, string>("STRING", cat.BaseCat.HeadFeature.Id));
+        data.RawData.Add("MAIN_FEATURE", new Pair<string, string>("STRING", cat.BaseCat.MainFeature.Id));
+        data.RawData.Add("EXTRA_FEATURE", new Pair<string, string>("STRING", cat.BaseCat.ExtraFeature.Id));
+        data.RawData.Add("LOYALTY", new Pair<string, string>("STRING", cat.LoyaltyLevel.ToString()));
+        foreach (KeyValuePair<string, int> item in cat.DesiredItems)
+        {
+            data.RawData.Add(item.Key + "_COUNT", new Pair<string, string>("INT", item.Value.ToString()));
+            data.Features.Add(item.Key);
+        }
+        data.Features.Add(cat.BaseCat.BaseCatType);
+        data.RawData["TARGET"] = new Pair<string, string>("INT", cat.Money.ToString());
+        data.RawData["REAL_TARGET"] = new Pair<string, string>("INT", cat.Money.ToString());
+        data.RawData["RESULT"] = new Pair<string, string>("INT", cat.Money.ToString());
+        foreach (KeyValuePair<string, Pair<string, string>> p in data.RawData)
+            if (p.Value.First == "INT") data.DataFeatures[p.Key] = float.Parse(p.Value.Second);
+        if (upsale)
+        {
+            data.UpsaleTransaction = true;
+            data.UpsaleCheckChance = cat.BaseCat.UpsaleCheckChance;
+        }
+        return data;
+    }
+
+    static CatData Cat(string type)
+    {
+        return Logic.GetCat(false, type);
+    }
+
+    static void FillStorage(DataStorage storage, int count, bool upsale = false)
+    {
+        for (int i = 0; i < count; i++)
+            storage.AddRawData(Record(Cat("CAT"), upsale));
+    }
+
+    [Fact]
+    public void ShopsLogEachSaleIntoTheDataStorageOfTheirCableCluster()
+    {
+        try
+        {
+            var play = StartTutorial();
+            var shop = Single<Shop>("SHOP_T2");
+            var storage = Single<DataStorage>("DATA_STORAGE");
+            var model = Single<MLModel>("LR_PRICE");
+            bool apartBefore = storage.ClusterId != shop.ClusterId;
+
+            play.Do(Conveyor + Cable + "frames 2");
+
+            Assert.True(apartBefore);
+            Assert.Equal(shop.ClusterId, storage.ClusterId);
+            Assert.Equal(shop.ClusterId, model.ClusterId);
+            for (int i = 0; i < 60 && storage.RawDatas.Count < 2; i++)
+                Tick(play, shop);
+
+            Assert.True(storage.RawDatas.Count >= 2, "records " + storage.RawDatas.Count);
+            MLData record = storage.RawDatas[0];
+            Assert.Equal(1, ActiveComponent.StaticData.BaseCatTypes.Count(t => record.DataFeatures[t.Id] == 1f));
+            Assert.True(record.DataFeatures["TARGET"] > 0);
+            Assert.Equal(record.DataFeatures["TARGET"], record.DataFeatures["RESULT"]);
+            Assert.Contains(record.RawData.Keys, k => k.EndsWith("_COUNT"));
+            Assert.Equal(storage.RawDatas.Count, model.totalData);
+        }
+        finally
+        {
+            Time.captureDeltaTime = 0f;
+        }
+    }
+
+    [Fact]
+    public void APriceModelTrainsOnTheClusterDataAndTheSmartShopSellsAtItsPrediction()
+    {
+        try
+        {
+            var play = StartTutorial();
+            var shop = Single<Shop>("SHOP_T2");
+            play.Do(Conveyor + Cable + "frames 2");
+            // A storage keeps 50 records and a batch is 100: a second storage on the cable, both full of past deals.
+            ActiveComponent.Controller.MapController.Build(new Vector3Int(23, 17, 0), 0, Logic.GetCraftableObject("DATA_STORAGE"), true);
+            foreach (DataStorage s in Data.BuildingsDict["DATA_STORAGE"])
+                FillStorage(s, 50);
+            var model = Place("LR_PRICE", 23, 15);
+            string connectedOnPlacing = shop.ConnectedML;
+
+            // The model takes the 100 records as its first batch and trains; each new deal lets it train another epoch,
+            // and from its second epoch on the shop asks it for the price of each deal.
+            int paid = 0;
+            for (int i = 0; i < 200 && paid == 0; i++)
+            {
+                int money = Data.FullMoney;
+                Tick(play, shop);
+                if (Data.FullMoney > money && model.epoch > 1 && shop.SumMLMoney != shop.SumNormalMoney)
+                    paid = Data.FullMoney - money;
+            }
+
+            Assert.Equal(model.ModelId, connectedOnPlacing);
+            Assert.False(shop.NormalPricingMode);
+            Assert.True(model.totalData > 100);
+            Assert.True(paid > 0, "no sale at a predicted price");
+            Assert.Equal(shop.SumMLMoney, paid);
+            Assert.Equal(shop.PredictedMoney, paid);
+        }
+        finally
+        {
+            Time.captureDeltaTime = 0f;
+        }
+    }
+
+    [Fact]
+    public void AModelWithoutAFullBatchPredictsNothingAndTheShopKeepsItsTablePrice()
+    {
+        try
+        {
+            var play = StartTutorial();
+            var shop = Single<Shop>("SHOP_T2");
+            var model = Single<MLModel>("LR_PRICE");
+            play.Do(Conveyor + Cable + "frames 2");
+
+            // The player picks the tutorial's model (its storage was empty when it was placed) in the shop's window.
+            string list = play.Do("cell 16 16\npress 0\nrelease 0\nclick UI/Shop/Main/OpenModels\nprint UI/Shop/Main/ML/Panel/Viewport/Content");
+            play.Do("click UI/Shop/Main/ML/Panel/Viewport/Content/Item(Clone)[0]/Apply\nkey Escape");
+            int paid = 0;
+            for (int i = 0; i < 120 && paid == 0; i++)
+            {
+                int money = Data.FullMoney;
+                Tick(play, shop);
+                paid = Data.FullMoney - money;
+            }
+
+            Assert.Contains("Collecting the first batch of data 0 / 100", list);
+            Assert.Equal(model.ModelId, shop.ConnectedML);
+            Assert.False(shop.NormalPricingMode);
+            // It keeps collecting the deals, predicts nothing, and the shop sells at its table price.
+            Assert.True(paid > 0, "no sale");
+            Assert.Equal(shop.SumNormalMoney, paid);
+            Assert.InRange(model.totalData, 1, 99);
+            Assert.Equal(0, model.epoch);
+            Assert.Equal(-1f, model.GetPrediction(Cat("CAT")));
+        }
+        finally
+        {
+            Time.captureDeltaTime = 0f;
+        }
+    }
+
+    [Fact]
+    public void ABiggerModelTakesItsBatchFromEveryStorageOfTheClusterAndTrainsAnEpochPerNewDeal()
+    {
+        try
+        {
+            var play = StartTutorial();
+            play.Do(Cable + "frames 2");
+            // PR_PRICE needs 200 records: four storages of 50 on the cable.
+            foreach (var cell in new[] { new Vector3Int(23, 17, 0), new Vector3Int(19, 17, 0), new Vector3Int(19, 14, 0) })
+                ActiveComponent.Controller.MapController.Build(cell, 0, Logic.GetCraftableObject("DATA_STORAGE"), true);
+            foreach (DataStorage s in Data.BuildingsDict["DATA_STORAGE"])
+                FillStorage(s, 50);
+            var model = Place("PR_PRICE", 23, 15);
+
+            play.Do("frames 250");
+            int firstEpochs = model.epoch;
+            int collected = model.totalData;
+            play.Do("frames 400");
+            int epochsWithoutNewData = model.epoch - firstEpochs;
+            // Three deals, as a shop of the cluster reports them, each followed by an epoch.
+            for (int deal = 0; deal < 3; deal++)
+            {
+                int epoch = model.epoch;
+                model.AddData(Record(Cat("CAT")));
+                for (int i = 0; i < 40 && model.epoch == epoch; i++)
+                    play.Do("frames 25");
+            }
+
+            Assert.Equal(4, Data.BuildingsDict["DATA_STORAGE"].Count(s => s.ClusterId == model.ClusterId));
+            Assert.Equal(200, collected);
+            Assert.Equal(1, firstEpochs);
+            Assert.Equal(0, epochsWithoutNewData);
+            Assert.Equal(4, model.epoch);
+            // The error of the first epoch against the mean of the three after it.
+            List<double> errors = model.log.Skip(model.log.Count - 4).ToList();
+            Assert.True(errors.Skip(1).Average() < errors[0], string.Join(", ", errors));
+            Assert.True(model.GetPrediction(Cat("CAT")) >= 0f);
+        }
+        finally
+        {
+            Time.captureDeltaTime = 0f;
+        }
+    }
+
+    [Fact]
+    public void ASideShopOnTheCableJoinsTheClusterAndItsUpsaleModelPredictsTheChanceOfAnUpsale()
+    {
+        try
+        {
+            var play = StartTutorial();
+            play.Do(Cable + "frames 2");
+            var map = ActiveComponent.Controller.MapController;
+            var onCable = (Shop)map.Build(new Vector3Int(20, 16, 0), 0, Logic.GetCraftableObject("SIDE_SHOP"), true);
+            var offCable = (Shop)map.Build(new Vector3Int(12, 19, 0), 0, Logic.GetCraftableObject("SIDE_SHOP"), true);
+            map.Build(new Vector3Int(23, 17, 0), 0, Logic.GetCraftableObject("DATA_STORAGE"), true);
+            foreach (DataStorage s in Data.BuildingsDict["DATA_STORAGE"])
+                FillStorage(s, 50, true);
+            var model = Place("LOGREG", 23, 15);
+
+            play.Do("frames 400");
+
+            Assert.Equal(model.ClusterId, onCable.ClusterId);
+            Assert.Equal(model.ModelId, onCable.ConnectedML);
+            Assert.NotEqual(model.ClusterId, offCable.ClusterId);
+            Assert.Equal("", offCable.ConnectedML);
+            Assert.Equal(100, model.totalData);
+            Assert.True(model.epoch >= 1);
+            float chance = model.GetPrediction(Cat("CAT"));
+            Assert.InRange(chance, 0f, 1f);
+        }
+        finally
+        {
+            Time.captureDeltaTime = 0f;
+        }
+    }
+}
