@@ -52,8 +52,9 @@ public class MachineLearningTests
     }
 
     // A past deal as a shop writes it (Shop.SurveyData): the cat's kind one-hot, its features, the items it wanted, and as
-    // TARGET the money it was willing to pay; an upsale deal also carries the cat's chance to take an extra item.
-    static MLData Record(CatData cat, bool upsale = false)
+    // TARGET the money it was willing to pay; an upsale deal also carries the cat's chance to take an extra item (its own,
+    // or the one given).
+    static MLData Record(CatData cat, bool upsale = false, float chance = -1f)
     {
         var data = new MLData("RECEIPT");
         foreach (BaseCatData type in ActiveComponent.StaticData.BaseCatTypes)
@@ -76,7 +77,7 @@ public class MachineLearningTests
         if (upsale)
         {
             data.UpsaleTransaction = true;
-            data.UpsaleCheckChance = cat.BaseCat.UpsaleCheckChance;
+            data.UpsaleCheckChance = chance >= 0f ? chance : cat.BaseCat.UpsaleCheckChance;
         }
         return data;
     }
@@ -270,6 +271,89 @@ public class MachineLearningTests
             Assert.True(model.epoch >= 1);
             float chance = model.GetPrediction(Cat("CAT"));
             Assert.InRange(chance, 0f, 1f);
+        }
+        finally
+        {
+            Time.captureDeltaTime = 0f;
+        }
+    }
+
+    // A side shop at (14, 16) faces the conveyor's last cell (14, 15), sends the cats it serves south to a cat exit, and
+    // touches the smart shop, so it is in the cable's cluster with an upsale model. A cat that turns the extra item down
+    // by itself is let go, unless the model's chance for it (raised a little by hype) reaches one half: then the shop
+    // presses it, and a pressed cat that still says no (it says yes only with its own chance times the hype) loses a
+    // loyalty level, and the model gets the failed deal for its next epoch. The model learns the chance from the past
+    // deals in the storages: here eager cats (1) or cats that never take anything (0).
+    [Theory]
+    [InlineData(1f, true)]
+    [InlineData(0f, false)]
+    public void TheSideShopPressesTheExtraItemOnlyWhenItsUpsaleModelPredictsAGoodChance(float pastChance, bool presses)
+    {
+        try
+        {
+            var play = StartTutorial();
+            play.Do(Conveyor + Cable + "frames 2");
+            var map = ActiveComponent.Controller.MapController;
+            var side = (Shop)map.Build(new Vector3Int(14, 16, 0), 3, Logic.GetCraftableObject("SIDE_SHOP"), true);
+            map.Build(new Vector3Int(14, 17, 0), 3, Logic.GetCraftableObject("TRANSPORTER"), true);
+            map.Build(new Vector3Int(14, 18, 0), 0, Logic.GetCraftableObject("CAT_EXIT"), true);
+            map.Build(new Vector3Int(23, 17, 0), 0, Logic.GetCraftableObject("DATA_STORAGE"), true);
+            foreach (DataStorage s in Data.BuildingsDict["DATA_STORAGE"])
+                for (int i = 0; i < 50; i++)
+                    s.AddRawData(Record(Cat("CAT"), true, pastChance));
+            var model = Place("LOGREG", 23, 15);
+            var shop = Single<Shop>("SHOP_T2");
+            // The player puts the pocket's first item (fish) on the side shop's shelf.
+            play.Do("cell 14 16\npress 0\nrelease 0\nclick UI/Pocket/Panel/Items/Viewport/Content/ItemPrototype\nclick UI/Shop/Main/Panel/Item\nkey Escape");
+            string item = side.ShopItems[0];
+
+            // Every cat coming to the side shop (its loyalty and upsale checks then), and those wanting the shelf's item
+            // that came once the model was trained; the shop weighs a cat by spending one of its checks. The last cats
+            // are given the time to be served.
+            var came = new Dictionary<CatData, (int Loyalty, int Checks)>();
+            var afterTraining = new List<CatData>();
+            void Step(bool watch)
+            {
+                bool trained = model.TrainingStarted();
+                play.Do("frames 5");
+                foreach (Shop s in new[] { shop, side })
+                    foreach (string stocked in s.ShopItems)
+                        if (stocked.Length > 0 && s.ShopPocket.Count(stocked) < 5) s.ShopPocket.AddItems(stocked, 0, 5);
+                if ((Map.MapLayers[0].Buildings[14, 15] as Transporter)?.TPocket.Item is CatData cat && !came.ContainsKey(cat))
+                {
+                    came[cat] = (cat.LoyaltyLevel, cat.BaseCat.MaxUpsalesChecks);
+                    if (watch && trained && cat.UpsaleDesiredItems != null && cat.UpsaleDesiredItems.ContainsKey(item))
+                        afterTraining.Add(cat);
+                }
+            }
+            for (int i = 0; i < 800 && afterTraining.Count(c => c.BaseCat.MaxUpsalesChecks < came[c].Checks) < 6; i++)
+                Step(true);
+            for (int i = 0; i < 20; i++)
+                Step(false);
+
+            List<CatData> weighed = afterTraining.Where(c => c.BaseCat.MaxUpsalesChecks < came[c].Checks).ToList();
+            List<CatData> pressedAndOffended = weighed.Where(c => c.LoyaltyLevel < came[c].Loyalty).ToList();
+            List<CatData> letGo = weighed.Where(c => c.UpsaleDesiredItems != null && c.LoyaltyLevel == came[c].Loyalty).ToList();
+            int offended = came.Count(c => c.Key.LoyaltyLevel < c.Value.Loyalty);
+            int failures = model.CurrentBatch.Count(d => d.RawData["TARGET"].Second == "0");
+            int upsales = (int)Data.FactoryStats["UPSALE_TRADES_COMPLETED"].Sum();
+
+            Assert.Equal(model.ModelId, side.ConnectedML);
+            Assert.True(weighed.Count >= 6, "cats weighed after training " + weighed.Count);
+            if (presses)
+            {
+                Assert.NotEmpty(pressedAndOffended);
+                Assert.All(pressedAndOffended, c => Assert.True(c.UpsaleDesiredItems.ContainsKey(item)));
+                Assert.InRange(failures, offended, int.MaxValue);
+            }
+            else
+            {
+                Assert.Equal(0, offended);
+                Assert.Equal(0, failures);
+                Assert.NotEmpty(letGo);
+            }
+            // The model's deals: its first batch, then a success for each extra item sold and a failure for each cat offended.
+            Assert.Equal(100 + upsales + failures, model.totalData);
         }
         finally
         {

@@ -338,6 +338,7 @@ public class SideShop : Shop
                         else {
                             if(conncetedModel.IsUpsaleNN && (conncetedModel as NNUpsale).CollectDataForBalancing > 0)
                                 AddDataToMlsAfterFail(data);
+                            return;
                         }
                     }
                     else {
