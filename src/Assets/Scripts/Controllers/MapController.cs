@@ -171,6 +171,7 @@ public partial class MapController : ActiveComponent
                         Model.CurrentData.TimeBeforeResearcherSuggestion = Mathf.RoundToInt(Model.CurrentData.TimeBeforeResearcherSuggestion * (1.3f + 0.2f * countInQueue));
                     }
                     Model.CurrentData.SuggestedResearchersQueue.Add(Logic.GenerateRandomResearcher(true));
+                    Controller.EventsView.ForceRedraw();
                 }
             }
         }

@@ -70,6 +70,7 @@ public class CraftBuildingViewController : BuildingViewController
         if (Building != null)
         {
             var craftBuilding = Building as CraftBuilding;
+            if (craftBuilding.Receipts == null) { Efficiency.gameObject.SetActive(false); return; }
             inputCount = craftBuilding.inputs.Length;
             receipts = craftBuilding.Receipts;
         }
