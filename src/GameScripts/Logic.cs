@@ -449,6 +449,7 @@ public partial class Logic : ActiveComponent
             case "DATA_STORAGE":newBuilding = new DataStorage();break;
             case "RESOURCE_SOURCE": newBuilding = new ResourceBuilding(); break;
             case "TURING_TREE": newBuilding = new TuringTree();break;
+            case "JUPYTER_CORE": newBuilding = new JupyterCore();break;
             default:
                 if (data.Type.Length > 0 && data.Type[0] == '!' && data.Type.Contains("_VEIN"))
                 {

@@ -70,7 +70,8 @@ public class Program : MonoBehaviour
             string id = d.Id;
             model.DropStartTickIds.TryAdd(id);
             model.RecievedOnThisTickClearIds.TryAdd(id);
-            model.ViewsTicksIds.TryAdd(id);
+            if (b.PocketRef != null) // a view's Tick reads its building's pocket (the Turing tree has none)
+                model.ViewsTicksIds.TryAdd(id);
             model.ViewsEndTicksIds.TryAdd(id);
             if (b.IsNeighsImportant())
                 model.NeighImportantsIds.TryAdd(id);

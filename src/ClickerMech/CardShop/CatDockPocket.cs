@@ -58,6 +58,7 @@ public class CatDockPocket : BasePocket
             return false;
 
         Cats.Add(item as CatData);
+        TotalCount = Cats.Count;
 
         return true;
     }
@@ -82,6 +83,7 @@ public class CatDockPocket : BasePocket
             return false;
 
         Cats.Remove(item as CatData);
+        TotalCount = Cats.Count;
 
         return true;
     }

@@ -16,6 +16,49 @@ public class JupyterCore : Building
     {
     }
 
+    public override string ToJson(JsonSerializer serializer)
+    {
+        if (PrevSaveValid)
+        {
+            return prevSave;
+        }
+        System.IO.StringWriter stringWriter = new System.IO.StringWriter();
+        JsonTextWriter writer = new JsonTextWriter(stringWriter);
+        writer.WriteStartObject();
+        writer.WritePropertyName("$type");
+        writer.WriteValue("JupyterCore, Assembly-CSharp");
+        if (Blueprint)
+        {
+            writer.WritePropertyName("Blueprint");
+            writer.WriteValue(true);
+        }
+        writer.WritePropertyName("BData");
+        serializer.Serialize(writer, BData);
+        writer.WritePropertyName("Coordinate");
+        serializer.Serialize(writer, Coordinate);
+        if (Locked)
+        {
+            writer.WritePropertyName("Locked");
+            writer.WriteValue(true);
+        }
+        if (LockedInEditor)
+        {
+            writer.WritePropertyName("LockedInEditor");
+            writer.WriteValue(true);
+        }
+        writer.WritePropertyName("tiles");
+        writer.WriteStartArray();
+        foreach (Vector3Int tile in tiles)
+        {
+            serializer.Serialize(writer, tile);
+        }
+        writer.WriteEndArray();
+        writer.WriteEndObject();
+        prevSave = stringWriter.ToString();
+        PrevSaveValid = true;
+        return prevSave;
+    }
+
     public override void Init(BuildingData data)
     {
         BuildingData target = Logic.Clone<BuildingData>(data);

@@ -231,11 +231,11 @@ public class CatDock : Dock
 
         if (!LoadDisabled && InCatPocket.CanReceive(item))
         {
-            InPocket.Add(item, true);
+            InCatPocket.Add(item, true);
         }
         else if (LoadDisabled && !UnloadDisabled && OutCatPocket.CanReceive(item))
         {
-            OutDockPocket.Add(item, true);
+            OutCatPocket.Add(item, true);
         }
 
         items = new List<ItemData>();

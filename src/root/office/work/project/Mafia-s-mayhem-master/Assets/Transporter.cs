@@ -499,7 +499,7 @@ public class Transporter : Building
       if (this.CanRecieveCallStackHackRequired)
       {
         this.curMarked = true;
-        this.CanSend = this.next.CanReceive(this.Item, this.Coordinate, this.output);
+        this.CanSend = this.next.CanReceive(this.Item, this.Coordinate, this.outputs[0]);
         this.curMarked = false;
       }
       this.SendId = 0;

@@ -185,7 +185,7 @@ internal class Tunnel : Transporter
       if (this.CanRecieveCallStackHackRequired)
       {
         this.curMarked = true;
-        this.CanSend = this.next.CanReceive(this.Item, this.Coordinate, this.output);
+        this.CanSend = this.next.CanReceive(this.Item, this.Coordinate, this.outputs[0]);
         this.curMarked = false;
       }
       if (this.CanSend)
