@@ -749,9 +749,9 @@ public class BuildingFamilyTests
         // What each cat on the line wished when it was first seen there.
         var wishes = new Dictionary<CatData, Dictionary<string, int>>();
         var served = new List<(CatData Cat, string Item)>();
-        for (int i = 0; i < 120 && served.Count == 0; i++)
+        for (int i = 0; i < 600 && served.Count == 0; i++)
         {
-            g.Run("seconds 0.5");
+            g.Run("seconds 0.1");
             for (int y = cy + 4; y >= cy - 2; y--)
                 if (ItemOn(cx - 2, y) is CatData onLine && !wishes.ContainsKey(onLine))
                     wishes[onLine] = new Dictionary<string, int>(onLine.DesiredItems);
