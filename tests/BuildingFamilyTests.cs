@@ -529,13 +529,18 @@ public class BuildingFamilyTests
         g.Build("HEDGE", tree.x + 5, tree.y);
 
         // An iron or copper vein or source (they have no tiers), with room for the collector and its conveyors east
-        // (or else west) of it.
+        // (or else west) of it; where the start territory has none with room, the test lays a metal source.
         var ores = new[] { "IRON_VEIN", "COPPER_VEIN", "METAL_SOURCE", "COPPER_SOURCE" }.SelectMany(id => D.BuildingsDict[id])
             .Where(v => D.Territories[v.Coordinate.x, v.Coordinate.y] == 0).ToList();
         int Reach(Building v) => v.Data.Width / 2 + 1;
         bool Room(Building v, int dir) => FreeBlock(Math.Min(v.Coordinate.x + Reach(v) * dir, v.Coordinate.x + (Reach(v) + 3) * dir), v.Coordinate.y,
             Math.Max(v.Coordinate.x + Reach(v) * dir, v.Coordinate.x + (Reach(v) + 3) * dir), v.Coordinate.y);
-        var vein = ores.First(v => Room(v, 1) || Room(v, -1));
+        var vein = ores.FirstOrDefault(v => Room(v, 1) || Room(v, -1));
+        if (vein == null)
+        {
+            var s = Area(6, 1);
+            vein = g.Build("METAL_SOURCE", s.x, s.y);
+        }
         int dir = Room(vein, 1) ? 1 : -1, vx = vein.Coordinate.x + (Reach(vein) - 2) * dir, vy = vein.Coordinate.y;
         g.Build("METAL_MAKER", vx + 2 * dir, vy, dir > 0 ? 0 : 2);
         for (int k = 3; k <= 4; k++) g.Build("TRANSPORTER", vx + k * dir, vy, dir > 0 ? 0 : 2);

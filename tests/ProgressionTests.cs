@@ -328,13 +328,14 @@ public class ProgressionTests
         Assert.Contains("TERRITORY_EXPANSION", ActiveComponent.Model.GlobalData.GainedAchievements);
     }
 
+    // The cell of another territory nearest the player with nothing on it (hovering a tree shows the tree first).
     static Vector3Int NearestLockedCell()
     {
         Vector3Int c = D.PlayerCell, best = c;
         int bestDistance = int.MaxValue;
         for (int x = 0; x < D.MapWidth; x++)
             for (int y = 0; y < D.MapHeight; y++)
-                if (D.Territories[x, y] != 0 && (x - c.x) * (x - c.x) + (y - c.y) * (y - c.y) < bestDistance)
+                if (D.Territories[x, y] != 0 && Map.MapLayers[0].Buildings[x, y] == null && (x - c.x) * (x - c.x) + (y - c.y) * (y - c.y) < bestDistance)
                 {
                     bestDistance = (x - c.x) * (x - c.x) + (y - c.y) * (y - c.y);
                     best = new Vector3Int(x, y, 0);
