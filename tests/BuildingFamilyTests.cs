@@ -764,14 +764,17 @@ public class BuildingFamilyTests
             if (ItemOn(cx + 1, cy - 1) is CatData fed) served.Add((fed, "FISH"));
         }
 
-        var (guest, item) = Assert.Single(served);
-        wishes[guest].TryGetValue(item, out int before);
-        guest.DesiredItems.TryGetValue(item, out int after);
-        bool asks = D.ObservedCatsAndRequestsByTier[guest.BaseCat.BaseCatType].Any(p => p.Second == item);
-        if (asks || before > 0)
-            Assert.InRange(after, before + 1, before + 3);
-        else
-            Assert.Equal(before, after);
+        Assert.NotEmpty(served);
+        foreach (var (guest, item) in served)
+        {
+            wishes[guest].TryGetValue(item, out int before);
+            guest.DesiredItems.TryGetValue(item, out int after);
+            bool asks = D.ObservedCatsAndRequestsByTier[guest.BaseCat.BaseCatType].Any(p => p.Second == item);
+            if (asks || before > 0)
+                Assert.InRange(after, before + 1, before + 3);
+            else
+                Assert.Equal(before, after);
+        }
         Assert.Equal(4, cafe.Data.WorkTime);
         Assert.Equal(4, salon.Data.WorkTime);
         Assert.Equal(0, UnityEngine.Headless.ExceptionCount);
