@@ -294,7 +294,9 @@ public class ProgressionTests
         Assert.Contains("OrgName: " + Localization.TextResources.GetString(ActiveComponent.StaticData.TradingOrganizations[0].Id + "_NAME"), organization);
         Assert.Contains("OrganizationName: " + Localization.TextResources.GetString(port.Transactions.Id + "_NAME"), window);
         Assert.Equal(0, port.InPocket.Count(trade.Input.First, 0));
-        Assert.Equal(trade.Output.Second, port.OutTradePocket.Count(trade.Output.First, 0));
+        // what the port made: in its pocket, and put out on the ground where its exit is bare
+        int putOut = port.outputs.Count(o => Map.MapLayers[o.z].Items[o.x, o.y]?.Id == trade.Output.First);
+        Assert.Equal(trade.Output.Second, port.OutTradePocket.Count(trade.Output.First, 0) + putOut);
         Assert.Equal(1, D.TradeDealsDone);
         Assert.Equal(port.Transactions.ValueGainedByTier[0], D.TradingOrganizationsValue[port.Transactions.Id]);
         // the paused receipts bought nothing with the money
