@@ -373,7 +373,10 @@ public class BuildingFamilyTests
         var rigs = new[] { plain, reverse, byType, byLoyalty, byWish };
         var lowerExit = reverse.Splitter.outputs[0];
         g.Run($"cell {reverse.Splitter.Coordinate.x} {reverse.Y}\npress 0\nrelease 0");
-        Watch(g, 16, rigs);
+        // The cats come in random kinds: watch until each branch that should get some has had its own.
+        for (int i = 0; i < 8 && (new[] { plain.Lower, plain.Upper, reverse.Lower, reverse.Upper, byType.Lower, byLoyalty.Upper }.Any(b => b.Count == 0) ||
+                                  byWish.Lower.Count + byWish.Upper.Count == 0); i++)
+            Watch(g, 16, rigs);
 
         Assert.NotEmpty(plain.Lower);
         Assert.NotEmpty(plain.Upper);
@@ -395,9 +398,13 @@ public class BuildingFamilyTests
         foreach (var rig in new[] { byType, byLoyalty })
         {
             g.Run($"cell {rig.Splitter.Coordinate.x} {rig.Y + 1}\npress 0\nrelease 0");
-            rig.Clear();
         }
-        Watch(g, 10, byType, byLoyalty);
+        // The cats sent before the swap leave the branches first.
+        g.Run("seconds 3");
+        byType.Clear();
+        byLoyalty.Clear();
+        for (int i = 0; i < 8 && (byType.Upper.Count == 0 || byLoyalty.Lower.Count == 0); i++)
+            Watch(g, 10, byType, byLoyalty);
 
         Assert.NotEmpty(byType.Upper);
         Assert.All(Cats(byType.Upper), c => Assert.Equal("CAT", c.BaseCat.BaseCatType));
@@ -488,7 +495,9 @@ public class BuildingFamilyTests
         var byLoyalty = CatLineRig(g, "LOYALTY_MANIPULATOR");
         var rigs = new[] { plain, longer, smart, byWish, byLoyalty };
 
-        Watch(g, 20, rigs);
+        for (int i = 0; i < 8 && (new[] { plain, longer, smart, byWish }.Any(r => r.Taken.Count == 0) ||
+                                  !byWish.Passed.Any(c => c.ItemsCategory != "FOOD") || byLoyalty.Passed.Count == 0); i++)
+            Watch(g, 20, rigs);
 
         Assert.NotEmpty(plain.Taken);
         Assert.NotEmpty(longer.Taken);
