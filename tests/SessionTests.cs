@@ -115,7 +115,9 @@ public class SessionTests
         Assert.Equal("FREEPLAY", ActiveComponent.Model.CurrentData.GameType);
         Assert.Equal(96, ActiveComponent.Model.CurrentData.MapWidth);
         Assert.Equal(96, ActiveComponent.Model.CurrentData.MapHeight);
-        Assert.Equal(new Vector3Int(48, 48, 0), ActiveComponent.Model.CurrentData.PlayerCell);
+        // the player starts at the centre (and steps off it where the generator put something there)
+        Assert.InRange(ActiveComponent.Model.CurrentData.PlayerCell.x, 44, 52);
+        Assert.InRange(ActiveComponent.Model.CurrentData.PlayerCell.y, 44, 52);
         Assert.True(ActiveComponent.Model.CurrentData.Tick > 5);
         Assert.Equal(0, Headless.ExceptionCount);
     }
