@@ -64,6 +64,7 @@ public class SessionTests
         Assert.Equal(shop.Coordinate, loaded.Coordinate);
         Assert.Same(loaded, Map.MapLayers[0].Buildings[124, 130]);
         Assert.Equal(77, ActiveComponent.Model.CurrentData.Money);
+        Assert.False(ActiveComponent.Model.CurrentData.FastFeaturesStart);
     }
 
     [Fact]
@@ -73,18 +74,20 @@ public class SessionTests
         play.Do(Play.NewCampaign + CloseTop + SaveAs("first") + "frames 40\n" + CloseTop + SaveAs("second") + ExitToMenu);
         string list = play.Do("click MainMenu/MenuBtnsContainer/LoadGameBtn\nprint " + SaveList + "\"");
 
-        string afterDelete = play.Do("click " + SaveList + "/SavePrototype(Clone)[0]/Remove\"\n" +
+        string afterDelete = play.Do("click " + SaveList + "/SavePrototype(Clone)[1]/Remove\"\n" +
                                      "click MainMenu/WindowsContainer/LoadGameWindow/RemoveSave/Panel/ConfirmBtn\nprint " + SaveList + "\"");
         play.Do("click MainMenu/WindowsContainer/LoadGameWindow/DeleteAll\n" +
                 "type MainMenu/WindowsContainer/LoadGameWindow/DeleteAllWindow/Panel/Panel/ConfirmInput delete all\nframes 2");
         bool deleteOfferedForWrongWord = GameObject.Find("MainMenu/WindowsContainer/LoadGameWindow/DeleteAllWindow/Panel/Panel/Delete").activeSelf;
         play.Do("type MainMenu/WindowsContainer/LoadGameWindow/DeleteAllWindow/Panel/Panel/ConfirmInput delete\nframes 2\n" +
                 "click MainMenu/WindowsContainer/LoadGameWindow/DeleteAllWindow/Panel/Panel/Delete\nframes 2");
+        string menu = play.Do("print MainMenu/MenuBtnsContainer/ContinueBtn");
 
         Assert.Equal(new[] { "second", "first" }, Names(list));
-        Assert.Equal(new[] { "first" }, Names(afterDelete));
+        Assert.Equal(new[] { "second" }, Names(afterDelete));
         Assert.False(deleteOfferedForWrongWord);
         Assert.Equal(0, ClientDataController.GetGameSavesCount());
+        Assert.Contains("ContinueBtn: (ButtonGrey)", menu);
     }
 
     [Fact]
@@ -107,11 +110,16 @@ public class SessionTests
     {
         const string window = "MainMenu/WindowsContainer/MapGeneration/";
         var play = new Play();
-        string warning = play.Do("frames 5\nclick MainMenu/MenuBtnsContainer/FreePlayBtn\ntype " + window + "Panel/WidthField 5000\nprint " + window + "Panel/Warning");
+        string warning = play.Do("frames 5\nclick MainMenu/MenuBtnsContainer/FreePlayBtn\ntype " + window + "Panel/WidthField 5000\nclick " + window + "Panel/StartBtn\nprint " + window + "Panel/Warning");
+        bool startedAfterRefusal = GameObject.Find(window + "MapStart").activeSelf;
+        play.Do("type " + window + "Panel/HeightField 120\nclick " + window + "Panel/StartBtn");
+        bool startedAt120 = GameObject.Find(window + "MapStart").activeSelf;
         play.Do("type " + window + "Panel/HeightField 96\nclick " + window + "Panel/StartBtn\n" +
                 "click " + window + "MapStart/Panel/ConfirmBtn\nframes 400");
 
         Assert.Contains("out of range", warning);
+        Assert.False(startedAfterRefusal);
+        Assert.False(startedAt120);
         Assert.Equal("FREEPLAY", ActiveComponent.Model.CurrentData.GameType);
         Assert.Equal(96, ActiveComponent.Model.CurrentData.MapWidth);
         Assert.Equal(96, ActiveComponent.Model.CurrentData.MapHeight);
@@ -132,9 +140,11 @@ public class SessionTests
                 "click ScenarioSettings/Other/OtherBtn\ntype ScenarioSettings/Other/Coins/CoinsQuantity 500\n" +
                 "click ScenarioSettings/Cats/CatsBtn\nclick ScenarioSettings/Cats/CatPrototype(Clone)[0]/CatActivate\n" + SaveAs("island") + ExitToMenu);
         string list = play.Do("click MainMenu/MenuBtnsContainer/ScenariosAndEditorBtn\nprint \"" + window + "Scroll View/Viewport/Content\"\n" +
-                              "click \"" + window + "Scroll View/Viewport/Content/SavePrototype(Clone)\"\nclick " + window + "StartScenarioBtn\nframes 400");
+                              "click \"" + window + "Scroll View/Viewport/Content/SavePrototype(Clone)\"\nhover " + window + "StartScenarioBtn\n" +
+                              "print " + window + "MapSizeSetting/MapPreview\nclick " + window + "StartScenarioBtn\nframes 400");
 
         Assert.Equal(new[] { "island" }, Names(list));
+        Assert.Contains("MapPreviewBack/Map: (", list);
         Assert.Equal("SCENARIO", ActiveComponent.Model.CurrentData.GameType);
         Assert.Equal(64, ActiveComponent.Model.CurrentData.MapWidth);
         Assert.Equal(500, ActiveComponent.Model.CurrentData.Money);

@@ -189,5 +189,25 @@ public class ShellTests
         Assert.Contains("Later in the campaign", list);
         Assert.True(ActiveComponent.Controller.ComicsView.gameObject.activeSelf);
         Assert.Contains("UI/Comics/BigSlide: (0)", list);
+        // a replay is not the intro: the one tick loop goes on at its pace
+        play.Do("click UI/Comics/Ok\nframes 2");
+        int tick = Data.Tick;
+        play.Do("seconds 5");
+        Assert.InRange(Data.Tick - tick, 5, 14);
+    }
+
+    [Fact]
+    public void TheNightOverlayComesAtNightAndGoesInTheMorning()
+    {
+        var play = new Play();
+        play.Do(Tutorial);
+        Data.DayTime = 21;
+        play.Do("seconds 2");
+        bool atNight = ActiveComponent.Controller.nightImg.gameObject.activeSelf;
+        Data.DayTime = 9;
+        play.Do("seconds 2");
+
+        Assert.True(atNight);
+        Assert.False(ActiveComponent.Controller.nightImg.gameObject.activeSelf);
     }
 }

@@ -96,6 +96,9 @@ public class LoadWindowController : WindowController
             
         }
         Reset();
+        ActiveComponent.Model.GlobalData.LastSaveFileName = string.Empty;
+        menu.ContinueBtn.interactable = false;
+        menu.ContinueBtn.image.sprite = Logic.GetSprite("UI/ButtonGrey");
     }
 
     protected override void Reset() {

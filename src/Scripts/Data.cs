@@ -360,10 +360,10 @@ public class Data
 		}
 
 		// FastFeaturesStart
-		if (data.FastFeaturesStart)
+		if (data.FastFeaturesStart == false)
 		{
 			jsonTextWriter.WritePropertyName(nameof(FastFeaturesStart));
-			jsonTextWriter.WriteValue(true);
+			jsonTextWriter.WriteValue(false);
 		}
 
 		// GrabOnlyCraftResult

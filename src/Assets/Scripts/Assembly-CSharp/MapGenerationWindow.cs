@@ -14,6 +14,8 @@ public class MapGenerationWindow : WindowController
     // The ruins generator spreads its points width / 40 cells apart and needs two cells at least.
     private const int MinMapSize = 80;
     private const int MaxMapSize = 1024;
+    // The minimap draws in chunks of 16 cells; the editor keeps its sizes at multiples of 16 too.
+    private const int MapSizeStep = 16;
 
     [SceneBind("Panel/PresetDropdown")]
     private TMP_Dropdown presetDropdown;
@@ -206,9 +208,9 @@ public class MapGenerationWindow : WindowController
         }
 
         int size;
-        if (!int.TryParse(value, out size) || size < MinMapSize || size > MaxMapSize)
+        if (!int.TryParse(value, out size) || size < MinMapSize || size > MaxMapSize || size % MapSizeStep != 0)
         {
-            warningText.text = TextResources.GetString("WRONG_MAP_SIZE") + " (" + MinMapSize + " - " + MaxMapSize + ")";
+            warningText.text = TextResources.GetString("WRONG_MAP_SIZE") + " (" + MinMapSize + ", " + (MinMapSize + MapSizeStep) + " ... " + MaxMapSize + ")";
             return;
         }
         warningText.text = string.Empty;
@@ -266,7 +268,7 @@ public class MapGenerationWindow : WindowController
 
         int width = int.Parse(split[1]);
         int height = int.Parse(split[2]);
-        if (width < MinMapSize || width > MaxMapSize || height < MinMapSize || height > MaxMapSize)
+        if (width < MinMapSize || width > MaxMapSize || height < MinMapSize || height > MaxMapSize || width % MapSizeStep != 0 || height % MapSizeStep != 0)
         {
             return false;
         }
@@ -287,6 +289,13 @@ public class MapGenerationWindow : WindowController
         {
             Sound.Play("FAIL_SOUND", SoundGroup.UI);
             warningText.text = TextResources.GetString("WRONG_MAP_KEY");
+            return;
+        }
+        // After a refused size the key still holds the previous one: Start waits for a size the window takes.
+        if (widthField.text != keyParts[1] || heightField.text != keyParts[2])
+        {
+            Sound.Play("FAIL_SOUND", SoundGroup.UI);
+            warningText.text = TextResources.GetString("WRONG_MAP_SIZE") + " (" + MinMapSize + ", " + (MinMapSize + MapSizeStep) + " ... " + MaxMapSize + ")";
             return;
         }
 

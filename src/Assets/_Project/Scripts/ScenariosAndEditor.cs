@@ -226,7 +226,7 @@ public class ScenariosAndEditor : WindowController
                 }
                 else
                 {
-                    var res = Logic.LoadMiniMapSprite(loadKey.GetHashCode() + ".png", true);
+                    var res = Logic.LoadMiniMapSprite(loadKey.GetStableHashCode() + ".png", true);
                     if (res != null)
                     {
                         Map.sprite = res;

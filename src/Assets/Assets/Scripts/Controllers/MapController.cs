@@ -733,6 +733,7 @@ public partial class MapController : ActiveComponent
         if (night != Logic.IsNight())
         {
             Model.OnDayNightChanged.Invoke(!night);
+            night = !night;
         }
     }
 }

@@ -107,7 +107,7 @@ public class ComicsViewController : ActiveComponent {
 
 		currentIndex = comics.StartSlide;
 		curComics = comics;
-		isIntro = comics.Id == "START";
+		isIntro = comics.Id == "START" && !Model.CurrentData.IntroDone;
 
 			curBigSlides.Clear();
 			foreach (var slide in curComics.BigSlides.Split(';')) {
