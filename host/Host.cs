@@ -53,6 +53,8 @@ namespace Host
                 Slider width = GameObject.Find("MainMenu/WindowsContainer/ScenariosAndEditor/Panel/MapSizeSetting/MapWidthSlider").AddComponent<Slider>();
                 width.minValue = 10f;
                 width.maxValue = 512f;
+                // The cursor is drawn big for any size above 1; it runs from the normal cursor to three times its size.
+                Range("MainMenu/WindowsContainer/SettingsWindow/Settings/Container/Scroll View/Viewport/GroupBack/AccessebilityOptions/CursorSettings/CursorSizeSlider", 1f, 3f, false);
                 BuildKeySlots("MainMenu/WindowsContainer/SettingsWindow/Controls/ControlsPanel");
                 GameObject.Find("Cursor").AddComponent<CursorSizeViewController>();
                 GameObject tools = GameObject.Find("OperatorTools");
@@ -72,7 +74,23 @@ namespace Host
                 ((RectTransform)GameObject.Find("Tools/Panel").transform).sizeDelta = new Vector2(1920f, 100f);
                 // Confirmations that the scene holds hidden until the code shows them.
                 GameObject.Find("UI/Research/Hostel/DismissRemoveContainer").SetActive(false);
+                // The in-game menu's sliders: max zoom between the camera's least and greatest size, line attach from
+                // snapping at the first cell, cloud density (shown halved) from none, and the cursor size as in the settings.
+                const string options = "UI/Settings/Settings/GameplayOptions/Panel/Viewport/Content/";
+                Range(options + "Gameplay/GameplayContainer/MaxZoom/MaxZoomSlider", ActiveComponent.StaticData.Settings.MinZoom, ActiveComponent.StaticData.Settings.MaxZoom, true);
+                Range(options + "Gameplay/GameplayContainer/LineAttach/LineAttachSlider", 1f, 20f, true);
+                Range(options + "Other/OtherContainer/CloudDensity/CloudDensitySlider", 0f, 10f, true);
+                Range(options + "Other/OtherContainer/CursorSettings/CursorSizeSlider", 1f, 3f, false);
             }
+        }
+
+        /// <summary>A slider the scene lays out with its range.</summary>
+        static void Range(string path, float min, float max, bool whole)
+        {
+            Slider slider = GameObject.Find(path).AddComponent<Slider>();
+            slider.maxValue = max;
+            slider.minValue = min;
+            slider.wholeNumbers = whole;
         }
 
         /// <summary>A scene object whose children are all known: looking up any other child finds nothing.</summary>

@@ -22,12 +22,15 @@ public class MenuTests
         string home = Play.NewHome();
         Play.Run("frames 5\nclick MainMenu/MenuBtnsContainer/SettingsBtn\n" +
                  "click " + Settings + "/AccessebilityOptions/CursorSettings/CursorColors/CURSOR_GREEN_1\"\n" +
+                 "select " + Settings + "/AccessebilityOptions/CursorSettings/CursorSizeSlider\" 2\n" +
                  "click " + Settings + "/Perfomance/MultiThreading\"", home);
 
         string output = Play.Run("frames 5\nclick MainMenu/MenuBtnsContainer/SettingsBtn\nprint " + Settings + "\"", home);
 
         Assert.Contains("Perfomance/MultiThreading: off", output);
         Assert.True(ActiveComponent.Model.GlobalData.CursorType == "CURSOR_GREEN_1");
+        Assert.Contains("CursorSettings/CursorSizeSlider: 2", output);
+        Assert.True(ActiveComponent.Model.GlobalData.BigCursor);
     }
 
     [Fact]

@@ -105,10 +105,14 @@ public class ShellTests
         bool fall = Data.ItemsFallFromTransporters;
         bool run = ActiveComponent.Model.GlobalData.InputController.RunToggle;
         string done = play.Do("click " + options + "ItemsFallOfTransporters\nclick " + options + "RunToggle\n" +
+                              "select " + options + "MaxZoom/MaxZoomSlider 11\nselect " + options + "LineAttach/LineAttachSlider 4\n" +
                               "click " + Menu + "GameplayOptions/Exit\nclick " + Menu + "Buttons/SaveAndExit\nframes 300");
 
         Assert.NotEqual(fall, Data.ItemsFallFromTransporters);
         Assert.NotEqual(run, ActiveComponent.Model.GlobalData.InputController.RunToggle);
+        Assert.Equal(11, ActiveComponent.Model.GlobalData.MaxZoom);
+        Assert.Equal(11f, ActiveComponent.Controller.Camera.SizeMax);
+        Assert.Equal(4, ActiveComponent.Model.GlobalData.DraggingAndBuildingCheck);
         Assert.Contains("quit after", done);
         Assert.Contains(ClientDataController.GetAllSavesNames(), n => System.IO.Path.GetFileName(n).Split('_').Length > 2 && System.IO.Path.GetFileName(n).Split('_')[2] == "2");
     }
