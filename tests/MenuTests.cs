@@ -56,11 +56,13 @@ public class MenuTests
                                  "click MainMenu/WindowsContainer/CommunityWindow/Promo/PromoEnter\nprint MainMenu/BackImg\n" +
                                  "type MainMenu/WindowsContainer/CommunityWindow/Promo/PromoField kotovod\n" +
                                  "click MainMenu/WindowsContainer/CommunityWindow/Promo/PromoEnter\nprint MainMenu/BackImg\n" +
-                                 "click MainMenu/WindowsContainer/CommunityWindow/HelpUsBack/ShareLink");
+                                 "click MainMenu/WindowsContainer/CommunityWindow/HelpUsBack/ShareLink\n" +
+                                 "click MainMenu/WindowsContainer/CommunityWindow/HelpUsBack/ShareVideo");
 
         Assert.Contains("MainMenu/BackImg: (ADV_THEME)\nMainMenu/BackImg: (KOTOVOD)", output.Replace("\r", ""));
         Assert.Equal(new[] { "KOTOVOD" }, ActiveComponent.Model.GlobalData.UnlockedPromoCodes);
         Assert.Contains("opened https://example.invalid/survey?version=1.0", output);
+        Assert.Contains("opened https://example.invalid/share-video", output);
     }
 
     [Fact]
