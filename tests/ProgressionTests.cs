@@ -475,6 +475,10 @@ public class ProgressionTests
         var lab = Build(play, "KATZ_RESEARCH_LAB", 3);
 
         string page = play.Do("cell " + lab.Coordinate.x + " " + lab.Coordinate.y + "\npress 0\nrelease 0\nclick UI/ResearchLab/Panel/Header/ToLab\nprint UI/Information/Panel/Buildings");
+        Logic.AddCraftedBuilding("CAT_ORIGIN", 1);
+        D.ObservedCatsAndRequestsByTier["CAT"] = new System.Collections.Generic.List<Pair<int, string>>();
+        string pages = play.Do("click UI/Information/Panel/Buildings/WikiPanelBuildings/Production\nclick UI/Information/Panel/OpenWikiItemsTab\n" +
+                               "print UI/Information/Panel/Items\nclick UI/Information/Panel/OpenWikiCatsTab\nprint UI/Information/Panel/Cats/Cat/CatText");
 
         Assert.True(openedByKey);
         Assert.True(closedByKey);
@@ -482,5 +486,10 @@ public class ProgressionTests
         Assert.Contains("Header/HeaderText: Dr. Katz's lab", page);
         Assert.Contains("InGame/CraftCost/CraftPrototype(Clone)/Icon: (WOOD_0)", page);
         Assert.False(ActiveComponent.Controller.ResearchLabWindow.gameObject.activeSelf);
+        Assert.True(GameObject.Find("UI/Information/Panel/Buildings/WikiPanelBuildings/ProductionLocker").activeSelf);
+        Assert.False(GameObject.Find("UI/Information/Panel/Buildings/WikiPanelBuildings/LogisticsLocker").activeSelf);
+        Assert.Contains("InGameText: Spun from two cottons; two make a cloth.", pages);
+        Assert.Contains("InRealText: Kittens chase yarn to practise hunting.", pages);
+        Assert.Contains("CatText: The first customer", pages);
     }
 }
