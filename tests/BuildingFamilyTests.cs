@@ -646,6 +646,7 @@ public class BuildingFamilyTests
         g.Run($"cell {a.x + 3} {a.y}\npress 0\nrelease 0\nprint {CraftWindow}\nclick {CraftWindow}/CRAFT_JUICE/Enabled\nseconds 12");
 
         Assert.Contains("CRAFT_JUICE/Enabled: on", g.Output.ToString());
+        Assert.Contains("CRAFT_JUICE/Receipt/Progress/Fill Area/CounterText: Crafting 0/", g.Output.ToString());
         Assert.Empty(ItemsOn(a.x + 4, a.x + 6, a.y));
         Assert.True(maker.PocketRef.Count("APPLE", 0) > 0);
 
@@ -775,6 +776,9 @@ public class BuildingFamilyTests
             if (ItemOn(cx + 1, cy - 1) is CatData fed) served.Add((fed, "FISH"));
         }
 
+        g.Run($"cell {cx} {cy}\npress 0\nrelease 0\nprint {CraftWindow}");
+
+        Assert.Contains("Fill Area/CounterText: Trying it out ", g.Output.ToString());
         Assert.NotEmpty(served);
         foreach (var (guest, item) in served)
         {
