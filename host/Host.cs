@@ -125,7 +125,8 @@ namespace Host
             }
         }
 
-        /// <summary>Finds a scene object by path; "Name[N]" picks the N-th (from 0) child of that name, for lists of clones.</summary>
+        /// <summary>Finds a scene object by path; "Name[N]" picks the N-th (from 0) child of that name, for lists of clones;
+        /// without [N] the active one of several children of that name, as a player's click would.</summary>
         static GameObject Find(string path)
         {
             GameObject go = null;
@@ -134,7 +135,7 @@ namespace Host
                 int open = part.LastIndexOf('[');
                 if (open < 0 || !part.EndsWith("]"))
                 {
-                    go = go == null ? GameObject.Find(part) : go.transform.Find(part)?.gameObject;
+                    go = go == null ? GameObject.Find(part) : (go.transform.Cast<Transform>().FirstOrDefault(t => t.name == part && t.gameObject.activeSelf) ?? go.transform.Find(part))?.gameObject;
                 }
                 else
                 {

@@ -146,6 +146,12 @@ public class BuildingInteractionTests
         Assert.Equal(2, Campaign.Crafted("TRANSPORTER"));
         Assert.Equal(new Vector3Int(121, 120, 0), Campaign.At(120, 120).outputs[0]);
         Assert.Equal(new Vector3Int(122, 120, 0), Campaign.At(121, 120).outputs[0]);
+
+        // With the conveyors used up the tool bar moves the wood maker to another slot; its button still takes the brush.
+        game.Run("key Alpha1\ncell 120 118\npress 0\ncell 121 118\nrelease 0\nkey Escape\n" +
+                 "click " + Tools + "WOOD_MAKER/Button\ncell 114 125\npress 0\nrelease 0\nkey Escape");
+        Assert.Equal(0, Campaign.Crafted("TRANSPORTER"));
+        Assert.Equal(0, Campaign.Crafted("WOOD_MAKER"));
     }
 
     [Fact]
