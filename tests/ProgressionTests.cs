@@ -273,13 +273,18 @@ public class ProgressionTests
         Build(play, "MONUMENT");
         var port = (TradePort)D.BuildingsDict["TRADE_PORT"].OrderBy(p => (p.Coordinate - D.PlayerCell).sqrMagnitude).First();
         Vector3Int at = port.Coordinate;
+        // the map gives each port an organisation at random; this one trades for the first, the Fishers' guild
+        D.TradingPlaces[at.x + "_" + at.y] = Logic.Clone(ActiveComponent.StaticData.TradingOrganizations[0]);
+        port.SetTransactions(Logic.Clone(D.TradingPlaces[at.x + "_" + at.y]));
         D.Money = 100000;
         foreach (var item in D.TerriotoryTemplates[D.Territories[at.x, at.y]].Resources) D.PlayerPocket.AddItems(item.Key, 0, 1000);
         play.Do("key T\nkey T");
         bool tradingBefore = GameObject.Find("UI/Research/ToTrading").activeSelf;
         BuyTerritory(play, at);
         string organization = play.Do("key T\nclick UI/Research/ToTrading\nclick UI/Research/Trading/AllOrganizations/OrganizationsContainer/OrganizationPrototype(Clone)[0]/LogoBack/Logo\n" +
-                                      "print UI/Research/Trading/OrganizationUpgradeDetail/OrgDescription\nkey T");
+                                      "print UI/Research/Trading/OrganizationUpgradeDetail/OrgDescription\n" +
+                                      "click UI/Research/Trading/AllOrganizations/OrganizationsContainer/OrganizationPrototype(Clone)[0]/OrganizationMilestones/MilestonePrototype\n" +
+                                      "print UI/Research/Trading/OrganizationUpgradeDetail/DetailDescription\nkey T");
         string window = play.Do("cell " + at.x + " " + at.y + "\npress 0\nrelease 0\nprint UI/TradePortWindow/Panel/Organization/OrganizationName");
         // keep the first receipt of the tier (items in, items out) and pause the others
         var receipts = port.Transactions.ReceiptsByTier[0];
@@ -292,6 +297,8 @@ public class ProgressionTests
 
         Assert.False(tradingBefore);
         Assert.Contains("OrgName: " + Localization.TextResources.GetString(ActiveComponent.StaticData.TradingOrganizations[0].Id + "_NAME"), organization);
+        Assert.Contains("Milestone/Descriprion: " + Localization.TextResources.GetString(ActiveComponent.StaticData.TradingOrganizations[0].Id + "_0_DESCR"), organization);
+        Assert.DoesNotContain("_0_DESCR", organization);
         Assert.Contains("OrganizationName: " + Localization.TextResources.GetString(port.Transactions.Id + "_NAME"), window);
         Assert.Equal(0, port.InPocket.Count(trade.Input.First, 0));
         // what the port made: in its pocket, and put out on the ground where its exit is bare
@@ -301,6 +308,16 @@ public class ProgressionTests
         Assert.Equal(port.Transactions.ValueGainedByTier[0], D.TradingOrganizationsValue[port.Transactions.Id]);
         // the paused receipts bought nothing with the money
         Assert.Equal(money, D.Money);
+
+        // the receipt that buys with coins trades in the same cycle as the first (each receipt has its own output item)
+        int coins = receipts.FindIndex(r => r.Input.First == "COIN" && Logic.IsItem(r.Output.First));
+        TradingReceipt buy = receipts[coins];
+        int had = port.OutTradePocket.Count(buy.Output.First, 0) + port.outputs.Count(o => Map.MapLayers[o.z].Items[o.x, o.y]?.Id == buy.Output.First);
+        play.Do("click UI/TradePortWindow/Panel/Trade/Receipts/ReceiptPrototype(Clone)[" + coins + "]/Enabled");
+        Deliver(port, trade.Input.First, trade.Input.Second);
+        play.Do("seconds " + (port.Transactions.TradeTimersByTier[0] + 4));
+        Assert.Equal(money - buy.Input.Second, D.Money);
+        Assert.Equal(had + buy.Output.Second, port.OutTradePocket.Count(buy.Output.First, 0) + port.outputs.Count(o => Map.MapLayers[o.z].Items[o.x, o.y]?.Id == buy.Output.First));
     }
 
     [Fact]
