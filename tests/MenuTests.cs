@@ -22,12 +22,15 @@ public class MenuTests
         string home = Play.NewHome();
         Play.Run("frames 5\nclick MainMenu/MenuBtnsContainer/SettingsBtn\n" +
                  "click " + Settings + "/AccessebilityOptions/CursorSettings/CursorColors/CURSOR_GREEN_1\"\n" +
+                 "select " + Settings + "/AccessebilityOptions/CursorSettings/CursorSizeSlider\" 2\n" +
                  "click " + Settings + "/Perfomance/MultiThreading\"", home);
 
         string output = Play.Run("frames 5\nclick MainMenu/MenuBtnsContainer/SettingsBtn\nprint " + Settings + "\"", home);
 
         Assert.Contains("Perfomance/MultiThreading: off", output);
         Assert.True(ActiveComponent.Model.GlobalData.CursorType == "CURSOR_GREEN_1");
+        Assert.Contains("CursorSettings/CursorSizeSlider: 2", output);
+        Assert.True(ActiveComponent.Model.GlobalData.BigCursor);
     }
 
     [Fact]
@@ -53,11 +56,13 @@ public class MenuTests
                                  "click MainMenu/WindowsContainer/CommunityWindow/Promo/PromoEnter\nprint MainMenu/BackImg\n" +
                                  "type MainMenu/WindowsContainer/CommunityWindow/Promo/PromoField kotovod\n" +
                                  "click MainMenu/WindowsContainer/CommunityWindow/Promo/PromoEnter\nprint MainMenu/BackImg\n" +
-                                 "click MainMenu/WindowsContainer/CommunityWindow/HelpUsBack/ShareLink");
+                                 "click MainMenu/WindowsContainer/CommunityWindow/HelpUsBack/ShareLink\n" +
+                                 "click MainMenu/WindowsContainer/CommunityWindow/HelpUsBack/ShareVideo");
 
         Assert.Contains("MainMenu/BackImg: (ADV_THEME)\nMainMenu/BackImg: (KOTOVOD)", output.Replace("\r", ""));
         Assert.Equal(new[] { "KOTOVOD" }, ActiveComponent.Model.GlobalData.UnlockedPromoCodes);
         Assert.Contains("opened https://example.invalid/survey?version=1.0", output);
+        Assert.Contains("opened https://example.invalid/share-video", output);
     }
 
     [Fact]
