@@ -131,6 +131,7 @@ public class BuildingInteractionTests
         var game = new Campaign();
         game.Give("WOOD_MAKER", 3);
         game.Give("TRANSPORTER", 5);
+        game.Give("STOCK", 1);
 
         // R turns the brush a quarter, F half a turn; the angle stays for the next building.
         game.Run("click " + Tools + "WOOD_MAKER/Button\ncell 118 125\nkey R\npress 0\nrelease 0\ncell 118 122\nkey F\npress 0\nrelease 0");
@@ -146,6 +147,11 @@ public class BuildingInteractionTests
         Assert.Equal(2, Campaign.Crafted("TRANSPORTER"));
         Assert.Equal(new Vector3Int(121, 120, 0), Campaign.At(120, 120).outputs[0]);
         Assert.Equal(new Vector3Int(122, 120, 0), Campaign.At(121, 120).outputs[0]);
+
+        // The storage is chosen from the tool bar like any other building.
+        game.Run("click " + Tools + "STOCK/Button\ncell 125 122\npress 0\nrelease 0\nkey Escape");
+        Assert.IsType<Stock>(Campaign.At(125, 122));
+        Assert.Equal(0, Campaign.Crafted("STOCK"));
     }
 
     [Fact]
@@ -350,15 +356,19 @@ public class BuildingInteractionTests
     public void SelectedAreaIsSavedCopiedRotatedAndPlacedAsBlueprints()
     {
         var game = new Campaign();
-        game.FinishTutorial();
+        game.FinishTutorial("SPLITTER", "CROSSROUTER");
         game.Give("TRANSPORTER", 4);
+        game.Give("SPLITTER", 1);
+        game.Give("CROSSROUTER", 1);
         game.Run("key Alpha1\ncell 120 122\npress 0\ncell 121 122\ncell 122 122\ncell 122 123\nrelease 0");
         game.DropBrush();
+        game.Run("click " + Tools + "SPLITTER/Button\ncell 120 124\npress 0\nrelease 0\nkey Escape\n" +
+                 "click " + Tools + "CROSSROUTER/Button\ncell 123 121\npress 0\nrelease 0\nkey Escape");
 
         // Ctrl and a drag from an empty cell select what is inside the rectangle.
         game.Run("cell 119 121\nkey LeftControl down\npress 0\ncell 123 124\nrelease 0\nkey S\nkey LeftControl up");
         BlueprintScheme saved = Assert.Single(Campaign.Data.BlueprintLibrary);
-        Assert.Equal(4, saved.Buildings.Count);
+        Assert.Equal(6, saved.Buildings.Count);
         Assert.True(Campaign.HasEvent<BlueprintAdded>());
 
         // Ctrl+C makes the selection a brush centred on the mouse; R turns it a quarter clockwise (the conveyors with it);
@@ -371,6 +381,9 @@ public class BuildingInteractionTests
         Assert.Equal(new Vector3Int(120, 125, 0), Campaign.At(120, 126).outputs[0]);
         Assert.Equal(new Vector3Int(121, 125, 0), Campaign.At(120, 125).outputs[0]);
         Assert.Equal(0, Campaign.Crafted("TRANSPORTER"));
+        Assert.Single(Campaign.Data.BuildingsDict["SPLITTER"], b => b.Blueprint);
+        Assert.Single(Campaign.Data.BuildingsDict["CROSSROUTER"], b => b.Blueprint);
+        Assert.Equal(0, Headless.ExceptionCount);
     }
 
     [Fact]

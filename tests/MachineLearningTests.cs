@@ -158,6 +158,11 @@ public class MachineLearningTests
             Assert.True(paid > 0, "no sale at a predicted price");
             Assert.Equal(shop.SumMLMoney, paid);
             Assert.Equal(shop.PredictedMoney, paid);
+
+            // Hovered and clicked, the model opens its window.
+            string window = play.Do("cell 23 15\nframes 2\npress 0\nrelease 0\nprint UI/PricePrediction/Panel/Header");
+            Assert.Contains("Linear price model", window);
+            Assert.Equal(0, UnityEngine.Headless.ExceptionCount);
         }
         finally
         {
@@ -271,6 +276,11 @@ public class MachineLearningTests
             Assert.True(model.epoch >= 1);
             float chance = model.GetPrediction(Cat("CAT"));
             Assert.InRange(chance, 0f, 1f);
+
+            // Clicked, the upsale model opens its window.
+            string window = play.Do("cell 23 15\npress 0\nrelease 0\nprint UI/PricePrediction/Panel/Training/DataStat");
+            Assert.Contains("Data " + model.totalData, window);
+            Assert.Equal(0, UnityEngine.Headless.ExceptionCount);
         }
         finally
         {

@@ -37,6 +37,7 @@ namespace UnityEngine
         {
             cache.Clear();
             listedArt = null;
+            prefabLacks = null;
         }
 
         static Dictionary<string, HashSet<string>> listedArt;
@@ -58,6 +59,25 @@ namespace UnityEngine
             int slash = path.LastIndexOf('/');
             if (slash < 0 || !listedArt.TryGetValue(path.Substring(0, slash), out HashSet<string> names)) return true;
             return names.Contains(path.Substring(slash + 1));
+        }
+
+        static Dictionary<string, HashSet<string>> prefabLacks;
+
+        /// <summary>Prefabs.json (a prefab to the parts it lacks of those the code treats as optional): a placeholder
+        /// prefab holds every other part the code looks for in it, as the game's own prefab would.</summary>
+        static HashSet<string> PrefabLacks(string path)
+        {
+            if (prefabLacks == null)
+            {
+                prefabLacks = new Dictionary<string, HashSet<string>>();
+                string manifest = TextFile("Prefabs");
+                if (manifest != null)
+                {
+                    var parsed = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, List<string>>>(File.ReadAllText(manifest));
+                    foreach (var prefab in parsed) prefabLacks[prefab.Key] = new HashSet<string>(prefab.Value);
+                }
+            }
+            return prefabLacks.TryGetValue(path, out HashSet<string> parts) ? parts : null;
         }
 
         static string TextFile(string path)
@@ -98,7 +118,7 @@ namespace UnityEngine
             }
             else if (type == typeof(GameObject) || type == typeof(Object))
             {
-                asset = new GameObject(Path.GetFileName(path), true) { standIn = true };
+                asset = new GameObject(Path.GetFileName(path), true) { standIn = true, lackedParts = PrefabLacks(path) };
             }
             else if (typeof(Component).IsAssignableFrom(type))
             {

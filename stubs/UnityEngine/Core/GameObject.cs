@@ -16,6 +16,7 @@ namespace UnityEngine
         internal bool persistent;
         internal bool standIn;
         internal bool isAsset;
+        internal HashSet<string> lackedParts;
         bool activeSelfValue = true;
         readonly Transform transformValue;
 
@@ -96,10 +97,22 @@ namespace UnityEngine
             { typeof(UI.Graphic), typeof(UI.Image) }
         };
 
-        static bool CanStandIn(ref Type type)
+        bool CanStandIn(ref Type type)
         {
             if (concreteStandIns.TryGetValue(type, out Type concrete)) type = concrete;
-            return typeof(Component).IsAssignableFrom(type) && !type.IsAbstract && !type.IsInterface && !type.ContainsGenericParameters;
+            return typeof(Component).IsAssignableFrom(type) && !type.IsAbstract && !type.IsInterface && !type.ContainsGenericParameters && !Lacks(":" + type.Name);
+        }
+
+        /// <summary>Whether the placeholder prefab this blank object is part of lacks the part at that path from here
+        /// (a child "A/B" or a component ":Type"), as Prefabs.json tells for the parts the code treats as optional.</summary>
+        internal bool Lacks(string path)
+        {
+            for (GameObject g = this; g != null; g = g.transform.parent != null ? g.transform.parent.gameObject : null)
+            {
+                if (g.lackedParts != null) return g.lackedParts.Contains(path);
+                path = g.name + (path[0] == ':' ? "" : "/") + path;
+            }
+            return false;
         }
 
         Component FindOwn(Type type)
@@ -261,6 +274,7 @@ namespace UnityEngine
         {
             var copy = new GameObject(name, asAsset);
             copy.standIn = standIn;
+            copy.lackedParts = lackedParts;
             copy.tag = tag;
             copy.layer = layer;
             copy.activeSelfValue = activeSelfValue;

@@ -83,8 +83,9 @@ namespace UnityEngine
                 Transform next = t.children.FirstOrDefault(c => c.name == part && !c.gameObject.destroyed);
                 if (next == null)
                 {
-                    // A dropdown builds its "Dropdown List" only while it is open, so that child is never a blank scene object.
-                    if (!t.gameObject.standIn || (part == "Dropdown List" && t.gameObject.TryGetComponent(out TMPro.TMP_Dropdown _))) return null;
+                    // A dropdown builds its "Dropdown List" only while it is open, so that child is never a blank scene object;
+                    // nor is a part that its prefab lacks.
+                    if (!t.gameObject.standIn || (part == "Dropdown List" && t.gameObject.TryGetComponent(out TMPro.TMP_Dropdown _)) || t.gameObject.Lacks(part)) return null;
                     next = GameObject.CreateStandIn(part, t).transform;
                 }
                 t = next;
