@@ -201,6 +201,8 @@ public class CraftBuildingPocket : MultiTypePocket
             return;
         }
 
+        PrevSaveValid = false;
+
         for (int i = item.Quality; i >= 0; i--)
         {
             var key = Logic.ItemKeyFromQuality(item.Id, i);

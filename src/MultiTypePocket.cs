@@ -349,6 +349,8 @@ public class MultiTypePocket : BasePocket
             return;
         }
 
+        PrevSaveValid = false;
+
         for (int i = item.Quality; i >= 0; i--)
         {
             var key = item.Id + "_" + i;
@@ -367,6 +369,8 @@ public class MultiTypePocket : BasePocket
 
     public override void AddItems(string itemId, int quality, int count = 1, bool invoke = true)
     {
+        PrevSaveValid = false;
+        
         ItemsDict[itemId][quality] += count;
         TotalCount += count;
 

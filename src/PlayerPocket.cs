@@ -45,6 +45,8 @@ public class PlayerPocket : MultiTypePocket
         if (!ActiveComponent.Model.CurrentData.TutorialDone)
             Logic.TryDoneObjective(ActiveComponent.Model.CurrentData.CurrentObjective);
 
+        PrevSaveValid = false;
+        
         ItemsDict[itemId][quality] += count;
         TotalCount += count;
 
