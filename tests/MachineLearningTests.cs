@@ -87,6 +87,14 @@ public class MachineLearningTests
         return Logic.GetCat(false, type);
     }
 
+    // Gives the model two batches of one cat's deals; returns the input its last batch holds for them.
+    static float[] TrainedInput(MLModel model, CatData cat, bool upsale = false)
+    {
+        for (int i = 0; i < 2 * model.batchSize; i++)
+            model.AddData(Record(cat, upsale));
+        return Enumerable.Range(0, model.x.GetLength(1)).Select(j => model.x[0, j]).ToArray();
+    }
+
     static void FillStorage(DataStorage storage, int count, bool upsale = false)
     {
         for (int i = 0; i < count; i++)
@@ -158,6 +166,9 @@ public class MachineLearningTests
             Assert.True(paid > 0, "no sale at a predicted price");
             Assert.Equal(shop.SumMLMoney, paid);
             Assert.Equal(shop.PredictedMoney, paid);
+            // It predicts for a cat on the input it was trained on for that cat's deals.
+            CatData cat = Cat("CAT");
+            Assert.Equal(TrainedInput(model, cat), ((LinearRegressionPrice)model).CraftPredictObject(cat));
         }
         finally
         {
@@ -271,6 +282,8 @@ public class MachineLearningTests
             Assert.True(model.epoch >= 1);
             float chance = model.GetPrediction(Cat("CAT"));
             Assert.InRange(chance, 0f, 1f);
+            CatData cat = Cat("CAT");
+            Assert.Equal(TrainedInput(model, cat, true), ((LinearRegressionPrice)model).CraftPredictObject(cat));
         }
         finally
         {

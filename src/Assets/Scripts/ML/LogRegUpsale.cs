@@ -226,6 +226,7 @@ public class LogRegUpsale : LinearRegressionPrice {
         data.DataFeatures.Add("MAIN_FEATURE", x[curId, n + 2]);
         data.DataFeatures.Add("EXTRA_FEATURE", x[curId, n + 3]);
         n = n + 4;
+        x[curId, n] = 1;
     }
 
     public override float[] CraftPredictObject(CatData customer) {

@@ -215,6 +215,7 @@ public class LinearRegressionPrice : MLModel
 			x[curId, i] = 0f;
 			i++;
 		}
+		x[curId, i] = 1f;
 	}
 
 	public override void CreateModel(int cou)
