@@ -104,11 +104,13 @@ public class BuildingInteractionTests
         Assert.Equal(0, ((ResourceBuilding)Campaign.At(120, 131)).Tier);
         Assert.Contains("COLLECT_WOOD", Campaign.Data.DoneObjectives);
 
-        // The recipe takes one wood and the craft queue delivers the conveyor.
+        // The recipe takes one wood and the craft queue delivers the conveyor, after a small cotton tree queued before it.
         game.CloseMessages();
-        game.Run("key C\nclick " + Recipes + "TRANSPORTER");
+        Campaign.Data.PlayerPocket.AddItems("COTTON", 0, 1);
+        game.Run("key C\nclick " + Recipes + "SMALL_COTTON_TREE\nclick " + Recipes + "TRANSPORTER");
         Assert.Equal(5, Campaign.Pocket("WOOD"));
         game.Run("frames 120");
+        Assert.Equal(1, Campaign.Crafted("SMALL_COTTON_TREE"));
         Assert.Equal(1, Campaign.Crafted("TRANSPORTER"));
         game.CloseMessages();
 
