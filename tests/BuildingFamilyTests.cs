@@ -178,6 +178,15 @@ public class BuildingFamilyTests
         var summoned = Enumerable.Range(a.x + 2, 4).Select(x => ItemOn(x, a.y)).OfType<CatData>().ToList();
         Assert.Equal(D.TotalAdvCatsSummoned, summoned.Count + (gate.PocketRef.IsEmpty() ? 0 : 1));
         Assert.All(summoned, c => Assert.Equal(firstSeen, c.BaseCat.BaseCatType));
+
+        // The item advertising gate is placed with its brush from the tool bar.
+        D.CraftedBuildings["ITEM_ADV_GATE"] = 1;
+        ActiveComponent.Model.OnCraftedBuildingsUpdated.Invoke();
+        var b = Area(3, 2);
+        int exceptions = UnityEngine.Headless.ExceptionCount;
+        g.Run($"frames 1\nclick Tools/Panel/Panel/ITEM_ADV_GATE/Button\ncell {b.x + 1} {b.y + 1}\nframes 5\npress 0\nrelease 0\nkey Escape");
+        Assert.Equal("ITEM_ADV_GATE", Game.At(b.x + 1, b.y + 1)?.Data.Id);
+        Assert.Equal(exceptions, UnityEngine.Headless.ExceptionCount);
     }
 
     // E12: cats that leave through an exit are recorded by type (a "new cat" event the first time) and the gate goes
