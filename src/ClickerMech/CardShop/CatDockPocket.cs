@@ -48,6 +48,7 @@ public class CatDockPocket : BasePocket
 
     public override void Clear()
     {
+        PrevSaveValid = false;
         Cats.Clear();
         TotalCount = 0;
     }
@@ -57,6 +58,7 @@ public class CatDockPocket : BasePocket
         if (!item.IsCatData())
             return false;
 
+        PrevSaveValid = false;
         Cats.Add(item as CatData);
         TotalCount = Cats.Count;
 
@@ -82,6 +84,7 @@ public class CatDockPocket : BasePocket
         if (TotalCount == 0)
             return false;
 
+        PrevSaveValid = false;
         Cats.Remove(item as CatData);
         TotalCount = Cats.Count;
 
