@@ -879,6 +879,18 @@ public class BuildingFamilyTests
         Assert.Equal("", dock.ItemSlotsInput[0]);
         Assert.True(dock.InPocket.IsEmpty());
         Assert.Equal("METAL", ItemOn(a.x + 4, a.y)?.Id);
+
+        // An airship routed from the cat dock to a second one carries its cats there, and that dock sends them on.
+        var e = Area(4, 2);
+        var catDockB = (CatDock)g.Build("CAT_DOCK", e.x + 1, e.y + 1);
+        g.Build("TRANSPORTER", e.x + 2, e.y);
+        g.Build("HEDGE", e.x + 3, e.y);
+        var airship = ActiveComponent.Controller.MapController.PlaceZeppelin(catDock.Coordinate, ActiveComponent.StaticData.Zeppelins[0]);
+        airship.AddDock(catDock);
+        airship.AddDock(catDockB);
+        for (int i = 0; i < 60 && !(ItemOn(e.x + 2, e.y) is CatData); i++) g.Run("seconds 1");
+
+        Assert.Equal("CAT", ItemOn(e.x + 2, e.y)?.Id);
     }
 
     // E14: Turing trees planted by the player live by Conway's rules around them (a line of three turns into a

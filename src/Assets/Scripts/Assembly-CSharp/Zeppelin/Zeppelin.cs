@@ -48,6 +48,7 @@ public class Zeppelin
     public bool PausedBecouseNoWalidPath = false;
 
     public List<SingleTypePocket> ZPockets = new List<SingleTypePocket>();
+    public CatDockPocket ZCatPocket = new CatDockPocket();
     public List<string> PocketsType = new List<string>();
     public List<int> PocketsQuality = new List<int>();
     public int ExtraPocketSize = 0;
@@ -116,6 +117,7 @@ public class Zeppelin
             ZPockets[i].Limit = PocketSize();
             ZPockets[i].PrevSaveValid = false;
         }
+        ZCatPocket.Size = PocketSize();
     }
 
     private int PocketSize()
@@ -147,7 +149,7 @@ public class Zeppelin
                 return false;
             }
         }
-        return true;
+        return ZCatPocket.IsEmpty();
     }
 
     public float GetCurTime()
@@ -423,11 +425,31 @@ public class Zeppelin
         return -1;
     }
 
+    // cats go from one cat pocket to the other while it has room
+    private static bool MoveCats(CatDockPocket from, CatDockPocket to)
+    {
+        bool moved = false;
+        while (from.TotalCount > 0 && to.CanReceive(from.PeekCat()))
+        {
+            CatData cat = from.PeekCat();
+            from.Remove(cat);
+            to.Add(cat);
+            moved = true;
+        }
+        return moved;
+    }
+
     private void Unload(Dock dock)
     {
         if (dock.UnloadDisabled || IsDragSource(dock.OutDockPocket))
         {
             return;
+        }
+        CatDock catDock = dock as CatDock;
+        if (catDock != null && MoveCats(ZCatPocket, catDock.OutCatPocket))
+        {
+            dock.PrevSaveValid = false;
+            interractedInTrip = true;
         }
         for (int i = 0; i < ZPockets.Count; i++)
         {
@@ -466,6 +488,12 @@ public class Zeppelin
         if (dock.LoadDisabled || from == null || IsDragSource(from))
         {
             return;
+        }
+        CatDock catDock = dock as CatDock;
+        if (catDock != null && MoveCats(catDock.InCatPocket, ZCatPocket))
+        {
+            dock.PrevSaveValid = false;
+            interractedInTrip = true;
         }
         string itemType = from.Item;
         int quality = from.Quaility;
@@ -1095,6 +1123,9 @@ public class Zeppelin
                 serializer.Serialize(writer, item);
             }
             writer.WriteEndArray();
+
+            writer.WritePropertyName("ZCatPocket");
+            serializer.Serialize(writer, curZeppelin.ZCatPocket);
 
             writer.WritePropertyName("PocketsType");
             writer.WriteStartArray();
