@@ -56,12 +56,18 @@ public class SessionTests
         var shop = ActiveComponent.Controller.MapController.Build(new Vector3Int(124, 130, 0), 1, Logic.GetCraftableObject("SHOP_T2"), true);
         var maker = ActiveComponent.Controller.MapController.Build(new Vector3Int(124, 127, 0), 0, Logic.GetCraftableObject("YARN_BALL_MAKER"), true);
         var catDock = ActiveComponent.Controller.MapController.Build(new Vector3Int(121, 127, 0), 0, Logic.GetCraftableObject("CAT_DOCK"), true);
+        var dock = (Dock)ActiveComponent.Controller.MapController.Build(new Vector3Int(121, 124, 0), 0, Logic.GetCraftableObject("DOCK"), true);
+        dock.OutputsDisabled = true;
+        dock.SetDataToSlot("YARN_BALL", 0, false, 0);
         ActiveComponent.Model.CurrentData.Money = 77;
         play.Do("frames 30\n" + CloseTop + SaveAs("first"));
         // What pockets receive after a save goes into the next one (the maker needs two cotton, so it keeps this one).
         ActiveComponent.Model.CurrentData.PlayerPocket.AddItems("METAL", 0, 7);
         maker.AddItem(new ItemData("COTTON", 0), maker.Coordinate);
         catDock.AddItem(Logic.GetCat(false, "CAT"), catDock.Coordinate);
+        // as an airship unloads three yarn balls into the dock
+        dock.OutDockPocket.AddItems("YARN_BALL", 0, 3);
+        dock.PrevSaveValid = false;
         play.Do(CloseTop + SaveAs("second") + ExitToMenu);
 
         string menu = play.Do("print MainMenu/MenuBtnsContainer/ContinueBtn\nclick MainMenu/MenuBtnsContainer/ContinueBtn\nframes 400");
@@ -74,6 +80,7 @@ public class SessionTests
         Assert.Equal(7, ActiveComponent.Model.CurrentData.PlayerPocket.Count("METAL", 0));
         Assert.Equal(1, Map.MapLayers[0].Buildings[124, 127].PocketRef.Count("COTTON", 0));
         Assert.Equal(1, Map.MapLayers[0].Buildings[121, 127].PocketRef.TotalCount);
+        Assert.Equal(3, ((Dock)Map.MapLayers[0].Buildings[121, 124]).OutDockPocket.Count("YARN_BALL", 0));
     }
 
     [Fact]
