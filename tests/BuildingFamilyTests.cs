@@ -178,6 +178,15 @@ public class BuildingFamilyTests
         var summoned = Enumerable.Range(a.x + 2, 4).Select(x => ItemOn(x, a.y)).OfType<CatData>().ToList();
         Assert.Equal(D.TotalAdvCatsSummoned, summoned.Count + (gate.PocketRef.IsEmpty() ? 0 : 1));
         Assert.All(summoned, c => Assert.Equal(firstSeen, c.BaseCat.BaseCatType));
+
+        // The item advertising gate is placed with its brush from the tool bar.
+        D.CraftedBuildings["ITEM_ADV_GATE"] = 1;
+        ActiveComponent.Model.OnCraftedBuildingsUpdated.Invoke();
+        var b = Area(3, 2);
+        int exceptions = UnityEngine.Headless.ExceptionCount;
+        g.Run($"frames 1\nclick Tools/Panel/Panel/ITEM_ADV_GATE/Button\ncell {b.x + 1} {b.y + 1}\nframes 5\npress 0\nrelease 0\nkey Escape");
+        Assert.Equal("ITEM_ADV_GATE", Game.At(b.x + 1, b.y + 1)?.Data.Id);
+        Assert.Equal(exceptions, UnityEngine.Headless.ExceptionCount);
     }
 
     // E12: cats that leave through an exit are recorded by type (a "new cat" event the first time) and the gate goes
@@ -874,6 +883,18 @@ public class BuildingFamilyTests
         Assert.Equal("", dock.ItemSlotsInput[0]);
         Assert.True(dock.InPocket.IsEmpty());
         Assert.Equal("METAL", ItemOn(a.x + 4, a.y)?.Id);
+
+        // An airship routed from the cat dock to a second one carries its cats there, and that dock sends them on.
+        var e = Area(4, 2);
+        var catDockB = (CatDock)g.Build("CAT_DOCK", e.x + 1, e.y + 1);
+        g.Build("TRANSPORTER", e.x + 2, e.y);
+        g.Build("HEDGE", e.x + 3, e.y);
+        var airship = ActiveComponent.Controller.MapController.PlaceZeppelin(catDock.Coordinate, ActiveComponent.StaticData.Zeppelins[0]);
+        airship.AddDock(catDock);
+        airship.AddDock(catDockB);
+        for (int i = 0; i < 60 && !(ItemOn(e.x + 2, e.y) is CatData); i++) g.Run("seconds 1");
+
+        Assert.Equal("CAT", ItemOn(e.x + 2, e.y)?.Id);
     }
 
     // E14: Turing trees planted by the player live by Conway's rules around them (a line of three turns into a
