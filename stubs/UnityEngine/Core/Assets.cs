@@ -46,16 +46,7 @@ namespace UnityEngine
         /// as the game's own art would; in any other folder every asset is there as a blank placeholder.</summary>
         static bool ListedArtAllows(string path)
         {
-            if (listedArt == null)
-            {
-                listedArt = new Dictionary<string, HashSet<string>>();
-                string manifest = TextFile("Art");
-                if (manifest != null)
-                {
-                    var parsed = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, List<string>>>(File.ReadAllText(manifest));
-                    foreach (var folder in parsed) listedArt[folder.Key] = new HashSet<string>(folder.Value);
-                }
-            }
+            if (listedArt == null) listedArt = Manifest("Art");
             int slash = path.LastIndexOf('/');
             if (slash < 0 || !listedArt.TryGetValue(path.Substring(0, slash), out HashSet<string> names)) return true;
             return names.Contains(path.Substring(slash + 1));
@@ -67,17 +58,21 @@ namespace UnityEngine
         /// prefab holds every other part the code looks for in it, as the game's own prefab would.</summary>
         static HashSet<string> PrefabLacks(string path)
         {
-            if (prefabLacks == null)
-            {
-                prefabLacks = new Dictionary<string, HashSet<string>>();
-                string manifest = TextFile("Prefabs");
-                if (manifest != null)
-                {
-                    var parsed = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, List<string>>>(File.ReadAllText(manifest));
-                    foreach (var prefab in parsed) prefabLacks[prefab.Key] = new HashSet<string>(prefab.Value);
-                }
-            }
+            if (prefabLacks == null) prefabLacks = Manifest("Prefabs");
             return prefabLacks.TryGetValue(path, out HashSet<string> parts) ? parts : null;
+        }
+
+        /// <summary>A JSON manifest under Resources (a name to a list of names); empty when there is none.</summary>
+        static Dictionary<string, HashSet<string>> Manifest(string name)
+        {
+            var sets = new Dictionary<string, HashSet<string>>();
+            string manifest = TextFile(name);
+            if (manifest != null)
+            {
+                var parsed = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, List<string>>>(File.ReadAllText(manifest));
+                foreach (var entry in parsed) sets[entry.Key] = new HashSet<string>(entry.Value);
+            }
+            return sets;
         }
 
         static string TextFile(string path)

@@ -208,15 +208,25 @@ public class MapGenerationWindow : WindowController
         }
 
         int size;
-        if (!int.TryParse(value, out size) || size < MinMapSize || size > MaxMapSize || size % MapSizeStep != 0)
+        if (!int.TryParse(value, out size) || !SizeAllowed(size))
         {
-            warningText.text = TextResources.GetString("WRONG_MAP_SIZE") + " (" + MinMapSize + ", " + (MinMapSize + MapSizeStep) + " ... " + MaxMapSize + ")";
+            warningText.text = SizeWarning();
             return;
         }
         warningText.text = string.Empty;
         // Maps are square: the generators, ruins and minimap take one size for both sides.
         keyParts[1] = keyParts[2] = size.ToString();
         RedrawFields(true);
+    }
+
+    private static bool SizeAllowed(int size)
+    {
+        return size >= MinMapSize && size <= MaxMapSize && size % MapSizeStep == 0;
+    }
+
+    private static string SizeWarning()
+    {
+        return TextResources.GetString("WRONG_MAP_SIZE") + " (" + MinMapSize + ", " + (MinMapSize + MapSizeStep) + " ... " + MaxMapSize + ")";
     }
 
     private void RedrawKeyField()
@@ -268,7 +278,7 @@ public class MapGenerationWindow : WindowController
 
         int width = int.Parse(split[1]);
         int height = int.Parse(split[2]);
-        if (width < MinMapSize || width > MaxMapSize || height < MinMapSize || height > MaxMapSize || width % MapSizeStep != 0 || height % MapSizeStep != 0)
+        if (!SizeAllowed(width) || !SizeAllowed(height))
         {
             return false;
         }
@@ -295,7 +305,7 @@ public class MapGenerationWindow : WindowController
         if (widthField.text != keyParts[1] || heightField.text != keyParts[2])
         {
             Sound.Play("FAIL_SOUND", SoundGroup.UI);
-            warningText.text = TextResources.GetString("WRONG_MAP_SIZE") + " (" + MinMapSize + ", " + (MinMapSize + MapSizeStep) + " ... " + MaxMapSize + ")";
+            warningText.text = SizeWarning();
             return;
         }
 
