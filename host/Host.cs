@@ -72,6 +72,8 @@ namespace Host
                 Built("UI/Comics", "BigSlide").AddComponent<Image>();
                 // The tool bar spans the width of the screen, as the scene lays it out.
                 ((RectTransform)GameObject.Find("Tools/Panel").transform).sizeDelta = new Vector2(1920f, 100f);
+                // The craft queues' panels hold a row of 18 entries, as many as the queue shows before its "+N".
+                foreach (string queue in new[] { "CraftQueue", "UI/Receipts/Panel/CraftQueue" }) ((RectTransform)GameObject.Find(queue + "/Panel").transform).sizeDelta = new Vector2(1800f, 100f);
                 // Confirmations that the scene holds hidden until the code shows them.
                 GameObject.Find("UI/Research/Hostel/DismissRemoveContainer").SetActive(false);
                 // The in-game menu's sliders: max zoom between the camera's least and greatest size, line attach from
@@ -148,19 +150,20 @@ namespace Host
             return go;
         }
 
-        public void Click(string path)
+        /// <summary>Clicks with mouse button B (0 left, 1 right); a Button or Toggle answers only the left one.</summary>
+        public void Click(string path, int mouseButton)
         {
             GameObject go = Find(path);
-            var data = new PointerEventData(EventSystem.current) { position = Input.mousePosition };
+            var data = new PointerEventData(EventSystem.current) { position = Input.mousePosition, button = (PointerEventData.InputButton)mouseButton };
             Headless.PointerOver = go;
             go.TryGetComponent(out Button button);
             go.TryGetComponent(out Toggle toggle);
-            if (button != null)
+            if (button != null && mouseButton == 0)
             {
                 if (!go.activeInHierarchy || !button.IsInteractable()) throw new InvalidOperationException(path + " can't be clicked: " + (go.activeInHierarchy ? "not interactable" : "not active"));
                 button.onClick.Invoke();
             }
-            else if (toggle != null)
+            else if (toggle != null && mouseButton == 0)
             {
                 if (!go.activeInHierarchy || !toggle.IsInteractable()) throw new InvalidOperationException(path + " can't be clicked");
                 toggle.isOn = !toggle.isOn;
@@ -262,7 +265,7 @@ namespace Host
                     {
                         case "frames": Frames(int.Parse(arg)); break;
                         case "seconds": Frames((int)Math.Ceiling(float.Parse(arg, CultureInfo.InvariantCulture) / Math.Max(Time.deltaTime, 1e-3f))); break;
-                        case "click": Click(arg); break;
+                        case "click": Click(arg, rest.Length > 0 ? int.Parse(rest) : 0); break;
                         case "hover": Hover(arg); break;
                         case "key": Key(arg, rest); break;
                         case "mouse": Pointer(new Vector2(float.Parse(arg, CultureInfo.InvariantCulture), float.Parse(rest, CultureInfo.InvariantCulture))); break;

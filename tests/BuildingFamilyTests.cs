@@ -942,13 +942,16 @@ public class BuildingFamilyTests
         Assert.Equal(0, UnityEngine.Headless.ExceptionCount);
     }
 
-    // E14: the Jupyter core stays a Jupyter core when the game is saved from the in-game menu and continued.
+    // E14: the Jupyter core, placed with its brush from the tool bar, stays a Jupyter core when the game is saved from
+    // the in-game menu and continued.
     [Fact]
     public void JupyterCoreIsStillOneAfterSaveAndContinue()
     {
         var g = new Game();
         var a = Area(2, 2);
-        g.Build("JUPYTER_CORE", a.x + 1, a.y + 1, 0, 0, true);
+        D.CraftedBuildings["JUPYTER_CORE"] = 1;
+        ActiveComponent.Model.OnCraftedBuildingsUpdated.Invoke();
+        g.Run("frames 1\nclick Tools/Panel/Panel/JUPYTER_CORE/Button\ncell " + (a.x + 1) + " " + (a.y + 1) + "\npress 0\nrelease 0");
 
         g.Run("frames 30\nkey Escape\nclick UI/Settings/Settings/Buttons/SaveButton\n" +
               "type UI/Settings/Settings/SaveGameContainer/EnterName/Panel/SaveNameInput cores\n" +

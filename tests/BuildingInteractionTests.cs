@@ -107,7 +107,12 @@ public class BuildingInteractionTests
         // The recipe takes one wood and the craft queue delivers the conveyor, after a small cotton tree queued before it.
         game.CloseMessages();
         Campaign.Data.PlayerPocket.AddItems("COTTON", 0, 1);
-        game.Run("key C\nclick " + Recipes + "SMALL_COTTON_TREE\nclick " + Recipes + "TRANSPORTER");
+        // A second conveyor queued is taken back by a right click on its entry of the queue, which shows all three.
+        const string Queue = "UI/Receipts/Panel/CraftQueue/Panel/CraftQueueElement(Clone)";
+        game.Run("key C\nclick " + Recipes + "SMALL_COTTON_TREE\nclick " + Recipes + "TRANSPORTER\nclick " + Recipes + "TRANSPORTER");
+        Assert.Equal(4, Campaign.Pocket("WOOD"));
+        Assert.Equal(3, GameObject.Find("UI/Receipts/Panel/CraftQueue/Panel").transform.Cast<Transform>().Count(t => t.gameObject.activeSelf && t.name.EndsWith("(Clone)")));
+        game.Run("click " + Queue + "[2] 1");
         Assert.Equal(5, Campaign.Pocket("WOOD"));
         game.Run("frames 120");
         Assert.Equal(1, Campaign.Crafted("SMALL_COTTON_TREE"));

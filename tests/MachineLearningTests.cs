@@ -173,6 +173,10 @@ public class MachineLearningTests
             // Hovered and clicked, the model opens its window.
             string window = play.Do("cell 23 15\nframes 2\npress 0\nrelease 0\nprint UI/PricePrediction/Panel/Header");
             Assert.Contains("Linear price model", window);
+            // A neural model has no heat map of its own; its window opens all the same.
+            Place("NN_PRICE", 19, 14);
+            window = play.Do("key Escape\ncell 19 14\nframes 2\npress 0\nrelease 0\nprint UI/PricePrediction/Panel/Header");
+            Assert.Contains("Neural price model", window);
             Assert.Equal(0, UnityEngine.Headless.ExceptionCount);
         }
         finally

@@ -285,7 +285,8 @@ public class ProgressionTests
                                       "print UI/Research/Trading/OrganizationUpgradeDetail/OrgDescription\n" +
                                       "click UI/Research/Trading/AllOrganizations/OrganizationsContainer/OrganizationPrototype(Clone)[0]/OrganizationMilestones/MilestonePrototype\n" +
                                       "print UI/Research/Trading/OrganizationUpgradeDetail/DetailDescription\nkey T");
-        string window = play.Do("cell " + at.x + " " + at.y + "\npress 0\nrelease 0\nprint UI/TradePortWindow/Panel/Organization/OrganizationName");
+        string window = play.Do("cell " + at.x + " " + at.y + "\npress 0\nrelease 0\nprint UI/TradePortWindow/Panel/Organization/OrganizationName\n" +
+                                "print UI/TradePortWindow/Panel/Organization/TradeTimer\nhover UI/TradePortWindow/Panel/Organization/OrganizationProgress/MilestonePrototype\nprint UI/Tooltip/Header");
         // keep the first receipt of the tier (items in, items out) and pause the others
         var receipts = port.Transactions.ReceiptsByTier[0];
         for (int i = 1; i < receipts.Count; i++)
@@ -300,6 +301,8 @@ public class ProgressionTests
         Assert.Contains("Milestone/Descriprion: " + Localization.TextResources.GetString(ActiveComponent.StaticData.TradingOrganizations[0].Id + "_0_DESCR"), organization);
         Assert.DoesNotContain("_0_DESCR", organization);
         Assert.Contains("OrganizationName: " + Localization.TextResources.GetString(port.Transactions.Id + "_NAME"), window);
+        Assert.Matches("TradeTimer: Next trade in \\d+m \\d+s\n", window);
+        Assert.Contains("Header: Tier 1\n", window);
         Assert.Equal(0, port.InPocket.Count(trade.Input.First, 0));
         // what the port made: in its pocket, and put out on the ground where its exit is bare
         int putOut = port.outputs.Count(o => Map.MapLayers[o.z].Items[o.x, o.y]?.Id == trade.Output.First);
@@ -455,6 +458,8 @@ public class ProgressionTests
         Assert.IsType<ProduceItemQuest>(quest);
         Assert.Equal("YARN_BALL", quest.Key);
         Assert.Contains("QuestsCompleteActual: 1 / 1", panel);
+        // the quest's title is picked from its texts by the quest itself, the same on every start
+        Assert.Contains("ProduceItemQuest/Title: Production order\n", panel);
         Assert.Empty(D.Quests);
         Assert.Equal(1, D.CompletedQuests);
         foreach (var reward in rewards.Where(r => r.Key != "CAT_KNOWLEDGE"))

@@ -144,6 +144,8 @@ public class SessionTests
         Assert.InRange(ActiveComponent.Model.CurrentData.PlayerCell.x, 44, 52);
         Assert.InRange(ActiveComponent.Model.CurrentData.PlayerCell.y, 44, 52);
         Assert.True(ActiveComponent.Model.CurrentData.Tick > 5);
+        // the map key places the resources the same on every start (here the westmost tree)
+        Assert.Equal(new Vector3Int(23, 59, 0), ActiveComponent.Model.CurrentData.BuildingsDict["TREE"].Select(b => b.Coordinate).OrderBy(c => c.x).ThenBy(c => c.y).First());
         Assert.Equal(0, Headless.ExceptionCount);
     }
 
@@ -153,7 +155,7 @@ public class SessionTests
         const string window = "MainMenu/WindowsContainer/ScenariosAndEditor/Panel/";
         var play = new Play();
         play.Do("frames 5\nclick MainMenu/MenuBtnsContainer/ScenariosAndEditorBtn\nclick \"" + window + "Scroll View/Viewport/Content/NewScenario\"\n" +
-                "type " + window + "MapSizeSetting/WidthField 64\nclick " + window + "StartNewBtn\nframes 400\n" +
+                "type " + window + "MapSizeSetting/WidthField 56\nclick " + window + "StartNewBtn\nframes 400\n" +
                 "click ScenarioSettings/Other/OtherBtn\ntype ScenarioSettings/Other/Coins/CoinsQuantity 500\n" +
                 "click ScenarioSettings/Cats/CatsBtn\nclick ScenarioSettings/Cats/CatPrototype(Clone)[0]/CatActivate\n" + SaveAs("island") + ExitToMenu);
         string list = play.Do("click MainMenu/MenuBtnsContainer/ScenariosAndEditorBtn\nprint \"" + window + "Scroll View/Viewport/Content\"\n" +
@@ -163,6 +165,7 @@ public class SessionTests
         Assert.Equal(new[] { "island" }, Names(list));
         Assert.Contains("MapPreviewBack/Map: (", list);
         Assert.Equal("SCENARIO", ActiveComponent.Model.CurrentData.GameType);
+        // the typed width 56 was taken up to the next size the map takes
         Assert.Equal(64, ActiveComponent.Model.CurrentData.MapWidth);
         Assert.Equal(500, ActiveComponent.Model.CurrentData.Money);
         Assert.Equal(new[] { ActiveComponent.StaticData.BaseCatTypes[0].Id }, ActiveComponent.Model.CurrentData.AllowedCatsInScenario);

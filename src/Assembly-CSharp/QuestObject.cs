@@ -30,7 +30,7 @@ public class QuestObject : ActiveComponent {
     if ((UnityEngine.Object) title !=  null) {
       int seed = UnityEngine.Random.seed;
       UnityEngine.Random.InitState( ( q.Key + "_" + q.TextKey + "_" + q.SpriteKey + "_" + q.VisibleThreshold + 
-        "_" + q.Max).  GetHashCode());
+        "_" + q.Max).  GetStableHashCode());
       string[] str = TextResources.  GetString( q.TextKey + "_TITLE").Split(';');
       title.text =  str[UnityEngine.Random.Range( 0, str.Length)];
       UnityEngine.Random.InitState(  seed);

@@ -83,6 +83,7 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
+            if (type == null) return null;
             if (type == typeof(Transform) || type == typeof(RectTransform)) return transformValue;
             var c = (Component)Activator.CreateInstance(type);
             c.AttachTo(this);

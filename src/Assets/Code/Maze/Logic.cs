@@ -126,7 +126,7 @@ public partial class Logic : ActiveComponent
         var icebergExpand = int.Parse(splits[39]) / StaticData.Settings.MaxSliderValue * (1.0f - StaticData.Settings.MinIcebergExpand) + StaticData.Settings.MinIcebergExpand;
         var desertResourcesCoverage = int.Parse(splits[40]) / StaticData.Settings.MaxSliderValue * StaticData.Settings.MaxDesertResourcesCoverage;
         var desertResourcesExpand = int.Parse(splits[41]) / StaticData.Settings.MaxSliderValue * (1.0f - StaticData.Settings.MinDesertResourcesExpand) + StaticData.Settings.MinDesertResourcesExpand;
-        return GenerateResources(map, cottonCoverage, cottonExpand, randomMapSeed.GetHashCode(), appleCoverage, appleExpand, forestResourcesCoverage,  forestResourcesExpand, metalCoverage, metalExpand, grassCoverage, grassExpand, icebergCoverage, icebergExpand, desertResourcesCoverage, desertResourcesExpand, desertResourcesCoverage, grassToDirt, campaign, territories, territoryTiers);
+        return GenerateResources(map, cottonCoverage, cottonExpand, randomMapSeed.GetStableHashCode(), appleCoverage, appleExpand, forestResourcesCoverage,  forestResourcesExpand, metalCoverage, metalExpand, grassCoverage, grassExpand, icebergCoverage, icebergExpand, desertResourcesCoverage, desertResourcesExpand, desertResourcesCoverage, grassToDirt, campaign, territories, territoryTiers);
 
     }
 }

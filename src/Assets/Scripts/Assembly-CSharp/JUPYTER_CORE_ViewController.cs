@@ -32,6 +32,7 @@ public class JUPYTER_CORE_ViewController : BuildingViewController
 
 	protected override void Redraw()
 	{
+		if (jupyterCore == null) return;
 		clusterIndicator.color = ((jupyterCore.ClusterId == -1) ? Color.red : Color.green);
 		rawData.color = ((jupyterCore.RawDatas.Count > 0) ? Color.green : Logic.GetUIColor("DATA_DEFAULT").AsNormalizedFloat());
 		dataFeature.color = ((jupyterCore.DataFeatures.Count > 0) ? Color.green : Logic.GetUIColor("DATA_DEFAULT").AsNormalizedFloat());

@@ -336,6 +336,7 @@ public class ScenariosAndEditor : WindowController
     {
         ActiveComponent.Sound.Play("DEFAULT_SOUND", SoundGroup.UI);
         Logic.UnlockAchievement("START_NEW_WORLD");
+        UpdateSize();
         GameObject.FindObjectOfType<MenuViewController>().FadeIn();
         Controller.Run("NEW_SAVE", MapWidthSlider.value.ToString(), "EDITOR", Mathf.RoundToInt(MapWidthSlider.value / 2), Mathf.RoundToInt(MapWidthSlider.value / 2));
     }
