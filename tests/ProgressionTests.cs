@@ -305,8 +305,8 @@ public class ProgressionTests
         Assert.Contains("Header: Tier 1\n", window);
         Assert.Equal(0, port.InPocket.Count(trade.Input.First, 0));
         // what the port made: in its pocket, and put out on the ground where its exit is bare
-        int putOut = port.outputs.Count(o => Map.MapLayers[o.z].Items[o.x, o.y]?.Id == trade.Output.First);
-        Assert.Equal(trade.Output.Second, port.OutTradePocket.Count(trade.Output.First, 0) + putOut);
+        int Made(string item) => port.OutTradePocket.Count(item, 0) + port.outputs.Count(o => Map.MapLayers[o.z].Items[o.x, o.y]?.Id == item);
+        Assert.Equal(trade.Output.Second, Made(trade.Output.First));
         Assert.Equal(1, D.TradeDealsDone);
         Assert.Equal(port.Transactions.ValueGainedByTier[0], D.TradingOrganizationsValue[port.Transactions.Id]);
         // the paused receipts bought nothing with the money
@@ -315,12 +315,12 @@ public class ProgressionTests
         // the receipt that buys with coins trades in the same cycle as the first (each receipt has its own output item)
         int coins = receipts.FindIndex(r => r.Input.First == "COIN" && Logic.IsItem(r.Output.First));
         TradingReceipt buy = receipts[coins];
-        int had = port.OutTradePocket.Count(buy.Output.First, 0) + port.outputs.Count(o => Map.MapLayers[o.z].Items[o.x, o.y]?.Id == buy.Output.First);
+        int had = Made(buy.Output.First);
         play.Do("click UI/TradePortWindow/Panel/Trade/Receipts/ReceiptPrototype(Clone)[" + coins + "]/Enabled");
         Deliver(port, trade.Input.First, trade.Input.Second);
         play.Do("seconds " + (port.Transactions.TradeTimersByTier[0] + 4));
         Assert.Equal(money - buy.Input.Second, D.Money);
-        Assert.Equal(had + buy.Output.Second, port.OutTradePocket.Count(buy.Output.First, 0) + port.outputs.Count(o => Map.MapLayers[o.z].Items[o.x, o.y]?.Id == buy.Output.First));
+        Assert.Equal(had + buy.Output.Second, Made(buy.Output.First));
     }
 
     [Fact]

@@ -52,10 +52,7 @@ public class LoadWindowController : WindowController
             Reset();
             
             if (ActiveComponent.Model.GlobalData.LastSaveFileName == curSaveDeleteName) {
-                ActiveComponent.Model.GlobalData.LastSaveFileName = string.Empty;
-
-                menu.ContinueBtn.interactable = false;
-                menu.ContinueBtn.image.sprite = Logic.GetSprite("UI/ButtonGrey");
+                ForgetLastSave();
             }            
             RemoveSave.gameObject.SetActive(false);
         });
@@ -96,7 +93,13 @@ public class LoadWindowController : WindowController
             
         }
         Reset();
+        ForgetLastSave();
+    }
+
+    // The last save is gone: Continue has nothing to load.
+    void ForgetLastSave() {
         ActiveComponent.Model.GlobalData.LastSaveFileName = string.Empty;
+
         menu.ContinueBtn.interactable = false;
         menu.ContinueBtn.image.sprite = Logic.GetSprite("UI/ButtonGrey");
     }

@@ -426,17 +426,16 @@ public class Zeppelin
     }
 
     // cats go from one cat pocket to the other while it has room
-    private static bool MoveCats(CatDockPocket from, CatDockPocket to)
+    private void MoveCats(Dock dock, CatDockPocket from, CatDockPocket to)
     {
-        bool moved = false;
         while (from.TotalCount > 0 && to.CanReceive(from.PeekCat()))
         {
             CatData cat = from.PeekCat();
             from.Remove(cat);
             to.Add(cat);
-            moved = true;
+            dock.PrevSaveValid = false;
+            interractedInTrip = true;
         }
-        return moved;
     }
 
     private void Unload(Dock dock)
@@ -446,10 +445,9 @@ public class Zeppelin
             return;
         }
         CatDock catDock = dock as CatDock;
-        if (catDock != null && MoveCats(ZCatPocket, catDock.OutCatPocket))
+        if (catDock != null)
         {
-            dock.PrevSaveValid = false;
-            interractedInTrip = true;
+            MoveCats(dock, ZCatPocket, catDock.OutCatPocket);
         }
         for (int i = 0; i < ZPockets.Count; i++)
         {
@@ -490,10 +488,9 @@ public class Zeppelin
             return;
         }
         CatDock catDock = dock as CatDock;
-        if (catDock != null && MoveCats(catDock.InCatPocket, ZCatPocket))
+        if (catDock != null)
         {
-            dock.PrevSaveValid = false;
-            interractedInTrip = true;
+            MoveCats(dock, catDock.InCatPocket, ZCatPocket);
         }
         string itemType = from.Item;
         int quality = from.Quaility;
