@@ -150,7 +150,8 @@ namespace Host
             return go;
         }
 
-        /// <summary>Clicks with mouse button B (0 left, 1 right); a Button or Toggle answers only the left one.</summary>
+        /// <summary>Clicks with mouse button B (0 left, 1 right); a Button or Toggle answers only the left one. The handlers see
+        /// the button's release (GetMouseButtonUp), as in Unity; the frames after it don't, so the map takes no click of its own.</summary>
         public void Click(string path, int mouseButton)
         {
             GameObject go = Find(path);
@@ -158,6 +159,7 @@ namespace Host
             Headless.PointerOver = go;
             go.TryGetComponent(out Button button);
             go.TryGetComponent(out Toggle toggle);
+            Headless.SetMouseButtonUp(mouseButton, true);
             if (button != null && mouseButton == 0)
             {
                 if (!go.activeInHierarchy || !button.IsInteractable()) throw new InvalidOperationException(path + " can't be clicked: " + (go.activeInHierarchy ? "not interactable" : "not active"));
@@ -174,6 +176,7 @@ namespace Host
                 if (!go.activeInHierarchy) throw new InvalidOperationException(path + " is not active");
                 handler.OnPointerClick(data);
             }
+            Headless.SetMouseButtonUp(mouseButton, false);
             Frames(1);
         }
 

@@ -451,6 +451,13 @@ public class BuildingInteractionTests
         Assert.Equal(0, Campaign.Pocket("WOOD"));
         Assert.Equal(4, shop.PocketRef.TotalCount);
         Assert.Equal("WOOD", shop.ShopItems[0]);
+
+        // In the shop's window a right click brings its wood back to the pocket, and one on the pocket's wood puts it there again.
+        game.Run("cell 125 124\npress 0\nrelease 0\nclick UI/Shop/Main/Panel/Item 1");
+        Assert.Equal(4, Campaign.Pocket("WOOD"));
+        game.Run("click UI/Pocket/Panel/Items/Viewport/Content/ItemPrototype 1");
+        Assert.Equal(0, Campaign.Pocket("WOOD"));
+        Assert.Equal(4, shop.PocketRef.TotalCount);
     }
 
     [Fact]

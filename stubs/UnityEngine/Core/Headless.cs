@@ -349,6 +349,9 @@ namespace UnityEngine
 
         public static void SetMouseButton(int button, bool pressed) { Input.SetKey(KeyCode.Mouse0 + button, pressed); }
 
+        /// <summary>Shows or hides the release of mouse button B to Input, as Unity shows it while its event system sends the click.</summary>
+        public static void SetMouseButtonUp(int button, bool released) { Input.SetKeyUp(KeyCode.Mouse0 + button, released); }
+
         public static void SetMousePosition(Vector2 position) { Input.mousePosition = new Vector3(position.x, position.y, 0f); }
 
         public static void SetScroll(Vector2 delta) { Input.mouseScrollDelta = delta; }

@@ -54,6 +54,12 @@ namespace UnityEngine
             if (!pressed && held.Remove(key)) up.Add(key);
         }
 
+        internal static void SetKeyUp(KeyCode key, bool released)
+        {
+            if (released) up.Add(key);
+            else up.Remove(key);
+        }
+
         internal static IEnumerable<KeyCode> PressedThisFrame() { return down; }
 
         internal static void EndFrame()
