@@ -59,8 +59,11 @@ public class TradePort : Building
                     int i = 0;
                     foreach ( var receipt in list.Value )
                     {
-                        Transactions.ReceiptsByTier[tier][i].CurPerCycle = receipt.CurPerCycle;
-                        Transactions.ReceiptsByTier[tier][i].Paused = receipt.Paused;
+                        if ( Transactions.ReceiptsByTier.ContainsKey(tier) && i < Transactions.ReceiptsByTier[tier].Count )
+                        {
+                            Transactions.ReceiptsByTier[tier][i].CurPerCycle = receipt.CurPerCycle;
+                            Transactions.ReceiptsByTier[tier][i].Paused = receipt.Paused;
+                        }
                         i++;
                     }
 
@@ -87,7 +90,8 @@ public class TradePort : Building
         TradePort port = b as TradePort;
         if ( port.Transactions.Id != Transactions.Id )
             return;
-        SetTransactions(port.Transactions, port.Transactions.ActiveTier);
+        Transactions = Logic.Clone(port.Transactions);
+        SetTransactions(Transactions, Transactions.ActiveTier);
     }
 
     public void SetTransactions(TransactionsInPort tr, int activeTier = 0)
@@ -500,12 +504,12 @@ public class TradePort : Building
                 {
                     float tempEff = InPocket.Count(receipt.Input.First, receipt.InputQuality.Second) / receipt.Input.Second;
 
-                    eff += tempEff / (InPocket.SpecifiedLimits[receipt.Input.First + "_" + receipt.OutputQuality.Second] / (float) receipt.Input.Second);
+                    eff += tempEff / (InPocket.SpecifiedLimits[receipt.Input.First + "_" + receipt.InputQuality.Second] / (float) receipt.Input.Second);
                 }
                 else if ( receipt.Output.First == "COIN" )
                 {
                     float tempEff = InPocket.Count(receipt.Input.First, receipt.InputQuality.Second) / receipt.Input.Second;
-                    eff += tempEff / (InPocket.SpecifiedLimits[receipt.Input.First + "_" + receipt.OutputQuality.Second] / (float) receipt.Input.Second);
+                    eff += tempEff / (InPocket.SpecifiedLimits[receipt.Input.First + "_" + receipt.InputQuality.Second] / (float) receipt.Input.Second);
                 }
                 else
                 {
@@ -520,7 +524,7 @@ public class TradePort : Building
                     }
                     else {
                         tempEff = Mathf.Min(tempEff, (OutTradePocket.CatsLimit[receipt.Output.First] - OutTradePocket.Count(receipt.Output.First, receipt.OutputQuality.Second)) / receipt.Output.Second);
-                        eff += (tempEff) / (InPocket.SpecifiedLimits[receipt.Input.First + "_" + receipt.OutputQuality.Second] / (float) receipt.Input.Second);
+                        eff += (tempEff) / (InPocket.SpecifiedLimits[receipt.Input.First + "_" + receipt.InputQuality.Second] / (float) receipt.Input.Second);
                     }
                 }
             }
@@ -669,7 +673,7 @@ public class TradePort : Building
                             }
                         }
                         if(allResearcesIds.Count == 0)
-                            return;
+                            continue;
                         bool onlyKnowledge = false;
                         if ( allResearcesIdsKnowledge.Count > 0 )
                         {
@@ -717,6 +721,8 @@ public class TradePort : Building
                         if ( Logic.IsItem ( receipt.Input.First ) )
                         {
                             toCreate = InPocket.Count(receipt.Input.First, receipt.InputQuality.Second) / receipt.Input.Second;
+                            if ( !Logic.IsBuilding ( receipt.Output.First ) )
+                                toCreate = Mathf.Min(toCreate, (OutTradePocket.CatsLimit[receipt.Output.First] - OutTradePocket.Count(receipt.Output.First, receipt.OutputQuality.Second)) / receipt.Output.Second);
                             beforeItemsOut += toCreate * receipt.Input.Second;
                             InPocket.RemoveItems(receipt.Input.First, receipt.InputQuality.Second, toCreate * receipt.Input.Second);
                             Logic.AddFactoryStat(receipt.Input.First + "_EXPORT", receipt.Input.Second * toCreate);
@@ -724,6 +730,8 @@ public class TradePort : Building
                         else
                         {
                             toCreate = Mathf.Min(receipt.CurPerCycle, ActiveComponent.Model.CurrentData.Money / receipt.Input.Second);
+                            if ( !Logic.IsBuilding ( receipt.Output.First ) )
+                                toCreate = Mathf.Min(toCreate, (OutTradePocket.CatsLimit[receipt.Output.First] - OutTradePocket.Count(receipt.Output.First, receipt.OutputQuality.Second)) / receipt.Output.Second);
                             ActiveComponent.Model.CurrentData.Money -= toCreate * receipt.Input.Second;
                             Logic.AddFactoryStat("MONEY_SPENT_IMPORT", toCreate * receipt.Input.Second );
                         }
