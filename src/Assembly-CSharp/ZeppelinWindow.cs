@@ -390,7 +390,7 @@ public class ZeppelinWindow : ActiveComponent
             var ir = r.SubRoutes.Find(i => i.SubRouteId == CurZeppelin.SubRouteId);
             if (ir != null)
             {
-                SubroutesDropdownColor.color = ac.StaticData.Settings.ZeppelinColors.Split(';')[ir.SecondaryColorScheme].GetUIColorAsNormalizaedFloat();
+                SubroutesDropdownColor.color = ac.StaticData.Settings.SecondaryZeppelinColors.Split(';')[ir.SecondaryColorScheme].GetUIColorAsNormalizaedFloat();
             }
 
             if (SubroutesDropdown.transform.Find("Dropdown List") != null)
@@ -401,7 +401,7 @@ public class ZeppelinWindow : ActiveComponent
                     {
                         if (t.gameObject.name == "Item " + i+": "+ SubRoutesNames[i])
                         {
-                            t.Find("Color").GetComponent<Image>().color = ac.StaticData.Settings.ZeppelinColors.Split(';')[SubRoutes[i].SecondaryColorScheme].GetUIColorAsNormalizaedFloat();
+                            t.Find("Color").GetComponent<Image>().color = ac.StaticData.Settings.SecondaryZeppelinColors.Split(';')[SubRoutes[i].SecondaryColorScheme].GetUIColorAsNormalizaedFloat();
                         }
                     }
                 }

@@ -53,7 +53,7 @@ public class RouteVariant : ActiveComponent
     SceneBindContainer.BindObjects(this, transform);
 
     Colors.Add(ColorPrototype.gameObject);
-    string[] hexColors = StaticData.Settings.ZeppelinColors.Split(';');
+    string[] hexColors = StaticData.Settings.SecondaryZeppelinColors.Split(';');
     for (int i = 1; i < hexColors.Length; i++)
     {
       GameObject newColor = UnityUtils.CloneUIElement(ColorPrototype.gameObject);
