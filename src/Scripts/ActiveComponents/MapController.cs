@@ -720,11 +720,11 @@ public partial class MapController : ActiveComponent
             {
                 foreach (var z in Model.CurrentData.Zeppelins)
                 {
-                    z.MaybeDockIsMoved(curLoc, coordinate);
+                    z.MaybeDockIsMoved(curLoc, building.First.Coordinate);
                 }
                 foreach (var rr in Model.CurrentData.ZeppelinRoutes)
                 {
-                    rr.MaybeDockIsMoved(curLoc, coordinate);
+                    rr.MaybeDockIsMoved(curLoc, building.First.Coordinate);
                 }
             }
 

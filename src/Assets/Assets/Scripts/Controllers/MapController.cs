@@ -683,7 +683,7 @@ public partial class MapController : ActiveComponent
                     foreach (BuildingViewController bld in Model.BuildingsViews[id])
                     {
                         controller = bld;
-                        controller.Tick();
+                        controller.EndTick();
                     }
                 }
             }
