@@ -51,7 +51,7 @@ public class ItemObject : ActiveComponent
         if (int.TryParse(ItemQuantities[quality].text, out curValue))
         {
             Model.CurrentData.PlayerPocket.RemoveItems(curKey, quality,
-                Model.CurrentData.PlayerPocket.Count(curKey, 0));
+                Model.CurrentData.PlayerPocket.Count(curKey, quality));
             Model.CurrentData.PlayerPocket.AddItems(curKey, quality, curValue);
         }
     }
