@@ -1034,7 +1034,7 @@ public class WikiViewController : ActiveComponent {
 
         // проверить какие здания обслуживавют данный предмет
         foreach (var building in ActiveComponent.StaticData.Buildings) {
-            if (building.WorkLogics == null) return;
+            if (building.WorkLogics == null) continue;
 
             if (building.UnlockObjective == "ML") continue;
             if (building.Hidden) continue;
