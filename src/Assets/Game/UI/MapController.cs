@@ -181,7 +181,7 @@ public partial class MapController : ActiveComponent
 					(buildingOnMap != null && splitter.curCheckExit == 1)
 					)
 				{
-					if (AngleState % 2 == 0)
+					if (angleState % 2 == 0)
 					{
 						int tmp = Outputs[0].y;
 						Outputs[0].y = Outputs[1].y;
