@@ -397,8 +397,8 @@ public class ResearchLab : CraftBuilding
                     PrevSaveValid = false;
                     return;
                 }
-                buildingData = Logic.GetResearch(upgrade.ParentId);
-                foreach (string category in buildingData.Categories)
+                BuildingData parentResearch = Logic.GetResearch(upgrade.ParentId);
+                foreach (string category in parentResearch.Categories)
                 {
                     if (category != "UPGRADE")
                         categories.Add(category);
