@@ -286,12 +286,14 @@ public partial class ResearchViewController : ActiveComponent
 			if (s.Length > 0)
 			{
 				string c = b.Id + "_" + s;
-				if (!connectionVisible[c])
+				bool visible;
+				if (connectionVisible.TryGetValue(c, out visible) && !visible)
 				{
 					connectionVisible[c] = true;
 					
 					BuildingData b2 = Logic.GetAllResearches().Find(i => i.Id == s);
-					UpdateConnectionFrom(b2);
+					if (b2 != null)
+						UpdateConnectionFrom(b2);
 				}
 			}
 		}
@@ -495,7 +497,7 @@ public partial class ResearchViewController : ActiveComponent
             });
             if (e == null)
             {
-                return;
+                continue;
             }
 
             if (Model.CurrentData.GameType != "SCENARIO" && !e.IsResearched() && !e.Hidden)
