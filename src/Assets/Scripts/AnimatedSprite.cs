@@ -111,7 +111,7 @@ public class AnimatedSprite : MonoBehaviour
     {
         if (!force)
         {
-            if (sprites[0] == null)
+            if (sprites != null && sprites.Length != 0 && sprites[0] == null)
             {
                 return;
             }
@@ -131,6 +131,8 @@ public class AnimatedSprite : MonoBehaviour
         }
 
         this.angle = angle;
+        this.buildingWidth  = buildingWidth;
+        this.buildingHeight = buildingHeight;
 
         SetFullCycleTime(fullCycleTime);
         if (Img != null)
@@ -142,9 +144,6 @@ public class AnimatedSprite : MonoBehaviour
                 SetScale();
             }
         }
-
-        this.buildingWidth  = buildingWidth;
-        this.buildingHeight = buildingHeight;
     }
 
     void Awake()
@@ -336,6 +335,8 @@ public class AnimatedSprite : MonoBehaviour
     {
         Img = GetComponent<SpriteRenderer>();
         Img.transform.position  = pos;
+
+        PlayOnce();
     }
 
     void ResetAndRun()
