@@ -555,7 +555,8 @@ public class IsometricPlayerMovementController : ActiveComponent
                 }
             }
         }
-        if (Mathf.Abs(this.horizontalInput) < 0.01f && Mathf.Abs(this.verticalInput) < 0.01f)
+        bool standing = Mathf.Abs(this.horizontalInput) < 0.01f && Mathf.Abs(this.verticalInput) < 0.01f;
+        if (standing)
         {
             if (!ActiveComponent.Model.WindowOpened && ActiveComponent.Model.MovedThisSession)
             {
@@ -568,16 +569,17 @@ public class IsometricPlayerMovementController : ActiveComponent
                 this.SetCameraToPlayer();
             }
         }
-        if (!ActiveComponent.Model.MovedThisSession)
+        if (!standing && !ActiveComponent.Model.MovedThisSession)
         {
             ActiveComponent.Model.MovedThisSession = true;
             ActiveComponent.Controller.PlayerMovedEvent();
         }
-        if (this.StandingTimer > 30f)
+        if (!standing && this.StandingTimer > 30f)
         {
             ActiveComponent.Controller.TimeLongStationary(this.StandingTimer);
         }
-        this.StandingTimer = 0f;
+        if (!standing)
+            this.StandingTimer = 0f;
         ActiveComponent.Model.CurrentData.PlayerPos = base.transform.position;
         Vector3Int vector3Int = Logic.WorldToCell(ActiveComponent.Model.CurrentData.PlayerPos);
         Building buildingClamp = Logic.GetBuildingClamp(vector3Int);
@@ -769,7 +771,7 @@ public class IsometricPlayerMovementController : ActiveComponent
                     {
                         if (Mathf.Abs(this.cornerTerrainMovement.x) > 0.001f)
                         {
-                            vector5 = this.cornerTerrainMovement;
+                            vector5 = this.cornerTerrainMovement * Time.fixedDeltaTime;
                             vector5.y = 0f;
                             this.newPosMove = ActiveComponent.Model.CurrentData.PlayerPos + vector5;
                             this.cell = Logic.WorldToCell(this.newPosMove);
@@ -777,7 +779,7 @@ public class IsometricPlayerMovementController : ActiveComponent
                         }
                         if (!this.canWalk && Mathf.Abs(this.cornerTerrainMovement.y) > 0.001f)
                         {
-                            vector5 = this.cornerTerrainMovement;
+                            vector5 = this.cornerTerrainMovement * Time.fixedDeltaTime;
                             vector5.x = 0f;
                             this.newPosMove = ActiveComponent.Model.CurrentData.PlayerPos + vector5;
                             this.cell = Logic.WorldToCell(this.newPosMove);
@@ -785,7 +787,7 @@ public class IsometricPlayerMovementController : ActiveComponent
                         }
                     }
                 }
-                if (Mathf.Abs(this.Movement.x) > 0.001f)
+                if (!this.canWalk && Mathf.Abs(this.Movement.x) > 0.001f)
                 {
                     vector5 = this.Movement * Time.fixedDeltaTime;
                     vector5.y = 0f;
