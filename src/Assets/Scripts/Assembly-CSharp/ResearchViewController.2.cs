@@ -676,6 +676,8 @@ public partial class ResearchViewController : ActiveComponent
 
     void UpdateGrpahsFromThreads()
     {
+       if (threadsFinished.Contains(false))
+           return;
        List<string> updated = positionsFromThreads.Keys.ToList();
        if(updated.Count == 0) 
            return;
