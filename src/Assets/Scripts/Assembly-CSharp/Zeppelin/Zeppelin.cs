@@ -556,6 +556,10 @@ public class Zeppelin
     // no room left for the item this dock gives (or for anything, while the dock has no item yet)
     private bool IsFullFor(Dock dock)
     {
+        if (dock.InPocket == null)
+        {
+            return true;
+        }
         string itemType = dock.InPocket.Item;
         int quality = dock.InPocket.Quaility;
         for (int i = 0; i < ZPockets.Count; i++)
