@@ -638,30 +638,31 @@ public class BuildingFamilyTests
     const string CraftWindow = "UI/Craft/Panel/Crafting";
 
     // E7: a crafting building takes in what its receipt asks for (here apples from a stock, by a manipulator) and
-    // makes the receipt's output after its time: two apples make one juice. In the building's window the player
+    // makes the receipt's output after its time: two apples make one juice, which a manipulator takes out. In the building's window the player
     // switches the receipt off: the building makes nothing until it is switched on again.
     [Fact]
     public void CraftingBuildingMakesItsReceipt()
     {
         var g = new Game();
-        var a = Area(8, 2);
+        var a = Area(9, 2);
         var stock = g.Build("STOCK", a.x + 1, a.y + 1);
         for (int i = 0; i < 6; i++) stock.AddItem(new ItemData("APPLE", 0), new Vector3Int(a.x + 1, a.y, 0));
         g.Build("MANIPULATOR", a.x + 2, a.y);
         var maker = g.Build("JUICE_MAKER", a.x + 3, a.y);
-        for (int x = a.x + 4; x <= a.x + 6; x++) g.Build("TRANSPORTER", x, a.y);
-        g.Build("HEDGE", a.x + 7, a.y);
+        g.Build("MANIPULATOR", a.x + 4, a.y);
+        for (int x = a.x + 5; x <= a.x + 7; x++) g.Build("TRANSPORTER", x, a.y);
+        g.Build("HEDGE", a.x + 8, a.y);
 
         g.Run($"cell {a.x + 3} {a.y}\npress 0\nrelease 0\nprint {CraftWindow}\nclick {CraftWindow}/CRAFT_JUICE/Enabled\nseconds 12");
 
         Assert.Contains("CRAFT_JUICE/Enabled: on", g.Output.ToString());
         Assert.Contains("CRAFT_JUICE/Receipt/Progress/Fill Area/CounterText: Crafting 0/", g.Output.ToString());
-        Assert.Empty(ItemsOn(a.x + 4, a.x + 6, a.y));
+        Assert.Empty(ItemsOn(a.x + 5, a.x + 7, a.y));
         Assert.True(maker.PocketRef.Count("APPLE", 0) > 0);
 
         g.Run($"click {CraftWindow}/CRAFT_JUICE/Enabled\nseconds 16");
 
-        var juice = ItemsOn(a.x + 4, a.x + 6, a.y).ToList();
+        var juice = ItemsOn(a.x + 5, a.x + 7, a.y).ToList();
         Assert.Equal(3, juice.Count);
         Assert.All(juice, i => Assert.Equal("JUICE", i.Id));
         Assert.Equal(0, maker.PocketRef.Count("APPLE", 0));

@@ -448,16 +448,16 @@ public class Manipulator : Building
                 }
                 foreach (var p in PossibleItemsGrabFromCb)
                 {
-                    if (next == null)
+                    if (nextGrab == null)
                     {
                         NextGrabBuldingUpdate();
                         NextGrabUpdate();
-                        if (next == null)
+                        if (nextGrab == null)
                         {
                             return null;
                         }
                     }
-                    itemBuf = next.PocketRef.PeekItem(p.First, p.Second);
+                    itemBuf = nextGrab.PocketRef.PeekItem(p.First, p.Second);
                     if (itemBuf != null)
                     {
                         break;
