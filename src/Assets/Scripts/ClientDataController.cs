@@ -97,7 +97,7 @@ public static class ClientDataController
 
         if (!isRestore)
         {
-            List<string> previous = kind == "0" ? global.PrevAutoSavesNames : kind == "2" ? global.PrevExitSavesNames : null;
+            List<string> previous = scenario ? null : kind == "0" ? global.PrevAutoSavesNames : kind == "2" ? global.PrevExitSavesNames : null;
             if (previous != null)
             {
                 previous.Add(fileName);
