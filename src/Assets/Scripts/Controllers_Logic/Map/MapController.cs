@@ -540,7 +540,7 @@ public partial class MapController : ActiveComponent
             if (RMBStartedWithBrush)
                 return false;
 
-            if (!IsOnMap(Coordinate))
+            if (!IsOnMap(c))
             {
                 return false;
             }
@@ -553,7 +553,7 @@ public partial class MapController : ActiveComponent
                 return false;
             }
             
-            if (Coordinate == Model.CurrentData.PlayerCell)
+            if (c == Model.CurrentData.PlayerCell)
             {
                 return false;
             }
