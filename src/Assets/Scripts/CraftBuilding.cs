@@ -372,6 +372,7 @@ public class CraftBuilding : Building
             {
                 q = quality[kvp.Key];
             }
+            checkKey = Logic.ItemKeyFromQuality(kvp.Key, q);
             if (!CanReceiveWithoutDowngrade(kvp.Key, from, Vector3Int.zero, q, kvp.Value, false))
             {
                 return false;
@@ -464,7 +465,7 @@ public class CraftBuilding : Building
             }
             else
             {
-                receivedOnThisTick[checkKey] = count;
+                receivedOnThisTick[checkKey] += count;
             }
         }
         return crCanReceiveWithoutDowngrade;
@@ -483,7 +484,7 @@ public class CraftBuilding : Building
         }
         if (receipt != null)
         {
-            rr.Add(receipt);
+            rr.Add(Logic.Clone<Receipt>(receipt));
         }
 
         foreach (Receipt i in Receipts)
@@ -542,8 +543,9 @@ public class CraftBuilding : Building
                 {
                     f = ActiveComponent.StaticData.CollectReceipts.Find(j => j.Id == Receipts[i].Id);
                 }
+                f = Logic.Clone<Receipt>(f);
                 f.Paused = Receipts[i].Paused;
-                Receipts[i] = Logic.Clone<Receipt>(f);
+                Receipts[i] = f;
             }
 
             recieptsAdded = true;
@@ -565,9 +567,9 @@ public class CraftBuilding : Building
                                 }
                                 else
                                 {
-                                    Receipt cr = ActiveComponent.StaticData.CraftReceipts.Find(r => r.Id == u.ExtraRecipe);
+                                    Receipt cr = Logic.Clone<Receipt>(ActiveComponent.StaticData.CraftReceipts.Find(r => r.Id == u.ExtraRecipe));
                                     cr.Paused = Receipts[index].Paused;
-                                    Receipts[index] = Logic.Clone<Receipt>(cr);
+                                    Receipts[index] = cr;
                                     if (CurrentReceipt != null && CurrentReceipt.Id == Receipts[index].Id)
                                     {
                                         CurrentReceipt = Receipts[index];
@@ -756,7 +758,7 @@ public class CraftBuilding : Building
         {
             return false;
         }
-        if (noInputs)
+        if (noInputs && (receipt.Input == null || receipt.Input.Count == 0))
         {
             return true;
         }

@@ -422,7 +422,8 @@ public class Building
                 crCanReceive = PocketRef.CanReceive(itemId, quality, count, false, false, false);
         }
         if (crCanReceive) {
-            receivedOnThisTick[keyCanReceive] = count;
+            receivedOnThisTick.TryAdd(keyCanReceive, 0);
+            receivedOnThisTick[keyCanReceive] += count;
             receivedFrom.Add(from);
         }
         return crCanReceive;
