@@ -742,6 +742,7 @@ public class BuildingData : MapObject
 
     public void AddResearchPoints(float value, bool catKnowledge = false)
     {
+        PrevSaveValid = false;
         if (catKnowledge)
         {
             CurCatKnowlegeProgress += value;
