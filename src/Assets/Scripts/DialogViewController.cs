@@ -83,6 +83,7 @@ public class DialogViewController : ActiveComponent
         requestPrototype.gameObject.AddComponent<TradeItemPlustCost>();
         answerPrototype.gameObject.AddComponent<TradeItemPlustCost>();
 
+        Model.OnDepthChanged.RemoveListener(HideOnWrongMapLayer);
         Model.OnDepthChanged.AddListener(HideOnWrongMapLayer);
 
         requestsRoot.gameObject.SetActive(false);
@@ -90,6 +91,11 @@ public class DialogViewController : ActiveComponent
         СEmotion.gameObject.SetActive(false);
         customerMain.gameObject.SetActive(false);
 
+    }
+
+    private void OnDestroy()
+    {
+        Model.OnDepthChanged.RemoveListener(HideOnWrongMapLayer);
     }
 
     public void SetWorldPosition(Vector3 pos)
