@@ -205,7 +205,7 @@ public class PR_PRICE_Map : ModelHeatMap
         }
         for (pos = 0; pos < heatMapIds.Count; pos++)
         {
-            alpha = Mathf.Abs((float)temp[heatMapIds[pos] + totalCou - 1]) / max;
+            alpha = Mathf.Abs((float)temp[heatMapIds[pos] + (temp.Length - 1) / 2]) / max;
             extraHeatMap[pos].color = Color.LerpUnclamped(Logic.GetUIColor("HEAT_COLD").AsNormalizedFloat(), Logic.GetUIColor("HEAT_HOT").AsNormalizedFloat(), (float)alpha);
         }
         //Bias
