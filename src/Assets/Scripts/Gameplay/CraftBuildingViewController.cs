@@ -319,7 +319,7 @@ public class CraftBuildingViewController : BuildingViewController
             case 3: startCell.y -= 1; break;
         }
         Vector3 startPos = Logic.GetWorldPosition(startCell);
-        Vector3 endPos = startPos + ((Vector3)_craftBuilding.outputs[0] - startPos).normalized;
+        Vector3 endPos = startPos + (Logic.GetWorldPosition(_craftBuilding.outputs[0]) - startPos).normalized;
         if (Building.Angle % 2 == 0)
         {
             startPos.y += ActiveComponent.Model.VerticalItemOffset;
