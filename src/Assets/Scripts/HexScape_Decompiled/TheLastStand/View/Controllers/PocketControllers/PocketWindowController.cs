@@ -394,7 +394,7 @@ using UnityEngine.UI;
 			if (_pocket != null)
 			{
 				Dictionary<string, int> itemCountWithKeys = _pocket.GetItemCountWithKeys();
-				if (itemCountWithKeys.Count > _buttons.Count)
+				while (itemCountWithKeys.Count > _buttons.Count)
 				{
 					AddCloneButton(itemCountWithKeys.Count - _buttons.Count);
 				}
