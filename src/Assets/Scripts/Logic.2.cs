@@ -462,7 +462,7 @@ public partial class Logic : ActiveComponent
 		
 		Model.GlobalQuestDelay = 40;
 		
-		float t = Math.Min(1, Math.Max(20, Model.CurrentData.Tick/7200f));
+		float t = Math.Min(20, Math.Max(1, Model.CurrentData.Tick/7200f));
 		
 		var tempList = new List<string>(q.Rewards.Keys);
 
