@@ -455,9 +455,9 @@ public partial class Logic : ActiveComponent
     c.a = 0f;
     Color[] t_colors = s.texture.GetPixels(0, 0, width, height);
     int m_i = 0;
-    for (int i = 0; i < width; ++i)
+    for (int i = 0; i < height; ++i)
     {
-      for (int j = 0; j < height; ++j)
+      for (int j = 0; j < width; ++j)
       {
         Color color = t_colors[m_i];
         if (color.a > 0.03f)
@@ -528,9 +528,9 @@ public partial class Logic : ActiveComponent
     }
     Color[] arg = new Color[width * height];
     m_i = 0;
-    for (int i = 0; i < width; ++i)
+    for (int i = 0; i < height; ++i)
     {
-      for (int j = 0; j < height; ++j)
+      for (int j = 0; j < width; ++j)
       {
         if (colors[j, i].a > 0.03)
           arg[m_i] = colors[j, i];
