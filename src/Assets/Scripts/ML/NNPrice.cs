@@ -194,10 +194,10 @@ public class NNPrice : LinearRegressionPrice {
         value -= 2.5f;
         if (epoch< MinEpochToSwitch) {
             float ff = (float)(MinEpochToSwitch - epoch) / ((float)MinEpochToSwitch);
-            value = (1 - ff) * Mathf.Sqrt(value) + value * (ff);
+            value = (1 - ff) * Mathf.Sqrt(Mathf.Max(0f, value)) + value * (ff);
             value *= 0.8f;
         } else {
-            value = Mathf.Sqrt(value);
+            value = Mathf.Sqrt(Mathf.Max(0f, value));
             value *= 0.6f;
         }
         value -= 1.5f;
