@@ -356,7 +356,7 @@ public class LogRegUpsale : LinearRegressionPrice {
         }
         Time++;
         int curBatchSize = batchSize / Data.WorkTime;
-        if (mx == null) {
+        if (mx == null || mx.GetLength(1) != x.GetLength(1)) {
             mx = new float[curBatchSize,x.GetLength(1)];
             my = new float[curBatchSize];
         }

@@ -409,7 +409,7 @@ public class LinearRegressionPrice : MLModel
 		}
 		Time++;
 		int amountPerTick = batchSize / Data.WorkTime;
-		if (mx == null)
+		if (mx == null || mx.GetLength(1) != x.GetLength(1))
 		{
 			mx = new float[amountPerTick, x.GetLength(1)];
 			my = new float[amountPerTick];
