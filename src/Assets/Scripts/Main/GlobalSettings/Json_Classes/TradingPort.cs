@@ -288,6 +288,7 @@ public class TradePortPocket : MultiTypePocket
         if (item.IsCatData())
         {
             Cats[item.Id].Add(item as CatData);
+            PrevSaveValid = false;
             return true;
         }
 
