@@ -420,7 +420,7 @@ public partial class MapController : ActiveComponent
 
         if (CopyZeppelinConfigue != null)
 		{
-            if (HoverZeppelin == null)
+            if (HoverZeppelin == null || HoverZeppelin.First == null)
             {
                 ActiveComponent.Sound.Play("FAIL_SOUND", SoundGroup.UI);
                 return false;
