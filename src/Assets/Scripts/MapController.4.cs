@@ -959,7 +959,7 @@ public partial class MapController : ActiveComponent
                     if(HoverBuilding.First != null)
                     {
                         ResourceBuilding resource = HoverBuilding.First as ResourceBuilding;
-                        if(resource != null && !resource.Blueprint)
+                        if(resource != null && !resource.Blueprint && !buildings.Contains(resource))
                             buildings.Add(resource);
                     }
                 }
@@ -974,6 +974,7 @@ public partial class MapController : ActiveComponent
                     {
                         if(fillCraftingAmount)
                             return false;
+                        continue;
                     }
                     
                     building.Fertilize();
