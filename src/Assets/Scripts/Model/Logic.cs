@@ -311,8 +311,8 @@ public partial class Logic : ActiveComponent {
         Color[] pixelsArray = baseCatSprite.texture.GetPixels(0, 0, width, height);
         int arrayIdx = 0;
 
-        for (int i = 0; i < width; i++) {
-            for (int j = 0; j < height; j++) {
+        for (int i = 0; i < height; i++) {
+            for (int j = 0; j < width; j++) {
                 var curPixel = pixelsArray[arrayIdx];
                 if (curPixel.a > 0.03f) {
                     pixelsMatrix[j, i] = curPixel;
@@ -385,8 +385,8 @@ public partial class Logic : ActiveComponent {
 
         Color[] result = new Color[width * height];
         arrayIdx = 0;
-        for (int i = 0; i < width; i++) {
-            for (int j = 0; j < height; j++) {
+        for (int i = 0; i < height; i++) {
+            for (int j = 0; j < width; j++) {
                 if (pixelsMatrix[j, i].a > 0.03) {
                     result[arrayIdx] = pixelsMatrix[j, i];
                 } else {
