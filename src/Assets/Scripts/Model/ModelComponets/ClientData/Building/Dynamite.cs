@@ -114,7 +114,7 @@ public class Dynamite : Building
 				}
 				key = ((num2 > 0f && num / num2 > 0.5f) ? "RICH_GROUND" : "GROUND");
 			}
-			ActiveComponent.Model.CurrentData.HeightMap[0][i, j] = 0;
+			ActiveComponent.Model.CurrentData.HeightMap[z][i, j] = 0;
 			TerraformingData terra = ActiveComponent.StaticData.Terraformings.Find((TerraformingData f) => f.Id == key);
             ActiveComponent.Controller.MapController.Terraform(new Vector3Int(i, j, z), 0, terra, false, true, true, true, true, true, true);
 			return true;
