@@ -250,7 +250,7 @@ public class NN4Price : NNPrice
 
     public override void AddError(float value)
     {
-		value -= 5.3f; //random avg derror
+		value = Mathf.Max(0f, value - 5.3f); //random avg derror
 		if (epoch < MinEpochToSwitch)
 		{
 			float normalPart = (MinEpochToSwitch - epoch) / (float)MinEpochToSwitch;
