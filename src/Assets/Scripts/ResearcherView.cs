@@ -467,7 +467,7 @@ public class ResearcherView : ActiveComponent
                             if (Model.CurrentData.Territories[k.Coordinate.x, k.Coordinate.y] == 0 && !(k as ResearchLab).HasResearcher() && !k.Blueprint)
                             {
                                 (k as ResearchLab).SetResearcher(researcher);
-                                break;
+                                return;
                             }
                         }
                     }
