@@ -157,7 +157,7 @@ public class TerritoryBuyoutViewController : ActiveComponent
 		sides.Add(new Vector2Int(0, +1));
 		for (int x = 1; x < Model.CurrentData.MapWidth - 1; x++)
 		{
-			for (int y = 1; y < Model.CurrentData.MapWidth - 1; y++)
+			for (int y = 1; y < Model.CurrentData.MapHeight - 1; y++)
 			{
 				if (Model.CurrentData.Territories[x, y] == CurTerritoryBuyoutId)
 				{
