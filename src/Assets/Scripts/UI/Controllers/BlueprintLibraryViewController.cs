@@ -220,7 +220,7 @@ public class BlueprintLibraryViewController : WindowController
             }
             Name.text += " - x" + data[keys[i]];
         }
-        var res = new Vector2(BuildingsContent.sizeDelta.x, keys.Count * DetailBuildings[0].GetComponent<RectTransform>().rect.height);
+        var res = new Vector2(BuildingsContent.sizeDelta.x, keys.Count == 0 ? 0 : keys.Count * DetailBuildings[0].GetComponent<RectTransform>().rect.height);
 
         Unresearched.gameObject.SetActive(lockedCount != 0);
         if (lockedCount != 0)
