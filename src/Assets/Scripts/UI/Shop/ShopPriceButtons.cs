@@ -71,7 +71,10 @@ public class GridPriceButton : ActiveComponent, IPointerClickHandler
         max.gameObject.SetActive(value == data.MaxCost);
         
         // save
-        shop.ShopPrices[key] = value;
+        if (shop.NormalPricingMode)
+            shop.ShopPrices[key] = value;
+        else
+            shop.MLPrices[key] = value;
         shop.PrevSaveValid = false;
 
         Sound.Play("DEFAULT_SOUND", SoundGroup.UI);
@@ -192,6 +195,7 @@ public class GridPriceButton : ActiveComponent, IPointerClickHandler
                 selfbtn.image.color = Logic.GetUIColor("FREE_AREA").AsNormalizedFloat();
                 return;
             }
+            selfbtn.image.color = Color.white;
         }
         else
         {
