@@ -935,7 +935,7 @@ public class ResearchLabWindow : ActiveComponent
             }
             else
             {
-                BuildingImage.fillAmount = 0;
+                BuildingImage.fillAmount = curUp != null ? (float)curUp.CurResearchProgress / curUp.ResearchCost : 0;
             }
             warningText.gameObject.SetActive(false);
             IncompetentWarningText.gameObject.SetActive(true);
@@ -953,7 +953,7 @@ public class ResearchLabWindow : ActiveComponent
         }
         else
         {
-            BuildingImage.fillAmount = 0;
+            BuildingImage.fillAmount = curUp != null ? (float)curUp.CurResearchProgress / curUp.ResearchCost : 0;
         }
 
         dataQuality.gameObject.SetActive(false);
