@@ -168,7 +168,6 @@ public class CAT_DOCK_ViewController : BuildingViewController
             if (outBuilding == null)
             {
                 showOutItemMove.Add(false);
-                oneValid = false;
                 continue;
             }
 

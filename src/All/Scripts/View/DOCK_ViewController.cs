@@ -167,7 +167,6 @@ public class DOCK_ViewController : BuildingViewController
 			if (toBuilding == null)
 			{
 				showOutItemMove.Add(false);
-				singleCheck = false;
 				continue;
 			}
 

@@ -474,7 +474,6 @@ public class TRADE_PORT_ViewController : BuildingViewController
             if (nextBuilding == null)
             {
                 showOutItemMove.Add(false);
-                recollectAllIcons = false;
                 continue;
             }
 
