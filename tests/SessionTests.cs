@@ -34,6 +34,10 @@ public class SessionTests
         Assert.NotEqual(day, ActiveComponent.Model.CurrentData.DayTime);
         Assert.Equal("COLLECT_WOOD", ActiveComponent.Model.CurrentData.CurrentObjective.Id);
         Assert.Equal(new Vector3Int(128, 128, 0), ActiveComponent.Model.CurrentData.PlayerCell);
+
+        // A second campaign in the same session generates its map anew.
+        string again = play.Do(CloseTop + "key Escape\n" + ExitToMenu + "click MainMenu/MenuBtnsContainer/NewCampaignBtn\nclick MainMenu/DifficultyWindow/NormalStart\nframes 400\nprint UI/Comics");
+        Assert.Contains("UI/Comics/BigSlide: (0)", again);
     }
 
     [Fact]

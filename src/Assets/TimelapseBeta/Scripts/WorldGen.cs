@@ -30,11 +30,11 @@ public partial class Logic : ActiveComponent
         bool generateRivers = true, bool generateHills = true, bool generateLakes = true,
         float temperatureBalance = 0.5f, float tempreatureSpread = 0.15f, int tempRelief = 10, float tempReliefSparse = 10f)
     {
-        bool reliefFlag = false;
-        bool newResourcesFlag = false;
+        bool reliefFlag = true;
+        bool newResourcesFlag = true;
         RegenerateMap = true;
-        bool waterFlag = false;
-        bool richFlag = false;
+        bool waterFlag = true;
+        bool richFlag = true;
         if (width != lastWidth)
         {
             reliefFlag = true;
@@ -103,7 +103,7 @@ public partial class Logic : ActiveComponent
             newResourcesFlag = true;
         }
 
-        if (lastHillsLevel != hillsLevel && lastHillsRelief != hillsRelief && lastHillsSparse != hillsSparse && lastHillsCentralization != hillsCentralization && lastHillsMix != hillsMix)
+        if (lastHillsLevel != hillsLevel || lastHillsRelief != hillsRelief || lastHillsSparse != hillsSparse || lastHillsCentralization != hillsCentralization || lastHillsMix != hillsMix)
         {
             reliefFlag = true;
             RegenerateMap = true;
@@ -244,7 +244,7 @@ public partial class Logic : ActiveComponent
 
             if (islandsCounter2 > 800) break;
 
-            Vector3Int islandCandidate = new Vector3Int(islandsRng.Next() % (width - islandSize), islandsRng.Next() % (width - islandSize), 0);
+            Vector3Int islandCandidate = new Vector3Int(islandsRng.Next() % (width - islandSize), islandsRng.Next() % (height - islandSize), 0);
             bool allEmpty = true;
             for (int dx = islandCandidate.x; dx < islandCandidate.x + islandSize; dx++)
             {
@@ -1154,7 +1154,7 @@ public partial class Logic : ActiveComponent
                             }
                             else
                             {
-                                fertility[0][x, y] = rb3 / blocksAround;
+                                fertility[0][x, y] = blocksAround > 0 ? rb3 / blocksAround : 0;
                             }
                         }
                     }
@@ -1342,7 +1342,7 @@ public partial class Logic : ActiveComponent
                 //skip area
                 for (int x = Mathf.Max(0, currentRiverStartPosition.x - riversSparse); x < Mathf.Min(width, currentRiverStartPosition.x + riversSparse); x++)
                 {
-                    for (int y = Mathf.Max(0, currentRiverStartPosition.y - riversSparse); y < Mathf.Min(width, currentRiverStartPosition.y + riversSparse); y++)
+                    for (int y = Mathf.Max(0, currentRiverStartPosition.y - riversSparse); y < Mathf.Min(height, currentRiverStartPosition.y + riversSparse); y++)
                     {
                         lockedByLava[x, y] = true;
                     }
