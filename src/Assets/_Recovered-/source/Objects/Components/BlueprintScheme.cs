@@ -479,6 +479,7 @@ public class BlueprintScheme
         Invertable = false;
         WrongLayersPlacement = false;
         IsMirrorable = true;
+        OnlyFlip = false;
         bool[] depthIs = new bool[2];
         foreach (Building b in Buildings)
         {
