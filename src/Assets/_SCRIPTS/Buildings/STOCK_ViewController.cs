@@ -319,10 +319,11 @@ public class STOCK_ViewController : BuildingViewController
         if (!NotHiddenForOptimization)
             return;
 
-        if (ActiveComponent.Model.CurrentData.PlayerCell == lastCheckedPlayerPoint && lastCheckTilesDrawPerX == ActiveComponent.Controller.Player.tilesDrawPerX && lastCheckNothingVisible && !force) return;
+        if (ActiveComponent.Model.CurrentData.PlayerCell == lastCheckedPlayerPoint && lastCheckTilesDrawPerX == ActiveComponent.Controller.Player.tilesDrawPerX && lastCheckNothingVisible && !dirtyRedraw && !force) return;
         lastCheckedPlayerPoint = ActiveComponent.Model.CurrentData.PlayerCell;
         lastCheckTilesDrawPerX = ActiveComponent.Controller.Player.tilesDrawPerX;
         lastCheckNothingVisible = false;
+        dirtyRedraw = false;
 
         if (!force)
         {
@@ -455,7 +456,7 @@ public class STOCK_ViewController : BuildingViewController
             }
         }
         lastCheckNothingVisible = toRemove.Count == dirtyPoints.Count;
-        dirtyRedraw = toRemove.Count > 0;
+        dirtyRedraw = false;
         dirtyPoints = toRemove;
     }
 
