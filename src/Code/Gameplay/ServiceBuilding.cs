@@ -214,8 +214,9 @@ public class ServiceBuilding : CraftBuilding
             for (int i = 0; i < SReceipts.Count; i++)
             {
                 ServiceReceipt buffer = ActiveComponent.StaticData.ServiceReceipts.Find(j => j.Id == SReceipts[i].Id);
-                buffer.Paused = SReceipts[i].Paused;
+                bool paused = SReceipts[i].Paused;
                 SReceipts[i] = Logic.Clone(buffer);
+                SReceipts[i].Paused = paused;
             }
         }
 
@@ -245,6 +246,8 @@ public class ServiceBuilding : CraftBuilding
         NextGrabBuldingUpdate();
         nextGrab = grabBuilding;
         grabNull = (nextGrab == null) || (nextGrab.PocketRef == null);
+        nextGrabTransporter = null;
+        grabIsTransporter = false;
 
         if (!grabNull)
         {
