@@ -268,7 +268,7 @@ public class PricePredictionWindow : ActiveComponent {
 
         double sum = 0;
 
-        for (int i = 0; i < 20; i++)
+        for (int i = 0; i < Mathf.Min(windowSize, lp.log.Count); i++)
         {
             if (lp.log[i] > 0.01)
                 cou++;
@@ -630,7 +630,7 @@ public class PricePredictionWindow : ActiveComponent {
         {
             bool hasBetter = false;
             double thisModelError = 0;
-            for (int i = lp.log.Count-10; i < lp.log.Count; i++)
+            for (int i = Mathf.Max(0, lp.log.Count-10); i < lp.log.Count; i++)
             {
                 thisModelError += lp.log[i];
             }
@@ -649,7 +649,7 @@ public class PricePredictionWindow : ActiveComponent {
                         if (betterModel.ModelId != lp.ModelId && betterModel.TrainingStarted() && betterModel.epoch > betterModel.MinEpochToSwitch && !betterModel.Warning && betterModel.log.LastItem() > 0)
                         {
                             double logError = betterModel.log.LastItem();
-                            for (int i = betterModel.log.Count-10; i < betterModel.log.Count; i++)
+                            for (int i = Mathf.Max(0, betterModel.log.Count-10); i < betterModel.log.Count; i++)
                             {
                                 logError += betterModel.log[i];
                             }
