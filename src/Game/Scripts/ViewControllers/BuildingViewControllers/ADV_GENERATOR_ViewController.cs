@@ -144,7 +144,7 @@ public class ADV_GENERATOR_ViewController : BuildingViewController
             this.Paused_1.enabled = false;
         }
 
-        if ((this.animatedSprite == null) || (_co == null))
+        if (_co == null)
         {
             if (this._sprite != null && ActiveComponent.Controller.MapController.CurrentData != null)
             {
