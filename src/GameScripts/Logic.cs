@@ -549,7 +549,7 @@ public partial class Logic : ActiveComponent
         {
             foreach (var layer in StaticData.CharacterLayers)
             {
-                var animKey = anim.Id + "_" + character[layer.Id] + "_";
+                var animKey = anim.Id + "_" + layer.Id + "_" + character[layer.Id] + "_";
                 for (int i = 0; i < 8; i++)
                 {
                     var key2 = animKey + i;
