@@ -151,6 +151,7 @@ public class Stock : Building
 
     public void MoveHalfToPocket()
     {
+        PrevSaveValid = false;
         foreach (Vector3Int p in Points)
         {
             ItemsFrommCoordsGone.Add(p);
@@ -170,7 +171,7 @@ public class Stock : Building
                 ResourcesList[i].Second -= count;
                 if (ResourcesList[i].Second == 0)
                 {
-                    Triple<string, int, int> removing = NotFullNotEmptyResourcesList.Find(j => j.First == ResourcesList[i].First);
+                    Triple<string, int, int> removing = NotFullNotEmptyResourcesList.Find(j => j == ResourcesList[i]);
                     if (removing != null)
                         NotFullNotEmptyResourcesList.Remove(removing);
 
@@ -744,6 +745,7 @@ public class Stock : Building
             Vector3 itemPos = item.Coord;
             Vector3Int optP = Vector3Int.zero;
             curId = -1;
+            sqrMagnitude = int.MaxValue;
             string resourcesListName = item.Id;
             int resourcesListQuality = item.Quality;
             for (int i = 0; i < ResourcesList.Count; i++)
