@@ -494,7 +494,7 @@ public class ToolButton : ActiveComponent, IPointerEnterHandler, IPointerExitHan
     {
         var data = Logic.GetCraftableObject(BuildingType);
 
-        if (data.CantBeDismantled)
+        if (data.CantBeDismantled || !Model.CurrentData.CraftedBuildings.ContainsKey(BuildingType) || Model.CurrentData.CraftedBuildings[BuildingType] <= 0)
         {
             Sound.Play("FAIL_SOUND", SoundGroup.UI);
             return;
