@@ -311,7 +311,7 @@ public partial class Logic : ActiveComponent
                 {
                     for (int x = startPoint.y; x < startPoint.y + vein.Height; x++)
                     {
-                        if (!map[startPoint.z][y, x].Contains(LOCATION_PARTS.GROUND) || map[startPoint.z][y, x].Contains("OCEAN") || resourcesMap[startPoint.z][y, x].Contains("VEIN"))
+                        if (y >= width || x >= height || !map[startPoint.z][y, x].Contains(LOCATION_PARTS.GROUND) || map[startPoint.z][y, x].Contains("OCEAN") || resourcesMap[startPoint.z][y, x].Contains("VEIN"))
                         {
                             skip = true;
                             break;
@@ -660,7 +660,7 @@ public partial class Logic : ActiveComponent
                 {
                     for (int x = startPoint.y; x < startPoint.y + vein.Height; x++)
                     {
-                        if (!map[startPoint.z][y, x].Contains(LOCATION_PARTS.GROUND) || resourcesMap[startPoint.z][y, x].Contains("VEIN") || map[startPoint.z][y, x].Contains("OCEAN"))
+                        if (y >= width || x >= height || !map[startPoint.z][y, x].Contains(LOCATION_PARTS.GROUND) || resourcesMap[startPoint.z][y, x].Contains("VEIN") || map[startPoint.z][y, x].Contains("OCEAN"))
                         {
                             skip = true;
                             break;
