@@ -20,6 +20,7 @@ public class ObjectInput : ActiveComponent
         if (!changed.Contains(keyName))
         {
             states[keyName][1] = state;
+            changed.Add(keyName);
         }
         else
         {
