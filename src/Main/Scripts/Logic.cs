@@ -497,7 +497,7 @@ public partial class Logic : ActiveComponent {
         Sprite s1 = Sprite.Create(mapTex, new Rect(0, 0, mapTex.width, mapTex.height), new Vector2(0.5f, 0.5f), 64f);
         Sprite s2 = Sprite.Create(resTex, new Rect(0, 0, mapTex.width, mapTex.height), new Vector2(0.5f, 0.5f), 64f);
         QuadPair<Sprite, Texture2D, Sprite, Texture2D> res2 = new QuadPair<Sprite, Texture2D, Sprite, Texture2D>(
-            s1, mapTex, s2, mapTex);
+            s1, mapTex, s2, resTex);
         return res2;
     }
 
@@ -616,6 +616,8 @@ public partial class Logic : ActiveComponent {
             int countNeeded = 1;
             if (Int32.TryParse(notEmpty[notEmpty.Count - 1], out countNeeded))
                 offs = 1;
+            else
+                countNeeded = 1;
 
             int countDone = 0;
             for (int i = 0; i < notEmpty.Count - offs; i++) {
