@@ -625,6 +625,7 @@ public class ObjectivesViewController : ActiveComponent
 		{
 			for (int j = 0; j < Model.CurrentData.MapHeight * mapScale; j += step)
 			{
+				id = j / step * (int)BuildingTexSize.x * pixelsPerTexture / step + i / step;
 				Color got = TerritoriesTexture.GetPixel(i, j);
 				if (got.a > 0.01)
 				{
@@ -661,7 +662,7 @@ public class ObjectivesViewController : ActiveComponent
 							if (got.a > 0.01)
 							{
 								Color gotTimed = got;
-								if (Model.CurrentData.Territories[(y * pixelsPerTexture + j) / mapScale, (x * pixelsPerTexture + i) / mapScale] != 0)
+								if (Model.CurrentData.Territories[(x * pixelsPerTexture + i) / mapScale, (y * pixelsPerTexture + j) / mapScale] != 0)
 									gotTimed = gotTimed * 0.75f + Color.black * 0.25f;
 								map.SetPixel((x * pixelsPerTexture + i) / step, (y * pixelsPerTexture + j) / step, gotTimed);
 								usedTiles[id] = true;
@@ -697,7 +698,7 @@ public class ObjectivesViewController : ActiveComponent
 							if (got.a > 0.01)
 							{
 								Color gotTimed = got;
-								if (Model.CurrentData.Territories[(y * pixelsPerTexture + j) / mapScale, (x * pixelsPerTexture + i) / mapScale] != 0)
+								if (Model.CurrentData.Territories[(x * pixelsPerTexture + i) / mapScale, (y * pixelsPerTexture + j) / mapScale] != 0)
 									gotTimed = gotTimed * 0.75f + Color.black * 0.25f;
 								map.SetPixel((x * pixelsPerTexture + i) / step, (y * pixelsPerTexture + j) / step, gotTimed);
 								usedTiles[id] = true;
@@ -782,6 +783,7 @@ public class ObjectivesViewController : ActiveComponent
 									col[i] = col1;
 								BuildingTextureFromPixel(x, y, 0).SetPixels(x * mapScale % pixelsPerTexture, y * mapScale % pixelsPerTexture, mapScale, mapScale, col);
 							}
+			lastFullMap = null;
 			return;
 		}
 		foreach (Vector3Int coord in b.tiles)
@@ -831,6 +833,7 @@ public class ObjectivesViewController : ActiveComponent
 			ColorPoint(x2, y1, b.Coordinate.z, col1);
 			ColorPoint(x2, y2, b.Coordinate.z, col1);
 		}
+		lastFullMap = null;
 		dirtyBuildingsMap = true;
 	}
 
