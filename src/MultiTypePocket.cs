@@ -93,7 +93,17 @@ public class MultiTypePocket : BasePocket
 
         SpecifiedLimits.Remove(type + "_" + quality);
         MoveAllToPocket(type, quality);
-        ItemsDict.Remove(type);
+        if (ItemsDict.ContainsKey(type))
+        {
+            bool otherLimits = SpecifiedLimits.ContainsKey(type);
+            for (int i = 0; i < ItemsDict[type].Count; i++)
+            {
+                if (SpecifiedLimits.ContainsKey(type + "_" + i))
+                    otherLimits = true;
+            }
+            if (!otherLimits)
+                ItemsDict.Remove(type);
+        }
     }
 
     public void RemoveSpecifiedLimit(string type)
@@ -111,6 +121,7 @@ public class MultiTypePocket : BasePocket
 
     public override void AddSize(int size)
     {
+        PrevSaveValid = false;
         var keys = new List<string>();
         foreach (var pair in SpecifiedLimits)
         {

@@ -19,6 +19,7 @@ public class SingleTypePocket : BasePocket
 
     public override void AddSize(int size)
     {
+        PrevSaveValid = false;
         Limit += size;
     }
 
