@@ -796,7 +796,7 @@ public class MapLayer
                                 {
 
                                     if (GroundTiles[pos.x, pos.y] != null)
-                                        foreach (Transform child in GroundTiles[pos.x, pos.y].transform)
+                                        foreach (Transform child in GroundTiles[pos.x, pos.y].transform.Cast<Transform>().ToList())
                                         {
                                             if (child.name.Contains("CORNER_") || child.name.Contains("BORDER_"))
                                             {
@@ -807,7 +807,7 @@ public class MapLayer
                                             }
                                         }
                                     if (GroundTiles[mypos.x, mypos.y] != null)
-                                        foreach (Transform child in GroundTiles[mypos.x, mypos.y].transform)
+                                        foreach (Transform child in GroundTiles[mypos.x, mypos.y].transform.Cast<Transform>().ToList())
                                         {
                                             if (child.name.Contains("CORNER_") || child.name.Contains("BORDER_"))
                                             {
@@ -837,7 +837,7 @@ public class MapLayer
                                     if (U01 || U00 || U10 || U11)
                                     {
                                         if (GroundTiles[pos.x, pos.y] != null)
-                                            foreach (Transform child in GroundTiles[pos.x, pos.y].transform)
+                                            foreach (Transform child in GroundTiles[pos.x, pos.y].transform.Cast<Transform>().ToList())
                                             {
                                                 if (child.name.Contains("CORNER_") || child.name.Contains("BORDER_"))
                                                 {
@@ -848,7 +848,7 @@ public class MapLayer
                                                 }
                                             }
                                         if (GroundTiles[mypos.x, mypos.y] != null)
-                                            foreach (Transform child in GroundTiles[mypos.x, mypos.y].transform)
+                                            foreach (Transform child in GroundTiles[mypos.x, mypos.y].transform.Cast<Transform>().ToList())
                                             {
                                                 if (child.name.Contains("CORNER_") || child.name.Contains("BORDER_"))
                                                 {
