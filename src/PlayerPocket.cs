@@ -72,6 +72,8 @@ public class PlayerPocket : MultiTypePocket
             if (remainingCount == 0)
                 break;
         }
+
+        if (invoke) PocketUpdated = true;
     }
 
     public override bool IsEmpty()
@@ -106,7 +108,11 @@ public class PlayerPocket : MultiTypePocket
     {
         PrevSaveValid = false;
         
-        ItemsDict.Clear();
+        foreach (var qualities in ItemsDict.Values)
+        {
+            for (int i = 0; i < qualities.Count; i++)
+                qualities[i] = 0;
+        }
         TotalCount = 0;
         PocketUpdated = true;
     }
