@@ -230,13 +230,13 @@ public class RouteVariant : ActiveComponent
         if (crystall0 && !originalBuilding.AllowedDepth.Contains("0"))
         {
           ZeppelinsOnSubroute[zep].gameObject.SetActive(false);
-          view.AddUDock.transform.parent.gameObject.SetActive(false);
+          if (view != null) view.AddUDock.transform.parent.gameObject.SetActive(false);
         }
 
         if (crystall1 && !originalBuilding.AllowedDepth.Contains("1"))
         {
           ZeppelinsOnSubroute[zep].gameObject.SetActive(false);
-          view.AddDockBtn.transform.parent.gameObject.SetActive(false);
+          if (view != null) view.AddDockBtn.transform.parent.gameObject.SetActive(false);
         }
 
       }
