@@ -2047,7 +2047,7 @@ public class Shop : Building
                             bool _better = false;
                             string _newModel = string.Empty;
                             double val = 0;
-                            for (int i = m.log.Count - 10; i < m.log.Count; i++)
+                            for (int i = Mathf.Max(0, m.log.Count - 10); i < m.log.Count; i++)
                             {
                                 val += m.log[i];
                             }
@@ -2069,7 +2069,7 @@ public class Shop : Building
                                             if (found.log != null && found.log.Count > 0 && found.log.LastItem() > 0)
                                             {
                                                 double val3 = found.log.LastItem();
-                                                for (int i = found.log.Count - 10; i < found.log.Count; i++)
+                                                for (int i = Mathf.Max(0, found.log.Count - 10); i < found.log.Count; i++)
                                                 {
                                                     val3 += found.log[i];
                                                 }
