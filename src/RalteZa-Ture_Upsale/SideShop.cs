@@ -205,6 +205,7 @@ public class SideShop : Shop
     public void NextGrabUpdate() {
         this.nextGrab = this.grabBuilding;
         this.grabNull = (this.nextGrab == null || this.nextGrab.PocketRef == null);
+        this.nextGrabTransporter = null;
         if (!this.grabNull) {
             this.nextGrabTransporter = (this.nextGrab as Transporter);
             this.grabIsTransporter = (this.nextGrabTransporter != null);
@@ -346,7 +347,7 @@ public class SideShop : Shop
                     }
                 }
                 GrabbedItem = gi;
-                if (nextGrabTransporter != null) {
+                if (nextGrabTransporter != null && nextGrabTransporter.PocketRef.PeekItem() == GrabbedItem) {
                     nextGrabTransporter.Item = null;
                     nextGrabTransporter.RemovedWithManipulator = true;
                     nextGrabTransporter.RemoveItem(GrabbedItem);
