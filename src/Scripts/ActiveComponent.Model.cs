@@ -346,6 +346,8 @@ public class Researcher : BaseKeyData
                     idValid = false;
                     break;
                 }
+            if (!idValid)
+                Id = Logic.RandomString(10) + "_" + Value.ToString() + "_" + MoneyHire.ToString() + "_" + MoneyPerArticle.ToString() + "_" + WorkTime.ToString();
         }
     }
 }
