@@ -449,12 +449,12 @@ public partial class MapController : ActiveComponent
                         if (prefix == "ARCTIC")
                         {
                             var arctic = StaticData.Terraformings.Find(i => i.Arctic == extractKey);
-                            extractKey = arctic.Id;
+                            extractKey = arctic != null ? arctic.Id : extractKey;
                         }
                         else if (prefix == "DESERT")
                         {
                             var desert = StaticData.Terraformings.Find(i => i.Desert == extractKey);
-                            extractKey = desert.Id;
+                            extractKey = desert != null ? desert.Id : extractKey;
                         }
                     }
 
@@ -550,7 +550,7 @@ public partial class MapController : ActiveComponent
                     return null;
                 }
 
-                if ((Logic.IsOnMap(c)) && (Model.CurrentData.Territories[c.x, c.y] == 0) && (Map.CurLayer.Buildings[c.x, c.y] == null))
+                if ((Logic.IsOnMap(c)) && ((Model.CurrentData.Territories == null) || (Model.CurrentData.Territories[c.x, c.y] == 0)) && (Map.CurLayer.Buildings[c.x, c.y] == null))
                 {
                     var tt = new Vector3Int[1] { c };
                     if (IsEmptyPlace(tt, orig))
@@ -626,7 +626,7 @@ public partial class MapController : ActiveComponent
         {
             Vector3Int cc = coordinate;
             cc = new Vector3Int(cc.x, cc.y, 1 - Model.CurrentData.CurDepth);
-            Pair<Building, BuildingViewController> BT = Logic.GetBuilding(cc);
+            Pair<Building, BuildingViewController> BT = Logic.GetBuilding(new Vector3Int(curLoc.x, curLoc.y, cc.z));
           
             foreach (var point in building.First.tiles)
             {
@@ -707,6 +707,10 @@ public partial class MapController : ActiveComponent
                     Map.MapLayers[point.z].BuildingsObjects[point.x, point.y] = building.Second;
                 }
             }
+            else
+            {
+                building.First.Coordinate = curLoc;
+            }
         }
 
         RefreshNeigh(building.First);
@@ -732,7 +736,7 @@ public partial class MapController : ActiveComponent
             {
                 if (building.First.Data.MLCapacity > 0)
                 {
-                    Model.CurrentData.MLCapacityCoordinates.Add(coordinate);
+                    Model.CurrentData.MLCapacityCoordinates.Add(building.First.Coordinate);
                 }
                 if (building.First.Data.Cluster)
                 {
