@@ -36,7 +36,7 @@ public class ResearcherSuggestionViewController : ActiveComponent
             }
             else
             {
-                Redraw();
+                OnACEnabled();
             }
         });
 
