@@ -116,7 +116,13 @@ public class RESEARCH_ViewController : BuildingViewController
             return;
         }
 
-        if (Logic.GetBuildingSprite("MonumentUpgrade/" + sprite) == null)
+        var upgradeSprite = Logic.GetBuildingSprite("MonumentUpgrade/" + sprite);
+        if (upgradeSprite == null)
+        {
+            return;
+        }
+
+        if (MonumentSprites.Exists((s) => { return s != null && s.sprite == upgradeSprite; }))
         {
             return;
         }
