@@ -281,7 +281,7 @@ public class ResourceBuilding : Building
             return;
         PrevSaveValid = false;
         fertilityChanged = true;
-        curFetility = Mathf.Max(1f, curFetility + 0.01f * (1 - RData.FertilityTolerance));
+        curFetility = Mathf.Min(1f, curFetility + 0.01f * (1 - RData.FertilityTolerance));
         ActiveComponent.Model.CurrentData.Fertility[Coordinate.z][Coordinate.x, Coordinate.y] = curFetility;
     }
 
