@@ -594,7 +594,8 @@ public partial class Controller : ActiveComponent
                 List<string> keys = new List<string>(Model.CurrentData.TradingPlaces.Keys);
                 for (int i = 0; i < keys.Count; i++)
                 {
-                    Model.CurrentData.TradingPlaces[keys[i]] = Logic.Clone(StaticData.TradingOrganizations.Find(tr => tr.Id == Model.CurrentData.TradingPlaces[keys[i]].Id));
+                    var place = StaticData.TradingOrganizations.Find(tr => tr.Id == Model.CurrentData.TradingPlaces[keys[i]].Id);
+                    if (place != null) Model.CurrentData.TradingPlaces[keys[i]] = Logic.Clone(place);
                 }
             }
 
@@ -801,7 +802,7 @@ public partial class Controller : ActiveComponent
                 }
                 else
                 {
-                    value = Model.CurrentData.Upgrades.Find(i => i.Id == Model.CurrentData.CurrentResearchId).CurResearchProgress;
+                    value = Model.CurrentData.Upgrades.Find(i => i.Id == Model.CurrentData.CurrentResearchId)?.CurResearchProgress ?? 0;
                 }
                 Model.CurrentResearchVisualValue = value;
             }
@@ -1037,7 +1038,7 @@ public partial class Controller : ActiveComponent
 
             Model.CurrentData.Researchers.Add(reseacher);
             Model.CurrentData.HiredUniqueCats.Add(reseacher.Id);
-            Model.CurrentData.CraftedBuildings.Add("KATZ_RESEARCH_LAB", 1);
+            if (!Model.CurrentData.CraftedBuildings.ContainsKey("KATZ_RESEARCH_LAB")) Model.CurrentData.CraftedBuildings.Add("KATZ_RESEARCH_LAB", 1);
             Model.CurrentData.LatestBuiltOrDestroyedBuildings.Add("KATZ_RESEARCH_LAB");
         }
 
