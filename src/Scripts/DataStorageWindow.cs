@@ -97,7 +97,7 @@ public class DataStorageWindow : ActiveComponent
         }
         else
         {
-            rawData.text = TextResources.GetString("RAW_DATA_IN_DATA_STORAGE") + ": " + "0/" + ds.Data.PocketSize;
+            rawData.text = TextResources.GetString("RAW_DATA_IN_DATA_STORAGE") + ": " + "0/" + 0;
             this.dataQuality.text = TextResources.GetString("DATA_QUALITY") + " "
                      + Logic.ColorTransform("OK_DATA", 0.ToString());
         }
