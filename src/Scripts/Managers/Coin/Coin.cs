@@ -37,8 +37,8 @@ public class Coin : MonoBehaviour
             if (img == null)
             {
                 DestroyImmediate(gameObject);
+                return;
             }
-            return;
         }
         
         text = GetComponentInChildren<TMP_Text>();
@@ -51,7 +51,7 @@ public class Coin : MonoBehaviour
         if (text != null)
         {
             text.enabled = false;
-            if (DynamicScale)
+            if (DynamicScale && _sprite != null)
             {
                 text.transform.localScale /= 64f / _sprite.sprite.rect.width;
             }
