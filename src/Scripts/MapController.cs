@@ -587,10 +587,11 @@ public partial class MapController : ActiveComponent
                         Model.CurrentData.LockedForCraftBuildings.RemoveAt(0);
                     }
                     var craftableObject = Logic.GetCraftableObject(Model.CurrentData.CraftQueue[0].First);
-                    Logic.TryAddToNonCheckedBuildings(craftableObject.Id, craftableObject.categories, craftableObject.Categories);
+                    if (craftableObject != null)
+                        Logic.TryAddToNonCheckedBuildings(craftableObject.Id, craftableObject.categories, craftableObject.Categories);
                     AddProduceQuestCou(Model.CurrentData.CraftQueue[0].First);
                     Logic.TryAddToLatest(Model.CurrentData.CraftQueue[0].First);
-                    if (Logic.GetCraftableObject(Model.CurrentData.CraftQueue[0].First).OneCraft)
+                    if (craftableObject != null && craftableObject.OneCraft)
                     {
                         Model.CurrentData.OneCrafted.Add(Model.CurrentData.CraftQueue[0].First);
                         if (ActiveComponent.Controller.ReceiptsWindow.gameObject.activeSelf)
