@@ -180,6 +180,7 @@ public class ShopPocket : MultiTypePocket
         if (item.IsCatData())
         {
             Customer = item as CatData;
+            PrevSaveValid = false;
             return true;
         }
         else

@@ -364,6 +364,7 @@ public class SideShop : Shop
             if (GrabbedItem != null && Time == 0 && !tradeInProgress) {
                 CurrentCustomer = GrabbedItem;
                 ShopPocket.Customer = GrabbedItem as CatData;
+                ShopPocket.PrevSaveValid = false;
             }
 
             base.StartTick();

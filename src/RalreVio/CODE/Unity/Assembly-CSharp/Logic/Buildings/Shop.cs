@@ -806,6 +806,7 @@ public class Shop : Building
 		if (item.IsCatData())
 		{
 			ShopPocket.Customer = item as CatData;
+			ShopPocket.PrevSaveValid = false;
 			return;
 		}
 		else
