@@ -41,7 +41,7 @@ public class SingleItemPocket : BasePocket
 
     public override bool CanReceive(string itemType, int quality, int count, bool ignoreSource = false, bool manualSet = false, bool forceAdd = false)
     {
-        return !Empty;
+        return Empty;
     }
     
     public override ItemData PeekItem()
