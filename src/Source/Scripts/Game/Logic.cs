@@ -202,7 +202,7 @@ public partial class Logic : ActiveComponent
             return randomCachedBuildingSprites[buildingType][randomNum];
         }
 
-        if (b != null)
+        if (b != null && !b.InsideBlueprintScheme)
         {
             var biomPrefix = Model.CurrentData.BiomConvertPrefix[b.Coordinate.z][b.Coordinate.x, b.Coordinate.y];
             if (!string.IsNullOrEmpty(biomPrefix))
