@@ -102,6 +102,9 @@ public class QueueViewController : ActiveComponent {
     MoreText.text = "+" + (Model.CurrentData.CraftQueue.Count - MaxShow).ToString();
     int num = 0;
     foreach (Pair<string, bool> a in Model.CurrentData.CraftQueue) {
+      if (num >= Queue.Count) {
+        break;
+      }
       Queue[num].gameObject.SetActive(true);
       Queue[num].SetData(a.First, false, num);
       num++;
@@ -109,7 +112,7 @@ public class QueueViewController : ActiveComponent {
         break;
       }
     }
-    if (Model.CurrentData.CraftQueue.Count > 0) {
+    if (Model.CurrentData.CraftQueue.Count > 0 && Queue.Count > 0) {
       Queue[0].SetData(Model.CurrentData.CraftQueue[0].First, true, 0);
     }
     for (int j = num; j < Queue.Count; j++) {
