@@ -771,11 +771,7 @@ public class ShopWindowController : ActiveComponent
         }
         shop.PocketRef.OnPocketUpdated.AddListener(Redraw);
 
-        Model.OnSimulationTick.AddListener(() =>
-        {
-            if (!shop.NormalPricingMode)
-                RedrawPriceTable();
-        });
+        Model.OnSimulationTick.AddListener(RedrawPriceTableOnTick);
         shop.OnPriceGridUpdated.AddListener(RedrawPriceTable);
         CategoryDropdown.gameObject.SetActive(shop is CategoryShop);
         if (CategoryDropdown.gameObject.activeSelf)
@@ -791,6 +787,12 @@ public class ShopWindowController : ActiveComponent
         {
             OpenPriceTable();
         }
+    }
+
+    private void RedrawPriceTableOnTick()
+    {
+        if (ShopB != null && !ShopB.NormalPricingMode)
+            RedrawPriceTable();
     }
 
     private void Update()
@@ -883,6 +885,7 @@ public class ShopWindowController : ActiveComponent
             ShopB.OnPriceGridUpdated.RemoveListener(RedrawPriceTable);
         }
         Model.OnSimulationTick.RemoveListener(RedrawPriceTable);
+        Model.OnSimulationTick.RemoveListener(RedrawPriceTableOnTick);
         Controller.CloseWindows();
     }
 
