@@ -504,7 +504,7 @@ public partial class Controller : ActiveComponent
 
             foreach (var ter in Model.CurrentData.TerriotoryTemplates)
             {
-                if(ter != null)
+                if(ter != null && map != null)
                     ter.TerritoryCenterPosition = map.Second[ter.TerritoryId];
             }
 
