@@ -269,6 +269,8 @@ public partial class Logic : ActiveComponent
         if (territories == null || territoriesTiers == null || territoriesTiers.Count <= 1)
         {
             canSpawnDefaultTier = true;
+            if (territories == null) territories = new int[width, height];
+            if (territoriesTiers == null) territoriesTiers = new List<int> { 0 };
         }
         for (int i = stepFromPrevTerritory; i < height - stepFromPrevTerritory; i++)
         {
