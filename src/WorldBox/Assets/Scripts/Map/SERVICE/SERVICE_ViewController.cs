@@ -81,7 +81,7 @@ public class SERVICE_ViewController : BuildingViewController
         {
             useAimation = true;
 
-            animatedSprite = _sprite.gameObject.AddComponent<AnimatedSprite>();
+            if (animatedSprite == null) animatedSprite = _sprite.gameObject.AddComponent<AnimatedSprite>();
 
             TryUpdateBuildingWidth();
 
@@ -519,6 +519,11 @@ public class SERVICE_ViewController : BuildingViewController
 
     public override void LockStartTickStats()
     {
+        if (sBuilding == null)
+        {
+            return;
+        }
+
         if (sBuilding.CurrentCustomer != null)
         {
             if (item == null)
