@@ -175,7 +175,7 @@ public class ItemButton : ActiveComponent, IPointerEnterHandler, IPointerExitHan
                 bool craftExchange = false, downGradeBan = false, portExchange = false, portDowngrade = false;
 
                 var targetPocket = _pocket;
-                if (Controller.CraftWindow.gameObject.activeSelf)
+                if (Controller.CraftWindow.gameObject.activeSelf && Controller.CraftWindow.CraftBuilding.PocketRef == _pocket)
                 {
                     craftExchange = true;
                     targetPocket = _pocket;
@@ -215,7 +215,7 @@ public class ItemButton : ActiveComponent, IPointerEnterHandler, IPointerExitHan
                             return;
                         }
                         targetPocket = port.InPocket;
-                        count = port.GetReceivableCount(_itemType, itemQuality);
+                        count = Mathf.Min(Controller.DragNDropController.ItemCount, port.GetReceivableCount(_itemType, itemQuality));
                         portDowngrade = true;
                     }
 
