@@ -85,9 +85,9 @@ class InputLimitedCraftBulding : CraftBuilding
                         }
                         else
                         {
-                            var newReceipt = ActiveComponent.StaticData.CollectReceipts.Find((Receipt r) => { return r.Id == u.ExtraRecipe; });
+                            var newReceipt = Logic.Clone(ActiveComponent.StaticData.CollectReceipts.Find((Receipt r) => { return r.Id == u.ExtraRecipe; }));
                             newReceipt.Paused = Receipts[recipeNum].Paused;
-                            Receipts[recipeNum] = Logic.Clone(newReceipt);
+                            Receipts[recipeNum] = newReceipt;
                             if (CurrentReceipt != null && CurrentReceipt.Id == Receipts[recipeNum].Id)
                             {
                                 CurrentReceipt = Receipts[recipeNum];
@@ -115,8 +115,9 @@ class InputLimitedCraftBulding : CraftBuilding
                 }
                 else
                 {
+                    newReceipt = Logic.Clone<Receipt>(newReceipt);
                     newReceipt.Paused = Receipts[i].Paused;
-                    Receipts[i] = Logic.Clone<Receipt>(newReceipt);
+                    Receipts[i] = newReceipt;
                 }
             }
             foreach (var r in Receipts)
