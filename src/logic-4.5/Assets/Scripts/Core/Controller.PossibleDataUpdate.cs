@@ -312,7 +312,7 @@ public partial class Controller : ActiveComponent
                 {
                     foreach (Vector3Int dockPoint in dock.DockPoints)
                     {
-                        if (Model.CurrentData.TransportPoints.ContainsKey(dockPoint))
+                        if (Model.CurrentData.TransportPoints.ContainsKey(dockPoint) && Model.CurrentData.TransportPoints.ContainsKey(dockPoint0))
                         {
                             if (funcs.IsZoneForbidden(Model.CurrentData.TransportPoints[dockPoint].Coordinate, Model.CurrentData.TransportPoints[dockPoint].Rotation, Model.CurrentData.TransportPoints[dockPoint0].CurrentLayer))
                             {
@@ -437,7 +437,7 @@ public partial class Controller : ActiveComponent
                 yield return StartCoroutine(ProcessLogic.ApplyLRs());
                 if (Model.CurrentData.WaitingProcesses.Count + Model.CurrentData.WaitingGroupedProcesses.Count > 0)
                 {
-                    if (Logic.CurrentTimestamp >= Model.CurrentData.WaitingProcesses.FirstOrDefault().EndTimeFast || Model.CurrentData.WaitingProcesses.FirstOrDefault().EndTime - Logic.CurrentTimestamp <= Model.CurrentData.RetroTime)
+                    if (Model.CurrentData.WaitingProcesses.Count > 0 && (Logic.CurrentTimestamp >= Model.CurrentData.WaitingProcesses.FirstOrDefault().EndTimeFast || Model.CurrentData.WaitingProcesses.FirstOrDefault().EndTime - Logic.CurrentTimestamp <= Model.CurrentData.RetroTime))
                     {
                         yield return StartCoroutine(ProcessLogic.ApplyBackgroundProcesses());
                         while (ProcessLogic.RunningProcesses.Any(i => i.IsAsync))
