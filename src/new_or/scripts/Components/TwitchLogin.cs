@@ -383,6 +383,10 @@ public class TwitchLogin : ActiveComponent
         int idStart = json.IndexOf("id") + 2;
 
         int dispNameStart = json.IndexOf("display_name");
+        if (dispNameStart < idStart)
+        {
+            yield break;
+        }
 
         string[] resName = json.Substring(idStart, dispNameStart - idStart).Replace("#", string.Empty).Replace("login", string.Empty).Replace(":", string.Empty).Split(',');
         OwnerUserId = resName[0];
@@ -409,7 +413,9 @@ public class TwitchLogin : ActiveComponent
 
                 TwitchChatClient.instance.SendChatMessage(Localization.TextResources.GetString("TWITCH_CONNECT"));
 
+                TwitchChatClient.instance.onChatMessageReceived -= this.TrackMessage;
                 TwitchChatClient.instance.onChatMessageReceived += this.TrackMessage;
+                TwitchChatClient.instance.onChatMessageReceived -= this.TrackBits;
                 TwitchChatClient.instance.onChatMessageReceived += this.TrackBits;
                 TwitchUserManager.OnUserAdded += delegate (TwitchUser twitchUser)
                 {
