@@ -438,7 +438,7 @@ public class Transporter : Building
       this.itemMatrix = Map.MapLayers[this.oZ].Items;
       this.globalItemsDict = ActiveComponent.Model.CurrentData.Items;
     }
-    this.itemMatrix[this.x, this.y] = (ItemData) null;
+    Map.MapLayers[this.Coordinate.z].Items[this.x, this.y] = (ItemData) null;
     return this.BaseSendForOptimization(o, item);
   }
 
@@ -471,7 +471,7 @@ public class Transporter : Building
         foreach (Vector3Int tile in this.tiles)
           Map.MapLayers[tile.z].Items[tile.x, tile.y] = (ItemData) null;
       }
-      this.itemMatrix[this.x, this.y] = (ItemData) null;
+      Map.MapLayers[this.Coordinate.z].Items[this.x, this.y] = (ItemData) null;
       this.OnItemGone(item);
       this.globalItemsDict[item.Id].Add(item);
       this.itemMatrix[this.oX, this.oY] = item;
