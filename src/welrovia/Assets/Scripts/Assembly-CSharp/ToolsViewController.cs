@@ -1282,7 +1282,7 @@ public class ToolsViewController : ActiveComponent
 				panelRect.SetAsFirstSibling();
 			}
 			this.panelRoot.transform.localPosition = new Vector3(0f, this.panelRoot.transform.localPosition.y, 0f);
-			this.NoObjects.gameObject.SetActive(activeCount == 0 && this.AllBtn.gameObject.activeInHierarchy);
+			this.NoObjects.gameObject.SetActive(activeCount == 0 && !favorites && this.AllBtn.gameObject.activeInHierarchy);
 		}
 		bool anyCrafted = false;
 		foreach (KeyValuePair<string, int> crafted in ActiveComponent.Model.CurrentData.CraftedBuildings)
