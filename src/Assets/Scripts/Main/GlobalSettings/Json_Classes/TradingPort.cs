@@ -19,6 +19,7 @@ public class SingleTypePocket : BasePocket
 
     public override void AddSize(int size)
     {
+        PrevSaveValid = false;
         Limit += size;
     }
 
@@ -288,6 +289,7 @@ public class TradePortPocket : MultiTypePocket
         if (item.IsCatData())
         {
             Cats[item.Id].Add(item as CatData);
+            PrevSaveValid = false;
             return true;
         }
 
