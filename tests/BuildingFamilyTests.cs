@@ -103,7 +103,7 @@ public class BuildingFamilyTests
         throw new InvalidOperationException("no " + id + " with room");
     }
 
-    // E1: a cat gate sends customers, one a tick while the tutorial runs, onto the conveyor at its exit.
+    // A cat gate sends customers, one a tick while the tutorial runs, onto the conveyor at its exit.
     [Fact]
     public void CatGateSendsCustomersOntoItsConveyor()
     {
@@ -126,7 +126,7 @@ public class BuildingFamilyTests
         Assert.Equal(0, UnityEngine.Headless.ExceptionCount);
     }
 
-    // E1: a gate whose exit is blocked keeps its one cat and makes no other.
+    // A gate whose exit is blocked keeps its one cat and makes no other.
     [Fact]
     public void CatGateWithBlockedExitKeepsItsCat()
     {
@@ -146,7 +146,7 @@ public class BuildingFamilyTests
 
     const string AdvWindow = "UI/AdvertisementWindow/Panel";
 
-    // E2: the player picks a cat type and a price per cat in the gate's window; the gate pays for every cat of that
+    // The player picks a cat type and a price per cat in the gate's window; the gate pays for every cat of that
     // type it meets and sends the ones the banner won onto its conveyor.
     [Fact]
     public void AdvertisingGateSummonsTheChosenCatsForMoney()
@@ -189,7 +189,7 @@ public class BuildingFamilyTests
         Assert.Equal(exceptions, UnityEngine.Headless.ExceptionCount);
     }
 
-    // E12: cats that leave through an exit are recorded by type (a "new cat" event the first time) and the gate goes
+    // Cats that leave through an exit are recorded by type (a "new cat" event the first time) and the gate goes
     // on sending; a ruined cat archive gives its research cube (on the player's click) only once a monument stands.
     [Fact]
     public void CatsLeaveThroughTheExitAndArchivesGiveCubes()
@@ -224,7 +224,7 @@ public class BuildingFamilyTests
         Assert.Contains(D.Events, e => e is CubeCollected);
     }
 
-    // E3: conveyors carry a cat one cell a tick; a tunnel takes it down to the underground layer, where a conveyor
+    // Conveyors carry a cat one cell a tick; a tunnel takes it down to the underground layer, where a conveyor
     // brings it to a second tunnel that lifts it back to the surface.
     [Fact]
     public void ConveyorsAndTunnelsCarryCatsBetweenLayers()
@@ -249,7 +249,7 @@ public class BuildingFamilyTests
         Assert.Equal(0, UnityEngine.Headless.ExceptionCount);
     }
 
-    // E3: a cross-router lets two flows cross: cotton entering its lower cell leaves by the upper exit, cats
+    // A cross-router lets two flows cross: cotton entering its lower cell leaves by the upper exit, cats
     // entering the upper cell leave by the lower one.
     [Fact]
     public void CrossRouterLetsTwoFlowsCross()
@@ -279,7 +279,7 @@ public class BuildingFamilyTests
         Assert.All(lower, i => Assert.IsType<CatData>(i));
     }
 
-    // E3: optic cables join the buildings they touch into one cluster, across layers through a tunnel cable; a
+    // Optic cables join the buildings they touch into one cluster, across layers through a tunnel cable; a
     // building the cables don't reach stays in a cluster of its own.
     [Fact]
     public void OpticCablesJoinBuildingsIntoOneCluster()
@@ -368,7 +368,7 @@ public class BuildingFamilyTests
 
     static IEnumerable<CatData> Cats(IEnumerable<ItemData> items) => items.Cast<CatData>();
 
-    // E4: each splitter sends cats to the exit its rule picks; clicking the cell before an exit changes the rule
+    // Each splitter sends cats to the exit its rule picks; clicking the cell before an exit changes the rule
     // (which exit is the chosen one) as the code of each kind says.
     [Fact]
     public void SplittersSortCatsByTheirRules()
@@ -423,7 +423,7 @@ public class BuildingFamilyTests
         Assert.Equal(0, UnityEngine.Headless.ExceptionCount);
     }
 
-    // E4: an item splitter sends its chosen item (metal, of any quality) to the chosen exit and anything else to the
+    // An item splitter sends its chosen item (metal, of any quality) to the chosen exit and anything else to the
     // other; a quality splitter sends there the items of at least its quality (1).
     [Fact]
     public void ItemAndQualitySplittersSortItems()
@@ -490,7 +490,7 @@ public class BuildingFamilyTests
         }
     }
 
-    // E5: a manipulator (and a long one, over two cells) takes cats off a conveyor and puts them on another; the
+    // A manipulator (and a long one, over two cells) takes cats off a conveyor and puts them on another; the
     // smart one takes only its chosen cat type (the player's click picks the next type seen), the category one only
     // cats that want its item category, the loyalty one only cats of at least its loyalty.
     [Fact]
@@ -531,7 +531,7 @@ public class BuildingFamilyTests
     static IEnumerable<ItemData> ItemsOn(int x1, int x2, int y) =>
         Enumerable.Range(x1, x2 - x1 + 1).Select(x => ItemOn(x, y)).Where(i => i != null);
 
-    // E6: a collector takes cotton from the cotton trees at its inputs, one tier of a tree for each cotton; one at
+    // A collector takes cotton from the cotton trees at its inputs, one tier of a tree for each cotton; one at
     // an iron or copper vein or source makes metal or copper without end; a collector with no tree at its inputs
     // makes nothing.
     [Fact]
@@ -582,7 +582,7 @@ public class BuildingFamilyTests
         Assert.Equal(0, UnityEngine.Headless.ExceptionCount);
     }
 
-    // E6: a fishing pier built into the sea fishes; its time is the receipt's time scaled by how fertile the sea
+    // A fishing pier built into the sea fishes; its time is the receipt's time scaled by how fertile the sea
     // cells at its inputs are.
     [Fact]
     public void FishingPierFishesFromTheSea()
@@ -612,7 +612,7 @@ public class BuildingFamilyTests
         Assert.Equal("FISH", ItemOn(shore.x + 2, shore.y)?.Id);
     }
 
-    // E6: resources grow with time (faster on fertile ground): a young cotton tree turns into a cotton tree, and a
+    // Resources grow with time (faster on fertile ground): a young cotton tree turns into a cotton tree, and a
     // cotton tree cut down to a lower tier grows its tier back.
     [Fact]
     public void ResourcesGrow()
@@ -637,7 +637,7 @@ public class BuildingFamilyTests
 
     const string CraftWindow = "UI/Craft/Panel/Crafting";
 
-    // E7: a crafting building takes in what its receipt asks for (here apples from a stock, by a manipulator) and
+    // A crafting building takes in what its receipt asks for (here apples from a stock, by a manipulator) and
     // makes the receipt's output after its time: two apples make one juice, which a manipulator takes out. In the building's window the player
     // switches the receipt off: the building makes nothing until it is switched on again.
     [Fact]
@@ -669,7 +669,7 @@ public class BuildingFamilyTests
         Assert.Equal(0, UnityEngine.Headless.ExceptionCount);
     }
 
-    // E8: a small factory: cotton from a collector is made into yarn balls for a shop, cats come from a gate. The
+    // A small factory: cotton from a collector is made into yarn balls for a shop, cats come from a gate. The
     // shop fills its empty slots with what cats ask for, sells to the cats that can pay and the money rises by what
     // it sold. In the shop window the player opens the price table and raises a price; above the item's highest
     // price the table refuses.
@@ -710,7 +710,7 @@ public class BuildingFamilyTests
         Assert.Equal(fails + 1, ActiveComponent.Sound.Played.Count(p => p == "FAIL_SOUND"));
     }
 
-    // E9: a side shop watches a line of cats at its input; a cat that wishes one more item the side shop has, and
+    // A side shop watches a line of cats at its input; a cat that wishes one more item the side shop has, and
     // can pay its price, is taken in, sold the item (its loyalty grows) and sent out of the other side. The player
     // stocks the side shop from the pocket: pick the yarn balls up in the pocket window, drop them on a slot.
     [Fact]
@@ -750,7 +750,7 @@ public class BuildingFamilyTests
         Assert.Equal(100 + (int)D.FactoryStats["UPSALE_SINCOME"].Sum(), D.Money);
     }
 
-    // E10: service buildings (a cat cafe, a cat salon) now and then take in a cat passing their input (more often
+    // Service buildings (a cat cafe, a cat salon) now and then take in a cat passing their input (more often
     // with more hype), serve it for the receipt's time and send it out of their exit; a cat served whose kind is
     // known to ask for the receipt's item leaves wanting it. Here the line of cats ends in a shop, built and run
     // first (as the research asks): a cat kind no shop or exit has seen yet breaks the service (it reads the kind's
@@ -816,7 +816,7 @@ public class BuildingFamilyTests
         return Game.At(a.x + 3, a.y);
     }
 
-    // E11: a stock keeps what conveyors bring it; Ctrl+click moves all of it into the player's pocket. An inventory
+    // A stock keeps what conveyors bring it; Ctrl+click moves all of it into the player's pocket. An inventory
     // teleport puts every item it receives straight into the pocket, unless the pocket already holds 500 of it.
     [Fact]
     public void StockAndTeleportKeepItemsForThePlayer()
@@ -849,7 +849,7 @@ public class BuildingFamilyTests
 
     const string DockWindow = "UI/DockWindow/Panel";
 
-    // E13: a dock loads what its conveyor brings (the first item fixes its load slot) for airships to take; in the
+    // A dock loads what its conveyor brings (the first item fixes its load slot) for airships to take; in the
     // dock window the player names the dock and switches loading off, which empties the load slot: items then
     // wait on the conveyor. A cat dock loads cats the same way.
     [Fact]
@@ -898,7 +898,7 @@ public class BuildingFamilyTests
         Assert.Equal("CAT", ItemOn(e.x + 2, e.y)?.Id);
     }
 
-    // E14: Turing trees planted by the player live by Conway's rules around them (a line of three turns into a
+    // Turing trees planted by the player live by Conway's rules around them (a line of three turns into a
     // column of three and back), once the pause after the player's last touch is over. A Jupyter core is a
     // Jupyter core (its view shows its cluster and data indicators); a hedge stops a conveyor; each trade spot on the
     // map names its trading organisation.
@@ -943,7 +943,7 @@ public class BuildingFamilyTests
         Assert.Equal(0, UnityEngine.Headless.ExceptionCount);
     }
 
-    // E14: the Jupyter core, placed with its brush from the tool bar, stays a Jupyter core when the game is saved from
+    // The Jupyter core, placed with its brush from the tool bar, stays a Jupyter core when the game is saved from
     // the in-game menu and continued.
     [Fact]
     public void JupyterCoreIsStillOneAfterSaveAndContinue()
