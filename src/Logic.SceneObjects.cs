@@ -41,14 +41,14 @@ public partial class Logic : ActiveComponent
         {
             foreach (var point in (b as Stock).Points)
             {
-                if (Map.CurLayer.BuildingsObjects[point.x, point.y] != blds[b.Coordinate.z % StaticData.Settings.Depth] && Map.CurLayer.BuildingsObjects[point.x, point.y] != null)
+                if (Map.CurLayer.BuildingsObjects[point.x, point.y] != blds[b.Coordinate.z] && Map.CurLayer.BuildingsObjects[point.x, point.y] != null)
                 {
                     ReturnBuildingToPool(Map.CurLayer.BuildingsObjects[point.x, point.y]);
                     Model.BuildingsViews[Map.CurLayer.BuildingsObjects[point.x, point.y].Building.Data.Id].Remove(Map.CurLayer.BuildingsObjects[point.x, point.y]);
                 }
-                Map.CurLayer.BuildingsObjects[point.x, point.y] = blds[b.Coordinate.z % StaticData.Settings.Depth];
+                Map.CurLayer.BuildingsObjects[point.x, point.y] = blds[b.Coordinate.z];
             }
-            (blds[b.Coordinate.z % StaticData.Settings.Depth] as STOCK_ViewController).InitStockPoints();
+            (blds[b.Coordinate.z] as STOCK_ViewController).InitStockPoints();
         }
         foreach (var bld in blds)
         {
