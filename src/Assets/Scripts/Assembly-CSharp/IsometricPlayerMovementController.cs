@@ -555,8 +555,7 @@ public class IsometricPlayerMovementController : ActiveComponent
                 }
             }
         }
-        bool standing = Mathf.Abs(this.horizontalInput) < 0.01f && Mathf.Abs(this.verticalInput) < 0.01f;
-        if (standing)
+        if (Mathf.Abs(this.horizontalInput) < 0.01f && Mathf.Abs(this.verticalInput) < 0.01f)
         {
             if (!ActiveComponent.Model.WindowOpened && ActiveComponent.Model.MovedThisSession)
             {
@@ -569,17 +568,19 @@ public class IsometricPlayerMovementController : ActiveComponent
                 this.SetCameraToPlayer();
             }
         }
-        if (!standing && !ActiveComponent.Model.MovedThisSession)
+        else
         {
-            ActiveComponent.Model.MovedThisSession = true;
-            ActiveComponent.Controller.PlayerMovedEvent();
-        }
-        if (!standing && this.StandingTimer > 30f)
-        {
-            ActiveComponent.Controller.TimeLongStationary(this.StandingTimer);
-        }
-        if (!standing)
+            if (!ActiveComponent.Model.MovedThisSession)
+            {
+                ActiveComponent.Model.MovedThisSession = true;
+                ActiveComponent.Controller.PlayerMovedEvent();
+            }
+            if (this.StandingTimer > 30f)
+            {
+                ActiveComponent.Controller.TimeLongStationary(this.StandingTimer);
+            }
             this.StandingTimer = 0f;
+        }
         ActiveComponent.Model.CurrentData.PlayerPos = base.transform.position;
         Vector3Int vector3Int = Logic.WorldToCell(ActiveComponent.Model.CurrentData.PlayerPos);
         Building buildingClamp = Logic.GetBuildingClamp(vector3Int);
