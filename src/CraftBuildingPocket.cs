@@ -26,14 +26,14 @@ public class CraftBuildingPocket : MultiTypePocket
             writer.WriteValue(pocket.TotalCount);
         }
 
+        writer.WritePropertyName("ItemsDict");
+        serializer.Serialize(writer, pocket.ItemsDict);
+
         if (SpecifiedLimits.Count > 0)
         {
             writer.WritePropertyName("SpecifiedLimits");
             serializer.Serialize(writer, pocket.SpecifiedLimits);
 
-            writer.WritePropertyName("ItemsDict");
-            serializer.Serialize(writer, pocket.ItemsDict);
-            
             writer.WritePropertyName("receiptRequirements");
             serializer.Serialize(writer, pocket.receiptRequirements);
         }

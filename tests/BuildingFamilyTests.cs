@@ -612,7 +612,7 @@ public class BuildingFamilyTests
         Assert.Equal("FISH", ItemOn(shore.x + 2, shore.y)?.Id);
     }
 
-    // Resources grow with time (faster on fertile ground): a young cotton tree turns into a cotton tree, and a
+    // Resources grow with time, on fertile and on barren ground: a young cotton tree turns into a cotton tree, and a
     // cotton tree cut down to a lower tier grows its tier back.
     [Fact]
     public void ResourcesGrow()
@@ -623,15 +623,18 @@ public class BuildingFamilyTests
             for (int y = 108; y < 148; y++)
                 if (Free(x, y) && Math.Abs(x - 128) + Math.Abs(y - 128) > 2) cells.Add(new Vector2Int(x, y));
         var fertile = cells.OrderByDescending(c => D.Fertility[0][c.x, c.y]).First();
+        var barren = cells.OrderBy(c => D.Fertility[0][c.x, c.y]).First();
         g.Build("SMALL_COTTON_TREE", fertile.x, fertile.y);
+        g.Build("SMALL_COTTON_TREE", barren.x, barren.y);
         var tree = D.BuildingsDict["COTTON_TREE"].Cast<ResourceBuilding>()
             .First(t => D.Territories[t.Coordinate.x, t.Coordinate.y] == 0 && t.Tier == 3);
         tree.ChangeTier(-1); // cut by one tier, as a collector or the player's harvest does
 
-        for (int i = 0; i < 30 && (Game.At(fertile.x, fertile.y).Data.Id != "COTTON_TREE" || tree.Tier < 3); i++)
+        for (int i = 0; i < 30 && (Game.At(fertile.x, fertile.y).Data.Id != "COTTON_TREE" || Game.At(barren.x, barren.y).Data.Id != "COTTON_TREE" || tree.Tier < 3); i++)
             g.Run("seconds 2");
 
         Assert.Equal("COTTON_TREE", Game.At(fertile.x, fertile.y).Data.Id);
+        Assert.Equal("COTTON_TREE", Game.At(barren.x, barren.y).Data.Id);
         Assert.Equal(3, tree.Tier);
     }
 

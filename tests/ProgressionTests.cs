@@ -246,6 +246,11 @@ public class ProgressionTests
         WaitFor(play, () => Research("SPLITTER").IsResearched());
         string events = play.Do("print EventsView");
         ReadMessages(play);
+        // the awake monument shows a building's upgrades in the tree: a researched one tells what it gave (the wood
+        // maker's speed upgrade takes one off its craft time)
+        BuildingUpgrade speed = D.Upgrades.Find(u => u.Id == "WOOD_MAKER_SPEED_UPGRADE");
+        speed.CurResearchProgress = speed.ResearchCost;
+        string upgrades = play.Do("key T\nclick " + Tree + "WOOD_MAKER/Base\"\nprint " + Details + "UpgradesContainer\nkey T");
         string next = play.Do("key T\nclick " + Tree + "CAPITALISM_INVENTED/Base\"\nprint " + Details + "\nclick UI/Research/ToStats\n" +
                               "click \"UI/Research/Stats/GraphPanel/Viewport/CategoriesSelect/ItemType(Clone)/StatsGrid/ARTICLES_CRAFTED\"\nprint UI/Research/Stats/AbsGraph");
 
@@ -259,6 +264,7 @@ public class ProgressionTests
         Assert.Contains("ObjectText: Milestone of the monument: Capitalism invented", next);
         Assert.Contains("Progress: 0 / 50", next);
         Assert.Contains("Legend/LegendPrototype(Clone)/Text: Articles written", next);
+        Assert.Contains("ResearchComplited: Done: 1\n", upgrades);
     }
     // Clicks a cell of a territory, as the player does on the map, and buys it in the window that opens.
     static string BuyTerritory(Play play, Vector3Int cell)
@@ -464,6 +470,9 @@ public class ProgressionTests
         Assert.Equal(1, D.CompletedQuests);
         foreach (var reward in rewards.Where(r => r.Key != "CAT_KNOWLEDGE"))
             Assert.Equal(before[reward.Key] + reward.Value, D.PlayerPocket.CountAtLeastQuality(reward.Key));
+        // a sell quest, as a shop's sale starts one, rewards knowledge, copper, metal or gold by chance
+        var sellRewards = Enumerable.Range(0, 100).SelectMany(_ => new SellQuest("YARN_BALL", 10, 1f).Rewards.Keys).ToList();
+        Assert.Contains("COPPER", sellRewards);
     }
 
     [Fact]

@@ -61,6 +61,7 @@ public class SessionTests
         var maker = ActiveComponent.Controller.MapController.Build(new Vector3Int(124, 127, 0), 0, Logic.GetCraftableObject("YARN_BALL_MAKER"), true);
         var catDock = ActiveComponent.Controller.MapController.Build(new Vector3Int(121, 127, 0), 0, Logic.GetCraftableObject("CAT_DOCK"), true);
         var dock = (Dock)ActiveComponent.Controller.MapController.Build(new Vector3Int(121, 124, 0), 0, Logic.GetCraftableObject("DOCK"), true);
+        var stock = ActiveComponent.Controller.MapController.Build(new Vector3Int(127, 124, 0), 0, Logic.GetCraftableObject("STOCK"), true);
         dock.OutputsDisabled = true;
         dock.SetDataToSlot("YARN_BALL", 0, false, 0);
         ActiveComponent.Model.CurrentData.Money = 77;
@@ -69,6 +70,7 @@ public class SessionTests
         ActiveComponent.Model.CurrentData.PlayerPocket.AddItems("METAL", 0, 7);
         maker.AddItem(new ItemData("COTTON", 0), maker.Coordinate);
         catDock.AddItem(Logic.GetCat(false, "CAT"), catDock.Coordinate);
+        for (int i = 0; i < 3; i++) stock.AddItem(new ItemData("APPLE", 0), new Vector3Int(127, 123, 0));
         // as an airship unloads three yarn balls into the dock
         dock.OutDockPocket.AddItems("YARN_BALL", 0, 3);
         dock.PrevSaveValid = false;
@@ -86,6 +88,7 @@ public class SessionTests
         Assert.Equal(1, Map.MapLayers[0].Buildings[124, 127].PocketRef.Count("COTTON", 0));
         Assert.Equal(1, Map.MapLayers[0].Buildings[121, 127].PocketRef.TotalCount);
         Assert.Equal(3, ((Dock)Map.MapLayers[0].Buildings[121, 124]).OutDockPocket.Count("YARN_BALL", 0));
+        Assert.Equal(3, ((Stock)Map.MapLayers[0].Buildings[127, 124]).TotalItemsCount);
     }
 
     [Fact]

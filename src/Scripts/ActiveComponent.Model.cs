@@ -629,7 +629,7 @@ public class BuildingUpgrade : BaseKeyData
 
     public string GetUpgradeValue()
     {
-        if (EffectMult != 0.0f)
+        if (EffectMult != 1.0f)
             return (Mathf.RoundToInt((EffectMult - 1.0f) * 100.0f).ToString()) + "%";
         else if (!string.IsNullOrEmpty(ExtraManualRecipe))
             return Localization.TextResources.GetString(ExtraManualRecipe + "_EFFECT");

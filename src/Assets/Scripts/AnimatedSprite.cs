@@ -154,7 +154,7 @@ public class AnimatedSprite : MonoBehaviour
             return;
         }
 
-        SetFullCycleTime(fullCycleTime);
+        SetFullCycleTime(frames.Length > 0 ? frames.Length / fps : fullCycleTime);
         if (frames.Length == 0)
         {
             if (Img.sprite != null)

@@ -27,6 +27,7 @@ public class ResourceBuilding : Building
     public bool DirtyRedraw = true;
 
     float curFetility = -1;
+    float curFertilityAdd;
     bool fertilityChanged = true;
 
     bool pointsPrecalculated;
@@ -249,7 +250,7 @@ public class ResourceBuilding : Building
     float GetCurFertilityAdd()
     {
         if (!fertilityChanged)
-            return curFetility;
+            return curFertilityAdd;
         if (!biomChecked)
         {
             biomChecked = true;
@@ -260,7 +261,7 @@ public class ResourceBuilding : Building
         if (RData.PreferableBioms.Count > 0 && !biomOk)
             result *= 0.5f;
         fertilityChanged = false;
-        return Mathf.Max(result, 1f);
+        return curFertilityAdd = Mathf.Max(result, 1f);
     }
 
     public override void NextRecalc()
@@ -438,7 +439,7 @@ public class ResourceBuilding : Building
                 PrevSaveValid = false;
 
                 if (!fertilityChanged)
-                    fertilityAdd = curFetility;
+                    fertilityAdd = curFertilityAdd;
                 else
                     fertilityAdd = GetCurFertilityAdd();
 
@@ -515,7 +516,7 @@ public class ResourceBuilding : Building
         {
             PrevSaveValid = false;
             if (!fertilityChanged)
-                fertilityAdd = curFetility;
+                fertilityAdd = curFertilityAdd;
             else
                 fertilityAdd = GetCurFertilityAdd();
 

@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 
 public static class GlobalSettings
 {
@@ -8,8 +9,20 @@ public static class GlobalSettings
     {
         TypeNameHandling = TypeNameHandling.Auto,
         ObjectCreationHandling = ObjectCreationHandling.Replace,
-        ReferenceLoopHandling = ReferenceLoopHandling.Ignore
+        ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
+        ContractResolver = new ManualContractResolver()
     };
+
+    // A ToJson method may write a [NonSerialized] field (the stock's ResourcesList): the default contract reads it back too.
+    class ManualContractResolver : DefaultContractResolver
+    {
+        protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
+        {
+            JsonProperty property = base.CreateProperty(member, memberSerialization);
+            property.Ignored &= !member.IsDefined(typeof(NonSerializedAttribute));
+            return property;
+        }
+    }
 
     public class JsonManualConverter : JsonConverter
     {

@@ -16,10 +16,10 @@ public class SellQuest : Quest
         var r = Logic.Random(0f, 1f);
         if (r < 0.05f)
             Rewards.Add("CAT_KNOWLEDGE", Mathf.Max(3, Mathf.Min(100, Mathf.RoundToInt(rewardScale * max)) / 10));
-        else if (r < 0.7f)
-            Rewards.Add("METAL", Mathf.Min(100, Mathf.RoundToInt(rewardScale * max)));
         else if (r < 0.25f)
             Rewards.Add("COPPER", Mathf.Min(100, Mathf.RoundToInt(rewardScale * max * 0.5f)));
+        else if (r < 0.7f)
+            Rewards.Add("METAL", Mathf.Min(100, Mathf.RoundToInt(rewardScale * max)));
         else if (ActiveComponent.Model.CurrentData.Researches.Find(i => i.Id == "SHOP_T3").IsResearched())
             Rewards.Add("GOLD", Mathf.Max(1, Mathf.Min(100, Mathf.RoundToInt(rewardScale * max * 0.1f))));
         else

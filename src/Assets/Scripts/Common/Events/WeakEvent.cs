@@ -11,10 +11,11 @@ namespace Unity.Components.Events
         // The runtime may collect a MethodInfo that nothing holds (Unity's Mono keeps it), so the handler holds it.
         MethodInfo method;
 
+        // A static method has no target: its type, which lives as long as the program, stands in for it.
         public WeakHandler(Action a)
         {
             Method = new WeakReference(method = a.Method);
-            Object = new WeakReference(a.Target);
+            Object = new WeakReference(a.Target ?? a.Method.DeclaringType);
         }
     }
 
@@ -27,7 +28,7 @@ namespace Unity.Components.Events
         public WeakHandler(Action<T> a)
         {
             Method = new WeakReference(method = a.Method);
-            Object = new WeakReference(a.Target);
+            Object = new WeakReference(a.Target ?? a.Method.DeclaringType);
         }
     }
 
@@ -40,7 +41,7 @@ namespace Unity.Components.Events
         public WeakHandler(Action<T1, T2> a)
         {
             Method = new WeakReference(method = a.Method);
-            Object = new WeakReference(a.Target);
+            Object = new WeakReference(a.Target ?? a.Method.DeclaringType);
         }
     }
 
@@ -73,7 +74,7 @@ namespace Unity.Components.Events
             if (_listeners.Count == 0)
                 return;
 
-            object target = a.Target;
+            object target = a.Target ?? a.Method.DeclaringType;
 
             WeakHandler h = null;
             foreach (var handler in _listeners)
@@ -151,7 +152,7 @@ namespace Unity.Components.Events
 
         public void RemoveListener(Action<T> a)
         {
-            object target = a.Target;
+            object target = a.Target ?? a.Method.DeclaringType;
 
             WeakHandler<T> h = null;
             foreach (var handler in _listeners)
@@ -211,7 +212,7 @@ namespace Unity.Components.Events
 
         public void RemoveListener(Action<T1, T2> a)
         {
-            object target = a.Target;
+            object target = a.Target ?? a.Method.DeclaringType;
 
             WeakHandler<T1, T2> h = null;
             foreach (var handler in _listeners)
